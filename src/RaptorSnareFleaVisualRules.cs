@@ -1,0 +1,26 @@
+namespace LethalRaptor;
+
+internal static class RaptorSnareFleaVisualRules
+{
+    internal static bool IsArtwork(string hierarchyPath, int sourceLayer, int mapRadarLayer,
+        bool hasMesh, bool hasMaterial)
+    {
+        // NameToLayer returns -1 when the layer is absent, which skips that comparison. Meshless
+        // or materialless renderers are never artwork.
+        if (!hasMesh || !hasMaterial || sourceLayer == 14 ||
+            (mapRadarLayer >= 0 && sourceLayer == mapRadarLayer)) return false;
+        if (string.IsNullOrEmpty(hierarchyPath)) return false;
+        // A match in any path segment, case-insensitive, excludes the renderer, including its
+        // ancestors' names.
+        foreach (var component in hierarchyPath.Split('/'))
+        {
+            if (component.IndexOf("MapDot", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                component.IndexOf("ScanNode", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                component.IndexOf("RadarMarker", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                component.IndexOf("RadarIcon", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                component.IndexOf("MapRadar", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                component.IndexOf("MapIcon", System.StringComparison.OrdinalIgnoreCase) >= 0) return false;
+        }
+        return true;
+    }
+}
