@@ -214,7 +214,7 @@ namespace LethalRaptor
         public const float DigestionTickSeconds = 15f;
     }
 
-    internal enum CaptiveCompartment : byte { Belly, Tail }
+    internal enum CaptiveCompartment : byte { Belly, Tail, Stomach = Tail }
     internal struct SwallowedPlayer
     {
         internal ulong Id;
@@ -228,7 +228,8 @@ namespace LethalRaptor
     /// </summary>
     internal enum TonguePhase : byte
     {
-        Idle, Warning, Flying, Contact, Retracting, Recovering, Cooldown, Reeling, Swallowing
+        Idle, Warning, Flying, Contact, Retracting, Recovering, Cooldown, Reeling, Swallowing,
+        Ready = Idle, Pulling = Reeling, Returning = Swallowing
     }
 
     internal enum TongueContact : byte
@@ -238,7 +239,7 @@ namespace LethalRaptor
 
     internal enum RaptorJetpackPhase : byte
     {
-        Idle, Pending, Takeoff, Flying
+        Idle, Pending, Takeoff, Flying, Inactive = Idle
     }
 
     internal struct TongueSnapshot

@@ -3323,7 +3323,7 @@ namespace LethalRaptor
         /// These numbers travel as currentBehaviourStateIndex through the base state RPCs, so the
         /// same value must mean the same state on every client.
         /// </summary>
-        private enum State
+        internal enum State
         {
             Roaming = 0,
             Hunting = 1,

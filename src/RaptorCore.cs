@@ -41,7 +41,7 @@ public sealed class RaptorPlugin : BaseUnityPlugin {
             // Hex digest without dashes and in lowercase, so an ordinal comparison with the
             // constant below is exact.
             string modelHash=BitConverter.ToString(hash.ComputeHash(stream)).Replace("-","").ToLowerInvariant();
-            const string expectedModelHash="e381ccc1f551e10eeec7bda70f75a01574bb39974ce7263beb5deeef26cfe96f";
+            const string expectedModelHash="f52b920cdbacfd102fd9c76c472f27affa769e04919c20f1c02f735cd05be7cf";
             if (!string.Equals(modelHash,expectedModelHash,StringComparison.Ordinal))
                 throw new InvalidDataException("Embedded rig checksum mismatch; ensure the build uses its matching authored rig asset.");
             // Hashing read the stream to its end, so it is rewound before the model loader reads
@@ -139,7 +139,7 @@ public sealed class RaptorPosePlayer : MonoBehaviour {
     /// does not restart. An unknown name keeps the current clip. The current pose is captured so
     /// the new clip blends in from it.
     /// </summary>
-    internal void Play(string name,bool loop,float fade=.12f,float playbackRate=1f){_manualTongue=false; playbackRate=Mathf.Max(.01f,playbackRate); if(_clip?.Name==name&&Mathf.Approximately(_playbackRate,playbackRate)) return; if(!RaptorPlugin.Model.Clips.TryGetValue(name,out var clip))return; if(_from.Length!=RigNodes.Length)_from=new RaptorModelData.Pose[RigNodes.Length]; for(int i=0;i<RigNodes.Length;i++)_from[i]=new RaptorModelData.Pose{Position=RigNodes[i].localPosition,Rotation=RigNodes[i].localRotation,Scale=RigNodes[i].localScale}; _clip=clip;_time=0;_transition=0;_fade=fade;_loop=loop;_playbackRate=playbackRate; Evaluate();}
+    internal void Play(string name,bool loop,float blendSeconds=.12f,float speed=1f){_manualTongue=false; float fade=blendSeconds,playbackRate=Mathf.Max(.01f,speed); if(_clip?.Name==name&&Mathf.Approximately(_playbackRate,playbackRate)) return; if(!RaptorPlugin.Model.Clips.TryGetValue(name,out var clip))return; if(_from.Length!=RigNodes.Length)_from=new RaptorModelData.Pose[RigNodes.Length]; for(int i=0;i<RigNodes.Length;i++)_from[i]=new RaptorModelData.Pose{Position=RigNodes[i].localPosition,Rotation=RigNodes[i].localRotation,Scale=RigNodes[i].localScale}; _clip=clip;_time=0;_transition=0;_fade=fade;_loop=loop;_playbackRate=playbackRate; Evaluate();}
     /// <summary>
     /// _transition is set equal to _fade, so the seek jumps straight to the sampled pose with no
     /// blend.

@@ -97,7 +97,7 @@ public sealed class RaptorFlashStun : MonoBehaviour
                 _wasActive = true;
                 AI.BeginFlashStun();
             }
-            AI.PosePlayer?.Play("Stunned_Loop", forceRestart: true, 0.12f);
+            AI.PosePlayer?.Play("Stunned_Loop", loop: true, 0.12f);
         }
         else if (_wasActive)
         {

@@ -1339,7 +1339,7 @@ namespace LethalRaptor
                 _pendingServerZed.Remove(sourceId);
                 // Despawn is the commit point. Once committed is true, any later exception must
                 // not roll back, because the original no longer exists.
-                source.Despawn(true); committed = true;
+                sourceObject.Despawn(true); committed = true;
                 _recentTongueItemContacts.Remove(sourceId);
                 _hidden.Remove(sourceId);
                 // When the server owns the raptor, it adopts the result directly. A remote owner

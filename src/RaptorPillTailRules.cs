@@ -4,6 +4,7 @@ namespace LethalRaptor;
 
 internal static class RaptorPillTailRules
 {
+    internal enum Stage : byte { Idle, Transferring, Laying }
     internal const double TransferSeconds = 4.0;
     internal const double SlowSeconds = 30.0;
     internal const double FranticSeconds = 30.0;

@@ -1,0 +1,279 @@
+// Stand-in for the game's own core classes (players, their bodies, threats, causes of death): the game can't be had here.
+using System;
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace GameNetcodeStuff {
+public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
+    public ulong playerClientId;
+    public ulong actualClientId;
+    public string playerUsername = "Player";
+    public bool isPlayerControlled;
+    public bool isPlayerDead;
+    public int health = 100;
+    public bool criticallyInjured;
+    public float healthRegenerateTimer;
+    public CauseOfDeath causeOfDeath;
+    public bool overrideDontSpawnBody;
+    public DeadBodyInfo deadBody;
+    public Camera gameplayCamera;
+    public Camera visorCamera;
+    public Transform localVisor;
+    public AudioListener activeAudioListener;
+    public Collider playerCollider;
+    public CharacterController thisController;
+    public Transform thisPlayerBody;
+    public SkinnedMeshRenderer thisPlayerModel;
+    public SkinnedMeshRenderer thisPlayerModelLOD1;
+    public SkinnedMeshRenderer thisPlayerModelLOD2;
+    public SkinnedMeshRenderer thisPlayerModelArms;
+    public Transform usernameBillboard;
+    public ParticleSystem beamUpParticle;
+    public int currentSuitID;
+    public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+    public int currentItemSlot;
+    public GrabbableObject currentlyHeldObjectServer;
+    public bool isHoldingObject;
+    public bool isGrabbingObjectAnimation;
+    public bool twoHanded;
+    public Transform localItemHolder;
+    public Transform serverItemHolder;
+    public bool isInsideFactory;
+    public bool isInHangarShipRoom;
+    public bool isInElevator;
+    public bool inSpecialInteractAnimation;
+    public bool disableMoveInput;
+    public bool disableLookInput;
+    public bool disableInteract;
+    public bool holdingWalkieTalkie;
+    public bool speakingToWalkieTalkie;
+    public bool voiceMuffledByEnemy;
+    public AudioSource currentVoiceChatAudioSource;
+    public PlayerVoiceIngameSettings currentVoiceChatIngameSettings;
+    public EnemyAI enemyWaitingForBodyRagdoll;
+    public EnemyAI redirectToEnemy;
+    public List<GameObject> playerBloodPooledObjects = new List<GameObject>();
+    public bool teleportedLastFrame;
+
+    // An unspawned player (a scene without networking) counts as the local one.
+    private bool ActsLocally => IsOwner || !IsSpawned;
+
+    private void Awake() {
+        FindController();
+    }
+
+    private void Start() {
+        FindController();
+    }
+
+    private void FindController() {
+        if (thisController == null) thisController = GetComponent<CharacterController>();
+        if (playerCollider == null) playerCollider = thisController;
+    }
+
+    private void Update() {
+        if (!ActsLocally || isPlayerDead) return;
+        if (health < 20) {
+            if (healthRegenerateTimer <= 0f) {
+                healthRegenerateTimer = 1f;
+                health++;
+                if (health >= 20) criticallyInjured = false;
+            } else {
+                healthRegenerateTimer -= Time.deltaTime;
+            }
+        }
+    }
+
+    public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default) {
+        if (!ActsLocally || isPlayerDead || !AllowPlayerDeath()) return;
+        health = Mathf.Clamp(health - damageNumber, 0, 100);
+        if (health <= 0) {
+            KillPlayer(force, true, causeOfDeath, deathAnimation);
+            return;
+        }
+        if (health < 10) criticallyInjured = true;
+        if (damageNumber > 0 && !fallDamage) DropBlood(force == Vector3.zero ? Vector3.down : force.normalized);
+    }
+
+    public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItem = false) {
+        if (!ActsLocally || isPlayerDead || !AllowPlayerDeath()) return;
+        isPlayerDead = true;
+        isPlayerControlled = false;
+        health = 0;
+        this.causeOfDeath = causeOfDeath;
+        inSpecialInteractAnimation = false;
+        DropAllHeldItems();
+        if (spawnBody && !overrideDontSpawnBody) SpawnDeadBody(bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
+        StartOfRound round = StartOfRound.Instance;
+        if (round != null && round.allPlayerScripts != null) {
+            int living = 0, counted = 0;
+            foreach (PlayerControllerB player in round.allPlayerScripts) {
+                if (player == null || (!player.isPlayerControlled && !player.isPlayerDead)) continue;
+                counted++;
+                if (!player.isPlayerDead) living++;
+            }
+            round.allPlayersDead = counted > 0 && living == 0;
+        }
+    }
+
+    private bool AllowPlayerDeath() => StartOfRound.Instance == null || !StartOfRound.Instance.inShipPhase;
+
+    private void SpawnDeadBody(Vector3 bodyVelocity, CauseOfDeath cause, int deathAnimation, Vector3 positionOffset) {
+        List<GameObject> ragdolls = StartOfRound.Instance != null ? StartOfRound.Instance.playerRagdolls : null;
+        GameObject template = ragdolls != null && ragdolls.Count > 0 ? ragdolls[Mathf.Clamp(deathAnimation, 0, ragdolls.Count - 1)] : null;
+        GameObject body;
+        if (template != null)
+            body = Instantiate(template, transform.position + positionOffset, transform.rotation);
+        else {
+            body = new GameObject("PlayerRagdoll");
+            body.transform.SetPositionAndRotation(transform.position + positionOffset, transform.rotation);
+        }
+        DeadBodyInfo info = body.GetComponent<DeadBodyInfo>();
+        if (info == null) info = body.AddComponent<DeadBodyInfo>();
+        info.playerScript = this;
+        info.playerObjectId = (int)playerClientId;
+        info.causeOfDeath = cause;
+        if (info.bodyParts != null)
+            foreach (Rigidbody part in info.bodyParts)
+                if (part != null) part.velocity = bodyVelocity;
+        deadBody = info;
+    }
+
+    public void DropBlood(Vector3 direction = default, bool leaveBlood = true, bool leaveFootprint = false) {
+        if (!leaveBlood) return;
+        GameObject blood = new GameObject("PlayerBlood");
+        blood.transform.position = transform.position + direction * 0.1f;
+        playerBloodPooledObjects.Add(blood);
+    }
+
+    public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) {
+        if (!allowInteractTrigger) CancelSpecialTriggerAnimations();
+        if (thisController != null) thisController.enabled = false;
+        transform.position = pos;
+        if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
+        if (enableController && thisController != null) thisController.enabled = true;
+        teleportedLastFrame = true;
+    }
+
+    public void CancelSpecialTriggerAnimations() {
+        inSpecialInteractAnimation = false;
+        isGrabbingObjectAnimation = false;
+    }
+
+    public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true) {
+        StartOfRound round = StartOfRound.Instance;
+        if (round == null || !ActsLocally) return;
+        if (onlyGoUp && round.fearLevel > targetFearLevel) return;
+        round.fearLevel = targetFearLevel;
+        round.fearLevelIncreasing = true;
+    }
+
+    public void GrabObjectServerRpc(NetworkObjectReference grabbedObject) {
+        if (!grabbedObject.TryGet(out NetworkObject networkObject)) return;
+        GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
+        if (item == null || item.isHeld || item.isHeldByEnemy || !item.grabbable || isPlayerDead) return;
+        GrabObjectClientRpc(true, grabbedObject);
+    }
+
+    public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject) {
+        if (!grabValidated || !grabbedObject.TryGet(out NetworkObject networkObject)) return;
+        GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
+        if (item == null) return;
+        if (ItemSlots[currentItemSlot] != null && ItemSlots[currentItemSlot] != item) {
+            int free = Array.IndexOf(ItemSlots, null);
+            if (free < 0) return;
+            currentItemSlot = free;
+        }
+        ItemSlots[currentItemSlot] = item;
+        currentlyHeldObjectServer = item;
+        isHoldingObject = true;
+        twoHanded = item.itemProperties != null && item.itemProperties.twoHanded;
+        item.parentObject = (IsOwner ? localItemHolder : serverItemHolder) ?? (localItemHolder ?? serverItemHolder) ?? transform;
+        item.playerHeldBy = this;
+        item.isHeld = true;
+        item.heldByPlayerOnServer = true;
+        item.hasHitGround = false;
+        item.EnablePhysics(false);
+        item.GrabItem();
+    }
+
+    public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true) {
+        GrabbableObject item = currentlyHeldObjectServer;
+        if (item == null) return;
+        Transform parent = placeObject && parentObjectTo != null ? parentObjectTo.transform
+            : RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null ? RoundManager.Instance.mapPropsContainer.transform : null;
+        item.parentObject = null;
+        item.transform.SetParent(parent, true);
+        if (placeObject && matchRotationOfParent && parent != null) item.transform.rotation = parent.rotation;
+        Vector3 floor = placeObject ? (parent != null ? parent.TransformPoint(placePosition) : placePosition) : item.GetItemFloorPosition();
+        item.startFallingPosition = parent != null ? parent.InverseTransformPoint(item.transform.position) : item.transform.position;
+        item.targetFloorPosition = parent != null ? parent.InverseTransformPoint(floor) : floor;
+        item.fallTime = 0f;
+        item.hasHitGround = false;
+        ReleaseHeldItem(item);
+    }
+
+    public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false) {
+        for (int slot = 0; slot < ItemSlots.Length; slot++) {
+            GrabbableObject item = ItemSlots[slot];
+            if (item == null) continue;
+            if (itemsFall) {
+                item.parentObject = null;
+                item.transform.SetParent(RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null ? RoundManager.Instance.mapPropsContainer.transform : null, true);
+                Vector3 floor = item.GetItemFloorPosition();
+                Transform parent = item.transform.parent;
+                item.startFallingPosition = parent != null ? parent.InverseTransformPoint(item.transform.position) : item.transform.position;
+                item.targetFloorPosition = parent != null ? parent.InverseTransformPoint(floor) : floor;
+                item.fallTime = 0f;
+                item.hasHitGround = false;
+            }
+            ReleaseHeldItem(item);
+        }
+    }
+
+    private void ReleaseHeldItem(GrabbableObject item) {
+        int slot = Array.IndexOf(ItemSlots, item);
+        if (slot >= 0) ItemSlots[slot] = null;
+        item.parentObject = null;
+        item.isHeld = false;
+        item.heldByPlayerOnServer = false;
+        item.playerHeldBy = null;
+        item.EnablePhysics(true);
+        item.DiscardItem();
+        if (currentlyHeldObjectServer == item) {
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+            twoHanded = false;
+        }
+    }
+
+    public Transform GetThreatTransform() => transform;
+
+    public Transform GetThreatLookTransform() => gameplayCamera != null ? gameplayCamera.transform : transform;
+
+    public bool IsThreatDead() => isPlayerDead;
+}
+}
+
+public interface IVisibleThreat {
+    Transform GetThreatTransform();
+    Transform GetThreatLookTransform();
+    bool IsThreatDead();
+}
+
+public class DeadBodyInfo : MonoBehaviour {
+    public PlayerControllerB playerScript;
+    public int playerObjectId;
+    public CauseOfDeath causeOfDeath;
+    public Rigidbody[] bodyParts;
+    public bool deactivated;
+
+    public void DeactivateBody(bool setActive) {
+        deactivated = !setActive;
+        gameObject.SetActive(setActive);
+    }
+}
+
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }

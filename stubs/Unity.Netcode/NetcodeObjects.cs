@@ -1,0 +1,338 @@
+// Stand-in for Netcode's NetworkObject, NetworkBehaviour, NetworkObjectReference and NetworkVariable: spawn state, ownership and values kept on the host.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode {
+public sealed class NetworkObject : MonoBehaviour {
+    [SerializeField] internal uint GlobalObjectIdHash;
+    public bool DontDestroyWithOwner;
+
+    [NonSerialized] internal NetworkManager NetworkManagerOwner;
+    [NonSerialized] private List<NetworkBehaviour> m_ChildNetworkBehaviours;
+    [NonSerialized] private ulong m_NetworkObjectId;
+    [NonSerialized] private ulong m_OwnerClientId;
+    [NonSerialized] private bool m_IsSpawned;
+    [NonSerialized] private bool m_IsSceneObject;
+
+    public NetworkManager NetworkManager => NetworkManagerOwner != null ? NetworkManagerOwner : NetworkManager.Singleton;
+    public ulong NetworkObjectId { get => m_NetworkObjectId; internal set => m_NetworkObjectId = value; }
+    public ulong OwnerClientId { get => m_OwnerClientId; internal set => m_OwnerClientId = value; }
+    public bool IsSpawned { get => m_IsSpawned; internal set => m_IsSpawned = value; }
+    public bool IsSceneObject { get => m_IsSceneObject; internal set => m_IsSceneObject = value; }
+    public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+    public bool IsOwnedByServer => NetworkManager != null && OwnerClientId == NetworkManager.ServerClientId;
+
+    internal List<NetworkBehaviour> ChildNetworkBehaviours {
+        get {
+            if (m_ChildNetworkBehaviours != null) return m_ChildNetworkBehaviours;
+            m_ChildNetworkBehaviours = new List<NetworkBehaviour>();
+            foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) {
+                if (behaviour.NetworkObject == this) m_ChildNetworkBehaviours.Add(behaviour);
+            }
+            return m_ChildNetworkBehaviours;
+        }
+    }
+
+    public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId);
+
+    public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId);
+
+    public void Despawn(bool destroy = true) {
+        if (!IsSpawned) {
+            Debug.LogError("Object is not spawned!");
+            return;
+        }
+        if (!NetworkManager.IsServer) throw new NotServerException("Only server can despawn objects");
+        NetworkManager.SpawnManager.DespawnObject(this, destroy);
+    }
+
+    public void ChangeOwnership(ulong newOwnerClientId) {
+        var manager = NetworkManager;
+        if (manager == null || manager.SpawnManager == null) throw new NotListeningException("NetworkManager is not listening.");
+        manager.SpawnManager.ChangeOwnership(this, newOwnerClientId);
+    }
+
+    public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
+
+    private void SpawnInternal(ulong ownerClientId) {
+        var manager = NetworkManager;
+        if (manager == null || !manager.IsListening) throw new NotListeningException("NetworkManager is not listening, start a server or host before spawning objects");
+        if (!manager.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
+        manager.SpawnManager.SpawnObject(this, ownerClientId, false);
+    }
+
+    internal void InvokeBehaviourNetworkSpawn() {
+        m_ChildNetworkBehaviours = null;
+        var children = ChildNetworkBehaviours;
+        foreach (var behaviour in children) {
+            if (behaviour.gameObject.activeInHierarchy) behaviour.InternalOnNetworkSpawn();
+            else Debug.LogWarning($"{behaviour.gameObject.name} is disabled! Netcode for GameObjects does not support spawning disabled NetworkBehaviours! The {behaviour.GetType().Name} component was skipped during spawn!");
+        }
+        foreach (var behaviour in children) {
+            if (behaviour.gameObject.activeInHierarchy) behaviour.VisibleOnNetworkSpawn();
+        }
+    }
+
+    internal void InvokeBehaviourNetworkDespawn() {
+        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnNetworkDespawn();
+    }
+
+    internal void InvokeBehaviourOnLostOwnership() {
+        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnLostOwnership();
+    }
+
+    internal void InvokeBehaviourOnGainedOwnership() {
+        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnGainedOwnership();
+    }
+
+    internal ushort GetNetworkBehaviourOrderIndex(NetworkBehaviour behaviour) {
+        int index = ChildNetworkBehaviours.IndexOf(behaviour);
+        return index < 0 ? (ushort)0 : (ushort)index;
+    }
+
+    private void OnDestroy() {
+        // A spawned object destroyed on the host is despawned first, as the library does.
+        var manager = NetworkManager;
+        if (manager == null || manager.SpawnManager == null || !IsSpawned) return;
+        if (manager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out var spawned) && spawned == this) {
+            manager.SpawnManager.DespawnObject(this, false);
+        }
+    }
+}
+
+public abstract class NetworkBehaviour : MonoBehaviour {
+    [NonSerialized] private NetworkObject m_NetworkObject;
+    [NonSerialized] private bool m_VarInit;
+    [NonSerialized] private bool m_IsOwner, m_IsServer, m_IsClient, m_IsHost, m_IsSpawned;
+    [NonSerialized] private ulong m_NetworkObjectId, m_OwnerClientId;
+    [NonSerialized] private ushort m_NetworkBehaviourId;
+    [NonSerialized] private List<NetworkVariableBase> m_NetworkVariableFields;
+
+    protected internal List<NetworkVariableBase> NetworkVariableFields => m_NetworkVariableFields ??= new List<NetworkVariableBase>();
+
+    public NetworkManager NetworkManager {
+        get {
+            var networkObject = NetworkObject;
+            return networkObject != null && networkObject.NetworkManager != null ? networkObject.NetworkManager : NetworkManager.Singleton;
+        }
+    }
+
+    public NetworkObject NetworkObject {
+        get {
+            if (m_NetworkObject != null) return m_NetworkObject;
+            for (var current = transform; current != null; current = current.parent) {
+                var found = current.GetComponent<NetworkObject>();
+                if (found != null) return m_NetworkObject = found;
+            }
+            return null;
+        }
+    }
+
+    public bool HasNetworkObject => NetworkObject != null;
+    public bool IsOwner => m_IsOwner;
+    public bool IsServer => m_IsServer;
+    public bool IsClient => m_IsClient;
+    public bool IsHost => m_IsHost;
+    public bool IsSpawned => m_IsSpawned;
+    public ulong NetworkObjectId => m_NetworkObjectId;
+    public ulong OwnerClientId => m_OwnerClientId;
+    public ushort NetworkBehaviourId => m_NetworkBehaviourId;
+
+    public virtual void OnNetworkSpawn() {}
+
+    public virtual void OnNetworkDespawn() {}
+
+    public virtual void OnGainedOwnership() {}
+
+    public virtual void OnLostOwnership() {}
+
+    public virtual void OnDestroy() {
+        if (!m_VarInit) InitializeVariables();
+        foreach (var variable in NetworkVariableFields) variable.Dispose();
+    }
+
+    protected virtual void __initializeVariables() {}
+
+    protected void __nameNetworkVariable(NetworkVariableBase variable, string varName) {
+        if (variable != null) variable.Name = varName;
+    }
+
+    internal void InitializeVariables() {
+        if (m_VarInit) return;
+        m_VarInit = true;
+        __initializeVariables();
+    }
+
+    internal void UpdateNetworkProperties() {
+        var networkObject = NetworkObject;
+        if (networkObject == null) {
+            m_NetworkObjectId = m_OwnerClientId = 0;
+            m_IsOwner = m_IsServer = m_IsClient = m_IsHost = false;
+            m_NetworkBehaviourId = 0;
+            return;
+        }
+        m_NetworkObjectId = networkObject.NetworkObjectId;
+        m_OwnerClientId = networkObject.OwnerClientId;
+        m_IsOwner = networkObject.IsOwner;
+        m_NetworkBehaviourId = networkObject.GetNetworkBehaviourOrderIndex(this);
+        var manager = NetworkManager;
+        m_IsServer = manager != null && manager.IsListening && manager.IsServer;
+        m_IsClient = manager != null && manager.IsListening && manager.IsClient;
+        m_IsHost = manager != null && manager.IsListening && manager.IsHost;
+    }
+
+    internal void InternalOnNetworkSpawn() {
+        m_IsSpawned = true;
+        InitializeVariables();
+        UpdateNetworkProperties();
+    }
+
+    internal void VisibleOnNetworkSpawn() {
+        try {
+            OnNetworkSpawn();
+        } catch (Exception e) {
+            Debug.LogException(e);
+        }
+    }
+
+    internal void InternalOnNetworkDespawn() {
+        m_IsSpawned = false;
+        UpdateNetworkProperties();
+        try {
+            OnNetworkDespawn();
+        } catch (Exception e) {
+            Debug.LogException(e);
+        }
+    }
+
+    internal void InternalOnLostOwnership() {
+        UpdateNetworkProperties();
+        OnLostOwnership();
+    }
+
+    internal void InternalOnGainedOwnership() {
+        UpdateNetworkProperties();
+        OnGainedOwnership();
+    }
+}
+
+public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
+    private ulong m_NetworkObjectId;
+
+    public NetworkObjectReference(NetworkObject networkObject) {
+        if (networkObject == null) throw new ArgumentNullException(nameof(networkObject));
+        if (!networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
+        m_NetworkObjectId = networkObject.NetworkObjectId;
+    }
+
+    public NetworkObjectReference(GameObject gameObject) {
+        if (gameObject == null) throw new ArgumentNullException(nameof(gameObject));
+        var networkObject = gameObject.GetComponent<NetworkObject>();
+        if (networkObject == null) throw new ArgumentException("Cannot create NetworkObjectReference from GameObject without a NetworkObject component.");
+        if (!networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
+        m_NetworkObjectId = networkObject.NetworkObjectId;
+    }
+
+    public ulong NetworkObjectId { get => m_NetworkObjectId; internal set => m_NetworkObjectId = value; }
+
+    public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null) {
+        networkObject = Resolve(this, networkManager);
+        return networkObject != null;
+    }
+
+    private static NetworkObject Resolve(NetworkObjectReference reference, NetworkManager networkManager = null) {
+        var manager = networkManager != null ? networkManager : NetworkManager.Singleton;
+        if (manager == null || manager.SpawnManager == null) return null;
+        manager.SpawnManager.SpawnedObjects.TryGetValue(reference.m_NetworkObjectId, out var networkObject);
+        return networkObject;
+    }
+
+    public bool Equals(NetworkObjectReference other) => m_NetworkObjectId == other.m_NetworkObjectId;
+    public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
+    public override int GetHashCode() => m_NetworkObjectId.GetHashCode();
+
+    public static implicit operator NetworkObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef);
+    public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
+    public static implicit operator GameObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef).gameObject;
+    public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
+}
+
+public enum NetworkVariableReadPermission { Everyone, Owner }
+
+public enum NetworkVariableWritePermission { Server, Owner }
+
+public abstract class NetworkVariableBase : IDisposable {
+    public const NetworkVariableReadPermission DefaultReadPerm = NetworkVariableReadPermission.Everyone;
+    public const NetworkVariableWritePermission DefaultWritePerm = NetworkVariableWritePermission.Server;
+    public readonly NetworkVariableReadPermission ReadPerm;
+    public readonly NetworkVariableWritePermission WritePerm;
+    private protected NetworkBehaviour m_NetworkBehaviour;
+    private bool m_IsDirty;
+
+    protected NetworkVariableBase(NetworkVariableReadPermission readPerm = DefaultReadPerm, NetworkVariableWritePermission writePerm = DefaultWritePerm) {
+        ReadPerm = readPerm;
+        WritePerm = writePerm;
+    }
+
+    public string Name { get; internal set; }
+
+    public void Initialize(NetworkBehaviour networkBehaviour) {
+        m_NetworkBehaviour = networkBehaviour;
+    }
+
+    public virtual void SetDirty(bool isDirty) {
+        m_IsDirty = isDirty;
+    }
+
+    public virtual bool IsDirty() => m_IsDirty;
+
+    public virtual void ResetDirty() {
+        m_IsDirty = false;
+    }
+
+    public bool CanClientRead(ulong clientId) {
+        if (ReadPerm == NetworkVariableReadPermission.Everyone) return true;
+        return clientId == NetworkManager.ServerClientId || clientId == OwnerOf();
+    }
+
+    public bool CanClientWrite(ulong clientId) {
+        if (WritePerm == NetworkVariableWritePermission.Server) return clientId == NetworkManager.ServerClientId;
+        return clientId == OwnerOf();
+    }
+
+    public virtual void Dispose() {}
+
+    private ulong OwnerOf() {
+        var networkObject = m_NetworkBehaviour != null ? m_NetworkBehaviour.NetworkObject : null;
+        return networkObject != null ? networkObject.OwnerClientId : NetworkManager.ServerClientId;
+    }
+}
+
+public class NetworkVariable<T> : NetworkVariableBase {
+    public delegate void OnValueChangedDelegate(T previousValue, T newValue);
+
+    public OnValueChangedDelegate OnValueChanged;
+    private protected T m_InternalValue;
+
+    public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = DefaultReadPerm, NetworkVariableWritePermission writePerm = DefaultWritePerm)
+        : base(readPerm, writePerm) {
+        m_InternalValue = value;
+    }
+
+    public virtual T Value {
+        get => m_InternalValue;
+        set {
+            if (EqualityComparer<T>.Default.Equals(m_InternalValue, value)) return;
+            var manager = m_NetworkBehaviour != null ? m_NetworkBehaviour.NetworkManager : null;
+            if (manager != null && manager.IsListening && !CanClientWrite(manager.LocalClientId)) {
+                throw new InvalidOperationException("Client is not allowed to write to this NetworkVariable");
+            }
+            T previous = m_InternalValue;
+            m_InternalValue = value;
+            SetDirty(true);
+            OnValueChanged?.Invoke(previous, m_InternalValue);
+        }
+    }
+}
+}

@@ -1,0 +1,622 @@
+// Stand-in for the engine's object model (UnityEngine.Object, GameObject, Component, Transform, MonoBehaviour): the real engine can't be had here.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine {
+[Flags]
+public enum HideFlags {
+    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
+    DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+}
+
+public class Object {
+    static int s_NextId;
+    static readonly List<Object> s_Live = new List<Object>();
+    static int s_Dead;
+    readonly int m_InstanceID;
+    internal bool m_Destroyed;
+    internal bool m_DestroyPending;
+    string m_Name = "";
+
+    public Object() {
+        m_InstanceID = -(++s_NextId);
+        s_Live.Add(this);
+    }
+
+    public string name { get => GetName(); set => SetName(value); }
+    internal virtual string GetName() => m_Name;
+    internal virtual void SetName(string value) => m_Name = value ?? "";
+    public HideFlags hideFlags { get; set; }
+    public int GetInstanceID() => m_InstanceID;
+    internal bool IsAlive => !m_Destroyed;
+
+    public override string ToString() => name + " (" + GetType().FullName + ")";
+    public override bool Equals(object other) => other is Object o ? this == o : other == null && !IsAlive;
+    public override int GetHashCode() => m_InstanceID;
+
+    static bool IsNull(Object o) => o is null || o.m_Destroyed;
+    public static implicit operator bool(Object exists) => !IsNull(exists);
+    public static bool operator ==(Object x, Object y) {
+        if (x is null) return y is null || y.m_Destroyed;
+        if (y is null) return x.m_Destroyed;
+        return ReferenceEquals(x, y);
+    }
+    public static bool operator !=(Object x, Object y) => !(x == y);
+
+    public static void Destroy(Object obj, float t = 0f) {
+        if (IsNull(obj)) return;
+        if (obj is Transform) {
+            Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+            return;
+        }
+        EngineLoop.ScheduleDestroy(obj, t);
+    }
+
+    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) {
+        if (IsNull(obj)) return;
+        if (obj is Transform) {
+            Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+            return;
+        }
+        EngineLoop.DestroyNow(obj);
+    }
+
+    public static void DontDestroyOnLoad(Object target) {
+        GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+        if (go == null) return;
+        go.transform.root.gameObject.m_Scene = Scene.DontDestroyOnLoadScene;
+        foreach (Transform t in go.transform.root.GetComponentsInChildren<Transform>(true)) t.gameObject.m_Scene = Scene.DontDestroyOnLoadScene;
+    }
+
+    public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
+    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
+    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
+    public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
+    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
+    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
+
+    internal static void Forget(Object o) {
+        if (++s_Dead > 256 && s_Dead > s_Live.Count / 4) {
+            s_Live.RemoveAll(x => x.m_Destroyed);
+            s_Dead = 0;
+        }
+    }
+
+    internal static void ForgetAll() { s_Live.Clear(); s_Dead = 0; }
+
+    // Live objects in creation order (a copy: callers may create or destroy while walking it).
+    internal static List<Object> LiveObjects() {
+        var list = new List<Object>(s_Live.Count);
+        foreach (Object o in s_Live) if (!o.m_Destroyed) list.Add(o);
+        return list;
+    }
+
+    internal static List<Object> FindAll(Type type, bool includeInactive, bool includeAssets) {
+        var result = new List<Object>();
+        foreach (Object o in s_Live) {
+            if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
+            if (!includeAssets) {
+                if ((o.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
+                GameObject go = o as GameObject ?? (o as Component)?.m_GameObject;
+                if (go != null && !includeInactive && !go.activeInHierarchy) continue;
+            }
+            result.Add(o);
+        }
+        return result;
+    }
+
+    public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
+    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
+    public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
+    public static Object FindObjectOfType(Type type, bool includeInactive) {
+        var all = FindAll(type, includeInactive, false);
+        return all.Count > 0 ? all[0] : null;
+    }
+    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object {
+        var all = FindAll(typeof(T), includeInactive, false);
+        var result = new T[all.Count];
+        for (int i = 0; i < result.Length; i++) result[i] = (T)all[i];
+        return result;
+    }
+    public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, false).ToArray();
+    public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindAll(type, includeInactive, false).ToArray();
+}
+
+public class Component : Object {
+    internal GameObject m_GameObject;
+    internal bool m_Awoken, m_Started;
+
+    public GameObject gameObject => m_GameObject;
+    public Transform transform => m_GameObject?.transform;
+    public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
+    internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
+    internal override void SetName(string value) { if (m_GameObject != null) m_GameObject.name = value; else base.SetName(value); }
+
+    public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
+    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
+    public T GetComponent<T>() => m_GameObject.GetComponent<T>();
+    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
+    public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
+    public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
+    public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
+    public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
+    public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
+    public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t, false);
+    public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+    public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(t, includeInactive);
+    public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+    public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject.GetComponentsInChildren(includeInactive, result);
+    public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
+    public Component GetComponentInParent(Type t, bool includeInactive = false) => m_GameObject.GetComponentInParent(t, includeInactive);
+    public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
+    public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInParent(t, includeInactive);
+    public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
+}
+
+public class Behaviour : Component {
+    internal bool m_Enabled = true;
+    public bool enabled {
+        get => m_Enabled;
+        set {
+            if (m_Enabled == value) return;
+            bool was = isActiveAndEnabled && m_Awoken;
+            m_Enabled = value;
+            bool now = isActiveAndEnabled && m_Awoken;
+            if (!was && now) EngineLoop.Send(this, "OnEnable");
+            else if (was && !now) EngineLoop.Send(this, "OnDisable");
+        }
+    }
+    public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
+}
+
+public class MonoBehaviour : Behaviour {
+    public Coroutine StartCoroutine(IEnumerator routine) {
+        if (routine == null) throw new NullReferenceException("routine is null");
+        if (m_GameObject == null || !m_GameObject.activeInHierarchy) {
+            Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+            return null;
+        }
+        return EngineLoop.StartCoroutine(this, routine);
+    }
+
+    public void StopCoroutine(Coroutine routine) { if (routine != null) EngineLoop.StopCoroutines(this, c => c == routine); }
+    public void StopCoroutine(IEnumerator routine) { if (routine != null) EngineLoop.StopCoroutines(this, c => c.m_Root == routine); }
+    public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, c => true);
+}
+
+public class ScriptableObject : Object {
+    public ScriptableObject() { }
+    public static ScriptableObject CreateInstance(Type type) {
+        var so = (ScriptableObject)Activator.CreateInstance(type, true);
+        EngineLoop.Send(so, "Awake");
+        EngineLoop.Send(so, "OnEnable");
+        return so;
+    }
+    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+}
+
+public sealed class GameObject : Object {
+    internal readonly List<Component> m_Components = new List<Component>();
+    internal Transform m_Transform;
+    internal bool m_ActiveSelf = true;
+    internal Scene m_Scene = Scene.Active;
+    int m_Layer;
+    string m_Tag = "Untagged";
+
+    public GameObject() : this("New Game Object") { }
+    public GameObject(string name) {
+        this.name = name;
+        m_Transform = (Transform)Activator.CreateInstance(typeof(Transform), true);
+        m_Transform.m_GameObject = this;
+        m_Transform.m_Awoken = true;
+        m_Components.Add(m_Transform);
+    }
+    public GameObject(string name, params Type[] components) : this(name) {
+        foreach (Type t in components) AddComponent(t);
+    }
+
+    public Transform transform => m_Transform;
+    public GameObject gameObject => this;
+    public int layer {
+        get => m_Layer;
+        set {
+            if (value < 0 || value > 31) { Debug.LogError("A game object can only be in one layer. The layer needs to be in the range [0...31]"); return; }
+            m_Layer = value;
+        }
+    }
+    public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
+    public bool isStatic { get; set; }
+    public Scene scene => m_Scene;
+    public bool activeSelf => m_ActiveSelf;
+    public bool activeInHierarchy {
+        get {
+            for (Transform t = m_Transform; t != null; t = t.m_Parent) if (!t.m_GameObject.m_ActiveSelf) return false;
+            return !m_Destroyed;
+        }
+    }
+
+    public bool CompareTag(string tag) => m_Tag == tag;
+
+    public void SetActive(bool value) {
+        if (m_ActiveSelf == value) return;
+        bool was = activeInHierarchy;
+        m_ActiveSelf = value;
+        bool now = activeInHierarchy;
+        if (was != now) EngineLoop.HierarchyActiveChanged(this, now);
+    }
+
+    public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+    public Component AddComponent(Type componentType) {
+        if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract) {
+            Debug.LogError("AddComponent asking for invalid type");
+            return null;
+        }
+        if (componentType == typeof(Transform)) return m_Transform;
+        foreach (var req in EngineLoop.RequiredComponents(componentType))
+            if (GetComponent(req) == null) AddComponent(req);
+        var c = EngineLoop.CreateComponent(componentType);
+        c.m_GameObject = this;
+        m_Components.Add(c);
+        if (activeInHierarchy) EngineLoop.Awaken(c);
+        return c;
+    }
+
+    public Component GetComponent(Type type) {
+        foreach (Component c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
+        return null;
+    }
+    public T GetComponent<T>() {
+        foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) return t;
+        return default;
+    }
+    public Component GetComponent(string type) {
+        foreach (Component c in m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
+        return null;
+    }
+    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+    public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
+    public Component[] GetComponents(Type type) {
+        var list = new List<Component>();
+        foreach (Component c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
+        return list.ToArray();
+    }
+    public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
+    public void GetComponents<T>(List<T> results) {
+        results.Clear();
+        foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
+    }
+
+    void Walk(bool includeInactive, Func<GameObject, bool> visit) {
+        var stack = new Stack<Transform>();
+        stack.Push(m_Transform);
+        while (stack.Count > 0) {
+            Transform t = stack.Pop();
+            GameObject go = t.m_GameObject;
+            if (!includeInactive && !go.activeInHierarchy) continue;
+            if (!visit(go)) return;
+            for (int i = t.m_Children.Count - 1; i >= 0; i--) stack.Push(t.m_Children[i]);
+        }
+    }
+
+    public Component GetComponentInChildren(Type type, bool includeInactive = false) {
+        Component found = null;
+        Walk(includeInactive, go => (found = go.GetComponent(type)) == null);
+        return found;
+    }
+    public T GetComponentInChildren<T>(bool includeInactive = false) {
+        T found = default;
+        Walk(includeInactive, go => (found = go.GetComponent<T>()) == null);
+        return found;
+    }
+    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) {
+        var list = new List<Component>();
+        Walk(includeInactive, go => { list.AddRange(go.GetComponents(type)); return true; });
+        return list.ToArray();
+    }
+    public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
+        var list = new List<T>();
+        GetComponentsInChildren(includeInactive, list);
+        return list.ToArray();
+    }
+    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) {
+        results.Clear();
+        Walk(includeInactive, go => { foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) results.Add(t); return true; });
+    }
+    public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+
+    public Component GetComponentInParent(Type type, bool includeInactive = false) {
+        for (Transform t = m_Transform; t != null; t = t.m_Parent) {
+            if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
+            Component c = t.m_GameObject.GetComponent(type);
+            if (c != null) return c;
+        }
+        return null;
+    }
+    public T GetComponentInParent<T>(bool includeInactive = false) {
+        for (Transform t = m_Transform; t != null; t = t.m_Parent) {
+            if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
+            T c = t.m_GameObject.GetComponent<T>();
+            if (c != null) return c;
+        }
+        return default;
+    }
+    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) {
+        var list = new List<Component>();
+        for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            if (includeInactive || t.m_GameObject.activeInHierarchy) list.AddRange(t.m_GameObject.GetComponents(type));
+        return list.ToArray();
+    }
+    public T[] GetComponentsInParent<T>(bool includeInactive = false) {
+        var list = new List<T>();
+        for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            if (includeInactive || t.m_GameObject.activeInHierarchy) list.AddRange(t.m_GameObject.GetComponents<T>());
+        return list.ToArray();
+    }
+
+    public static GameObject Find(string name) {
+        foreach (Object o in LiveObjects()) {
+            if (!(o is GameObject go) || !go.activeInHierarchy) continue;
+            if (name.Contains("/")) {
+                string path = name.TrimStart('/');
+                int slash = path.IndexOf('/');
+                if (go.m_Transform.m_Parent == null && go.name == path.Substring(0, slash)) {
+                    Transform t = go.m_Transform.Find(path.Substring(slash + 1));
+                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+                }
+            } else if (go.name == name) {
+                return go;
+            }
+        }
+        return null;
+    }
+    public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
+    public static GameObject FindGameObjectWithTag(string tag) {
+        var all = FindGameObjectsWithTag(tag);
+        return all.Length > 0 ? all[0] : null;
+    }
+    public static GameObject[] FindGameObjectsWithTag(string tag) {
+        var list = new List<GameObject>();
+        foreach (Object o in LiveObjects()) if (o is GameObject go && go.activeInHierarchy && go.m_Tag == tag) list.Add(go);
+        return list.ToArray();
+    }
+}
+
+public enum Space { World, Self }
+
+public class Transform : Component, IEnumerable {
+    internal Transform m_Parent;
+    internal readonly List<Transform> m_Children = new List<Transform>();
+    Vector3 m_LocalPosition = Vector3.zero;
+    Quaternion m_LocalRotation = Quaternion.identity;
+    Vector3 m_LocalScale = Vector3.one;
+
+    protected Transform() { }
+
+    public bool hasChanged { get; set; } = true;
+    public Vector3 localPosition {
+        get => m_LocalPosition;
+        set {
+            if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z)) { Debug.LogError("transform.localPosition assign attempt for '" + name + "' is not valid. Input localPosition is " + value + "."); return; }
+            m_LocalPosition = value;
+            hasChanged = true;
+        }
+    }
+    public Quaternion localRotation {
+        get => m_LocalRotation;
+        set {
+            if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z) || !Valid(value.w)) { Debug.LogError("transform.localRotation assign attempt for '" + name + "' is not valid. Input rotation is " + value + "."); return; }
+            m_LocalRotation = Normalize(value);
+            hasChanged = true;
+        }
+    }
+    public Vector3 localScale {
+        get => m_LocalScale;
+        set {
+            if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z)) { Debug.LogError("transform.localScale assign attempt for '" + name + "' is not valid. Input localScale is " + value + "."); return; }
+            m_LocalScale = value;
+            hasChanged = true;
+        }
+    }
+    static bool Valid(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
+    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+    public Vector3 position {
+        get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
+        set => localPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
+    }
+    public Quaternion rotation {
+        get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
+        set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
+    }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
+
+    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+
+    public Matrix4x4 localToWorldMatrix {
+        get {
+            Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+            return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+        }
+    }
+    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+    public Transform parent { get => m_Parent; set => SetParent(value, true); }
+    public Transform root { get { Transform t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
+    public int childCount => m_Children.Count;
+
+    public void SetParent(Transform p) => SetParent(p, true);
+    public void SetParent(Transform parent, bool worldPositionStays) {
+        if (parent == m_Parent) return;
+        if (parent != null && parent.IsChildOf(this)) {
+            Debug.LogError("Cannot set the parent of a transform to itself or to one of its children.");
+            return;
+        }
+        Vector3 pos = position;
+        Quaternion rot = rotation;
+        Vector3 scale = lossyScale;
+        bool wasActive = m_GameObject.activeInHierarchy;
+        m_Parent?.m_Children.Remove(this);
+        m_Parent = parent;
+        if (parent != null) {
+            parent.m_Children.Add(this);
+            m_GameObject.m_Scene = parent.m_GameObject.m_Scene;
+        }
+        if (worldPositionStays) {
+            localRotation = m_Parent == null ? rot : Quaternion.Inverse(m_Parent.rotation) * rot;
+            Vector3 ps = m_Parent == null ? Vector3.one : m_Parent.lossyScale;
+            localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            position = pos;
+        }
+        hasChanged = true;
+        bool nowActive = m_GameObject.activeInHierarchy;
+        if (wasActive != nowActive) EngineLoop.HierarchyActiveChanged(m_GameObject, nowActive);
+    }
+    static float Div(float a, float b) => b == 0f ? 0f : a / b;
+    static Quaternion Normalize(Quaternion q) {
+        float m = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+        return m < 1e-6f ? Quaternion.identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
+    }
+
+    public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
+    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
+    public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
+    public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
+
+    public Vector3 TransformPoint(Vector3 position) {
+        Vector3 p = m_LocalRotation * Vector3.Scale(m_LocalScale, position) + m_LocalPosition;
+        return m_Parent == null ? p : m_Parent.TransformPoint(p);
+    }
+    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+    public Vector3 InverseTransformPoint(Vector3 position) {
+        Vector3 p = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
+        p = Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition);
+        return new Vector3(Div(p.x, m_LocalScale.x), Div(p.y, m_LocalScale.y), Div(p.z, m_LocalScale.z));
+    }
+    public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+    public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+    public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
+    public Vector3 TransformVector(Vector3 vector) {
+        Vector3 v = m_LocalRotation * Vector3.Scale(m_LocalScale, vector);
+        return m_Parent == null ? v : m_Parent.TransformVector(v);
+    }
+    public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
+    public Vector3 InverseTransformVector(Vector3 vector) {
+        Vector3 v = m_Parent == null ? vector : m_Parent.InverseTransformVector(vector);
+        v = Quaternion.Inverse(m_LocalRotation) * v;
+        return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
+    }
+    public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
+
+    public void Translate(Vector3 translation, Space relativeTo = Space.Self) {
+        position += relativeTo == Space.World ? translation : TransformDirection(translation);
+    }
+    public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
+    public void Translate(Vector3 translation, Transform relativeTo) {
+        position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
+    }
+    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) {
+        Quaternion q = Quaternion.Euler(eulers);
+        if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
+        else rotation = q * rotation;
+    }
+    public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) {
+        if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
+        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+    }
+    public void RotateAround(Vector3 point, Vector3 axis, float angle) {
+        Quaternion q = Quaternion.AngleAxis(angle, axis);
+        position = point + q * (position - point);
+        rotation = q * rotation;
+    }
+    public void LookAt(Transform target) => LookAt(target, Vector3.up);
+    public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
+    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+    public void LookAt(Vector3 worldPosition, Vector3 worldUp) {
+        Vector3 dir = worldPosition - position;
+        if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
+    }
+
+    public Transform Find(string n) {
+        Transform current = this;
+        foreach (string part in n.Split('/')) {
+            if (part.Length == 0) continue;
+            Transform next = null;
+            foreach (Transform c in current.m_Children) if (!c.m_Destroyed && c.name == part) { next = c; break; }
+            if (next == null) return null;
+            current = next;
+        }
+        return current;
+    }
+    public Transform GetChild(int index) {
+        if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
+        return m_Children[index];
+    }
+    public bool IsChildOf(Transform parent) {
+        if (parent is null) return false;
+        for (Transform t = this; t != null; t = t.m_Parent) if (ReferenceEquals(t, parent)) return true;
+        return false;
+    }
+    public void DetachChildren() { foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true); }
+    public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
+    public void SetSiblingIndex(int index) {
+        if (m_Parent == null) return;
+        var list = m_Parent.m_Children;
+        list.Remove(this);
+        list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
+    }
+    public void SetAsFirstSibling() => SetSiblingIndex(0);
+    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+    public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
+}
+
+[Serializable]
+public class YieldInstruction { }
+
+public sealed class Coroutine : YieldInstruction {
+    internal MonoBehaviour m_Owner;
+    internal IEnumerator m_Root;
+    internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
+    internal int m_Kind;
+    internal double m_WaitUntil;
+    internal int m_YieldFrame;
+    internal Coroutine m_WaitFor;
+    internal bool m_Done;
+    internal Coroutine() { }
+}
+
+public sealed class WaitForSeconds : YieldInstruction {
+    internal readonly float m_Seconds;
+    public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+}
+public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+public abstract class CustomYieldInstruction : IEnumerator {
+    public abstract bool keepWaiting { get; }
+    public object Current => null;
+    public bool MoveNext() => keepWaiting;
+    public virtual void Reset() { }
+}
+public sealed class WaitUntil : CustomYieldInstruction {
+    readonly Func<bool> m_Predicate;
+    public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
+    public override bool keepWaiting => !m_Predicate();
+}
+public sealed class WaitWhile : CustomYieldInstruction {
+    readonly Func<bool> m_Predicate;
+    public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
+    public override bool keepWaiting => m_Predicate();
+}
+}

@@ -1,0 +1,561 @@
+// Stand-in for UnityEngine's Matrix4x4, Color, Color32, Bounds, Ray, BoneWeight and Random: the real engine can't be had here.
+using System;
+using System.Globalization;
+
+namespace UnityEngine {
+public struct Matrix4x4 : IEquatable<Matrix4x4> {
+    public float m00, m10, m20, m30;
+    public float m01, m11, m21, m31;
+    public float m02, m12, m22, m32;
+    public float m03, m13, m23, m33;
+
+    public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3) {
+        m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
+        m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
+        m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
+        m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
+    }
+
+    public float this[int row, int column] {
+        get => this[row + column * 4];
+        set => this[row + column * 4] = value;
+    }
+    public float this[int index] {
+        get {
+            switch (index) {
+                case 0: return m00;
+                case 1: return m10;
+                case 2: return m20;
+                case 3: return m30;
+                case 4: return m01;
+                case 5: return m11;
+                case 6: return m21;
+                case 7: return m31;
+                case 8: return m02;
+                case 9: return m12;
+                case 10: return m22;
+                case 11: return m32;
+                case 12: return m03;
+                case 13: return m13;
+                case 14: return m23;
+                case 15: return m33;
+                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+            }
+        }
+        set {
+            switch (index) {
+                case 0: m00 = value; break;
+                case 1: m10 = value; break;
+                case 2: m20 = value; break;
+                case 3: m30 = value; break;
+                case 4: m01 = value; break;
+                case 5: m11 = value; break;
+                case 6: m21 = value; break;
+                case 7: m31 = value; break;
+                case 8: m02 = value; break;
+                case 9: m12 = value; break;
+                case 10: m22 = value; break;
+                case 11: m32 = value; break;
+                case 12: m03 = value; break;
+                case 13: m13 = value; break;
+                case 14: m23 = value; break;
+                case 15: m33 = value; break;
+                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+            }
+        }
+    }
+
+    public static Matrix4x4 zero => default;
+    public static Matrix4x4 identity => new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
+
+    public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
+    public void SetColumn(int index, Vector4 column) {
+        this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
+    }
+    public void SetRow(int index, Vector4 row) {
+        this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
+    }
+    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
+
+    public Vector3 MultiplyPoint(Vector3 point) {
+        float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
+        float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
+        float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
+        float w = 1f / (m30 * point.x + m31 * point.y + m32 * point.z + m33);
+        return new Vector3(x * w, y * w, z * w);
+    }
+    public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
+        m00 * point.x + m01 * point.y + m02 * point.z + m03,
+        m10 * point.x + m11 * point.y + m12 * point.z + m13,
+        m20 * point.x + m21 * point.y + m22 * point.z + m23);
+    public Vector3 MultiplyVector(Vector3 vector) => new Vector3(
+        m00 * vector.x + m01 * vector.y + m02 * vector.z,
+        m10 * vector.x + m11 * vector.y + m12 * vector.z,
+        m20 * vector.x + m21 * vector.y + m22 * vector.z);
+
+    public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs) {
+        Matrix4x4 r = default;
+        for (int i = 0; i < 4; i++)
+            for (int j = 0; j < 4; j++)
+                r[i, j] = lhs[i, 0] * rhs[0, j] + lhs[i, 1] * rhs[1, j] + lhs[i, 2] * rhs[2, j] + lhs[i, 3] * rhs[3, j];
+        return r;
+    }
+    public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector) => new Vector4(
+        lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w,
+        lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w,
+        lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w,
+        lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w);
+    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
+        lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
+        lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
+    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
+
+    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) {
+        Matrix4x4 r = Rotate(q);
+        r.m00 *= s.x; r.m10 *= s.x; r.m20 *= s.x;
+        r.m01 *= s.y; r.m11 *= s.y; r.m21 *= s.y;
+        r.m02 *= s.z; r.m12 *= s.z; r.m22 *= s.z;
+        r.m03 = pos.x; r.m13 = pos.y; r.m23 = pos.z;
+        return r;
+    }
+    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+    public static Matrix4x4 Translate(Vector3 vector) {
+        Matrix4x4 r = identity;
+        r.m03 = vector.x; r.m13 = vector.y; r.m23 = vector.z;
+        return r;
+    }
+    public static Matrix4x4 Scale(Vector3 vector) {
+        Matrix4x4 r = default;
+        r.m00 = vector.x; r.m11 = vector.y; r.m22 = vector.z; r.m33 = 1f;
+        return r;
+    }
+    public static Matrix4x4 Rotate(Quaternion q) {
+        float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
+        float xx = q.x * x2, yy = q.y * y2, zz = q.z * z2;
+        float xy = q.x * y2, xz = q.x * z2, yz = q.y * z2;
+        float wx = q.w * x2, wy = q.w * y2, wz = q.w * z2;
+        Matrix4x4 r = default;
+        r.m00 = 1f - (yy + zz); r.m10 = xy + wz; r.m20 = xz - wy;
+        r.m01 = xy - wz; r.m11 = 1f - (xx + zz); r.m21 = yz + wx;
+        r.m02 = xz + wy; r.m12 = yz - wx; r.m22 = 1f - (xx + yy);
+        r.m33 = 1f;
+        return r;
+    }
+
+    public Matrix4x4 transpose => Transpose(this);
+    public Matrix4x4 inverse => Inverse(this);
+    public float determinant => Determinant(this);
+    public bool isIdentity => this == identity;
+    public Vector3 lossyScale {
+        get {
+            Vector3 s = new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+            if (Determinant3x3() < 0f) s.x = -s.x;
+            return s;
+        }
+    }
+    public Quaternion rotation {
+        get {
+            Vector3 f = GetColumn(2), u = GetColumn(1);
+            if (f.sqrMagnitude < 1e-20f || u.sqrMagnitude < 1e-20f) return Quaternion.identity;
+            return Quaternion.LookRotation(f, u);
+        }
+    }
+    float Determinant3x3() =>
+        m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
+
+    public static Matrix4x4 Transpose(Matrix4x4 m) {
+        Matrix4x4 r = default;
+        for (int i = 0; i < 4; i++)
+            for (int j = 0; j < 4; j++)
+                r[i, j] = m[j, i];
+        return r;
+    }
+    public static float Determinant(Matrix4x4 m) {
+        double[,] a = ToArray(m);
+        double det = 1;
+        for (int c = 0; c < 4; c++) {
+            int p = c;
+            for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+            if (a[p, c] == 0) return 0f;
+            if (p != c) { SwapRows(a, p, c, 4); det = -det; }
+            det *= a[c, c];
+            for (int r = c + 1; r < 4; r++) {
+                double f = a[r, c] / a[c, c];
+                for (int k = c; k < 4; k++) a[r, k] -= f * a[c, k];
+            }
+        }
+        return (float)det;
+    }
+    // A singular matrix inverts to the zero matrix, as in the engine.
+    public static Matrix4x4 Inverse(Matrix4x4 m) {
+        double[,] a = new double[4, 8];
+        for (int i = 0; i < 4; i++) {
+            for (int j = 0; j < 4; j++) a[i, j] = m[i, j];
+            a[i, 4 + i] = 1;
+        }
+        for (int c = 0; c < 4; c++) {
+            int p = c;
+            for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+            if (Math.Abs(a[p, c]) < 1e-12) return zero;
+            if (p != c) SwapRows(a, p, c, 8);
+            double d = a[c, c];
+            for (int k = 0; k < 8; k++) a[c, k] /= d;
+            for (int r = 0; r < 4; r++) {
+                if (r == c || a[r, c] == 0) continue;
+                double f = a[r, c];
+                for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+            }
+        }
+        Matrix4x4 inv = default;
+        for (int i = 0; i < 4; i++)
+            for (int j = 0; j < 4; j++)
+                inv[i, j] = (float)a[i, 4 + j];
+        return inv;
+    }
+    static double[,] ToArray(Matrix4x4 m) {
+        double[,] a = new double[4, 4];
+        for (int i = 0; i < 4; i++)
+            for (int j = 0; j < 4; j++)
+                a[i, j] = m[i, j];
+        return a;
+    }
+    static void SwapRows(double[,] a, int r1, int r2, int cols) {
+        for (int k = 0; k < cols; k++) {
+            double t = a[r1, k];
+            a[r1, k] = a[r2, k];
+            a[r2, k] = t;
+        }
+    }
+
+    public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+    public bool Equals(Matrix4x4 other) {
+        for (int i = 0; i < 16; i++) if (!this[i].Equals(other[i])) return false;
+        return true;
+    }
+    public override int GetHashCode() =>
+        GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+    public override string ToString() {
+        var sb = new System.Text.StringBuilder();
+        for (int r = 0; r < 4; r++)
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
+        return sb.ToString();
+    }
+}
+
+public struct Color : IEquatable<Color> {
+    public float r;
+    public float g;
+    public float b;
+    public float a;
+
+    public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+    public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; a = 1f; }
+
+    public float this[int index] {
+        get {
+            switch (index) {
+                case 0: return r;
+                case 1: return g;
+                case 2: return b;
+                case 3: return a;
+                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+            }
+        }
+        set {
+            switch (index) {
+                case 0: r = value; break;
+                case 1: g = value; break;
+                case 2: b = value; break;
+                case 3: a = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+            }
+        }
+    }
+
+    public static Color red => new Color(1f, 0f, 0f, 1f);
+    public static Color green => new Color(0f, 1f, 0f, 1f);
+    public static Color blue => new Color(0f, 0f, 1f, 1f);
+    public static Color white => new Color(1f, 1f, 1f, 1f);
+    public static Color black => new Color(0f, 0f, 0f, 1f);
+    public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
+    public static Color cyan => new Color(0f, 1f, 1f, 1f);
+    public static Color magenta => new Color(1f, 0f, 1f, 1f);
+    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
+    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
+    public static Color clear => new Color(0f, 0f, 0f, 0f);
+
+    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+    public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
+    public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
+    public float maxColorComponent => Math.Max(Math.Max(r, g), b);
+
+    public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Color LerpUnclamped(Color a, Color b, float t) =>
+        new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+
+    public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V) {
+        float max = rgbColor.maxColorComponent, min = Math.Min(Math.Min(rgbColor.r, rgbColor.g), rgbColor.b);
+        float d = max - min;
+        V = max;
+        S = max > 0f ? d / max : 0f;
+        if (d <= 0f) { H = 0f; return; }
+        float h;
+        if (max == rgbColor.r) h = (rgbColor.g - rgbColor.b) / d;
+        else if (max == rgbColor.g) h = 2f + (rgbColor.b - rgbColor.r) / d;
+        else h = 4f + (rgbColor.r - rgbColor.g) / d;
+        h /= 6f;
+        if (h < 0f) h += 1f;
+        H = h;
+    }
+    public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
+    public static Color HSVToRGB(float H, float S, float V, bool hdr) {
+        if (S == 0f) return new Color(V, V, V, 1f);
+        float h = (H - (float)Math.Floor(H)) * 6f;
+        int i = (int)Math.Floor(h);
+        float f = h - i, p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
+        Color c;
+        switch (i % 6) {
+            case 0: c = new Color(V, t, p, 1f); break;
+            case 1: c = new Color(q, V, p, 1f); break;
+            case 2: c = new Color(p, V, t, 1f); break;
+            case 3: c = new Color(p, q, V, 1f); break;
+            case 4: c = new Color(t, p, V, 1f); break;
+            default: c = new Color(V, p, q, 1f); break;
+        }
+        if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
+        return c;
+    }
+
+    public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
+    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
+    public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+    public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
+    public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
+    public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
+    public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
+    public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
+    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
+
+    public override bool Equals(object other) => other is Color c && Equals(c);
+    public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
+    public override int GetHashCode() => ((Vector4)this).GetHashCode();
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+}
+
+public struct Color32 : IEquatable<Color32> {
+    public byte r;
+    public byte g;
+    public byte b;
+    public byte a;
+
+    public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+
+    public byte this[int index] {
+        get {
+            switch (index) {
+                case 0: return r;
+                case 1: return g;
+                case 2: return b;
+                case 3: return a;
+                default: throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!");
+            }
+        }
+        set {
+            switch (index) {
+                case 0: r = value; break;
+                case 1: g = value; break;
+                case 2: b = value; break;
+                case 3: a = value; break;
+                default: throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!");
+            }
+        }
+    }
+
+    public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+    public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+    static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
+
+    public static Color32 Lerp(Color32 a, Color32 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Color32 LerpUnclamped(Color32 a, Color32 b, float t) => new Color32(
+        (byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
+
+    public override bool Equals(object other) => other is Color32 c && Equals(c);
+    public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
+    public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
+}
+
+public struct Bounds : IEquatable<Bounds> {
+    Vector3 m_Center;
+    Vector3 m_Extents;
+
+    public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+
+    public Vector3 center { get => m_Center; set => m_Center = value; }
+    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
+    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+
+    public void SetMinMax(Vector3 min, Vector3 max) {
+        m_Extents = (max - min) * 0.5f;
+        m_Center = min + m_Extents;
+    }
+    public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
+    public void Encapsulate(Bounds bounds) {
+        Encapsulate(bounds.center - bounds.extents);
+        Encapsulate(bounds.center + bounds.extents);
+    }
+    public void Expand(float amount) {
+        amount *= 0.5f;
+        m_Extents += new Vector3(amount, amount, amount);
+    }
+    public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
+    public bool Intersects(Bounds bounds) {
+        Vector3 a0 = min, a1 = max, b0 = bounds.min, b1 = bounds.max;
+        return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
+    }
+    public bool Contains(Vector3 point) {
+        Vector3 a0 = min, a1 = max;
+        return point.x >= a0.x && point.x <= a1.x && point.y >= a0.y && point.y <= a1.y && point.z >= a0.z && point.z <= a1.z;
+    }
+    public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
+    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
+    // Slab test; the distance is negative when the ray starts inside.
+    public bool IntersectRay(Ray ray, out float distance) {
+        Vector3 o = ray.origin, d = ray.direction, a0 = min, a1 = max;
+        float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+        for (int i = 0; i < 3; i++) {
+            if (Math.Abs(d[i]) < 1e-12f) {
+                if (o[i] < a0[i] || o[i] > a1[i]) { distance = 0f; return false; }
+                continue;
+            }
+            float t1 = (a0[i] - o[i]) / d[i], t2 = (a1[i] - o[i]) / d[i];
+            if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
+            tmin = Math.Max(tmin, t1);
+            tmax = Math.Min(tmax, t2);
+        }
+        if (tmax < 0f || tmin > tmax) { distance = 0f; return false; }
+        distance = tmin;
+        return true;
+    }
+
+    public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
+    public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
+    public override bool Equals(object other) => other is Bounds b && Equals(b);
+    public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
+    public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", m_Center, m_Extents);
+}
+
+public struct Ray {
+    Vector3 m_Origin;
+    Vector3 m_Direction;
+
+    public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
+
+    public Vector3 origin { get => m_Origin; set => m_Origin = value; }
+    public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Origin: {0}, Dir: {1}", m_Origin, m_Direction);
+}
+
+public struct BoneWeight : IEquatable<BoneWeight> {
+    float m_Weight0, m_Weight1, m_Weight2, m_Weight3;
+    int m_BoneIndex0, m_BoneIndex1, m_BoneIndex2, m_BoneIndex3;
+
+    public float weight0 { get => m_Weight0; set => m_Weight0 = value; }
+    public float weight1 { get => m_Weight1; set => m_Weight1 = value; }
+    public float weight2 { get => m_Weight2; set => m_Weight2 = value; }
+    public float weight3 { get => m_Weight3; set => m_Weight3 = value; }
+    public int boneIndex0 { get => m_BoneIndex0; set => m_BoneIndex0 = value; }
+    public int boneIndex1 { get => m_BoneIndex1; set => m_BoneIndex1 = value; }
+    public int boneIndex2 { get => m_BoneIndex2; set => m_BoneIndex2 = value; }
+    public int boneIndex3 { get => m_BoneIndex3; set => m_BoneIndex3 = value; }
+
+    public static bool operator ==(BoneWeight lhs, BoneWeight rhs) => lhs.Equals(rhs);
+    public static bool operator !=(BoneWeight lhs, BoneWeight rhs) => !lhs.Equals(rhs);
+    public override bool Equals(object other) => other is BoneWeight w && Equals(w);
+    public bool Equals(BoneWeight other) =>
+        m_BoneIndex0 == other.m_BoneIndex0 && m_BoneIndex1 == other.m_BoneIndex1 && m_BoneIndex2 == other.m_BoneIndex2 && m_BoneIndex3 == other.m_BoneIndex3 &&
+        m_Weight0.Equals(other.m_Weight0) && m_Weight1.Equals(other.m_Weight1) && m_Weight2.Equals(other.m_Weight2) && m_Weight3.Equals(other.m_Weight3);
+    public override int GetHashCode() => m_BoneIndex0 ^ (m_BoneIndex1 << 8) ^ (m_BoneIndex2 << 16) ^ (m_BoneIndex3 << 24) ^ m_Weight0.GetHashCode();
+}
+
+// The engine's generator: xorshift128, seeded from the clock until InitState is called.
+public static class Random {
+    [Serializable]
+    public struct State {
+        internal uint s0, s1, s2, s3;
+    }
+
+    static State s_State = Seeded(Environment.TickCount);
+
+    static State Seeded(int seed) {
+        State st;
+        st.s0 = (uint)seed;
+        st.s1 = st.s0 * 1812433253u + 1u;
+        st.s2 = st.s1 * 1812433253u + 1u;
+        st.s3 = st.s2 * 1812433253u + 1u;
+        return st;
+    }
+    static uint Next() {
+        uint t = s_State.s0 ^ (s_State.s0 << 11);
+        s_State.s0 = s_State.s1;
+        s_State.s1 = s_State.s2;
+        s_State.s2 = s_State.s3;
+        s_State.s3 = s_State.s3 ^ (s_State.s3 >> 19) ^ t ^ (t >> 8);
+        return s_State.s3;
+    }
+
+    public static void InitState(int seed) { s_State = Seeded(seed); }
+    public static State state { get => s_State; set => s_State = value; }
+
+    public static float value => (Next() & 0x7FFFFFu) / 8388607f;
+    public static float Range(float minInclusive, float maxInclusive) {
+        float t = value;
+        return minInclusive * (1f - t) + maxInclusive * t;
+    }
+    public static int Range(int minInclusive, int maxExclusive) {
+        if (minInclusive < maxExclusive) return (int)(minInclusive + Next() % (uint)(maxExclusive - minInclusive));
+        if (minInclusive > maxExclusive) return (int)(minInclusive - Next() % (uint)(minInclusive - maxExclusive));
+        return minInclusive;
+    }
+    public static Vector3 onUnitSphere {
+        get {
+            float z = Range(-1f, 1f), phi = Range(0f, Mathf.PI * 2f);
+            float r = Mathf.Sqrt(Math.Max(0f, 1f - z * z));
+            return new Vector3(r * Mathf.Cos(phi), r * Mathf.Sin(phi), z);
+        }
+    }
+    public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
+    public static Vector2 insideUnitCircle {
+        get {
+            float phi = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value);
+            return new Vector2(r * Mathf.Cos(phi), r * Mathf.Sin(phi));
+        }
+    }
+    public static Quaternion rotationUniform {
+        get {
+            float u1 = value, u2 = Range(0f, Mathf.PI * 2f), u3 = Range(0f, Mathf.PI * 2f);
+            float a = Mathf.Sqrt(1f - u1), b = Mathf.Sqrt(u1);
+            return new Quaternion(a * Mathf.Sin(u2), a * Mathf.Cos(u2), b * Mathf.Sin(u3), b * Mathf.Cos(u3));
+        }
+    }
+    public static Quaternion rotation => rotationUniform;
+    public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
+    public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
+    public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) =>
+        ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
+    public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) =>
+        ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
+    public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax) {
+        Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
+        c.a = Mathf.Lerp(alphaMin, alphaMax, value);
+        return c;
+    }
+}
+}

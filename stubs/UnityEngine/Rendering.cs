@@ -1,0 +1,522 @@
+// Stand-in for UnityEngine's rendering types (renderers, materials, shaders, textures, lights, cameras); they keep their data and nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine {
+public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+public enum LineAlignment { View = 0, TransformZ = 1 }
+public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20 }
+public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+
+// Renderer state is replaced rather than written in place, so a shallow engine copy stays independent.
+public class Renderer : Component {
+    Material[] _materials = Array.Empty<Material>();
+    MaterialPropertyBlock _block;
+    MaterialPropertyBlock[] _slotBlocks = Array.Empty<MaterialPropertyBlock>();
+
+    public bool enabled { get; set; } = true;
+    public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+    public bool receiveShadows { get; set; } = true;
+    public bool forceRenderingOff { get; set; }
+    public int rendererPriority { get; set; }
+    public Bounds bounds => ComputeBounds();
+
+    internal virtual Bounds ComputeBounds() => new Bounds(transform.position, Vector3.zero);
+
+    internal static Bounds ToWorld(Bounds local, Matrix4x4 m) {
+        Vector3 c = m.MultiplyPoint3x4(local.center), e = local.extents;
+        var extents = new Vector3(
+            Math.Abs(m.m00) * e.x + Math.Abs(m.m01) * e.y + Math.Abs(m.m02) * e.z,
+            Math.Abs(m.m10) * e.x + Math.Abs(m.m11) * e.y + Math.Abs(m.m12) * e.z,
+            Math.Abs(m.m20) * e.x + Math.Abs(m.m21) * e.y + Math.Abs(m.m22) * e.z);
+        return new Bounds(c, extents * 2f);
+    }
+
+    public Material sharedMaterial {
+        get => _materials.Length > 0 ? _materials[0] : null;
+        set {
+            var materials = _materials.Length > 0 ? (Material[])_materials.Clone() : new Material[1];
+            materials[0] = value;
+            _materials = materials;
+        }
+    }
+
+    public Material[] sharedMaterials {
+        get => (Material[])_materials.Clone();
+        set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
+    }
+
+    // Like Unity, reading material(s) gives this renderer its own copies of the shared materials, once.
+    public Material material {
+        get => _materials.Length > 0 ? Instance(0) : null;
+        set => sharedMaterial = value;
+    }
+
+    public Material[] materials {
+        get {
+            for (int i = 0; i < _materials.Length; i++) Instance(i);
+            return (Material[])_materials.Clone();
+        }
+        set => sharedMaterials = value;
+    }
+
+    Material Instance(int index) {
+        Material shared = _materials[index];
+        if (shared == null || ReferenceEquals(shared.instanceOwner, this)) return shared;
+        var copy = new Material(shared) { name = shared.name + " (Instance)" };
+        copy.instanceOwner = this;
+        var materials = (Material[])_materials.Clone();
+        materials[index] = copy;
+        _materials = materials;
+        return copy;
+    }
+
+    public bool HasPropertyBlock() {
+        if (_block != null && !_block.isEmpty) return true;
+        foreach (MaterialPropertyBlock block in _slotBlocks) if (block != null && !block.isEmpty) return true;
+        return false;
+    }
+
+    public void GetPropertyBlock(MaterialPropertyBlock properties) {
+        if (properties == null) throw new ArgumentNullException(nameof(properties));
+        properties.CopyFrom(_block);
+    }
+
+    public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) {
+        if (properties == null) throw new ArgumentNullException(nameof(properties));
+        properties.CopyFrom(materialIndex >= 0 && materialIndex < _slotBlocks.Length ? _slotBlocks[materialIndex] : null);
+    }
+
+    public void SetPropertyBlock(MaterialPropertyBlock properties) {
+        _block = properties == null ? null : new MaterialPropertyBlock(properties);
+    }
+
+    public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) {
+        if (materialIndex < 0) throw new ArgumentOutOfRangeException(nameof(materialIndex));
+        var blocks = new MaterialPropertyBlock[Math.Max(_slotBlocks.Length, materialIndex + 1)];
+        Array.Copy(_slotBlocks, blocks, _slotBlocks.Length);
+        blocks[materialIndex] = properties == null ? null : new MaterialPropertyBlock(properties);
+        _slotBlocks = blocks;
+    }
+}
+
+public class MeshRenderer : Renderer {
+    internal override Bounds ComputeBounds() {
+        Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
+        return mesh == null ? base.ComputeBounds() : ToWorld(mesh.bounds, transform.localToWorldMatrix);
+    }
+}
+
+public class SkinnedMeshRenderer : Renderer {
+    Mesh _mesh;
+    Transform[] _bones = Array.Empty<Transform>();
+    float[] _weights = Array.Empty<float>();
+
+    public Mesh sharedMesh {
+        get => _mesh;
+        set { _mesh = value; if (value != null) localBounds = value.bounds; }
+    }
+
+    public Transform[] bones {
+        get => (Transform[])_bones.Clone();
+        set => _bones = value == null ? Array.Empty<Transform>() : (Transform[])value.Clone();
+    }
+
+    public Transform rootBone { get; set; }
+    public SkinQuality quality { get; set; } = SkinQuality.Auto;
+    public bool updateWhenOffscreen { get; set; }
+    public Bounds localBounds { get; set; }
+
+    internal override Bounds ComputeBounds() => ToWorld(localBounds, (rootBone != null ? rootBone : transform).localToWorldMatrix);
+
+    public float GetBlendShapeWeight(int index) => index >= 0 && index < _weights.Length ? _weights[index] : 0f;
+
+    // Indices outside the current mesh's blend shapes are ignored.
+    public void SetBlendShapeWeight(int index, float value) {
+        if (_mesh == null || index < 0 || index >= _mesh.blendShapeCount || GetBlendShapeWeight(index) == value) return;
+        var weights = new float[Math.Max(_weights.Length, _mesh.blendShapeCount)];
+        Array.Copy(_weights, weights, _weights.Length);
+        weights[index] = value;
+        _weights = weights;
+    }
+
+    public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
+
+    // Blend shapes, then linear blend skinning with the bones' current poses; the result is in this
+    // renderer's local space (without scale unless useScale, as Unity's BakeMesh).
+    public void BakeMesh(Mesh mesh, bool useScale) {
+        if (mesh == null) throw new ArgumentNullException(nameof(mesh));
+        Mesh source = _mesh;
+        if (source == null) { mesh.SetBaked(new Mesh(), Array.Empty<Vector3>(), Array.Empty<Vector3>()); return; }
+        var positions = (Vector3[])source.sharedVertices.Clone();
+        var normals = (Vector3[])source.sharedNormals.Clone();
+        source.ApplyBlendShapes(_weights, positions, normals.Length == positions.Length ? normals : new Vector3[positions.Length]);
+        Transform self = transform;
+        Matrix4x4 toLocal = useScale
+            ? Matrix4x4.TRS(self.position, self.rotation, Vector3.one).inverse
+            : self.worldToLocalMatrix;
+        Quaternion toLocalRotation = Quaternion.Inverse(self.rotation);
+        BoneWeight[] weights = source.sharedBoneWeights;
+        Matrix4x4[] binds = source.sharedBindposes;
+        Matrix4x4 ownMatrix = self.localToWorldMatrix;
+        bool skinned = _bones.Length > 0 && weights.Length == positions.Length;
+        Matrix4x4[] skin = null;
+        if (skinned) {
+            skin = new Matrix4x4[_bones.Length];
+            for (int i = 0; i < skin.Length; i++)
+                skin[i] = _bones[i] != null && i < binds.Length ? _bones[i].localToWorldMatrix * binds[i] : ownMatrix;
+        }
+        for (int v = 0; v < positions.Length; v++) {
+            Vector3 p = positions[v];
+            Vector3 world;
+            Vector3 normal = v < normals.Length ? normals[v] : Vector3.zero;
+            if (skinned) {
+                BoneWeight w = weights[v];
+                world = Skin(skin, w.boneIndex0, p) * w.weight0 + Skin(skin, w.boneIndex1, p) * w.weight1
+                    + Skin(skin, w.boneIndex2, p) * w.weight2 + Skin(skin, w.boneIndex3, p) * w.weight3;
+                if (v < normals.Length)
+                    normal = SkinVector(skin, w.boneIndex0, normal) * w.weight0 + SkinVector(skin, w.boneIndex1, normal) * w.weight1
+                        + SkinVector(skin, w.boneIndex2, normal) * w.weight2 + SkinVector(skin, w.boneIndex3, normal) * w.weight3;
+            } else {
+                world = ownMatrix.MultiplyPoint3x4(p);
+                normal = self.rotation * normal;
+            }
+            positions[v] = toLocal.MultiplyPoint3x4(world);
+            if (v < normals.Length) normals[v] = Vector3.Normalize(toLocalRotation * normal);
+        }
+        mesh.SetBaked(source, positions, normals);
+    }
+
+    static Vector3 Skin(Matrix4x4[] skin, int bone, Vector3 p) => bone >= 0 && bone < skin.Length ? skin[bone].MultiplyPoint3x4(p) : Vector3.zero;
+    static Vector3 SkinVector(Matrix4x4[] skin, int bone, Vector3 n) => bone >= 0 && bone < skin.Length ? skin[bone].MultiplyVector(n) : Vector3.zero;
+}
+
+public sealed class MeshFilter : Component {
+    public Mesh sharedMesh { get; set; }
+}
+
+public sealed class LineRenderer : Renderer {
+    Vector3[] _positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
+
+    public bool useWorldSpace { get; set; } = true;
+    public LineAlignment alignment { get; set; } = LineAlignment.View;
+    public float startWidth { get; set; } = 1f;
+    public float endWidth { get; set; } = 1f;
+    public Color startColor { get; set; } = Color.white;
+    public Color endColor { get; set; } = Color.white;
+    public int numCapVertices { get; set; }
+
+    public int positionCount {
+        get => _positions.Length;
+        set {
+            var positions = new Vector3[Math.Max(0, value)];
+            Array.Copy(_positions, positions, Math.Min(positions.Length, _positions.Length));
+            _positions = positions;
+        }
+    }
+
+    public void SetPosition(int index, Vector3 position) {
+        if (index < 0 || index >= _positions.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
+        var positions = (Vector3[])_positions.Clone();
+        positions[index] = position;
+        _positions = positions;
+    }
+
+    public Vector3 GetPosition(int index) {
+        if (index < 0 || index >= _positions.Length) { Debug.LogError("LineRenderer.GetPosition index out of bounds!"); return Vector3.zero; }
+        return _positions[index];
+    }
+
+    internal override Bounds ComputeBounds() {
+        if (_positions.Length == 0) return base.ComputeBounds();
+        Bounds result = default;
+        for (int i = 0; i < _positions.Length; i++) {
+            Vector3 p = useWorldSpace ? _positions[i] : transform.TransformPoint(_positions[i]);
+            if (i == 0) result = new Bounds(p, Vector3.zero); else result.Encapsulate(p);
+        }
+        result.Expand(Math.Max(startWidth, endWidth));
+        return result;
+    }
+}
+
+public sealed class Shader : Object {
+    static readonly Dictionary<string, Shader> s_found = new Dictionary<string, Shader>();
+    static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
+
+    Shader() { }
+
+    // Any name is found: the shader assets themselves can't be had, so a named stand-in is returned.
+    public static Shader Find(string name) {
+        if (name == null) throw new ArgumentNullException(nameof(name));
+        if (!s_found.TryGetValue(name, out Shader shader) || shader == null) s_found[name] = shader = new Shader { name = name };
+        return shader;
+    }
+
+    public static int PropertyToID(string name) {
+        if (name == null) throw new ArgumentNullException(nameof(name));
+        if (!s_ids.TryGetValue(name, out int id)) s_ids[name] = id = s_ids.Count + 1;
+        return id;
+    }
+
+    public bool isSupported => true;
+}
+
+// Property values are kept per id: floats as float, colors and vectors as Vector4, textures as Texture.
+internal static class ShaderValues {
+    public static float Float(object value) => value is float f ? f : 0f;
+    public static Vector4 Vector(object value) => value is Vector4 v ? v : Vector4.zero;
+    public static Color Color(object value) { Vector4 v = Vector(value); return new Color(v.x, v.y, v.z, v.w); }
+    public static Vector4 FromColor(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+    public static Texture Texture(object value) => value as Texture;
+}
+
+// Values and keywords are replaced, not written in place, so a shallow engine copy stays independent.
+public class Material : Object {
+    Dictionary<int, object> _values = new Dictionary<int, object>();
+    HashSet<string> _keywords = new HashSet<string>();
+    Shader _shader;
+    int _renderQueue = -1;
+    internal Renderer instanceOwner;
+
+    public Material(Shader shader) {
+        if (shader == null) throw new ArgumentNullException(nameof(shader));
+        _shader = shader;
+        name = "";
+    }
+
+    public Material(Material source) {
+        if (source == null) throw new ArgumentNullException(nameof(source));
+        _shader = source._shader;
+        _values = new Dictionary<int, object>(source._values);
+        _keywords = new HashSet<string>(source._keywords);
+        _renderQueue = source._renderQueue;
+        name = source.name;
+    }
+
+    public Shader shader { get => _shader; set { if (value != null) _shader = value; } }
+    public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : 2000; set => _renderQueue = value; }
+
+    public string[] shaderKeywords {
+        get { var list = new string[_keywords.Count]; _keywords.CopyTo(list); return list; }
+        set => _keywords = value == null ? new HashSet<string>() : new HashSet<string>(value);
+    }
+
+    public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords = new HashSet<string>(_keywords) { keyword }; }
+    public void DisableKeyword(string keyword) {
+        if (!_keywords.Contains(keyword)) return;
+        var keywords = new HashSet<string>(_keywords);
+        keywords.Remove(keyword);
+        _keywords = keywords;
+    }
+    public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+
+    void Put(int id, object value) => _values = new Dictionary<int, object>(_values) { [id] = value };
+    object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
+
+    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+    public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
+
+    public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+    public void SetFloat(int nameID, float value) => Put(nameID, value);
+    public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+    public float GetFloat(int nameID) => ShaderValues.Float(Get(nameID));
+    public void SetInt(string name, int value) => SetFloat(name, value);
+    public void SetInt(int nameID, int value) => SetFloat(nameID, value);
+    public int GetInt(string name) => (int)GetFloat(name);
+    public int GetInt(int nameID) => (int)GetFloat(nameID);
+
+    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+    public void SetColor(int nameID, Color value) => Put(nameID, ShaderValues.FromColor(value));
+    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+    public Color GetColor(int nameID) => ShaderValues.Color(Get(nameID));
+
+    public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+    public void SetVector(int nameID, Vector4 value) => Put(nameID, value);
+    public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+    public Vector4 GetVector(int nameID) => ShaderValues.Vector(Get(nameID));
+
+    public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+    public void SetTexture(int nameID, Texture value) => Put(nameID, value);
+    public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+    public Texture GetTexture(int nameID) => ShaderValues.Texture(Get(nameID));
+
+    // Scale and offset live in the "<name>_ST" vector (scale xy, offset zw), as in Unity.
+    Vector4 ST(string name) => _values.TryGetValue(Shader.PropertyToID(name + "_ST"), out object v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
+    public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
+    public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
+    public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
+    public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
+
+    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+}
+
+public sealed class MaterialPropertyBlock {
+    readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+
+    public MaterialPropertyBlock() { }
+    internal MaterialPropertyBlock(MaterialPropertyBlock source) { CopyFrom(source); }
+
+    internal void CopyFrom(MaterialPropertyBlock source) {
+        _values.Clear();
+        if (source != null) foreach (var pair in source._values) _values[pair.Key] = pair.Value;
+    }
+
+    public bool isEmpty => _values.Count == 0;
+    public void Clear() => _values.Clear();
+    object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
+
+    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+    public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
+
+    public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+    public void SetFloat(int nameID, float value) => _values[nameID] = value;
+    public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+    public float GetFloat(int nameID) => ShaderValues.Float(Get(nameID));
+    public void SetInt(string name, int value) => SetFloat(name, value);
+    public void SetInt(int nameID, int value) => SetFloat(nameID, value);
+    public int GetInt(string name) => (int)GetFloat(name);
+    public int GetInt(int nameID) => (int)GetFloat(nameID);
+
+    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+    public void SetColor(int nameID, Color value) => _values[nameID] = ShaderValues.FromColor(value);
+    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+    public Color GetColor(int nameID) => ShaderValues.Color(Get(nameID));
+
+    public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+    public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
+    public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+    public Vector4 GetVector(int nameID) => ShaderValues.Vector(Get(nameID));
+
+    public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+    public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
+    public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+    public Texture GetTexture(int nameID) => ShaderValues.Texture(Get(nameID));
+}
+
+public class Texture : Object {
+    internal int m_Width, m_Height;
+    public int width => m_Width;
+    public int height => m_Height;
+    public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+}
+
+// Pixels are not decoded or kept; size, format and sampling settings are.
+public sealed class Texture2D : Texture {
+    static Texture2D s_white;
+
+    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) {
+        if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
+        m_Width = width;
+        m_Height = height;
+        format = textureFormat;
+        hasMipChain = mipChain;
+        name = "";
+    }
+
+    internal bool hasMipChain;
+    public TextureFormat format { get; internal set; }
+    public bool isReadable { get; internal set; } = true;
+    public int mipmapCount {
+        get {
+            if (!hasMipChain) return 1;
+            int count = 1;
+            for (int size = Math.Max(m_Width, m_Height); size > 1; size >>= 1) count++;
+            return count;
+        }
+    }
+
+    public static Texture2D whiteTexture {
+        get {
+            if (s_white == null) s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
+            return s_white;
+        }
+    }
+}
+
+// Only PNG is recognised: its size is read from the IHDR chunk; other data is refused.
+public static class ImageConversion {
+    static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
+
+    public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+    public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) {
+        if (tex == null) throw new ArgumentNullException(nameof(tex));
+        if (data == null) throw new ArgumentNullException(nameof(data));
+        if (data.Length < 33) return false;
+        for (int i = 0; i < PngSignature.Length; i++) if (data[i] != PngSignature[i]) return false;
+        if (BigEndian(data, 8) != 13 || data[12] != 'I' || data[13] != 'H' || data[14] != 'D' || data[15] != 'R') return false;
+        long width = BigEndian(data, 16), height = BigEndian(data, 20);
+        if (width <= 0 || height <= 0 || width > int.MaxValue || height > int.MaxValue) return false;
+        tex.m_Width = (int)width;
+        tex.m_Height = (int)height;
+        tex.format = TextureFormat.ARGB32;
+        tex.isReadable = !markNonReadable;
+        return true;
+    }
+
+    static long BigEndian(byte[] data, int at) => ((long)data[at] << 24) | ((long)data[at + 1] << 16) | ((long)data[at + 2] << 8) | data[at + 3];
+}
+
+public class RenderTexture : Texture {
+    public RenderTexture(int width, int height, int depth) {
+        if (width <= 0 || height <= 0) throw new ArgumentException("RenderTexture dimensions must be positive.");
+        m_Width = width;
+        m_Height = height;
+        this.depth = depth;
+        name = "";
+    }
+
+    public int depth { get; set; }
+}
+
+public sealed class Sprite : Object { }
+
+public sealed class Light : Behaviour {
+    public LightType type { get; set; } = LightType.Point;
+    public LightShadows shadows { get; set; } = LightShadows.None;
+    public Color color { get; set; } = Color.white;
+    public float intensity { get; set; } = 1f;
+    public float range { get; set; } = 10f;
+    public float spotAngle { get; set; } = 30f;
+}
+
+public sealed class Camera : Behaviour {
+    public float fieldOfView { get; set; } = 60f;
+    public float aspect { get; set; } = 16f / 9f;
+    public float nearClipPlane { get; set; } = 0.3f;
+    public float farClipPlane { get; set; } = 1000f;
+
+    // The first enabled camera tagged MainCamera.
+    public static Camera main {
+        get {
+            foreach (Camera camera in FindObjectsOfType<Camera>())
+                if (camera.isActiveAndEnabled && camera.CompareTag("MainCamera")) return camera;
+            return null;
+        }
+    }
+
+    // Perspective projection: x, y in 0..1 across the view, z the distance in front of the camera.
+    public Vector3 WorldToViewportPoint(Vector3 position) {
+        Transform t = transform;
+        Vector3 local = Quaternion.Inverse(t.rotation) * (position - t.position);
+        float halfHeight = (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
+        if (local.z == 0f) return new Vector3(0.5f, 0.5f, 0f);
+        float x = local.x / (local.z * halfHeight * aspect);
+        float y = local.y / (local.z * halfHeight);
+        return new Vector3(x * 0.5f + 0.5f, y * 0.5f + 0.5f, local.z);
+    }
+}
+}
+
+namespace UnityEngine.Rendering {
+public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+}

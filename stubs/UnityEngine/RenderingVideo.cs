@@ -1,0 +1,39 @@
+// Stand-in for UnityEngine.Video's player and clips and UnityEngine.UI's RawImage: they keep their settings and play state; nothing is decoded or shown.
+namespace UnityEngine.Video {
+public enum VideoSource { VideoClip = 0, Url = 1 }
+public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
+
+public sealed class VideoClip : Object { }
+
+public sealed class VideoPlayer : Behaviour {
+    bool _playing;
+
+    public VideoSource source { get; set; } = VideoSource.VideoClip;
+    public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
+    public VideoClip clip { get; set; }
+    public string url { get; set; } = "";
+    public RenderTexture targetTexture { get; set; }
+    public bool isLooping { get; set; }
+    public bool playOnAwake { get; set; } = true;
+    public bool isPlaying => _playing && isActiveAndEnabled;
+
+    // Playing needs a clip or URL for the current source.
+    public void Play() {
+        if (!isActiveAndEnabled) return;
+        _playing = source == VideoSource.Url ? !string.IsNullOrEmpty(url) : clip != null;
+    }
+
+    public void Pause() => _playing = false;
+    public void Stop() => _playing = false;
+
+    void OnEnable() { if (playOnAwake) Play(); }
+    void OnDisable() => Stop();
+}
+}
+
+namespace UnityEngine.UI {
+public class RawImage : MonoBehaviour {
+    public Texture texture { get; set; }
+    public Color color { get; set; } = Color.white;
+}
+}
