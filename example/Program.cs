@@ -30,28 +30,40 @@ public static class ExampleHost
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         var round = new GameObject("StartOfRound");
         round.AddComponent<NetworkObject>();
-        var start = round.AddComponent<StartOfRound>();
+        round.AddComponent<StartOfRound>();
         var managers = new GameObject("RoundManager");
         managers.AddComponent<NetworkObject>();
         managers.AddComponent<RoundManager>();
 
-        var body = new GameObject("Player") { tag = "Player", layer = 3 };
-        body.transform.position = new Vector3(0f, 0f, 40f);
-        var controller = body.AddComponent<CharacterController>();
-        controller.center = new Vector3(0f, 1f, 0f);
-        body.AddComponent<NetworkObject>();
+        var player = AddPlayer(0, new Vector3(0f, 0f, 40f));
+        network.StartHost();
+        return player;
+    }
+
+    /// <summary>A player on the floor, listed in the round (and spawned once the host runs).</summary>
+    public static PlayerControllerB AddPlayer(ulong id, Vector3 position)
+    {
+        var body = new GameObject("Player" + id) { tag = "Player", layer = 3 };
+        body.transform.position = position;
+        body.AddComponent<CharacterController>().center = new Vector3(0f, 1f, 0f);
+        var network = body.AddComponent<NetworkObject>();
         var player = body.AddComponent<PlayerControllerB>();
         var eyes = new GameObject("PlayerEye");
         eyes.transform.SetParent(body.transform, false);
         eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         player.gameplayCamera = eyes.AddComponent<Camera>();
-        player.playerUsername = "Player #0";
+        player.playerClientId = id;
+        player.playerUsername = "Player #" + id;
         player.isPlayerControlled = true;
         player.isInsideFactory = true;
-        start.allPlayerScripts = new[] { player };
-        start.localPlayerController = player;
-        GameNetworkManager.Instance.localPlayerController = player;
-        network.StartHost();
+        var round = StartOfRound.Instance;
+        round.allPlayerScripts = round.allPlayerScripts.Append(player).ToArray();
+        if (id == 0)
+        {
+            round.localPlayerController = player;
+            GameNetworkManager.Instance.localPlayerController = player;
+        }
+        if (NetworkManager.Singleton.IsListening) network.Spawn();
         return player;
     }
 

@@ -1,0 +1,81 @@
+using UnityEngine;
+using Xunit;
+
+namespace LethalRaptor.Tests;
+
+/// <summary>
+/// The registry of swallowed players across live raptors, and what a captive's capture hides.
+/// </summary>
+public class CaptiveTests : PluginTest
+{
+    [Fact]
+    public void RegistryFollowsEveryRaptorsRoster()
+    {
+        var first = StartRound();
+        var second = ExampleHost.AddPlayer(1, new Vector3(5f, 0f, 40f));
+        var a = ExampleHost.SpawnRaptor(new Vector3(-30f, 0f, -30f));
+        var b = ExampleHost.SpawnRaptor(new Vector3(30f, 0f, -30f));
+        EngineLoop.Frame();
+        Assert.False(RaptorCaptiveTargetRegistry.HasCaptives);
+
+        a.Stomach.Swallow(first);
+        b.Stomach.Swallow(second);
+        Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(first));
+        Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(second));
+
+        b.Stomach.CompleteTeleporterExtractionLocally(second.playerClientId);
+        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(second));
+        Assert.True(b.Stomach.IsSwallowed(second.playerClientId));
+
+        a.Stomach.ReleaseAll("test");
+        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(first));
+        Assert.False(RaptorCaptiveTargetRegistry.HasCaptives);
+
+        b.Stomach.ReleaseAll("test");
+        b.Stomach.Swallow(second);
+        Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(second));
+        Object.Destroy(b.gameObject);
+        EngineLoop.Frame();
+        Assert.False(RaptorCaptiveTargetRegistry.HasCaptives);
+        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(null));
+    }
+
+    [Fact]
+    public void CaptureHidesCosmeticsAndNameplateAndRestoresThem()
+    {
+        var player = StartRound();
+        var hat = Part(player.transform, "ScavengerModel/Hat").AddComponent<MeshRenderer>();
+        var heldLight = Part(player.transform, "ScavengerModel/Hand/Lamp");
+        heldLight.AddComponent<GrabbableObject>();
+        var lamp = heldLight.AddComponent<MeshRenderer>();
+        var visor = Part(player.transform, "ScavengerModel/LocalVisor").AddComponent<MeshRenderer>();
+        var nameplate = Part(player.transform, "PlayerUsernameCanvas");
+        var raptor = ExampleHost.SpawnRaptor(new Vector3(0f, 0f, 30f));
+        EngineLoop.Frame();
+
+        raptor.Stomach.Swallow(player);
+        EngineLoop.Frame();
+        Assert.False(hat.enabled);
+        Assert.True(lamp.enabled && visor.enabled);
+        Assert.False(nameplate.activeSelf);
+        hat.enabled = true;
+        nameplate.SetActive(true);
+        EngineLoop.Frame();
+        Assert.False(hat.enabled || nameplate.activeSelf);
+
+        raptor.Stomach.ReleaseAll("test");
+        EngineLoop.Frame();
+        Assert.True(hat.enabled && nameplate.activeSelf);
+    }
+
+    static GameObject Part(Transform root, string path)
+    {
+        foreach (string name in path.Split('/'))
+        {
+            var child = root.Find(name);
+            if (child == null) { child = new GameObject(name).transform; child.SetParent(root, false); }
+            root = child;
+        }
+        return root.gameObject;
+    }
+}

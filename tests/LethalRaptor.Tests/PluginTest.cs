@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using LethalLib.Modules;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LethalRaptor.Tests;
+
+/// <summary>
+/// Each test starts from an empty engine and registry, with the game folder (and so the config)
+/// in a fresh temporary folder, and loads the plug-in as the example host does.
+/// </summary>
+public abstract class PluginTest : IDisposable
+{
+    protected readonly string Folder = Directory.CreateTempSubdirectory("raptor").FullName;
+    private int _copies;
+
+    protected PluginTest()
+    {
+        EngineLoop.Reset();
+        BepInEx.Logging.Logger.Logged.Clear();
+        Enemies.spawnableEnemies.Clear();
+        Items.plainItems.Clear();
+        AudioSource.allPlayed.Clear();
+        Paths.SetExecutablePath(Path.Combine(Folder, "game.exe"));
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        Directory.Delete(Folder, true);
+    }
+
+    /// <summary>
+    /// A plug-in folder of its own: the built DLL's path under Folder, with the shipped assets
+    /// copied beside it, so a test can take files away or add them.
+    /// </summary>
+    protected string PluginCopy(params string[] leaveOut)
+    {
+        string shipped = Path.Combine(Path.GetDirectoryName(typeof(RaptorPlugin).Assembly.Location)!, "assets");
+        string plugins = Path.Combine(Folder, "plugins" + _copies++);
+        string assets = Directory.CreateDirectory(Path.Combine(plugins, "assets")).FullName;
+        foreach (string file in Directory.GetFiles(shipped))
+            if (!leaveOut.Contains(Path.GetFileName(file))) File.Copy(file, Path.Combine(assets, Path.GetFileName(file)));
+        return Path.Combine(plugins, "LethalRaptor.dll");
+    }
+
+    protected static string[] Logged(LogLevel level) =>
+        BepInEx.Logging.Logger.Logged.Where(e => e.Level == level).Select(e => e.Data.ToString()!).ToArray();
+
+    /// <summary>The plug-in loaded and a host round started with one local player.</summary>
+    protected static GameNetcodeStuff.PlayerControllerB StartRound()
+    {
+        Assert.NotNull(ExampleHost.LoadPlugin());
+        Assert.True(RaptorPlugin.RegistrationReady);
+        return ExampleHost.StartRound();
+    }
+}
