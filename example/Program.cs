@@ -15,12 +15,14 @@ public static class ExampleHost
     public static LethalRaptor.RaptorPlugin LoadPlugin(string? dllPath = null) =>
         Chainloader.LoadPlugin<LethalRaptor.RaptorPlugin>(dllPath ?? typeof(LethalRaptor.RaptorPlugin).Assembly.Location);
 
-    /// <summary>A host round: floor, AI nodes, the round managers and one local player.</summary>
+    /// <summary>
+    /// A host round: AI nodes, the round managers and one local player. The floor is the
+    /// navigation stand-in's open, walkable floor with no collider: the placeholder rig hangs
+    /// below the raptor's root (its visual is turned 180° about Z), so a floor collider would
+    /// stand between the mouth and every target.
+    /// </summary>
     public static PlayerControllerB StartRound()
     {
-        var floor = new GameObject("Floor") { layer = 8 };
-        floor.transform.position = new Vector3(0f, -0.5f, 0f);
-        floor.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
         for (int i = 0; i < 6; i++)
         {
             var node = new GameObject("AINode" + i) { tag = "AINode" };

@@ -53,6 +53,24 @@ public abstract class PluginTest : IDisposable
     protected static string[] Logged(LogLevel level) =>
         BepInEx.Logging.Logger.Logged.Where(e => e.Level == level).Select(e => e.Data.ToString()!).ToArray();
 
+    /// <summary>
+    /// An item of the given kind and name, spawned and grabbed by the player as the game hands
+    /// over a grabbed item.
+    /// </summary>
+    protected static T Hold<T>(GameNetcodeStuff.PlayerControllerB player, string itemName) where T : GrabbableObject
+    {
+        var body = new GameObject(itemName);
+        body.transform.position = player.transform.position;
+        body.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+        var network = body.AddComponent<Unity.Netcode.NetworkObject>();
+        var item = body.AddComponent<T>();
+        item.itemProperties = ScriptableObject.CreateInstance<Item>();
+        item.itemProperties.itemName = itemName;
+        network.Spawn();
+        player.GrabObjectServerRpc(network);
+        return item;
+    }
+
     /// <summary>The plug-in loaded and a host round started with one local player.</summary>
     protected static GameNetcodeStuff.PlayerControllerB StartRound()
     {
