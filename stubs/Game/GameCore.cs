@@ -116,6 +116,9 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
             }
             round.allPlayersDead = counted > 0 && living == 0;
         }
+        // The local player's death is told to the infection at once, while the dying player is still where they died.
+        if (round != null && round.localPlayerController == this)
+            foreach (CadaverGrowthAI growth in FindObjectsOfType<CadaverGrowthAI>()) growth.OnLocalPlayerDie(this, causeOfDeath);
     }
 
     private bool AllowPlayerDeath() => StartOfRound.Instance == null || !StartOfRound.Instance.inShipPhase;

@@ -306,7 +306,6 @@ public class CadaverGrowthAI : EnemyAI {
     public List<CadaverBloomAI> bloomEnemies = new List<CadaverBloomAI>();
     private System.Random playerDeathChanceRandom;
     private int numberOfInfected;
-    private bool localPlayerWasDead;
     private const float InfectionSeconds = 120f;
     private const float BurstSeconds = 20f;
 
@@ -341,10 +340,6 @@ public class CadaverGrowthAI : EnemyAI {
             if (infection.burstMeter >= 1f && player == round.localPlayerController)
                 BurstFromPlayer(player, player.transform.position, player.transform.eulerAngles);
         }
-        PlayerControllerB local = round.localPlayerController;
-        bool localDead = local != null && local.isPlayerDead;
-        if (localDead && !localPlayerWasDead) OnLocalPlayerDie(local, local.causeOfDeath);
-        localPlayerWasDead = localDead;
     }
 
     public void InfectPlayer(PlayerControllerB player, bool setSevere = false, bool setBloomOnDeath = false) {

@@ -258,7 +258,8 @@ public sealed class GameObject : Object {
             Debug.LogError("AddComponent asking for invalid type");
             return null;
         }
-        if (componentType == typeof(Transform)) return m_Transform;
+        if (componentType.IsInstanceOfType(m_Transform)) return m_Transform;
+        if (typeof(Transform).IsAssignableFrom(componentType)) return ReplaceTransform(componentType);
         foreach (var req in EngineLoop.RequiredComponents(componentType))
             if (GetComponent(req) == null) AddComponent(req);
         var c = EngineLoop.CreateComponent(componentType);
@@ -266,6 +267,22 @@ public sealed class GameObject : Object {
         m_Components.Add(c);
         if (activeInHierarchy) EngineLoop.Awaken(c);
         return c;
+    }
+
+    // Adding a RectTransform puts it in the Transform's place, keeping its parent, children and pose.
+    Transform ReplaceTransform(Type transformType) {
+        Transform old = m_Transform, t = (Transform)EngineLoop.CreateComponent(transformType);
+        t.m_GameObject = this;
+        t.m_Awoken = true;
+        t.m_Parent = old.m_Parent;
+        if (old.m_Parent != null) old.m_Parent.m_Children[old.m_Parent.m_Children.IndexOf(old)] = t;
+        foreach (Transform child in old.m_Children) { child.m_Parent = t; t.m_Children.Add(child); }
+        t.localPosition = old.localPosition;
+        t.localRotation = old.localRotation;
+        t.localScale = old.localScale;
+        m_Components[m_Components.IndexOf(old)] = t;
+        old.m_Destroyed = true;
+        return m_Transform = t;
     }
 
     public Component GetComponent(Type type) {
@@ -580,6 +597,14 @@ public class Transform : Component, IEnumerable {
     public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
+}
+
+// A UI element's transform: the anchors and offsets are kept; no layout is computed.
+public sealed class RectTransform : Transform {
+    public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 offsetMin { get; set; }
+    public Vector2 offsetMax { get; set; }
 }
 
 [Serializable]

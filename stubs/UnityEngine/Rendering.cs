@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's rendering types (renderers, materials, shaders, textures, lights, cameras); they keep their data and nothing is drawn.
+// Stand-in for UnityEngine's rendering types (renderers, materials, shaders, textures, lights, cameras, UI canvases); they keep their data and nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -513,6 +513,14 @@ public sealed class Camera : Behaviour {
         float y = local.y / (local.z * halfHeight);
         return new Vector3(x * 0.5f + 0.5f, y * 0.5f + 0.5f, local.z);
     }
+}
+
+public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+
+// A UI canvas keeps its settings; nothing is drawn.
+public sealed class Canvas : Behaviour {
+    public RenderMode renderMode { get; set; }
+    public int sortingOrder { get; set; }
 }
 }
 

@@ -35,5 +35,6 @@ namespace UnityEngine.UI {
 public class RawImage : MonoBehaviour {
     public Texture texture { get; set; }
     public Color color { get; set; } = Color.white;
+    public bool raycastTarget { get; set; } = true;
 }
 }
