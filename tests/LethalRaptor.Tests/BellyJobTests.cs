@@ -215,7 +215,9 @@ public class BellyJobTests : PluginTest
         Feed(player, Hold<RemoteProp>(player, "Remote"), Vector3.zero);
         Assert.True(lights.areLightsOn);
 
-        Assert.InRange(RunUntil(() => !lights.areLightsOn, 61f), 10f, 60f);
+        float fed = Time.time;
+        Assert.True(RunUntil(() => !lights.areLightsOn, 61f));
+        Assert.InRange(Time.time - fed, 10f, 60f);
     }
 
     [Fact]
@@ -227,9 +229,11 @@ public class BellyJobTests : PluginTest
 
         var player = StartRound();
         Feed(player, Hold<RemoteProp>(player, "Remote"), Vector3.zero);
-        RunUntil(() => Logged(BepInEx.Logging.LogLevel.Warning).Any(m => m.StartsWith("[RemoteLights] ship lighting unavailable")), 61f);
+        Assert.True(RunUntil(() => Logged(BepInEx.Logging.LogLevel.Warning).Any(m => m.StartsWith("[RemoteLights] ship lighting unavailable")), 61f));
         var lights = ShipLights();
-        Assert.InRange(RunUntil(() => !lights.areLightsOn, 4f), 2.9f, 3.1f);
+        float lit = Time.time;
+        Assert.True(RunUntil(() => !lights.areLightsOn, 4f));
+        Assert.InRange(Time.time - lit, 2.9f, 3.1f);
     }
 
     [Fact]
@@ -238,8 +242,12 @@ public class BellyJobTests : PluginTest
         var player = StartRound();
         Feed(player, Hold<PhysicsProp>(player, "Whoopie cushion"), Vector3.zero);
 
-        Assert.InRange(RunUntil(() => Farts() > 0, 41f), 20f, 40f);
-        Assert.InRange(RunUntil(() => Farts() > 1, 41f), 20f, 40f);
+        float start = Time.time;
+        Assert.True(RunUntil(() => Farts() > 0, 41f));
+        Assert.InRange(Time.time - start, 20f, 40f);
+        start = Time.time;
+        Assert.True(RunUntil(() => Farts() > 1, 41f));
+        Assert.InRange(Time.time - start, 20f, 40f);
     }
 
     [Fact]
@@ -263,7 +271,7 @@ public class BellyJobTests : PluginTest
     {
         player.transform.position = at + new Vector3(0f, 0f, 10f);
         var raptor = ExampleHost.SpawnRaptor(at);
-        RunUntil(() => item == null ? raptor.ItemEating.StoredCount == 1 : raptor.ItemEating.IsStored(item.NetworkObjectId), 5f);
+        Assert.True(RunUntil(() => item == null ? raptor.ItemEating.StoredCount == 1 : raptor.ItemEating.IsStored(item.NetworkObjectId), 5f));
         return raptor;
     }
 
@@ -323,13 +331,4 @@ public class BellyJobTests : PluginTest
 
     static int Farts() =>
         AudioSource.allPlayed.Count(p => p.source != null && p.source.name == "RaptorWhoopie_BellyAudio");
-
-    /// <summary>Steps frames until the condition holds; returns the seconds it took.</summary>
-    static float RunUntil(System.Func<bool> condition, float limit)
-    {
-        float start = Time.time;
-        while (!condition() && Time.time - start < limit) EngineLoop.Frame();
-        Assert.True(condition());
-        return Time.time - start;
-    }
 }

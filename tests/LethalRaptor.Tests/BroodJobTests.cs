@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using BepInEx.Logging;
 using GameNetcodeStuff;
@@ -292,21 +291,6 @@ public class BroodJobTests : PluginTest
         Assert.False(raptor.Stomach.IsSwallowed(0));
         Assert.False(raptor.IsSatisfied);
     }
-
-    /// <summary>Runs frames until the condition holds (true) or the time is up (false).</summary>
-    static bool RunUntil(Func<bool> done, float seconds, Action? eachFrame = null)
-    {
-        for (float t = 0f; t < seconds; t += 0.02f)
-        {
-            eachFrame?.Invoke();
-            EngineLoop.Frame();
-            if (done()) return true;
-        }
-        return false;
-    }
-
-    static void StandInFront(PlayerControllerB player, RaptorAI raptor) =>
-        player.transform.position = raptor.transform.position + raptor.transform.forward * 10f;
 
     static float AxleWeight(RaptorAI raptor) => Weight(raptor, "Belly_Axle");
 

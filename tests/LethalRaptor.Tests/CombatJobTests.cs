@@ -20,7 +20,7 @@ public class CombatJobTests : PluginTest
         var (captive, raptor) = RoundWithRaptor();
         var hitter = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, -40f));
         captive.transform.position = new Vector3(0f, 0f, 10f);
-        Assert.True(StepUntil(() => raptor.Stomach.IsSwallowed(0), 4f));
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 4f));
 
         float hitAt = Shovel(raptor, hitter);
         Assert.Equal(Regurgitating, raptor.currentBehaviourStateIndex);
@@ -30,12 +30,12 @@ public class CombatJobTests : PluginTest
         Assert.False(raptor.Stomach.IsSwallowed(0));
         Land(captive);
 
-        Assert.True(StepUntil(() => raptor.currentBehaviourStateIndex == Raging, 3f));
+        Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex == Raging, 3f));
         Assert.Equal(8.05f, raptor.agent.speed, 3);
-        Assert.True(StepUntil(() => captive.health < 100, 3f));
+        Assert.True(RunUntil(() => captive.health < 100, 3f));
         Assert.Equal(ClawCombo, raptor.currentBehaviourStateIndex);
         Assert.Equal(50, captive.health);
-        Assert.True(StepUntil(() => captive.isPlayerDead, 0.5f));
+        Assert.True(RunUntil(() => captive.isPlayerDead, 0.5f));
         Assert.Equal(CauseOfDeath.Mauling, captive.causeOfDeath);
     }
 
@@ -45,7 +45,7 @@ public class CombatJobTests : PluginTest
         var (feeder, raptor) = RoundWithRaptor();
         feeder.transform.position = new Vector3(0f, 0f, 10f);
         Hold<GrabbableObject>(feeder, "Brass bell");
-        Assert.True(StepUntil(() => raptor.ItemEating.StoredCount == 1, 4f));
+        Assert.True(RunUntil(() => raptor.ItemEating.StoredCount == 1, 4f));
         float fedAt = Time.time;
         Assert.Equal(Hunting, raptor.currentBehaviourStateIndex);
         Assert.Same(feeder, raptor.targetPlayer);
@@ -69,8 +69,8 @@ public class CombatJobTests : PluginTest
         var (feeder, raptor) = RoundWithRaptor();
         feeder.transform.position = new Vector3(0f, 0f, 10f);
         Hold<GrabbableObject>(feeder, "Brass bell");
-        Assert.True(StepUntil(() => raptor.currentBehaviourStateIndex == Hunting, 4f));
-        Assert.True(StepUntil(() => !raptor.TongueAttack.Busy, 3f));
+        Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex == Hunting, 4f));
+        Assert.True(RunUntil(() => !raptor.TongueAttack.Busy, 3f));
         EngineLoop.Run(0.5f);
         Assert.Equal(Hunting, raptor.currentBehaviourStateIndex);
 
@@ -86,7 +86,7 @@ public class CombatJobTests : PluginTest
         var hitter = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, -40f));
         feeder.transform.position = new Vector3(0f, 0f, 10f);
         var bell = Hold<GrabbableObject>(feeder, "Brass bell");
-        Assert.True(StepUntil(() => raptor.currentBehaviourStateIndex == Hunting, 4f));
+        Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex == Hunting, 4f));
 
         float hitAt = Shovel(raptor, hitter);
         Assert.Equal(Regurgitating, raptor.currentBehaviourStateIndex);
@@ -97,13 +97,13 @@ public class CombatJobTests : PluginTest
         Assert.Equal(0, raptor.ItemEating.StoredCount);
         Assert.True(bell.grabbable);
         Assert.Equal(Regurgitating, raptor.currentBehaviourStateIndex);
-        Assert.True(StepUntil(() => raptor.currentBehaviourStateIndex == RageStart, 0.2f));
+        Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex == RageStart, 0.2f));
 
         // The three seconds of regurgitation are added to the 35 s, so rage still runs at 37.8 s;
         // a claw combo under way when it runs out finishes first (at most 1.3 s).
         StepFor(hitAt, 37.8f, 0.05f);
         Assert.True(raptor.IsRaging);
-        Assert.True(StepUntil(() => !raptor.IsRaging, 1.6f));
+        Assert.True(RunUntil(() => !raptor.IsRaging, 1.6f));
         Assert.True(Time.time - hitAt >= 38f);
         Assert.Equal(Hunting, raptor.currentBehaviourStateIndex);
         Assert.Same(feeder, raptor.targetPlayer);
@@ -120,14 +120,14 @@ public class CombatJobTests : PluginTest
         // finds no target and only its clock ends it. An empty raptor has nothing to spit out.
         HitAndLeave(raptor, player);
         Assert.Equal(RageStart, raptor.currentBehaviourStateIndex);
-        Assert.True(StepUntil(() => raptor.currentBehaviourStateIndex == Raging, 2.2f));
+        Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex == Raging, 2.2f));
         EngineLoop.Run(8f, 0.1f);
         float lastHitAt = HitAndLeave(raptor, player);
         Assert.Equal(Raging, raptor.currentBehaviourStateIndex);
 
         StepFor(lastHitAt, 34.9f, 0.1f);
         Assert.Equal(Raging, raptor.currentBehaviourStateIndex);
-        Assert.True(StepUntil(() => raptor.currentBehaviourStateIndex != Raging, 0.2f));
+        Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex != Raging, 0.2f));
         Assert.Equal(Roaming, raptor.currentBehaviourStateIndex);
     }
 
@@ -138,14 +138,14 @@ public class CombatJobTests : PluginTest
         var killer = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, -40f));
         captive.transform.position = new Vector3(0f, 0f, 10f);
         var bell = Hold<GrabbableObject>(captive, "Brass bell");
-        Assert.True(StepUntil(() => raptor.ItemEating.StoredCount == 1, 4f));
+        Assert.True(RunUntil(() => raptor.ItemEating.StoredCount == 1, 4f));
         // Once its satisfaction wears off, the hunt's tongue takes the empty-handed feeder too.
-        Assert.True(StepUntil(() => raptor.Stomach.IsSwallowed(0), 45f));
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 45f));
         Vector3 blockerCentre = raptor.transform.Find("PlayerBodyBlocker").position + Vector3.up * 1.28f;
         Assert.True(BlocksPlayers(raptor, blockerCentre));
 
         // A shotgun pellet enrages without regurgitation; shovel hits then only refresh the rage.
-        killer.transform.position = raptor.transform.position + raptor.transform.forward * 3f;
+        StandInFront(killer, raptor, 3f);
         raptor.HitEnemy(5, killer, true, -1);
         Assert.Equal(RageStart, raptor.currentBehaviourStateIndex);
         for (int i = 0; i < 20; i++) { raptor.HitEnemy(1, killer, true, 1); EngineLoop.Frame(); }
@@ -173,7 +173,7 @@ public class CombatJobTests : PluginTest
         var growth = Spawn<CadaverGrowthAI>("CadaverGrowth", new Vector3(0f, 0f, -60f));
         var bloom = Spawn<CadaverBloomAI>("CadaverBloom", new Vector3(0f, 0f, -60f));
         captive.transform.position = new Vector3(0f, 0f, 10f);
-        Assert.True(StepUntil(() => raptor.Stomach.IsSwallowed(0), 4f));
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 4f));
 
         Blast(raptor);
         Assert.Equal(20, raptor.enemyHP);
@@ -185,7 +185,7 @@ public class CombatJobTests : PluginTest
         growth.InfectPlayer(captive);
         growth.playerInfections[0].infectionMeter = 1f;
         growth.playerInfections[0].burstMeter = 0.98f;
-        Assert.True(StepUntil(() => captive.isPlayerDead, 1f));
+        Assert.True(RunUntil(() => captive.isPlayerDead, 1f));
         Assert.True(bloom.hasBurst && bloom.inSpecialAnimation);
 
         for (int i = 0; i < 4; i++) Blast(raptor);
@@ -199,7 +199,7 @@ public class CombatJobTests : PluginTest
     {
         var (player, raptor) = RoundWithRaptor();
         player.transform.position = new Vector3(0f, 0f, 10f);
-        Assert.True(StepUntil(() => raptor.TongueAttack.Snapshot.Phase == TonguePhase.Reeling, 4f));
+        Assert.True(RunUntil(() => raptor.TongueAttack.Snapshot.Phase == TonguePhase.Reeling, 4f));
 
         for (int i = 0; i < 5; i++) Blast(raptor);
         Assert.True(raptor.isEnemyDead);
@@ -225,7 +225,7 @@ public class CombatJobTests : PluginTest
     /// <summary>The hitter steps up in front of the raptor and swings a shovel; returns the time.</summary>
     static float Shovel(RaptorAI raptor, PlayerControllerB hitter)
     {
-        hitter.transform.position = raptor.transform.position + raptor.transform.forward * 3f;
+        StandInFront(hitter, raptor, 3f);
         raptor.HitEnemy(1, hitter, true, 1);
         return Time.time;
     }
@@ -247,28 +247,6 @@ public class CombatJobTests : PluginTest
     static bool BlocksPlayers(RaptorAI raptor, Vector3 point) =>
         Physics.OverlapSphere(point, 0.3f, ~0, QueryTriggerInteraction.Ignore)
             .Any(c => c.transform.IsChildOf(raptor.transform));
-
-    static T Spawn<T>(string name, Vector3 position) where T : Component
-    {
-        var body = new GameObject(name);
-        body.transform.position = position;
-        var network = body.AddComponent<Unity.Netcode.NetworkObject>();
-        var component = body.AddComponent<T>();
-        network.Spawn();
-        return component;
-    }
-
-    /// <summary>Steps frames until the condition holds or the time runs out.</summary>
-    static bool StepUntil(System.Func<bool> condition, float seconds)
-    {
-        float end = Time.time + seconds;
-        while (!condition())
-        {
-            if (Time.time >= end) return false;
-            EngineLoop.Frame();
-        }
-        return true;
-    }
 
     /// <summary>Steps frames until the given seconds have passed since the start.</summary>
     static void StepFor(float since, float seconds, float frame = 0.02f)

@@ -345,11 +345,7 @@ public class CoreJobTests : PluginTest
     /// <summary>Steps frames until the tongue reaches the phase and returns that snapshot.</summary>
     static TongueSnapshot RunUntil(RaptorAI raptor, TonguePhase phase, float seconds)
     {
-        for (float t = 0f; t < seconds; t += Frame)
-        {
-            EngineLoop.Frame();
-            if (raptor.TongueAttack.Snapshot.Phase == phase) return raptor.TongueAttack.Snapshot;
-        }
+        if (RunUntil(() => raptor.TongueAttack.Snapshot.Phase == phase, seconds)) return raptor.TongueAttack.Snapshot;
         throw new Xunit.Sdk.XunitException($"The tongue never reached {phase}; it is {raptor.TongueAttack.Snapshot.Phase}.");
     }
 

@@ -338,13 +338,6 @@ public class FoodJobTests : PluginTest
     static int SugarCues() =>
         AudioSource.allPlayed.Count(p => p.clip == RaptorPlugin.SugarOne || p.clip == RaptorPlugin.SugarTwo);
 
-    static bool RunUntil(Func<bool> done, float seconds)
-    {
-        for (float end = Time.time + seconds; Time.time < end; EngineLoop.Frame())
-            if (done()) return true;
-        return done();
-    }
-
     /// <summary>The texture the face shows on the eye slot of the body.</summary>
     static string? EyeTexture(RaptorAI raptor)
     {

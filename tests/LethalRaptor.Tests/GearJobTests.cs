@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using BepInEx.Logging;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Xunit;
@@ -18,17 +17,11 @@ public class GearJobTests : PluginTest
     [Fact]
     public void WeedKillerCuresAnInfectedCaptive()
     {
-        var feeder = StartRound();
-        var captive = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 10f));
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
-        EngineLoop.Frame();
-        growth.InfectPlayer(captive);
-        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(1), 5f));
+        var (feeder, captive, raptor, growth) = InfectedCaptive();
 
         var bottle = Hold<SprayPaintItem>(feeder, "Weed killer");
         bottle.isWeedKillerSprayBottle = true;
-        Assert.True(RunUntil(() => !growth.playerInfections[1].infected, 45f, () => StandBefore(feeder, raptor)));
+        Assert.True(RunUntil(() => !growth.playerInfections[1].infected, 45f, () => StandInFront(feeder, raptor)));
         Assert.Null(growth.playerInfections[1].backFlowers);
         Assert.False(captive.isPlayerDead);
         Assert.True(bottle == null);
@@ -39,17 +32,14 @@ public class GearJobTests : PluginTest
     {
         var victim = StartRound();
         var hitter = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 40f));
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(victim);
         var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
         var bloom = Spawn<CadaverBloomAI>("CadaverBloom", new Vector3(0f, 0f, -30f));
         EngineLoop.Frame();
         growth.InfectPlayer(victim);
         Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
 
-        // The infection has run its course: the burst comes within the second.
-        growth.playerInfections[0].infectionMeter = 1f;
-        growth.playerInfections[0].burstMeter = 0.96f;
+        NearBurst(growth, 0);
         Assert.True(RunUntil(() => victim.isPlayerDead, 2f));
         EngineLoop.Run(0.5f);
         Assert.True(bloom.inSpecialAnimation);
@@ -64,14 +54,10 @@ public class GearJobTests : PluginTest
     [Fact]
     public void HauntedMaskKillsTheCaptiveAndTheNextRegurgitationReleasesAMasked()
     {
-        var victim = StartRound();
-        var feeder = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 40f));
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
+        var (victim, feeder, raptor) = VictimInsideAndFeeder();
 
         var mask = HoldMask(feeder);
-        Assert.True(RunUntil(() => mask == null, 45f, () => { StandBefore(feeder, raptor); LetGoWhenTongueTakes(feeder, raptor); }));
+        Assert.True(RunUntil(() => mask == null, 45f, Offering(feeder, raptor)));
         Assert.False(victim.isPlayerDead);
         Assert.True(RunUntil(() => victim.isPlayerDead, 5.5f));
         Assert.Null(Object.FindObjectOfType<MaskedPlayerEnemy>());
@@ -88,8 +74,7 @@ public class GearJobTests : PluginTest
     {
         var hitter = StartRound();
         var bystander = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 60f));
-        hitter.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(hitter);
         var mine = new GameObject("Landmine").AddComponent<Landmine>();
         mine.transform.position = new Vector3(60f, 0f, -60f);
         mine.mineDetonate = AudioClip.Create("MineDetonate", 4410, 1, 44100, false);
@@ -114,13 +99,12 @@ public class GearJobTests : PluginTest
     public void LoadedShotgunFiresFromTheMouthAndGetsItsSafetyBack()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         var gun = HoldShotgun(player);
         Assert.True(RunUntil(() => raptor.ItemEating.IsStored(gun.NetworkObjectId), 5f));
         Assert.True(gun.safetyOn);
 
-        Assert.True(RunUntil(() => player.health < 100, 45f, () => StandBefore(player, raptor)));
+        Assert.True(RunUntil(() => player.health < 100, 45f, () => StandInFront(player, raptor)));
         Assert.Equal(1, gun.shellsLoaded);
         var shot = AudioSource.allPlayed.Last(p => p.clip == gun.gunShootSFX[0]);
         Assert.NotSame(gun.gunShootAudio, shot.source);
@@ -135,8 +119,7 @@ public class GearJobTests : PluginTest
     public void StoredZapGunBlocksAShovelAndDisarmsTheAttacker()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         var zapGun = Hold<PatcherTool>(player, "Zap gun");
         Assert.True(RunUntil(() => raptor.ItemEating.IsStored(zapGun.NetworkObjectId), 5f));
 
@@ -155,16 +138,10 @@ public class GearJobTests : PluginTest
     [Fact]
     public void PlainSprayPaintIsStoredAndCuresNothing()
     {
-        var feeder = StartRound();
-        var captive = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 10f));
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
-        EngineLoop.Frame();
-        growth.InfectPlayer(captive);
-        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(1), 5f));
+        var (feeder, _, raptor, growth) = InfectedCaptive();
 
         var can = Hold<SprayPaintItem>(feeder, "Spray paint");
-        Assert.True(RunUntil(() => raptor.ItemEating.IsStored(can.NetworkObjectId), 45f, () => StandBefore(feeder, raptor)));
+        Assert.True(RunUntil(() => raptor.ItemEating.IsStored(can.NetworkObjectId), 45f, () => StandInFront(feeder, raptor)));
         EngineLoop.Run(1f);
         Assert.True(growth.playerInfections[1].infected);
         Assert.True(raptor.Stomach.IsSwallowed(1));
@@ -174,8 +151,7 @@ public class GearJobTests : PluginTest
     public void InfectedCaptiveDigestedToDeathHasItsBloomHeld()
     {
         var victim = StartRound();
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(victim);
         var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
         var bloom = Spawn<CadaverBloomAI>("CadaverBloom", new Vector3(0f, 0f, -30f));
         EngineLoop.Frame();
@@ -197,8 +173,7 @@ public class GearJobTests : PluginTest
         var bloom = Spawn<CadaverBloomAI>("CadaverBloom", new Vector3(0f, 0f, -30f));
         EngineLoop.Frame();
         growth.InfectPlayer(player);
-        growth.playerInfections[0].infectionMeter = 1f;
-        growth.playerInfections[0].burstMeter = 0.96f;
+        NearBurst(growth, 0);
         Assert.True(RunUntil(() => player.isPlayerDead, 2f));
         Assert.True(bloom.hasBurst && !bloom.inSpecialAnimation);
         Assert.Equal(player.transform.position, bloom.transform.position);
@@ -208,14 +183,12 @@ public class GearJobTests : PluginTest
     public void BurstWithNoStandbyBloomHoldsTheNextOneToAppear()
     {
         var victim = StartRound();
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(victim);
         var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
         EngineLoop.Frame();
         growth.InfectPlayer(victim);
         Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
-        growth.playerInfections[0].infectionMeter = 1f;
-        growth.playerInfections[0].burstMeter = 0.96f;
+        NearBurst(growth, 0);
         Assert.True(RunUntil(() => victim.isPlayerDead, 2f));
         Assert.Contains(Logged(LogLevel.Warning), l => l.StartsWith("[Cadaver] no standby Bloom available"));
 
@@ -229,8 +202,7 @@ public class GearJobTests : PluginTest
     public void MaskWithoutALivingCaptiveIsOnlyStored()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         var mask = HoldMask(player);
         Assert.True(RunUntil(() => raptor.ItemEating.IsStored(mask.NetworkObjectId), 5f));
         EngineLoop.Run(6f);
@@ -241,13 +213,9 @@ public class GearJobTests : PluginTest
     [Fact]
     public void CaptiveRegurgitatedWithinFiveSecondsEscapesTheMask()
     {
-        var victim = StartRound();
-        var feeder = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 40f));
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
+        var (victim, feeder, raptor) = VictimInsideAndFeeder();
         var mask = HoldMask(feeder);
-        Assert.True(RunUntil(() => mask == null, 45f, () => { StandBefore(feeder, raptor); LetGoWhenTongueTakes(feeder, raptor); }));
+        Assert.True(RunUntil(() => mask == null, 45f, Offering(feeder, raptor)));
 
         raptor.HitEnemy(1, feeder, true, 1);
         Assert.True(RunUntil(() => !raptor.Stomach.IsSwallowed(0), 3f));
@@ -262,15 +230,14 @@ public class GearJobTests : PluginTest
     {
         var victim = StartRound();
         var feeder = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 40f));
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(victim);
         var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
         var bloom = Spawn<CadaverBloomAI>("CadaverBloom", new Vector3(0f, 0f, -30f));
         EngineLoop.Frame();
         growth.InfectPlayer(victim, setBloomOnDeath: true);
         Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
         var mask = HoldMask(feeder);
-        Assert.True(RunUntil(() => mask == null, 45f, () => { StandBefore(feeder, raptor); LetGoWhenTongueTakes(feeder, raptor); }));
+        Assert.True(RunUntil(() => mask == null, 45f, Offering(feeder, raptor)));
         Assert.True(RunUntil(() => victim.isPlayerDead, 5.5f));
         EngineLoop.Run(1.5f);
         Assert.False(bloom.hasBurst);
@@ -281,13 +248,9 @@ public class GearJobTests : PluginTest
     [Fact]
     public void JetpackGulpKillsTheCaptives()
     {
-        var victim = StartRound();
-        var feeder = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 40f));
-        victim.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
+        var (victim, feeder, raptor) = VictimInsideAndFeeder();
         var jetpack = HoldJetpack(feeder, 0.5f);
-        Assert.True(RunUntil(() => jetpack == null, 45f, () => { StandBefore(feeder, raptor); LetGoWhenTongueTakes(feeder, raptor); }));
+        Assert.True(RunUntil(() => jetpack == null, 45f, Offering(feeder, raptor)));
         Assert.True(victim.isPlayerDead);
         Assert.True(RunUntil(() => raptor.JetpackFlight.IsFlying, 2f));
     }
@@ -296,8 +259,7 @@ public class GearJobTests : PluginTest
     public void TouchInTheAirBlowsItUpToo()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         HoldJetpack(player, 0.5f);
         Assert.True(RunUntil(() => raptor.JetpackFlight.IsFlying, 5f));
         var torso = raptor.transform.Find("Hitbox_Torso");
@@ -309,8 +271,7 @@ public class GearJobTests : PluginTest
     public void SpentJetpackLandsAndHitsNoLongerDetonate()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         HoldJetpack(player, 0.02f);
         Assert.True(RunUntil(() => raptor.JetpackFlight.IsFlying, 5f));
         Assert.True(RunUntil(() => !raptor.JetpackFlight.Active, 3f));
@@ -327,12 +288,11 @@ public class GearJobTests : PluginTest
     public void EmptyShotgunIsCarriedButNeverFired()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         var gun = HoldShotgun(player);
         gun.shellsLoaded = 0;
         Assert.True(RunUntil(() => raptor.ItemEating.IsStored(gun.NetworkObjectId), 5f));
-        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 45f, () => StandBefore(player, raptor)));
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 45f, () => StandInFront(player, raptor)));
         Assert.Equal(100, player.health);
         Assert.DoesNotContain(AudioSource.allPlayed, p => p.clip == gun.gunShootSFX[0]);
     }
@@ -341,8 +301,7 @@ public class GearJobTests : PluginTest
     public void ZapGunLetsHitsOtherThanAShovelsThrough()
     {
         var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var raptor = RaptorBefore(player);
         var zapGun = Hold<PatcherTool>(player, "Zap gun");
         Assert.True(RunUntil(() => raptor.ItemEating.IsStored(zapGun.NetworkObjectId), 5f));
         var knife = Hold<GrabbableObject>(player, "Kitchen knife");
@@ -352,6 +311,50 @@ public class GearJobTests : PluginTest
         Assert.Equal(health - 1, raptor.enemyHP);
         Assert.Same(knife, player.currentlyHeldObjectServer);
     }
+
+    /// <summary>A raptor spawned at the origin, the player standing 10 m in front of it.</summary>
+    static RaptorAI RaptorBefore(PlayerControllerB player)
+    {
+        player.transform.position = new Vector3(0f, 0f, 10f);
+        return ExampleHost.SpawnRaptor(Vector3.zero);
+    }
+
+    /// <summary>The host's player swallowed by a raptor, and a second player 40 m away to feed it.</summary>
+    static (PlayerControllerB, PlayerControllerB, RaptorAI) VictimInsideAndFeeder()
+    {
+        var victim = StartRound();
+        var feeder = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 40f));
+        var raptor = RaptorBefore(victim);
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(0), 5f));
+        return (victim, feeder, raptor);
+    }
+
+    /// <summary>
+    /// The host's player left to feed a raptor that has swallowed a second player, infected by a
+    /// Cadaver growth.
+    /// </summary>
+    static (PlayerControllerB, PlayerControllerB, RaptorAI, CadaverGrowthAI) InfectedCaptive()
+    {
+        var feeder = StartRound();
+        var captive = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 10f));
+        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        var growth = Spawn<CadaverGrowthAI>("CadaverGrowth");
+        EngineLoop.Frame();
+        growth.InfectPlayer(captive);
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(1), 5f));
+        return (feeder, captive, raptor, growth);
+    }
+
+    /// <summary>The player's infection has run its course: the burst comes within the second.</summary>
+    static void NearBurst(CadaverGrowthAI growth, int player)
+    {
+        growth.playerInfections[player].infectionMeter = 1f;
+        growth.playerInfections[player].burstMeter = 0.96f;
+    }
+
+    /// <summary>What the feeder on another client does each frame: stand in front and let go when the tongue pulls.</summary>
+    static Action Offering(PlayerControllerB feeder, RaptorAI raptor) =>
+        () => { StandInFront(feeder, raptor); LetGoWhenTongueTakes(feeder, raptor); };
 
     /// <summary>
     /// A player on another client lets go of the held item when the tongue pulls it, as that
@@ -404,30 +407,5 @@ public class GearJobTests : PluginTest
         flash.transform.SetParent(muzzle.transform, false);
         gun.gunShootParticle = flash.AddComponent<ParticleSystem>();
         return gun;
-    }
-
-    static T Spawn<T>(string name, Vector3 position = default) where T : NetworkBehaviour
-    {
-        var body = new GameObject(name);
-        body.transform.position = position;
-        var network = body.AddComponent<NetworkObject>();
-        var behaviour = body.AddComponent<T>();
-        network.Spawn();
-        return behaviour;
-    }
-
-    /// <summary>The player walks up to stand in sight 10 m in front of the raptor.</summary>
-    static void StandBefore(PlayerControllerB player, RaptorAI raptor, float distance = 10f) =>
-        player.transform.position = raptor.transform.position + raptor.transform.forward * distance;
-
-    static bool RunUntil(Func<bool> done, float seconds, Action? eachFrame = null)
-    {
-        for (float t = 0f; t < seconds; t += 0.02f)
-        {
-            eachFrame?.Invoke();
-            EngineLoop.Frame();
-            if (done()) return true;
-        }
-        return false;
     }
 }

@@ -57,8 +57,7 @@ public class GuardJobTests : PluginTest
         }
         var victim = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 10f));
         var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        for (int frame = 0; frame < 200 && !raptor.Stomach.IsSwallowed(victim.playerClientId); frame++) EngineLoop.Frame();
-        Assert.True(raptor.Stomach.IsSwallowed(victim.playerClientId));
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(victim.playerClientId), 4f));
         Assert.Equal(0f, StartOfRound.Instance.fearLevel);
 
         if (view == "turns round after the gulp") witness.transform.rotation = Quaternion.identity;

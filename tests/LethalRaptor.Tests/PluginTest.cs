@@ -78,4 +78,33 @@ public abstract class PluginTest : IDisposable
         Assert.True(RaptorPlugin.RegistrationReady);
         return ExampleHost.StartRound();
     }
+
+    /// <summary>
+    /// Steps frames, doing the given action before each, until the condition holds (true) or the
+    /// time is up (false).
+    /// </summary>
+    protected static bool RunUntil(Func<bool> done, float seconds, Action? eachFrame = null)
+    {
+        for (float end = Time.time + seconds; !done(); EngineLoop.Frame())
+        {
+            if (Time.time >= end) return false;
+            eachFrame?.Invoke();
+        }
+        return true;
+    }
+
+    /// <summary>A body of its own with the given component, spawned on the network.</summary>
+    protected static T Spawn<T>(string name, Vector3 position = default) where T : Component
+    {
+        var body = new GameObject(name);
+        body.transform.position = position;
+        var network = body.AddComponent<Unity.Netcode.NetworkObject>();
+        var component = body.AddComponent<T>();
+        network.Spawn();
+        return component;
+    }
+
+    /// <summary>The player stands the given distance straight in front of the raptor.</summary>
+    protected static void StandInFront(GameNetcodeStuff.PlayerControllerB player, RaptorAI raptor, float distance = 10f) =>
+        player.transform.position = raptor.transform.position + raptor.transform.forward * distance;
 }

@@ -31,8 +31,7 @@ public class WorldJobTests : PluginTest
         EngineLoop.Frame();
 
         raptor.HitEnemy(1, player, true, 1);
-        for (int i = 0; i < 300 && !Smashed(door); i++) EngineLoop.Frame();
-        Assert.True(Smashed(door));
+        Assert.True(RunUntil(() => Smashed(door), 6f));
         Assert.True(door.GetComponent<AnimatedObjectTrigger>().boolValue);
         Assert.All(door.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
         Assert.All(door.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
@@ -121,7 +120,7 @@ public class WorldJobTests : PluginTest
         jetpack.itemProperties.batteryUsage = 30f;
         jetpack.insertedBattery = new Battery(false, 1f);
 
-        for (int i = 0; i < 300 && !doors.Any(Smashed); i++) EngineLoop.Frame();
+        RunUntil(() => doors.Any(Smashed), 6f);
         Assert.True(raptor.IsJetpackFlying);
         var door = Assert.Single(doors, Smashed);
         Assert.Contains(Logged(LogLevel.Info), l => l.Contains($"broke door={door.NetworkObjectId}, source=proximity-contact, mode=flight"));
@@ -200,8 +199,7 @@ public class WorldJobTests : PluginTest
         EngineLoop.Run(1.2f);
         Assert.True(raptor.Cruiser.IsPursuing);
         Assert.True(raptor.transform.position.z < start - 0.3f);
-        for (int i = 0; i < 500 && !raptor.IsTruckResting; i++) EngineLoop.Frame();
-        Assert.True(raptor.IsTruckResting);
+        Assert.True(RunUntil(() => raptor.IsTruckResting, 10f));
         Assert.True(raptor.Stomach.IsSwallowed(driver.playerClientId) && raptor.Stomach.IsSwallowed(rider.playerClientId));
         Assert.Null(car.currentDriver);
         Assert.True(raptor.ItemEating.IsStored(crate.NetworkObjectId));
@@ -298,8 +296,7 @@ public class WorldJobTests : PluginTest
     static void SwallowInFront(RaptorAI raptor, PlayerControllerB player)
     {
         player.transform.position = raptor.transform.position + new Vector3(0f, 0f, 10f);
-        for (int i = 0; i < 250 && !raptor.Stomach.IsSwallowed(player.playerClientId); i++) EngineLoop.Frame();
-        Assert.True(raptor.Stomach.IsSwallowed(player.playerClientId));
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(player.playerClientId), 5f));
     }
 
     /// <summary>The ship's teleporter with its pad and the radar screen that picks its target.</summary>
