@@ -57,12 +57,9 @@ public class ManualLogSource : ILogSource {
     public event EventHandler<LogEventArgs> LogEvent;
 
     public void Log(LogLevel level, object data) => LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
     public void Dispose() => Logger.Sources.Remove(this);
 }
@@ -162,7 +159,6 @@ public abstract class AcceptableValueBase {
 
     public Type ValueType { get; }
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
@@ -183,8 +179,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         if (MaxValue.CompareTo(value) < 0) return MaxValue;
         return value;
     }
-
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
     public override string ToDescriptionString() =>
         "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) +
@@ -265,8 +259,6 @@ public class ConfigFile {
     readonly BepInPlugin _ownerMetadata;
     int _saveSuspended;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata) {
         if (configPath == null) throw new ArgumentNullException(nameof(configPath));
         ConfigFilePath = Path.GetFullPath(configPath);
@@ -280,24 +272,7 @@ public class ConfigFile {
 
     public string ConfigFilePath { get; }
     public bool SaveOnConfigSet { get; set; } = true;
-    public int Count { get { lock (_ioLock) return Entries.Count; } }
     public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return Entries.Keys.ToList(); } }
-
-    public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return Entries[key]; } }
-    public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
-    public bool ContainsKey(ConfigDefinition key) {
-        lock (_ioLock) return Entries.ContainsKey(key);
-    }
-
-    public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
-    public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry) {
-        lock (_ioLock) {
-            entry = Entries.TryGetValue(configDefinition, out ConfigEntryBase found) ? (ConfigEntry<T>)found : null;
-            return entry != null;
-        }
-    }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -432,10 +407,6 @@ public class BepInDependency : Attribute {
         this.DependencyGUID = DependencyGUID;
         this.Flags = Flags;
         MinimumVersion = new Version();
-    }
-
-    public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) {
-        MinimumVersion = Version.Parse(MinimumDependencyVersion);
     }
 
     public string DependencyGUID { get; protected set; }

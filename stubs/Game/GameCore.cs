@@ -29,7 +29,6 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     public SkinnedMeshRenderer thisPlayerModelLOD1;
     public SkinnedMeshRenderer thisPlayerModelLOD2;
     public SkinnedMeshRenderer thisPlayerModelArms;
-    public Transform usernameBillboard;
     public ParticleSystem beamUpParticle;
     public int currentSuitID;
     public GrabbableObject[] ItemSlots = new GrabbableObject[4];

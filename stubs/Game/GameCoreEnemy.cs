@@ -21,7 +21,6 @@ public class EnemyAI : NetworkBehaviour {
     public bool isOutside;
     public bool isInsidePlayerShip;
     public bool inSpecialAnimation;
-    public PlayerControllerB inSpecialAnimationWithPlayer;
     public PlayerControllerB targetPlayer;
     public bool movingTowardsTargetPlayer;
     public bool moveTowardsDestination = true;

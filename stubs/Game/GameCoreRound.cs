@@ -155,7 +155,6 @@ public class TimeOfDay : NetworkBehaviour {
 }
 
 public class SelectableLevel : ScriptableObject {
-    public string PlanetName;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();

@@ -13,7 +13,6 @@ public class TerminalNode : ScriptableObject {
     public bool clearPreviousText;
     public int maxCharactersToType = 25;
     public string creatureName;
-    public int creatureFileID = -1;
     public VideoClip displayVideo;
     public Texture displayTexture;
 }
@@ -26,16 +25,7 @@ public class Terminal : NetworkBehaviour {
     public VideoPlayer videoPlayer;
     public RawImage terminalImage;
     public RenderTexture videoTexture;
-    public TerminalNode currentNode;
-    public string currentText = "";
     public bool terminalInUse;
-
-    public void LoadNewNode(TerminalNode node) {
-        if (node == null) return;
-        currentNode = node;
-        currentText = node.clearPreviousText ? node.displayText : currentText + node.displayText;
-        LoadTerminalImage(node);
-    }
 
     // Every page visit puts the player back on its clip source; a page without media hides both.
     public void LoadTerminalImage(TerminalNode node) {
@@ -120,10 +110,6 @@ public class DoorLock : NetworkBehaviour {
     public void LockDoor() {
         SetDoorAsOpen(false);
         isLocked = true;
-    }
-
-    public void UnlockDoor() {
-        isLocked = false;
     }
 
     public void OpenOrCloseDoor(PlayerControllerB playerWhoTriggered) {
@@ -510,7 +496,6 @@ public class WeatherEffect {
     public string name;
     public GameObject effectObject;
     public GameObject effectPermanentObject;
-    public bool effectEnabled;
 }
 
 public class StormyWeather : MonoBehaviour {
@@ -566,5 +551,4 @@ public class ScanNodeProperties : MonoBehaviour {
 
 public class ItemCharger : NetworkBehaviour {
     public AudioSource zapAudio;
-    public InteractTrigger triggerScript;
 }

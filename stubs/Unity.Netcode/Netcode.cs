@@ -33,18 +33,11 @@ public struct NetworkTime {
         m_TimeSec = timeSec;
     }
 
-    public uint TickRate => m_TickRate;
     public double Time => m_TimeSec;
-    public float TimeAsFloat => (float)m_TimeSec;
-    public float FixedDeltaTime => m_TickRate == 0 ? 0f : 1f / m_TickRate;
-    public int Tick => m_TickRate == 0 ? 0 : (int)Math.Floor(m_TimeSec * m_TickRate + 1e-9);
-    public double FixedTime => m_TickRate == 0 ? 0d : Tick / (double)m_TickRate;
-    public double TickOffset => m_TimeSec - FixedTime;
 }
 
 public class NetworkClient {
     public ulong ClientId;
-    public NetworkObject PlayerObject;
 }
 
 public class NetworkManager : MonoBehaviour {
@@ -54,7 +47,6 @@ public class NetworkManager : MonoBehaviour {
     private readonly List<ulong> m_ClientIds = new List<ulong>();
     private readonly List<NetworkClient> m_ClientList = new List<NetworkClient>();
     private readonly Dictionary<ulong, NetworkClient> m_Clients = new Dictionary<ulong, NetworkClient>();
-    private readonly List<GameObject> m_Prefabs = new List<GameObject>();
     private double m_StartedAt;
     private ulong m_NextClientId;
 
@@ -70,7 +62,6 @@ public class NetworkManager : MonoBehaviour {
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public NetworkSpawnManager SpawnManager { get; private set; }
     public IReadOnlyList<ulong> ConnectedClientsIds => m_ClientIds;
-    public IReadOnlyList<NetworkClient> ConnectedClientsList => m_ClientList;
     public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_Clients;
     public NetworkTime LocalTime => IsListening ? new NetworkTime(TickRate, Time.timeAsDouble - m_StartedAt) : new NetworkTime(TickRate);
     public NetworkTime ServerTime => LocalTime;
@@ -85,15 +76,6 @@ public class NetworkManager : MonoBehaviour {
     private void OnDestroy() {
         Shutdown();
         if (Singleton == this) Singleton = null;
-    }
-
-    public void AddNetworkPrefab(GameObject prefab) {
-        if (prefab == null || prefab.GetComponent<NetworkObject>() == null) throw new Exception("The prefab has no NetworkObject component.");
-        if (!m_Prefabs.Contains(prefab)) m_Prefabs.Add(prefab);
-    }
-
-    public void RemoveNetworkPrefab(GameObject prefab) {
-        m_Prefabs.Remove(prefab);
     }
 
     public bool StartHost() {
@@ -132,25 +114,6 @@ public class NetworkManager : MonoBehaviour {
             SpawnManager = null;
             ShutdownInProgress = false;
         }
-    }
-
-    public void DisconnectClient(ulong clientId) {
-        if (!IsServer) throw new NotServerException("Only server can disconnect remote clients. Please use `Shutdown()` instead.");
-        if (clientId == ServerClientId) throw new NotServerException("Client cannot disconnect itself.");
-        if (!m_Clients.TryGetValue(clientId, out var client)) return;
-        var owned = new List<NetworkObject>();
-        foreach (var networkObject in SpawnManager.SpawnedObjectsList) {
-            if (networkObject.OwnerClientId == clientId) owned.Add(networkObject);
-        }
-        foreach (var networkObject in owned) {
-            if (!networkObject.IsSpawned) continue;
-            if (networkObject.DontDestroyWithOwner && networkObject != client.PlayerObject) networkObject.RemoveOwnership();
-            else networkObject.Despawn(true);
-        }
-        m_ClientIds.Remove(clientId);
-        m_ClientList.Remove(client);
-        m_Clients.Remove(clientId);
-        OnClientDisconnectCallback?.Invoke(clientId);
     }
 
     // Stand-in only: a remote client joins the host (there is no transport here). What the host sends it is
@@ -208,16 +171,6 @@ public class CustomMessagingManager {
 
     public void UnregisterNamedMessageHandler(string name) {
         m_Handlers.Remove(Hash(name));
-    }
-
-    public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) {
-        if (!m_NetworkManager.IsServer) throw new NotServerException("Clients may not send messages to other clients.");
-        SendNamedMessage(messageName, new List<ulong>(m_NetworkManager.ConnectedClientsIds), messageStream, networkDelivery);
-    }
-
-    public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) {
-        if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-        foreach (ulong clientId in clientIds) SendNamedMessage(messageName, clientId, messageStream, networkDelivery);
     }
 
     public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) {

@@ -5,9 +5,6 @@ using UnityEngine;
 
 namespace Unity.Netcode {
 public sealed class NetworkObject : MonoBehaviour {
-    [SerializeField] internal uint GlobalObjectIdHash;
-    public bool DontDestroyWithOwner;
-
     [NonSerialized] internal NetworkManager NetworkManagerOwner;
     [NonSerialized] private List<NetworkBehaviour> m_ChildNetworkBehaviours;
     [NonSerialized] private ulong m_NetworkObjectId;
@@ -21,7 +18,6 @@ public sealed class NetworkObject : MonoBehaviour {
     public bool IsSpawned { get => m_IsSpawned; internal set => m_IsSpawned = value; }
     public bool IsSceneObject { get => m_IsSceneObject; internal set => m_IsSceneObject = value; }
     public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-    public bool IsOwnedByServer => NetworkManager != null && OwnerClientId == NetworkManager.ServerClientId;
 
     internal List<NetworkBehaviour> ChildNetworkBehaviours {
         get {
@@ -35,8 +31,6 @@ public sealed class NetworkObject : MonoBehaviour {
     }
 
     public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId);
-
-    public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId);
 
     public void Despawn(bool destroy = true) {
         if (!IsSpawned) {
@@ -52,8 +46,6 @@ public sealed class NetworkObject : MonoBehaviour {
         if (manager == null || manager.SpawnManager == null) throw new NotListeningException("NetworkManager is not listening.");
         manager.SpawnManager.ChangeOwnership(this, newOwnerClientId);
     }
-
-    public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
     private void SpawnInternal(ulong ownerClientId) {
         var manager = NetworkManager;
@@ -86,11 +78,6 @@ public sealed class NetworkObject : MonoBehaviour {
         foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnGainedOwnership();
     }
 
-    internal ushort GetNetworkBehaviourOrderIndex(NetworkBehaviour behaviour) {
-        int index = ChildNetworkBehaviours.IndexOf(behaviour);
-        return index < 0 ? (ushort)0 : (ushort)index;
-    }
-
     private void OnDestroy() {
         // A spawned object destroyed on the host is despawned first, as the library does.
         var manager = NetworkManager;
@@ -104,9 +91,8 @@ public sealed class NetworkObject : MonoBehaviour {
 public abstract class NetworkBehaviour : MonoBehaviour {
     [NonSerialized] private NetworkObject m_NetworkObject;
     [NonSerialized] private bool m_VarInit;
-    [NonSerialized] private bool m_IsOwner, m_IsServer, m_IsClient, m_IsHost, m_IsSpawned;
+    [NonSerialized] private bool m_IsOwner, m_IsServer, m_IsSpawned;
     [NonSerialized] private ulong m_NetworkObjectId, m_OwnerClientId;
-    [NonSerialized] private ushort m_NetworkBehaviourId;
     [NonSerialized] private List<NetworkVariableBase> m_NetworkVariableFields;
 
     protected internal List<NetworkVariableBase> NetworkVariableFields => m_NetworkVariableFields ??= new List<NetworkVariableBase>();
@@ -129,15 +115,11 @@ public abstract class NetworkBehaviour : MonoBehaviour {
         }
     }
 
-    public bool HasNetworkObject => NetworkObject != null;
     public bool IsOwner => m_IsOwner;
     public bool IsServer => m_IsServer;
-    public bool IsClient => m_IsClient;
-    public bool IsHost => m_IsHost;
     public bool IsSpawned => m_IsSpawned;
     public ulong NetworkObjectId => m_NetworkObjectId;
     public ulong OwnerClientId => m_OwnerClientId;
-    public ushort NetworkBehaviourId => m_NetworkBehaviourId;
 
     public virtual void OnNetworkSpawn() {}
 
@@ -168,18 +150,14 @@ public abstract class NetworkBehaviour : MonoBehaviour {
         var networkObject = NetworkObject;
         if (networkObject == null) {
             m_NetworkObjectId = m_OwnerClientId = 0;
-            m_IsOwner = m_IsServer = m_IsClient = m_IsHost = false;
-            m_NetworkBehaviourId = 0;
+            m_IsOwner = m_IsServer = false;
             return;
         }
         m_NetworkObjectId = networkObject.NetworkObjectId;
         m_OwnerClientId = networkObject.OwnerClientId;
         m_IsOwner = networkObject.IsOwner;
-        m_NetworkBehaviourId = networkObject.GetNetworkBehaviourOrderIndex(this);
         var manager = NetworkManager;
         m_IsServer = manager != null && manager.IsListening && manager.IsServer;
-        m_IsClient = manager != null && manager.IsListening && manager.IsClient;
-        m_IsHost = manager != null && manager.IsListening && manager.IsHost;
     }
 
     internal void InternalOnNetworkSpawn() {
@@ -226,16 +204,6 @@ public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
         m_NetworkObjectId = networkObject.NetworkObjectId;
     }
 
-    public NetworkObjectReference(GameObject gameObject) {
-        if (gameObject == null) throw new ArgumentNullException(nameof(gameObject));
-        var networkObject = gameObject.GetComponent<NetworkObject>();
-        if (networkObject == null) throw new ArgumentException("Cannot create NetworkObjectReference from GameObject without a NetworkObject component.");
-        if (!networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
-        m_NetworkObjectId = networkObject.NetworkObjectId;
-    }
-
-    public ulong NetworkObjectId { get => m_NetworkObjectId; internal set => m_NetworkObjectId = value; }
-
     public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null) {
         networkObject = Resolve(this, networkManager);
         return networkObject != null;
@@ -252,10 +220,7 @@ public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
     public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
     public override int GetHashCode() => m_NetworkObjectId.GetHashCode();
 
-    public static implicit operator NetworkObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef);
     public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-    public static implicit operator GameObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef).gameObject;
-    public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
 }
 
 public enum NetworkVariableReadPermission { Everyone, Owner }
@@ -283,17 +248,6 @@ public abstract class NetworkVariableBase : IDisposable {
 
     public virtual void SetDirty(bool isDirty) {
         m_IsDirty = isDirty;
-    }
-
-    public virtual bool IsDirty() => m_IsDirty;
-
-    public virtual void ResetDirty() {
-        m_IsDirty = false;
-    }
-
-    public bool CanClientRead(ulong clientId) {
-        if (ReadPerm == NetworkVariableReadPermission.Everyone) return true;
-        return clientId == NetworkManager.ServerClientId || clientId == OwnerOf();
     }
 
     public bool CanClientWrite(ulong clientId) {

@@ -26,7 +26,6 @@ public sealed class AudioClip : Object {
 
     public float length => _samples / (float)_frequency;
     public int samples => _samples;
-    public int channels => _channels;
     public int frequency => _frequency;
 
     // Offsets are in sample frames; data running past the end wraps to the start, as in Unity.
@@ -35,14 +34,6 @@ public sealed class AudioClip : Object {
         if (offsetSamples < 0 || offsetSamples >= _samples) { Debug.LogError("AudioClip.SetData failed; invalid offsetSamples."); return false; }
         long at = (long)offsetSamples * _channels;
         for (int i = 0; i < data.Length; i++) _data[(at + i) % _data.Length] = data[i];
-        return true;
-    }
-
-    public bool GetData(float[] data, int offsetSamples) {
-        if (data == null) throw new ArgumentNullException(nameof(data));
-        if (offsetSamples < 0 || offsetSamples >= _samples) { Debug.LogError("AudioClip.GetData failed; invalid offsetSamples."); return false; }
-        long at = (long)offsetSamples * _channels;
-        for (int i = 0; i < data.Length; i++) data[i] = _data[(at + i) % _data.Length];
         return true;
     }
 }
@@ -196,22 +187,6 @@ public sealed class AudioSource : Behaviour {
         s.oneShotEnds.Clear();
     }
 
-    public void Pause() {
-        Playback s = state;
-        if (!ClipRunning(s) || s.paused) return;
-        s.offset = Now < s.startedAt ? s.offset : Position(s);
-        s.paused = true;
-    }
-
-    public void UnPause() {
-        Playback s = state;
-        if (!s.paused) return;
-        s.paused = false;
-        s.startedAt = Now;
-    }
-
-    // As Unity: a temporary "One shot audio" object that plays the clip and is destroyed when it ends.
-    public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) {
         if (clip == null) throw new NullReferenceException();
         var go = new GameObject("One shot audio");

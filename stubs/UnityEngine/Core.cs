@@ -37,7 +37,6 @@ public class Object {
     public override int GetHashCode() => m_InstanceID;
 
     static bool IsNull(Object o) => o is null || o.m_Destroyed;
-    public static implicit operator bool(Object exists) => !IsNull(exists);
     public static bool operator ==(Object x, Object y) {
         if (x is null) return y is null || y.m_Destroyed;
         if (y is null) return x.m_Destroyed;
@@ -54,15 +53,6 @@ public class Object {
         EngineLoop.ScheduleDestroy(obj, t);
     }
 
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) {
-        if (IsNull(obj)) return;
-        if (obj is Transform) {
-            Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
-            return;
-        }
-        EngineLoop.DestroyNow(obj);
-    }
-
     public static void DontDestroyOnLoad(Object target) {
         GameObject go = target as GameObject ?? (target as Component)?.gameObject;
         if (go == null) return;
@@ -71,15 +61,11 @@ public class Object {
     }
 
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
     public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
     public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
     public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
 
     internal static void Forget(Object o) {
         if (++s_Dead > 256 && s_Dead > s_Live.Count / 4) {
@@ -112,8 +98,6 @@ public class Object {
     }
 
     public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-    public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
     public static Object FindObjectOfType(Type type, bool includeInactive) {
         var all = FindAll(type, includeInactive, false);
         return all.Count > 0 ? all[0] : null;
@@ -125,8 +109,6 @@ public class Object {
         for (int i = 0; i < result.Length; i++) result[i] = (T)all[i];
         return result;
     }
-    public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, false).ToArray();
-    public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindAll(type, includeInactive, false).ToArray();
 }
 
 public class Component : Object {
@@ -135,29 +117,16 @@ public class Component : Object {
 
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject?.transform;
-    public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
     internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
     internal override void SetName(string value) { if (m_GameObject != null) m_GameObject.name = value; else base.SetName(value); }
 
     public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
     public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-    public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
-    public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-    public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
-    public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t, false);
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-    public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(t, includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject.GetComponentsInChildren(includeInactive, result);
-    public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
-    public Component GetComponentInParent(Type t, bool includeInactive = false) => m_GameObject.GetComponentInParent(t, includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
-    public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInParent(t, includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component {
@@ -187,8 +156,6 @@ public class MonoBehaviour : Behaviour {
     }
 
     public void StopCoroutine(Coroutine routine) { if (routine != null) EngineLoop.StopCoroutines(this, c => c == routine); }
-    public void StopCoroutine(IEnumerator routine) { if (routine != null) EngineLoop.StopCoroutines(this, c => c.m_Root == routine); }
-    public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, c => true);
 }
 
 public class ScriptableObject : Object {
@@ -223,7 +190,6 @@ public sealed class GameObject : Object {
     }
 
     public Transform transform => m_Transform;
-    public GameObject gameObject => this;
     public int layer {
         get => m_Layer;
         set {
@@ -297,13 +263,6 @@ public sealed class GameObject : Object {
         foreach (Component c in m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
         return null;
     }
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
-    public Component[] GetComponents(Type type) {
-        var list = new List<Component>();
-        foreach (Component c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-        return list.ToArray();
-    }
     public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
     public void GetComponents<T>(List<T> results) {
         results.Clear();
@@ -332,11 +291,6 @@ public sealed class GameObject : Object {
         Walk(includeInactive, go => (found = go.GetComponent<T>()) == null);
         return found;
     }
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) {
-        var list = new List<Component>();
-        Walk(includeInactive, go => { list.AddRange(go.GetComponents(type)); return true; });
-        return list.ToArray();
-    }
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
         var list = new List<T>();
         GetComponentsInChildren(includeInactive, list);
@@ -346,16 +300,7 @@ public sealed class GameObject : Object {
         results.Clear();
         Walk(includeInactive, go => { foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) results.Add(t); return true; });
     }
-    public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
-    public Component GetComponentInParent(Type type, bool includeInactive = false) {
-        for (Transform t = m_Transform; t != null; t = t.m_Parent) {
-            if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-            Component c = t.m_GameObject.GetComponent(type);
-            if (c != null) return c;
-        }
-        return null;
-    }
     public T GetComponentInParent<T>(bool includeInactive = false) {
         for (Transform t = m_Transform; t != null; t = t.m_Parent) {
             if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
@@ -363,18 +308,6 @@ public sealed class GameObject : Object {
             if (c != null) return c;
         }
         return default;
-    }
-    public Component[] GetComponentsInParent(Type type, bool includeInactive = false) {
-        var list = new List<Component>();
-        for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            if (includeInactive || t.m_GameObject.activeInHierarchy) list.AddRange(t.m_GameObject.GetComponents(type));
-        return list.ToArray();
-    }
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) {
-        var list = new List<T>();
-        for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            if (includeInactive || t.m_GameObject.activeInHierarchy) list.AddRange(t.m_GameObject.GetComponents<T>());
-        return list.ToArray();
     }
 
     public static GameObject Find(string name) {
@@ -392,11 +325,6 @@ public sealed class GameObject : Object {
             }
         }
         return null;
-    }
-    public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-    public static GameObject FindGameObjectWithTag(string tag) {
-        var all = FindGameObjectsWithTag(tag);
-        return all.Length > 0 ? all[0] : null;
     }
     public static GameObject[] FindGameObjectsWithTag(string tag) {
         var list = new List<GameObject>();
@@ -442,7 +370,6 @@ public class Transform : Component, IEnumerable {
         }
     }
     static bool Valid(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
     public Vector3 position {
         get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
@@ -505,65 +432,15 @@ public class Transform : Component, IEnumerable {
     }
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-    public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-    public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 
     public Vector3 TransformPoint(Vector3 position) {
         Vector3 p = m_LocalRotation * Vector3.Scale(m_LocalScale, position) + m_LocalPosition;
         return m_Parent == null ? p : m_Parent.TransformPoint(p);
     }
-    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
     public Vector3 InverseTransformPoint(Vector3 position) {
         Vector3 p = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
         p = Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition);
         return new Vector3(Div(p.x, m_LocalScale.x), Div(p.y, m_LocalScale.y), Div(p.z, m_LocalScale.z));
-    }
-    public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-    public Vector3 TransformVector(Vector3 vector) {
-        Vector3 v = m_LocalRotation * Vector3.Scale(m_LocalScale, vector);
-        return m_Parent == null ? v : m_Parent.TransformVector(v);
-    }
-    public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
-    public Vector3 InverseTransformVector(Vector3 vector) {
-        Vector3 v = m_Parent == null ? vector : m_Parent.InverseTransformVector(vector);
-        v = Quaternion.Inverse(m_LocalRotation) * v;
-        return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
-    }
-    public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
-
-    public void Translate(Vector3 translation, Space relativeTo = Space.Self) {
-        position += relativeTo == Space.World ? translation : TransformDirection(translation);
-    }
-    public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-    public void Translate(Vector3 translation, Transform relativeTo) {
-        position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation;
-    }
-    public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) {
-        Quaternion q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-        else rotation = q * rotation;
-    }
-    public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) {
-        if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
-    public void RotateAround(Vector3 point, Vector3 axis, float angle) {
-        Quaternion q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-    public void LookAt(Transform target) => LookAt(target, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) {
-        Vector3 dir = worldPosition - position;
-        if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
     }
 
     public Transform Find(string n) {
@@ -586,16 +463,6 @@ public class Transform : Component, IEnumerable {
         for (Transform t = this; t != null; t = t.m_Parent) if (ReferenceEquals(t, parent)) return true;
         return false;
     }
-    public void DetachChildren() { foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true); }
-    public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
-    public void SetSiblingIndex(int index) {
-        if (m_Parent == null) return;
-        var list = m_Parent.m_Children;
-        list.Remove(this);
-        list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
-    }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 }
 
@@ -612,7 +479,6 @@ public class YieldInstruction { }
 
 public sealed class Coroutine : YieldInstruction {
     internal MonoBehaviour m_Owner;
-    internal IEnumerator m_Root;
     internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
     internal int m_Kind;
     internal double m_WaitUntil;
@@ -627,21 +493,4 @@ public sealed class WaitForSeconds : YieldInstruction {
     public WaitForSeconds(float seconds) { m_Seconds = seconds; }
 }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-public abstract class CustomYieldInstruction : IEnumerator {
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
-public sealed class WaitUntil : CustomYieldInstruction {
-    readonly Func<bool> m_Predicate;
-    public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-    public override bool keepWaiting => !m_Predicate();
-}
-public sealed class WaitWhile : CustomYieldInstruction {
-    readonly Func<bool> m_Predicate;
-    public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-    public override bool keepWaiting => m_Predicate();
-}
 }

@@ -6,8 +6,8 @@ using System.Reflection;
 
 namespace UnityEngine {
 public static class Time {
-    internal static double s_Time, s_FixedTime, s_UnscaledTime, s_Realtime, s_LevelLoadTime;
-    internal static float s_DeltaTime, s_UnscaledDeltaTime, s_SmoothDeltaTime = 0.02f;
+    internal static double s_Time, s_FixedTime, s_UnscaledTime, s_Realtime;
+    internal static float s_DeltaTime;
     internal static bool s_InFixed;
     static float s_TimeScale = 1f;
 
@@ -15,25 +15,15 @@ public static class Time {
     public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
     public static float deltaTime => s_InFixed ? fixedDeltaTime : s_DeltaTime;
     public static float unscaledTime => (float)s_UnscaledTime;
-    public static double unscaledTimeAsDouble => s_UnscaledTime;
-    public static float unscaledDeltaTime => s_InFixed ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
-    public static float smoothDeltaTime => s_SmoothDeltaTime;
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? fixedDeltaTime / s_TimeScale : fixedDeltaTime;
-    public static float fixedTime => (float)s_FixedTime;
-    public static double fixedTimeAsDouble => s_FixedTime;
     public static float maximumDeltaTime { get; set; } = 1f / 3f;
     public static float timeScale { get => s_TimeScale; set => s_TimeScale = Math.Max(0f, value); }
     public static int frameCount { get; internal set; }
     public static float realtimeSinceStartup => (float)s_Realtime;
-    public static double realtimeSinceStartupAsDouble => s_Realtime;
-    public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-    public static bool inFixedTimeStep => s_InFixed;
 
     internal static void ResetAll() {
-        s_Time = s_FixedTime = s_UnscaledTime = s_Realtime = s_LevelLoadTime = 0;
-        s_DeltaTime = s_UnscaledDeltaTime = 0f;
-        s_SmoothDeltaTime = 0.02f;
+        s_Time = s_FixedTime = s_UnscaledTime = s_Realtime = 0;
+        s_DeltaTime = 0f;
         s_InFixed = false;
         s_TimeScale = 1f;
         fixedDeltaTime = 0.02f;
@@ -61,11 +51,9 @@ public static class EngineLoop {
 
     public static void Frame(float deltaTime = 0.02f) {
         Time.frameCount++;
-        Time.s_UnscaledDeltaTime = deltaTime;
         Time.s_UnscaledTime += deltaTime;
         Time.s_Realtime += deltaTime;
         Time.s_DeltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
-        Time.s_SmoothDeltaTime += (Time.s_DeltaTime - Time.s_SmoothDeltaTime) * 0.2f;
         Time.s_Time += Time.s_DeltaTime;
 
         RunStarts();
@@ -224,7 +212,7 @@ public static class EngineLoop {
     }
 
     internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine) {
-        var co = new Coroutine { m_Owner = owner, m_Root = routine };
+        var co = new Coroutine { m_Owner = owner };
         co.m_Stack.Push(routine);
         s_Coroutines.Add(co);
         Step(co);

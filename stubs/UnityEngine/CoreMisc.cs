@@ -13,15 +13,8 @@ public static class Debug {
         else Console.Error.WriteLine(type + ": " + text);
         Application.Raise(message, type == LogType.Exception ? Environment.StackTrace : "", type);
     }
-    public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", null);
-    public static void Log(object message, Object context) => Write(LogType.Log, message?.ToString() ?? "Null", context);
-    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
     public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null", null);
-    public static void LogWarning(object message, Object context) => Write(LogType.Warning, message?.ToString() ?? "Null", context);
-    public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
     public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null", null);
-    public static void LogError(object message, Object context) => Write(LogType.Error, message?.ToString() ?? "Null", context);
-    public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
     public static void LogException(Exception exception) => LogException(exception, null);
     public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.ToString(), context);
 }
@@ -29,7 +22,6 @@ public static class Debug {
 public static class Application {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static bool isPlaying => true;
     internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
     internal static void ResetAll() {
         Cursor.lockState = CursorLockMode.None;
@@ -46,7 +38,6 @@ public static class Resources {
         for (int i = 0; i < result.Length; i++) result[i] = (T)all[i];
         return result;
     }
-    public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindAll(type, true, true).ToArray();
 }
 
 public struct LayerMask {
@@ -58,17 +49,10 @@ public struct LayerMask {
     };
     int m_Mask;
     public int value { get => m_Mask; set => m_Mask = value; }
-    public static implicit operator int(LayerMask mask) => mask.m_Mask;
     public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] : "";
     public static int NameToLayer(string layerName) {
         if (string.IsNullOrEmpty(layerName)) return -1;
         return Array.IndexOf(s_Names, layerName);
-    }
-    public static int GetMask(params string[] layerNames) {
-        int mask = 0;
-        foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-        return mask;
     }
 }
 
@@ -98,7 +82,6 @@ public static class Input {
 public class UnityException : Exception {
     public UnityException() : base("A Unity Runtime error occurred!") { }
     public UnityException(string message) : base(message) { }
-    public UnityException(string message, Exception innerException) : base(message, innerException) { }
 }
 
 [AttributeUsage(AttributeTargets.Class)]
@@ -112,33 +95,20 @@ public sealed class DefaultExecutionOrder : Attribute {
 public sealed class RequireComponent : Attribute {
     internal readonly Type m_Type0, m_Type1, m_Type2;
     public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-    public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
 }
 
 public struct AnimatorStateInfo {
-    internal int m_Hash, m_FullPath;
-    internal float m_Time, m_Length;
+    internal int m_Hash;
+    internal float m_Length;
     public int shortNameHash => m_Hash;
-    public int fullPathHash => m_FullPath;
-    public int nameHash => m_FullPath;
-    public float normalizedTime => m_Time;
     public float length => m_Length;
-    public float speed => 1f;
     public bool loop => false;
-    public bool IsName(string name) => Animator.StringToHash(name) == m_Hash || Animator.StringToHash(name) == m_FullPath;
 }
 
 // Keeps parameters and the state last played; it animates nothing.
 public class Animator : Behaviour {
-    readonly Dictionary<int, float> m_Floats = new Dictionary<int, float>();
-    readonly Dictionary<int, int> m_Ints = new Dictionary<int, int>();
     readonly Dictionary<int, bool> m_Bools = new Dictionary<int, bool>();
     readonly Dictionary<int, int> m_States = new Dictionary<int, int>();
-    public float speed { get; set; } = 1f;
-    public bool applyRootMotion { get; set; }
-    public bool keepAnimatorStateOnDisable { get; set; }
-    public int layerCount => 1;
 
     public static int StringToHash(string name) {
         uint crc = 0xFFFFFFFFu;
@@ -148,31 +118,15 @@ public class Animator : Behaviour {
         }
         return (int)~crc;
     }
-    public void SetFloat(string name, float value) => m_Floats[StringToHash(name)] = value;
-    public void SetFloat(int id, float value) => m_Floats[id] = value;
-    public float GetFloat(string name) => GetFloat(StringToHash(name));
-    public float GetFloat(int id) => m_Floats.TryGetValue(id, out float v) ? v : 0f;
-    public void SetInteger(string name, int value) => m_Ints[StringToHash(name)] = value;
-    public void SetInteger(int id, int value) => m_Ints[id] = value;
-    public int GetInteger(string name) => GetInteger(StringToHash(name));
-    public int GetInteger(int id) => m_Ints.TryGetValue(id, out int v) ? v : 0;
     public void SetBool(string name, bool value) => m_Bools[StringToHash(name)] = value;
-    public void SetBool(int id, bool value) => m_Bools[id] = value;
     public bool GetBool(string name) => GetBool(StringToHash(name));
     public bool GetBool(int id) => m_Bools.TryGetValue(id, out bool v) && v;
-    public void SetTrigger(string name) => m_Bools[StringToHash(name)] = true;
-    public void SetTrigger(int id) => m_Bools[id] = true;
-    public void ResetTrigger(string name) => m_Bools[StringToHash(name)] = false;
-    public void ResetTrigger(int id) => m_Bools[id] = false;
     public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
     public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => m_States[Math.Max(0, layer)] = stateNameHash;
-    public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer);
-    public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1) => Play(stateName, layer);
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) {
         m_States.TryGetValue(layerIndex, out int hash);
-        return new AnimatorStateInfo { m_Hash = hash, m_FullPath = hash };
+        return new AnimatorStateInfo { m_Hash = hash };
     }
-    public void Rebind() { m_Floats.Clear(); m_Ints.Clear(); m_Bools.Clear(); m_States.Clear(); }
     public void Update(float deltaTime) { }
 }
 
@@ -185,8 +139,6 @@ public struct Keyframe {
     public Keyframe(float time, float value, float inTangent, float outTangent) { m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent; }
     public float time { get => m_Time; set => m_Time = value; }
     public float value { get => m_Value; set => m_Value = value; }
-    public float inTangent { get => m_InTangent; set => m_InTangent = value; }
-    public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
 }
 
 // Evaluated as a cubic Hermite curve between keys, clamped outside them.
@@ -195,68 +147,18 @@ public class AnimationCurve {
     readonly List<Keyframe> m_Keys = new List<Keyframe>();
     public AnimationCurve() { }
     public AnimationCurve(params Keyframe[] keys) { if (keys != null) { m_Keys.AddRange(keys); Sort(); } }
-    public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys.Clear(); if (value != null) m_Keys.AddRange(value); Sort(); } }
     public int length => m_Keys.Count;
-    public Keyframe this[int index] => m_Keys[index];
-    public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-    public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
     void Sort() => m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
-    public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-    public int AddKey(Keyframe key) {
-        foreach (Keyframe k in m_Keys) if (k.time == key.time) return -1;
-        m_Keys.Add(key);
-        Sort();
-        return m_Keys.IndexOf(key);
-    }
-    public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-    public float Evaluate(float time) {
-        if (m_Keys.Count == 0) return 0f;
-        if (time <= m_Keys[0].time) return m_Keys[0].value;
-        Keyframe last = m_Keys[m_Keys.Count - 1];
-        if (time >= last.time) return last.value;
-        int i = 1;
-        while (m_Keys[i].time < time) i++;
-        Keyframe a = m_Keys[i - 1], b = m_Keys[i];
-        float dt = b.time - a.time;
-        if (dt <= 0f) return b.value;
-        float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-        float m0 = a.outTangent * dt, m1 = b.inTangent * dt;
-        if (float.IsInfinity(m0) || float.IsInfinity(m1)) return a.value;
-        return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * m0 + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * m1;
-    }
-    public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) {
         if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
         float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
         return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
     }
-    public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-        timeStart == timeEnd ? new AnimationCurve(new Keyframe(timeStart, valueStart))
-            : new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
 }
 }
 
 namespace UnityEngine.Events {
 public delegate void UnityAction();
-public delegate void UnityAction<T0>(T0 arg0);
-
-[Serializable]
-public class UnityEvent {
-    readonly List<UnityAction> m_Calls = new List<UnityAction>();
-    public void AddListener(UnityAction call) => m_Calls.Add(call);
-    public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
-    public void RemoveAllListeners() => m_Calls.Clear();
-    public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
-}
-
-[Serializable]
-public class UnityEvent<T0> {
-    readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
-    public void AddListener(UnityAction<T0> call) => m_Calls.Add(call);
-    public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
-    public void RemoveAllListeners() => m_Calls.Clear();
-    public void Invoke(T0 arg0) { foreach (var c in m_Calls.ToArray()) c(arg0); }
-}
 
 }
 
@@ -265,18 +167,8 @@ public struct Scene : IEquatable<Scene> {
     int m_Handle;
     internal static readonly Scene Active = new Scene { m_Handle = 1 };
     internal static readonly Scene DontDestroyOnLoadScene = new Scene { m_Handle = 2 };
-    public int handle => m_Handle;
     public string name => m_Handle == 1 ? SceneManager.s_ActiveName : m_Handle == 2 ? "DontDestroyOnLoad" : null;
-    public int buildIndex => m_Handle == 1 ? 0 : -1;
-    public bool isLoaded => m_Handle != 0;
     public bool IsValid() => m_Handle != 0;
-    public int rootCount => GetRootGameObjects().Length;
-    public GameObject[] GetRootGameObjects() {
-        var list = new List<GameObject>();
-        foreach (GameObject go in Object.FindAll(typeof(GameObject), true, true))
-            if (go.transform.parent == null && go.m_Scene.m_Handle == m_Handle) list.Add((GameObject)go);
-        return list.ToArray();
-    }
     public bool Equals(Scene other) => m_Handle == other.m_Handle;
     public override bool Equals(object other) => other is Scene s && Equals(s);
     public override int GetHashCode() => m_Handle;
@@ -286,7 +178,6 @@ public struct Scene : IEquatable<Scene> {
 
 public static class SceneManager {
     internal static string s_ActiveName = "SampleScene";
-    public static Scene GetActiveScene() => Scene.Active;
     internal static void ResetAll() { s_ActiveName = "SampleScene"; }
 }
 }
@@ -294,8 +185,6 @@ public static class SceneManager {
 namespace UnityEngine.Serialization {
 [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
 public sealed class FormerlySerializedAsAttribute : Attribute {
-    public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-    public string oldName { get; }
 }
 }
 
@@ -314,11 +203,8 @@ public enum Key {
 }
 
 public abstract class InputDevice {
-    public bool added => true;
-    public string displayName => GetType().Name;
 }
 
-// Keys and buttons report the state a test sets (Press/Release), with "this frame" edges tied to Time.frameCount.
 public class Keyboard : InputDevice {
     readonly Dictionary<Key, KeyControl> m_Keys = new Dictionary<Key, KeyControl>();
     public static Keyboard current { get; internal set; } = new Keyboard();
@@ -328,39 +214,15 @@ public class Keyboard : InputDevice {
             return control;
         }
     }
-    public ButtonControl anyKey => this[Key.None];
-    public KeyControl spaceKey => this[Key.Space];
-    public KeyControl enterKey => this[Key.Enter];
-    public KeyControl escapeKey => this[Key.Escape];
-    public KeyControl tabKey => this[Key.Tab];
     public KeyControl leftShiftKey => this[Key.LeftShift];
     public KeyControl rightShiftKey => this[Key.RightShift];
-    public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-    public KeyControl rightCtrlKey => this[Key.RightCtrl];
-    public KeyControl leftAltKey => this[Key.LeftAlt];
-    public KeyControl rightAltKey => this[Key.RightAlt];
-    public KeyControl f1Key => this[Key.F1];
-    public KeyControl f2Key => this[Key.F2];
-    public KeyControl f3Key => this[Key.F3];
-    public KeyControl f4Key => this[Key.F4];
-    public KeyControl f5Key => this[Key.F5];
-    public KeyControl f6Key => this[Key.F6];
-    public KeyControl f7Key => this[Key.F7];
     public KeyControl f8Key => this[Key.F8];
-    public KeyControl f9Key => this[Key.F9];
-    public KeyControl f10Key => this[Key.F10];
-    public KeyControl f11Key => this[Key.F11];
-    public KeyControl f12Key => this[Key.F12];
 }
 
 public class Mouse : InputDevice {
     public static Mouse current { get; internal set; } = new Mouse();
     public Vector2Control delta { get; } = new Vector2Control();
     public Vector2Control position { get; } = new Vector2Control();
-    public Vector2Control scroll { get; } = new Vector2Control();
-    public ButtonControl leftButton { get; } = new ButtonControl();
-    public ButtonControl rightButton { get; } = new ButtonControl();
-    public ButtonControl middleButton { get; } = new ButtonControl();
 }
 }
 
@@ -372,13 +234,9 @@ public abstract class InputControl<TValue> where TValue : struct {
 }
 
 public class ButtonControl : InputControl<float> {
-    int m_PressFrame = -1, m_ReleaseFrame = -1;
+    int m_PressFrame = -1;
     public bool isPressed => m_Value >= 0.5f;
     public bool wasPressedThisFrame => m_PressFrame == Time.frameCount;
-    public bool wasReleasedThisFrame => m_ReleaseFrame == Time.frameCount;
-    // Stand-in only: press or release the control; the edge counts for the next frame stepped.
-    public void Press() { if (!isPressed) { m_Value = 1f; m_PressFrame = Time.frameCount + 1; } }
-    public void Release() { if (isPressed) { m_Value = 0f; m_ReleaseFrame = Time.frameCount + 1; } }
 }
 
 public class KeyControl : ButtonControl {
@@ -387,7 +245,5 @@ public class KeyControl : ButtonControl {
 }
 
 public class Vector2Control : InputControl<Vector2> {
-    // Stand-in only: the value ReadValue returns.
-    public void Set(Vector2 value) => m_Value = value;
 }
 }

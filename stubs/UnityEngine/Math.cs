@@ -5,89 +5,22 @@ using System.Globalization;
 namespace UnityEngine {
 public struct Vector2 : IEquatable<Vector2> {
     public const float kEpsilon = 1e-5f;
-    public const float kEpsilonNormalSqrt = 1e-15f;
     public float x;
     public float y;
 
     public Vector2(float x, float y) { this.x = x; this.y = y; }
 
-    public float this[int index] {
-        get {
-            switch (index) {
-                case 0: return x;
-                case 1: return y;
-                default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            }
-        }
-        set {
-            switch (index) {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-            }
-        }
-    }
-
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 down => new Vector2(0f, -1f);
-    public static Vector2 left => new Vector2(-1f, 0f);
-    public static Vector2 right => new Vector2(1f, 0f);
-    public static Vector2 positiveInfinity => new Vector2(float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector2 negativeInfinity => new Vector2(float.NegativeInfinity, float.NegativeInfinity);
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
-    public float sqrMagnitude => x * x + y * y;
-    public Vector2 normalized { get { Vector2 v = this; v.Normalize(); return v; } }
 
-    public void Set(float newX, float newY) { x = newX; y = newY; }
-    public void Normalize() {
-        float m = magnitude;
-        this = m > kEpsilon ? this / m : zero;
-    }
-    public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
-
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
-    public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta) {
-        Vector2 d = target - current;
-        float sq = d.sqrMagnitude;
-        if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta)) return target;
-        return current + d / (float)Math.Sqrt(sq) * maxDistanceDelta;
-    }
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Reflect(Vector2 inDirection, Vector2 inNormal) => -2f * Dot(inNormal, inDirection) * inNormal + inDirection;
-    public static Vector2 Perpendicular(Vector2 inDirection) => new Vector2(-inDirection.y, inDirection.x);
-    public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
-    public static float Angle(Vector2 from, Vector2 to) {
-        float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (den < kEpsilonNormalSqrt) return 0f;
-        return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-    public static float SignedAngle(Vector2 from, Vector2 to) => Angle(from, to) * Mathf.Sign(from.x * to.y - from.y * to.x);
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 ClampMagnitude(Vector2 vector, float maxLength) =>
-        vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
-    public static float SqrMagnitude(Vector2 a) => a.x * a.x + a.y * a.y;
-    public static Vector2 Min(Vector2 lhs, Vector2 rhs) => new Vector2(Math.Min(lhs.x, rhs.x), Math.Min(lhs.y, rhs.y));
-    public static Vector2 Max(Vector2 lhs, Vector2 rhs) => new Vector2(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y));
-
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
     public static bool operator ==(Vector2 lhs, Vector2 rhs) {
         float dx = lhs.x - rhs.x, dy = lhs.y - rhs.y;
         return dx * dx + dy * dy < kEpsilon * kEpsilon;
     }
     public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
     public override bool Equals(object other) => other is Vector2 v && Equals(v);
     public bool Equals(Vector2 other) => x == other.x && y == other.y;
@@ -105,26 +38,6 @@ public struct Vector3 : IEquatable<Vector3> {
     public float z;
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
-
-    public float this[int index] {
-        get {
-            switch (index) {
-                case 0: return x;
-                case 1: return y;
-                case 2: return z;
-                default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
-            }
-        }
-        set {
-            switch (index) {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
-            }
-        }
-    }
 
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -134,23 +47,18 @@ public struct Vector3 : IEquatable<Vector3> {
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
-    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
     public Vector3 normalized => Normalize(this);
 
-    public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
     public void Normalize() { this = Normalize(this); }
-    public void Scale(Vector3 scale) { x *= scale.x; y *= scale.y; z *= scale.z; }
 
     public static Vector3 Normalize(Vector3 value) {
         float m = Magnitude(value);
         return m > kEpsilon ? value / m : zero;
     }
     public static float Magnitude(Vector3 vector) => (float)Math.Sqrt(vector.x * vector.x + vector.y * vector.y + vector.z * vector.z);
-    public static float SqrMagnitude(Vector3 vector) => vector.x * vector.x + vector.y * vector.y + vector.z * vector.z;
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
     public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
         new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
@@ -164,38 +72,17 @@ public struct Vector3 : IEquatable<Vector3> {
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) =>
         new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta) {
-        Vector3 d = target - current;
-        float sq = d.sqrMagnitude;
-        if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta)) return target;
-        return current + d / (float)Math.Sqrt(sq) * maxDistanceDelta;
-    }
     public static Vector3 ClampMagnitude(Vector3 vector, float maxLength) {
         float sq = vector.sqrMagnitude;
         if (sq <= maxLength * maxLength) return vector;
         float m = (float)Math.Sqrt(sq);
         return vector / m * maxLength;
     }
-    public static Vector3 Project(Vector3 vector, Vector3 onNormal) {
-        float sq = Dot(onNormal, onNormal);
-        if (sq < Mathf.Epsilon) return zero;
-        return onNormal * (Dot(vector, onNormal) / sq);
-    }
-    public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) {
-        float sq = Dot(planeNormal, planeNormal);
-        if (sq < Mathf.Epsilon) return vector;
-        return vector - planeNormal * (Dot(vector, planeNormal) / sq);
-    }
-    public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) => -2f * Dot(inNormal, inDirection) * inNormal + inDirection;
     public static float Angle(Vector3 from, Vector3 to) {
         float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
         if (den < kEpsilonNormalSqrt) return 0f;
         return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
-    public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
-        Angle(from, to) * Mathf.Sign(Dot(axis, Cross(from, to)));
-    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed) =>
-        SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
     public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) =>
         SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
     public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime) {
@@ -216,29 +103,6 @@ public struct Vector3 : IEquatable<Vector3> {
         return output;
     }
 
-    // Spherical interpolation of direction with linear interpolation of length, as the engine does.
-    public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t) {
-        float ma = a.magnitude, mb = b.magnitude;
-        if (ma < kEpsilon || mb < kEpsilon) return LerpUnclamped(a, b, t);
-        Vector3 da = a / ma, db = b / mb;
-        float dot = Mathf.Clamp(Dot(da, db), -1f, 1f);
-        if (dot > 1f - 1e-6f) return LerpUnclamped(a, b, t);
-        float angle = (float)Math.Acos(dot);
-        Vector3 dir = Quaternion.AngleAxis(angle * t * Mathf.Rad2Deg, RotationAxis(da, db, dot)) * da;
-        return dir * (ma + (mb - ma) * t);
-    }
-    public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta) {
-        float ma = current.magnitude, mb = target.magnitude;
-        if (ma < kEpsilon || mb < kEpsilon) return MoveTowards(current, target, maxMagnitudeDelta);
-        Vector3 da = current / ma, db = target / mb;
-        float dot = Mathf.Clamp(Dot(da, db), -1f, 1f);
-        float angle = (float)Math.Acos(dot);
-        Vector3 dir;
-        if (angle <= maxRadiansDelta || angle < 1e-6f) dir = db;
-        else dir = Quaternion.AngleAxis(maxRadiansDelta * Mathf.Rad2Deg, RotationAxis(da, db, dot)) * da;
-        return dir * Mathf.MoveTowards(ma, mb, maxMagnitudeDelta);
-    }
     internal static Vector3 RotationAxis(Vector3 da, Vector3 db, float dot) {
         if (dot > -1f + 1e-6f) {
             Vector3 c = Cross(da, db);
@@ -269,86 +133,23 @@ public struct Vector3 : IEquatable<Vector3> {
 }
 
 public struct Vector4 : IEquatable<Vector4> {
-    public const float kEpsilon = 1e-5f;
     public float x;
     public float y;
     public float z;
     public float w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
-    public Vector4(float x, float y) { this.x = x; this.y = y; z = 0f; w = 0f; }
-
-    public float this[int index] {
-        get {
-            switch (index) {
-                case 0: return x;
-                case 1: return y;
-                case 2: return z;
-                case 3: return w;
-                default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-            }
-        }
-        set {
-            switch (index) {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-            }
-        }
-    }
 
     public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-    public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-    public static Vector4 positiveInfinity => new Vector4(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector4 negativeInfinity => new Vector4(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
-    public float magnitude => (float)Math.Sqrt(Dot(this, this));
     public float sqrMagnitude => Dot(this, this);
-    public Vector4 normalized => Normalize(this);
 
-    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
-    public void Normalize() { this = Normalize(this); }
-    public void Scale(Vector4 scale) { x *= scale.x; y *= scale.y; z *= scale.z; w *= scale.w; }
-
-    public static Vector4 Normalize(Vector4 a) {
-        float m = a.magnitude;
-        return m > kEpsilon ? a / m : zero;
-    }
     public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static float Distance(Vector4 a, Vector4 b) => (a - b).magnitude;
-    public static float Magnitude(Vector4 a) => a.magnitude;
-    public static float SqrMagnitude(Vector4 a) => Dot(a, a);
-    public static Vector4 Scale(Vector4 a, Vector4 b) => new Vector4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
-    public static Vector4 LerpUnclamped(Vector4 a, Vector4 b, float t) =>
-        new Vector4(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t);
-    public static Vector4 MoveTowards(Vector4 current, Vector4 target, float maxDistanceDelta) {
-        Vector4 d = target - current;
-        float sq = d.sqrMagnitude;
-        if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta)) return target;
-        return current + d / (float)Math.Sqrt(sq) * maxDistanceDelta;
-    }
-    public static Vector4 Project(Vector4 a, Vector4 b) => b * (Dot(a, b) / Dot(b, b));
-    public static Vector4 Min(Vector4 lhs, Vector4 rhs) =>
-        new Vector4(Math.Min(lhs.x, rhs.x), Math.Min(lhs.y, rhs.y), Math.Min(lhs.z, rhs.z), Math.Min(lhs.w, rhs.w));
-    public static Vector4 Max(Vector4 lhs, Vector4 rhs) =>
-        new Vector4(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y), Math.Max(lhs.z, rhs.z), Math.Max(lhs.w, rhs.w));
 
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-    public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
     public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
     public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-    public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
 
     public override bool Equals(object other) => other is Vector4 v && Equals(v);
     public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
@@ -368,37 +169,12 @@ public struct Quaternion : IEquatable<Quaternion> {
 
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
-    public float this[int index] {
-        get {
-            switch (index) {
-                case 0: return x;
-                case 1: return y;
-                case 2: return z;
-                case 3: return w;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
-        set {
-            switch (index) {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
-    }
-
     public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-    public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
 
     public Vector3 eulerAngles {
         get => ToEuler(this);
         set => this = Euler(value);
     }
-    public Quaternion normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
 
     public static Quaternion Normalize(Quaternion q) {
         float m = (float)Math.Sqrt(Dot(q, q));
@@ -454,13 +230,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         float s = (float)Math.Sin(h);
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
     }
-    public void ToAngleAxis(out float angle, out Vector3 axis) {
-        Quaternion q = Normalize(this);
-        if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-        angle = 2f * (float)Math.Acos(Math.Min(q.w, 1f)) * Mathf.Rad2Deg;
-        float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-        axis = s > 1e-6f ? new Vector3(q.x / s, q.y / s, q.z / s) : Vector3.right;
-    }
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) {
@@ -497,8 +266,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         }
         return Normalize(q);
     }
-    public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
-    public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
 
     public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection) {
         float ma = fromDirection.magnitude, mb = toDirection.magnitude;
@@ -510,7 +277,6 @@ public struct Quaternion : IEquatable<Quaternion> {
         Vector3 c = Vector3.Cross(a, b);
         return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
     }
-    public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
 
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) {
@@ -529,12 +295,6 @@ public struct Quaternion : IEquatable<Quaternion> {
             wb = (float)(Math.Sin(t * theta) / s);
         }
         return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) {
-        if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-        float u = 1f - t;
-        return Normalize(new Quaternion(a.x * u + b.x * t, a.y * u + b.y * t, a.z * u + b.z * t, a.w * u + b.w * t));
     }
     public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta) {
         float angle = Angle(from, to);
@@ -572,21 +332,15 @@ public struct Quaternion : IEquatable<Quaternion> {
 public static class Mathf {
     public const float PI = (float)Math.PI;
     public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Min(params float[] values) {
         if (values.Length == 0) return 0f;
@@ -595,35 +349,9 @@ public static class Mathf {
         return m;
     }
     public static int Min(int a, int b) => a < b ? a : b;
-    public static int Min(params int[] values) {
-        if (values.Length == 0) return 0;
-        int m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-        return m;
-    }
     public static float Max(float a, float b) => a > b ? a : b;
-    public static float Max(params float[] values) {
-        if (values.Length == 0) return 0f;
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
     public static int Max(int a, int b) => a > b ? a : b;
-    public static int Max(params int[] values) {
-        if (values.Length == 0) return 0;
-        int m = values[0];
-        for (int i = 1; i < values.Length; i++) if (values[i] > m) m = values[i];
-        return m;
-    }
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float power) => (float)Math.Exp(power);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log10(float f) => (float)Math.Log10(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Round(float f) => (float)Math.Round(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -632,124 +360,18 @@ public static class Mathf {
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float LerpAngle(float a, float b, float t) {
-        float d = Repeat(b - a, 360f);
-        if (d > 180f) d -= 360f;
-        return a + d * Clamp01(t);
-    }
     public static float MoveTowards(float current, float target, float maxDelta) {
         if (Math.Abs(target - current) <= maxDelta) return target;
         return current + Sign(target - current) * maxDelta;
-    }
-    public static float MoveTowardsAngle(float current, float target, float maxDelta) {
-        float d = DeltaAngle(current, target);
-        if (-maxDelta < d && d < maxDelta) return target;
-        return MoveTowards(current, current + d, maxDelta);
     }
     public static float SmoothStep(float from, float to, float t) {
         t = Clamp01(t);
         t = -2f * t * t * t + 3f * t * t;
         return to * t + from * (1f - t);
     }
-    public static float Gamma(float value, float absmax, float gamma) {
-        bool negative = value < 0f;
-        float abs = Math.Abs(value);
-        if (abs > absmax) return negative ? -abs : abs;
-        float r = (float)Math.Pow(abs / absmax, gamma) * absmax;
-        return negative ? -r : r;
-    }
     public static bool Approximately(float a, float b) =>
         Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-    public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-        SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-    public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
-        SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-    public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime) {
-        smoothTime = Math.Max(0.0001f, smoothTime);
-        float omega = 2f / smoothTime;
-        float k = omega * deltaTime;
-        float e = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
-        float maxChange = maxSpeed * smoothTime;
-        float change = Clamp(current - target, -maxChange, maxChange);
-        float originalTo = target;
-        target = current - change;
-        float temp = (currentVelocity + omega * change) * deltaTime;
-        currentVelocity = (currentVelocity - omega * temp) * e;
-        float output = target + (change + temp) * e;
-        if (originalTo - current > 0f == output > originalTo) {
-            output = originalTo;
-            currentVelocity = deltaTime > 0f ? (output - originalTo) / deltaTime : 0f;
-        }
-        return output;
-    }
-    public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-        SmoothDampAngle(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-    public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime) =>
-        SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-    public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime) {
-        target = current + DeltaAngle(current, target);
-        return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
-    }
     public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) {
-        t = Repeat(t, length * 2f);
-        return length - Math.Abs(t - length);
-    }
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-    public static float DeltaAngle(float current, float target) {
-        float d = Repeat(target - current, 360f);
-        if (d > 180f) d -= 360f;
-        return d;
-    }
-    public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-    public static int NextPowerOfTwo(int value) {
-        value--;
-        value |= value >> 1;
-        value |= value >> 2;
-        value |= value >> 4;
-        value |= value >> 8;
-        value |= value >> 16;
-        return value + 1;
-    }
-    public static int ClosestPowerOfTwo(int value) {
-        int next = NextPowerOfTwo(value), prev = next >> 1;
-        return value - prev < next - value ? prev : next;
-    }
-    public static float GammaToLinearSpace(float value) =>
-        value <= 0.04045f ? value / 12.92f : (float)Math.Pow((value + 0.055f) / 1.055f, 2.4f);
-    public static float LinearToGammaSpace(float value) =>
-        value <= 0.0031308f ? value * 12.92f : 1.055f * (float)Math.Pow(value, 1f / 2.4f) - 0.055f;
-
-    // Classic gradient noise over the plane, mapped to [0, 1].
-    public static float PerlinNoise(float x, float y) {
-        int xi = (int)Math.Floor(x), yi = (int)Math.Floor(y);
-        float xf = x - xi, yf = y - yi;
-        float u = Fade(xf), v = Fade(yf);
-        int aa = Perm(Perm(xi) + yi), ab = Perm(Perm(xi) + yi + 1), ba = Perm(Perm(xi + 1) + yi), bb = Perm(Perm(xi + 1) + yi + 1);
-        float n0 = LerpUnclamped(Grad(aa, xf, yf), Grad(ba, xf - 1f, yf), u);
-        float n1 = LerpUnclamped(Grad(ab, xf, yf - 1f), Grad(bb, xf - 1f, yf - 1f), u);
-        return Clamp01((LerpUnclamped(n0, n1, v) + 1f) * 0.5f);
-    }
-    public static float PerlinNoise1D(float x) => PerlinNoise(x, 0f);
-    static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
-    static float Grad(int hash, float x, float y) {
-        switch (hash & 7) {
-            case 0: return x + y;
-            case 1: return -x + y;
-            case 2: return x - y;
-            case 3: return -x - y;
-            case 4: return x * 1.41421f;
-            case 5: return -x * 1.41421f;
-            case 6: return y * 1.41421f;
-            default: return -y * 1.41421f;
-        }
-    }
-    static int Perm(int i) {
-        uint h = (uint)i * 0x9E3779B1u;
-        h ^= h >> 15;
-        h *= 0x85EBCA77u;
-        h ^= h >> 13;
-        return (int)(h & 0xFF);
-    }
 }
 }

@@ -69,22 +69,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
     public static Matrix4x4 identity => new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
 
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-    public void SetColumn(int index, Vector4 column) {
-        this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-    }
-    public void SetRow(int index, Vector4 row) {
-        this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-    }
-    public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
-    public Vector3 MultiplyPoint(Vector3 point) {
-        float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-        float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-        float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-        float w = 1f / (m30 * point.x + m31 * point.y + m32 * point.z + m33);
-        return new Vector3(x * w, y * w, z * w);
-    }
     public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
         m00 * point.x + m01 * point.y + m02 * point.z + m03,
         m10 * point.x + m11 * point.y + m12 * point.z + m13,
@@ -101,11 +86,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
                 r[i, j] = lhs[i, 0] * rhs[0, j] + lhs[i, 1] * rhs[1, j] + lhs[i, 2] * rhs[2, j] + lhs[i, 3] * rhs[3, j];
         return r;
     }
-    public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector) => new Vector4(
-        lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w,
-        lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w,
-        lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w,
-        lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w);
     public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
         lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
         lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
@@ -117,17 +97,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
         r.m01 *= s.y; r.m11 *= s.y; r.m21 *= s.y;
         r.m02 *= s.z; r.m12 *= s.z; r.m22 *= s.z;
         r.m03 = pos.x; r.m13 = pos.y; r.m23 = pos.z;
-        return r;
-    }
-    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-    public static Matrix4x4 Translate(Vector3 vector) {
-        Matrix4x4 r = identity;
-        r.m03 = vector.x; r.m13 = vector.y; r.m23 = vector.z;
-        return r;
-    }
-    public static Matrix4x4 Scale(Vector3 vector) {
-        Matrix4x4 r = default;
-        r.m00 = vector.x; r.m11 = vector.y; r.m22 = vector.z; r.m33 = 1f;
         return r;
     }
     public static Matrix4x4 Rotate(Quaternion q) {
@@ -143,17 +112,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
         return r;
     }
 
-    public Matrix4x4 transpose => Transpose(this);
     public Matrix4x4 inverse => Inverse(this);
-    public float determinant => Determinant(this);
-    public bool isIdentity => this == identity;
-    public Vector3 lossyScale {
-        get {
-            Vector3 s = new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-            if (Determinant3x3() < 0f) s.x = -s.x;
-            return s;
-        }
-    }
     public Quaternion rotation {
         get {
             Vector3 f = GetColumn(2), u = GetColumn(1);
@@ -161,32 +120,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
             return Quaternion.LookRotation(f, u);
         }
     }
-    float Determinant3x3() =>
-        m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
 
-    public static Matrix4x4 Transpose(Matrix4x4 m) {
-        Matrix4x4 r = default;
-        for (int i = 0; i < 4; i++)
-            for (int j = 0; j < 4; j++)
-                r[i, j] = m[j, i];
-        return r;
-    }
-    public static float Determinant(Matrix4x4 m) {
-        double[,] a = ToArray(m);
-        double det = 1;
-        for (int c = 0; c < 4; c++) {
-            int p = c;
-            for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
-            if (a[p, c] == 0) return 0f;
-            if (p != c) { SwapRows(a, p, c, 4); det = -det; }
-            det *= a[c, c];
-            for (int r = c + 1; r < 4; r++) {
-                double f = a[r, c] / a[c, c];
-                for (int k = c; k < 4; k++) a[r, k] -= f * a[c, k];
-            }
-        }
-        return (float)det;
-    }
     // A singular matrix inverts to the zero matrix, as in the engine.
     public static Matrix4x4 Inverse(Matrix4x4 m) {
         double[,] a = new double[4, 8];
@@ -212,13 +146,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
             for (int j = 0; j < 4; j++)
                 inv[i, j] = (float)a[i, 4 + j];
         return inv;
-    }
-    static double[,] ToArray(Matrix4x4 m) {
-        double[,] a = new double[4, 4];
-        for (int i = 0; i < 4; i++)
-            for (int j = 0; j < 4; j++)
-                a[i, j] = m[i, j];
-        return a;
     }
     static void SwapRows(double[,] a, int r1, int r2, int cols) {
         for (int k = 0; k < cols; k++) {
@@ -250,93 +177,19 @@ public struct Color : IEquatable<Color> {
     public float a;
 
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; a = 1f; }
-
-    public float this[int index] {
-        get {
-            switch (index) {
-                case 0: return r;
-                case 1: return g;
-                case 2: return b;
-                case 3: return a;
-                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-            }
-        }
-        set {
-            switch (index) {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-            }
-        }
-    }
 
     public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
-    public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
-
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-    public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-    public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
-    public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 
     public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Color LerpUnclamped(Color a, Color b, float t) =>
         new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
-    public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V) {
-        float max = rgbColor.maxColorComponent, min = Math.Min(Math.Min(rgbColor.r, rgbColor.g), rgbColor.b);
-        float d = max - min;
-        V = max;
-        S = max > 0f ? d / max : 0f;
-        if (d <= 0f) { H = 0f; return; }
-        float h;
-        if (max == rgbColor.r) h = (rgbColor.g - rgbColor.b) / d;
-        else if (max == rgbColor.g) h = 2f + (rgbColor.b - rgbColor.r) / d;
-        else h = 4f + (rgbColor.r - rgbColor.g) / d;
-        h /= 6f;
-        if (h < 0f) h += 1f;
-        H = h;
-    }
-    public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
-    public static Color HSVToRGB(float H, float S, float V, bool hdr) {
-        if (S == 0f) return new Color(V, V, V, 1f);
-        float h = (H - (float)Math.Floor(H)) * 6f;
-        int i = (int)Math.Floor(h);
-        float f = h - i, p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
-        Color c;
-        switch (i % 6) {
-            case 0: c = new Color(V, t, p, 1f); break;
-            case 1: c = new Color(q, V, p, 1f); break;
-            case 2: c = new Color(p, V, t, 1f); break;
-            case 3: c = new Color(p, q, V, 1f); break;
-            case 4: c = new Color(t, p, V, 1f); break;
-            default: c = new Color(V, p, q, 1f); break;
-        }
-        if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
-        return c;
-    }
-
-    public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-    public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
     public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
     public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
     public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
     public override bool Equals(object other) => other is Color c && Equals(c);
     public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
@@ -352,34 +205,9 @@ public struct Color32 : IEquatable<Color32> {
 
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
-    public byte this[int index] {
-        get {
-            switch (index) {
-                case 0: return r;
-                case 1: return g;
-                case 2: return b;
-                case 3: return a;
-                default: throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!");
-            }
-        }
-        set {
-            switch (index) {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color32 index(" + index + ")!");
-            }
-        }
-    }
-
     public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-
-    public static Color32 Lerp(Color32 a, Color32 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Color32 LerpUnclamped(Color32 a, Color32 b, float t) => new Color32(
-        (byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
 
     public override bool Equals(object other) => other is Color32 c && Equals(c);
     public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
@@ -404,43 +232,13 @@ public struct Bounds : IEquatable<Bounds> {
         m_Center = min + m_Extents;
     }
     public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
-    public void Encapsulate(Bounds bounds) {
-        Encapsulate(bounds.center - bounds.extents);
-        Encapsulate(bounds.center + bounds.extents);
-    }
     public void Expand(float amount) {
         amount *= 0.5f;
         m_Extents += new Vector3(amount, amount, amount);
     }
-    public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
-    public bool Intersects(Bounds bounds) {
-        Vector3 a0 = min, a1 = max, b0 = bounds.min, b1 = bounds.max;
-        return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
-    }
     public bool Contains(Vector3 point) {
         Vector3 a0 = min, a1 = max;
         return point.x >= a0.x && point.x <= a1.x && point.y >= a0.y && point.y <= a1.y && point.z >= a0.z && point.z <= a1.z;
-    }
-    public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
-    public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-    // Slab test; the distance is negative when the ray starts inside.
-    public bool IntersectRay(Ray ray, out float distance) {
-        Vector3 o = ray.origin, d = ray.direction, a0 = min, a1 = max;
-        float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-        for (int i = 0; i < 3; i++) {
-            if (Math.Abs(d[i]) < 1e-12f) {
-                if (o[i] < a0[i] || o[i] > a1[i]) { distance = 0f; return false; }
-                continue;
-            }
-            float t1 = (a0[i] - o[i]) / d[i], t2 = (a1[i] - o[i]) / d[i];
-            if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
-            tmin = Math.Max(tmin, t1);
-            tmax = Math.Min(tmax, t2);
-        }
-        if (tmax < 0f || tmin > tmax) { distance = 0f; return false; }
-        distance = tmin;
-        return true;
     }
 
     public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
@@ -459,7 +257,6 @@ public struct Ray {
 
     public Vector3 origin { get => m_Origin; set => m_Origin = value; }
     public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Origin: {0}, Dir: {1}", m_Origin, m_Direction);
 }
 
@@ -512,7 +309,6 @@ public static class Random {
     }
 
     public static void InitState(int seed) { s_State = Seeded(seed); }
-    public static State state { get => s_State; set => s_State = value; }
 
     public static float value => (Next() & 0x7FFFFFu) / 8388607f;
     public static float Range(float minInclusive, float maxInclusive) {
@@ -524,20 +320,6 @@ public static class Random {
         if (minInclusive > maxExclusive) return (int)(minInclusive - Next() % (uint)(minInclusive - maxExclusive));
         return minInclusive;
     }
-    public static Vector3 onUnitSphere {
-        get {
-            float z = Range(-1f, 1f), phi = Range(0f, Mathf.PI * 2f);
-            float r = Mathf.Sqrt(Math.Max(0f, 1f - z * z));
-            return new Vector3(r * Mathf.Cos(phi), r * Mathf.Sin(phi), z);
-        }
-    }
-    public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-    public static Vector2 insideUnitCircle {
-        get {
-            float phi = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value);
-            return new Vector2(r * Mathf.Cos(phi), r * Mathf.Sin(phi));
-        }
-    }
     public static Quaternion rotationUniform {
         get {
             float u1 = value, u2 = Range(0f, Mathf.PI * 2f), u3 = Range(0f, Mathf.PI * 2f);
@@ -546,16 +328,5 @@ public static class Random {
         }
     }
     public static Quaternion rotation => rotationUniform;
-    public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-    public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-    public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) =>
-        ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-    public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) =>
-        ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-    public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax) {
-        Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-        c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-        return c;
-    }
 }
 }

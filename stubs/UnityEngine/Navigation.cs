@@ -47,7 +47,6 @@ public static class NavMesh {
 }
 
 public sealed class NavMeshObstacle : Behaviour {
-    public bool carving { get; set; }
 }
 
 // Moves toward its destination in its Update (run by the frame loop), turning toward its motion.
@@ -55,7 +54,6 @@ public sealed class NavMeshAgent : Behaviour {
     readonly NavMeshPath m_Path = new NavMeshPath();
     int m_Corner;
     bool m_HasPath;
-    Vector3 m_Destination;
     Vector3 m_NextPosition;
     bool m_Placed;
 
@@ -79,11 +77,6 @@ public sealed class NavMeshAgent : Behaviour {
     public bool hasPath => isOnNavMesh && m_HasPath;
     public NavMeshPathStatus pathStatus => m_HasPath ? m_Path.status : NavMeshPathStatus.PathComplete;
 
-    public Vector3 destination {
-        get => m_HasPath ? m_Destination : AgentPosition;
-        set => SetDestination(value);
-    }
-
     public Vector3 nextPosition {
         get => AgentPosition;
         set {
@@ -103,21 +96,6 @@ public sealed class NavMeshAgent : Behaviour {
         }
     }
 
-    public NavMeshPath path {
-        get {
-            var copy = new NavMeshPath();
-            if (m_HasPath) {
-                var rest = new Vector3[m_Path.m_Corners.Length - m_Corner + 1];
-                rest[0] = AgentPosition;
-                for (int i = m_Corner; i < m_Path.m_Corners.Length; i++) rest[i - m_Corner + 1] = m_Path.m_Corners[i];
-                copy.m_Corners = rest;
-                copy.status = m_Path.status;
-            }
-            return copy;
-        }
-        set => SetPath(value);
-    }
-
     // Where the agent stands on the floor: its transform unless the transform is left unsynced.
     Vector3 AgentPosition => updatePosition || !m_Placed ? transform.position - Vector3.up * baseOffset : m_NextPosition;
 
@@ -132,18 +110,7 @@ public sealed class NavMeshAgent : Behaviour {
         return NavMesh.CalculatePath(AgentPosition, targetPosition, areaMask, path);
     }
 
-    public bool SetPath(NavMeshPath path) {
-        if (!isOnNavMesh || path == null || path.m_Corners.Length == 0 || path.status == NavMeshPathStatus.PathInvalid) {
-            ResetPath();
-            return false;
-        }
-        m_Path.m_Corners = (Vector3[])path.m_Corners.Clone();
-        m_Path.status = path.status;
-        return Follow(m_Path.m_Corners[m_Path.m_Corners.Length - 1]);
-    }
-
     bool Follow(Vector3 target) {
-        m_Destination = target;
         m_Corner = m_Path.m_Corners.Length > 1 ? 1 : 0;
         m_HasPath = true;
         return true;

@@ -281,11 +281,6 @@ public class Collider : Component {
 
     public Vector3 ClosestPoint(Vector3 position) => TryGetShape(out PhysicsShape s) ? PhysicsGeometry.ClosestPoint(s, position) : position;
 
-    public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) {
-        hitInfo = default;
-        return IsLive && Physics.CastOne(this, ray.origin, ray.direction, 0f, maxDistance, false, out hitInfo);
-    }
-
     internal bool IsLive => this != null && m_Enabled && gameObject.activeInHierarchy;
 
     internal virtual bool TryGetShape(out PhysicsShape shape) {
@@ -337,17 +332,6 @@ public class CapsuleCollider : Collider {
     public float height { get; set; } = 2f;
     public int direction { get; set; } = 1;
     internal override bool TryGetShape(out PhysicsShape shape) => CapsuleShape(transform, center, radius, height, direction, false, out shape);
-}
-
-// A mesh collider is its mesh's bounding box.
-public class MeshCollider : Collider {
-    public Mesh sharedMesh { get; set; }
-    internal override bool TryGetShape(out PhysicsShape shape) {
-        shape = default;
-        if (sharedMesh == null) return false;
-        Bounds b = sharedMesh.bounds;
-        return BoxShape(transform, b.center, b.size, out shape);
-    }
 }
 
 // An upright capsule that doesn't turn with its transform.
@@ -498,21 +482,10 @@ public static class Physics {
     // Transforms are read live, so there is nothing to push.
     public static void SyncTransforms() { }
 
-    public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) {
-        if (collider1 == null || collider2 == null) return;
-        if (ignore) s_Ignored.Add(Key(collider1, collider2)); else s_Ignored.Remove(Key(collider1, collider2));
-    }
-
     public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_Ignored.Contains(Key(collider1, collider2));
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-
-    public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -525,40 +498,16 @@ public static class Physics {
         return Raycast(start, delta, out hitInfo, delta.magnitude, layerMask, queryTriggerInteraction);
     }
 
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Fill(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), results);
-
-    public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-    public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Nearest(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-
-    public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-    public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
     // Colliders the sphere already overlaps at the start come back at distance 0, point zero and
     // normal against the sweep, as the engine reports them.
     public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
 
-    public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
     public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true), results);
-
-    public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
     public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Overlaps(position, radius, layerMask, queryTriggerInteraction).ToArray();
@@ -569,9 +518,6 @@ public static class Physics {
         for (int i = 0; i < n; i++) results[i] = found[i];
         return n;
     }
-
-    public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Overlaps(position, radius, layerMask, queryTriggerInteraction).Count > 0;
 
     // Every enabled collider on an active object, from the object registry.
     internal static List<Collider> LiveColliders() {

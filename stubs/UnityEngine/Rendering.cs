@@ -21,7 +21,6 @@ public class Renderer : Component {
     public bool enabled { get; set; } = true;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
-    public bool forceRenderingOff { get; set; }
     public int rendererPriority { get; set; }
     public Bounds bounds => ComputeBounds();
 
@@ -56,14 +55,6 @@ public class Renderer : Component {
         set => sharedMaterial = value;
     }
 
-    public Material[] materials {
-        get {
-            for (int i = 0; i < _materials.Length; i++) Instance(i);
-            return (Material[])_materials.Clone();
-        }
-        set => sharedMaterials = value;
-    }
-
     Material Instance(int index) {
         Material shared = _materials[index];
         if (shared == null || ReferenceEquals(shared.instanceOwner, this)) return shared;
@@ -73,12 +64,6 @@ public class Renderer : Component {
         materials[index] = copy;
         _materials = materials;
         return copy;
-    }
-
-    public bool HasPropertyBlock() {
-        if (_block != null && !_block.isEmpty) return true;
-        foreach (MaterialPropertyBlock block in _slotBlocks) if (block != null && !block.isEmpty) return true;
-        return false;
     }
 
     public void GetPropertyBlock(MaterialPropertyBlock properties) {
@@ -226,11 +211,6 @@ public sealed class LineRenderer : Renderer {
         _positions = positions;
     }
 
-    public Vector3 GetPosition(int index) {
-        if (index < 0 || index >= _positions.Length) { Debug.LogError("LineRenderer.GetPosition index out of bounds!"); return Vector3.zero; }
-        return _positions[index];
-    }
-
     internal override Bounds ComputeBounds() {
         if (_positions.Length == 0) return base.ComputeBounds();
         Bounds result = default;
@@ -298,12 +278,6 @@ public class Material : Object {
     }
 
     public Shader shader { get => _shader; set { if (value != null) _shader = value; } }
-    public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : 2000; set => _renderQueue = value; }
-
-    public string[] shaderKeywords {
-        get { var list = new string[_keywords.Count]; _keywords.CopyTo(list); return list; }
-        set => _keywords = value == null ? new HashSet<string>() : new HashSet<string>(value);
-    }
 
     public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords = new HashSet<string>(_keywords) { keyword }; }
     public void DisableKeyword(string keyword) {
@@ -312,7 +286,6 @@ public class Material : Object {
         keywords.Remove(keyword);
         _keywords = keywords;
     }
-    public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
     void Put(int id, object value) => _values = new Dictionary<int, object>(_values) { [id] = value };
     object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
@@ -324,10 +297,6 @@ public class Material : Object {
     public void SetFloat(int nameID, float value) => Put(nameID, value);
     public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
     public float GetFloat(int nameID) => ShaderValues.Float(Get(nameID));
-    public void SetInt(string name, int value) => SetFloat(name, value);
-    public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-    public int GetInt(string name) => (int)GetFloat(name);
-    public int GetInt(int nameID) => (int)GetFloat(nameID);
 
     public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
     public void SetColor(int nameID, Color value) => Put(nameID, ShaderValues.FromColor(value));
@@ -336,8 +305,6 @@ public class Material : Object {
 
     public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
     public void SetVector(int nameID, Vector4 value) => Put(nameID, value);
-    public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-    public Vector4 GetVector(int nameID) => ShaderValues.Vector(Get(nameID));
 
     public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
     public void SetTexture(int nameID, Texture value) => Put(nameID, value);
@@ -348,11 +315,8 @@ public class Material : Object {
     Vector4 ST(string name) => _values.TryGetValue(Shader.PropertyToID(name + "_ST"), out object v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
     public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
     public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
-    public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
-    public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
 
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 }
 
 public sealed class MaterialPropertyBlock {
@@ -370,28 +334,6 @@ public sealed class MaterialPropertyBlock {
     public void Clear() => _values.Clear();
     object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
 
-    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-    public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
-
-    public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-    public void SetFloat(int nameID, float value) => _values[nameID] = value;
-    public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-    public float GetFloat(int nameID) => ShaderValues.Float(Get(nameID));
-    public void SetInt(string name, int value) => SetFloat(name, value);
-    public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-    public int GetInt(string name) => (int)GetFloat(name);
-    public int GetInt(int nameID) => (int)GetFloat(nameID);
-
-    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-    public void SetColor(int nameID, Color value) => _values[nameID] = ShaderValues.FromColor(value);
-    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-    public Color GetColor(int nameID) => ShaderValues.Color(Get(nameID));
-
-    public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-    public void SetVector(int nameID, Vector4 value) => _values[nameID] = value;
-    public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-    public Vector4 GetVector(int nameID) => ShaderValues.Vector(Get(nameID));
-
     public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
     public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
     public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
@@ -400,8 +342,6 @@ public sealed class MaterialPropertyBlock {
 
 public class Texture : Object {
     internal int m_Width, m_Height;
-    public int width => m_Width;
-    public int height => m_Height;
     public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 }
@@ -410,7 +350,6 @@ public class Texture : Object {
 public sealed class Texture2D : Texture {
     static Texture2D s_white;
 
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) {
         if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
@@ -424,14 +363,6 @@ public sealed class Texture2D : Texture {
     internal bool hasMipChain;
     public TextureFormat format { get; internal set; }
     public bool isReadable { get; internal set; } = true;
-    public int mipmapCount {
-        get {
-            if (!hasMipChain) return 1;
-            int count = 1;
-            for (int size = Math.Max(m_Width, m_Height); size > 1; size >>= 1) count++;
-            return count;
-        }
-    }
 
     public static Texture2D whiteTexture {
         get {
@@ -485,14 +416,11 @@ public sealed class Light : Behaviour {
     public Color color { get; set; } = Color.white;
     public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
-    public float spotAngle { get; set; } = 30f;
 }
 
 public sealed class Camera : Behaviour {
     public float fieldOfView { get; set; } = 60f;
     public float aspect { get; set; } = 16f / 9f;
-    public float nearClipPlane { get; set; } = 0.3f;
-    public float farClipPlane { get; set; } = 1000f;
 
     // The first enabled camera tagged MainCamera.
     public static Camera main {

@@ -27,7 +27,6 @@ public sealed class Mesh : Object {
     public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
     public Bounds bounds { get; set; }
     public int vertexCount => _vertices.Length;
-    public bool isReadable => true;
 
     public Vector3[] vertices {
         get => (Vector3[])_vertices.Clone();
@@ -133,8 +132,6 @@ public sealed class Mesh : Object {
     }
 
     public int[] GetTriangles(int submesh) => ValidSubmesh(submesh) ? (int[])_submeshes[submesh].Clone() : Array.Empty<int>();
-    public int[] GetIndices(int submesh) => GetTriangles(submesh);
-    public uint GetIndexCount(int submesh) => ValidSubmesh(submesh) ? (uint)_submeshes[submesh].Length : 0u;
 
     public void MarkDynamic() { _dynamic = true; }
 
@@ -198,35 +195,6 @@ public sealed class Mesh : Object {
         return -1;
     }
 
-    BlendShape Shape(int shapeIndex) {
-        if (shapeIndex < 0 || shapeIndex >= _shapes.Length) throw new ArgumentOutOfRangeException(nameof(shapeIndex));
-        return _shapes[shapeIndex];
-    }
-
-    public string GetBlendShapeName(int shapeIndex) => Shape(shapeIndex).name;
-    public int GetBlendShapeFrameCount(int shapeIndex) => Shape(shapeIndex).weights.Length;
-
-    public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) {
-        BlendShape shape = Shape(shapeIndex);
-        if (frameIndex < 0 || frameIndex >= shape.weights.Length) throw new ArgumentOutOfRangeException(nameof(frameIndex));
-        return shape.weights[frameIndex];
-    }
-
-    public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) {
-        BlendShape shape = Shape(shapeIndex);
-        if (frameIndex < 0 || frameIndex >= shape.weights.Length) throw new ArgumentOutOfRangeException(nameof(frameIndex));
-        CopyDeltas(shape.vertices[frameIndex], deltaVertices, nameof(deltaVertices));
-        CopyDeltas(shape.normals[frameIndex], deltaNormals, nameof(deltaNormals));
-        CopyDeltas(shape.tangents[frameIndex], deltaTangents, nameof(deltaTangents));
-    }
-
-    void CopyDeltas(Vector3[] stored, Vector3[] target, string what) {
-        if (target == null) return;
-        if (target.Length != _vertices.Length) throw new ArgumentException("Bad length of " + what + " array, it should be vertexCount", what);
-        if (stored == null) Array.Clear(target, 0, target.Length);
-        else Array.Copy(stored, target, stored.Length);
-    }
-
     public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) {
         if (shapeName == null) throw new ArgumentNullException(nameof(shapeName));
         int count = _vertices.Length;
@@ -267,8 +235,6 @@ public sealed class Mesh : Object {
         result[length] = item;
         return result;
     }
-
-    public void ClearBlendShapes() { _shapes = Array.Empty<BlendShape>(); }
 
     // Adds the weighted deltas (Unity's blend shape weights, frame weights on the same scale) to vertices and normals.
     internal void ApplyBlendShapes(float[] shapeWeights, Vector3[] positions, Vector3[] normalsOut) {

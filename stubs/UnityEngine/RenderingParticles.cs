@@ -18,8 +18,6 @@ public sealed class ParticleSystem : Component {
         public bool loop { get => m_ParticleSystem.m_Loop; set => m_ParticleSystem.m_Loop = value; }
         public bool playOnAwake { get => m_ParticleSystem.m_PlayOnAwake; set => m_ParticleSystem.m_PlayOnAwake = value; }
         public float startDelayMultiplier { get => m_ParticleSystem.m_StartDelay; set => m_ParticleSystem.m_StartDelay = Math.Max(0f, value); }
-        public float startLifetimeMultiplier { get => m_ParticleSystem.m_StartLifetime; set => m_ParticleSystem.m_StartLifetime = value; }
-        public int maxParticles { get => m_ParticleSystem.m_MaxParticles; set => m_ParticleSystem.m_MaxParticles = Math.Max(0, value); }
         public ParticleSystemSimulationSpace simulationSpace { get => m_ParticleSystem.m_SimulationSpace; set => m_ParticleSystem.m_SimulationSpace = value; }
     }
 
@@ -41,9 +39,8 @@ public sealed class ParticleSystem : Component {
         public float rateOverTimeMultiplier { get => m_ParticleSystem.m_Rate; set => m_ParticleSystem.m_Rate = Math.Max(0f, value); }
     }
 
-    float m_Duration = 5f, m_StartDelay, m_StartLifetime = 5f, m_Radius = 1f, m_Rate = 10f;
+    float m_Duration = 5f, m_StartDelay, m_Radius = 1f, m_Rate = 10f;
     bool m_Loop = true, m_PlayOnAwake = true, m_ShapeEnabled = true, m_EmissionEnabled = true;
-    int m_MaxParticles = 1000;
     ParticleSystemSimulationSpace m_SimulationSpace;
     ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
     Vector3 m_ShapePosition, m_ShapeRotation, m_ShapeScale = Vector3.one;
@@ -51,7 +48,7 @@ public sealed class ParticleSystem : Component {
     // Runtime: emission runs from m_EmitFrom for the duration (or while looping) until stopped; bursts
     // come from Emit. Arrays are replaced, not written in place.
     bool m_Playing;
-    float m_EmitFrom, m_StoppedAt = float.NegativeInfinity, m_ClearedAt = float.NegativeInfinity;
+    float m_EmitFrom, m_StoppedAt = float.NegativeInfinity;
     float[] m_BurstTimes = Array.Empty<float>();
     int[] m_BurstCounts = Array.Empty<int>();
 
@@ -63,21 +60,6 @@ public sealed class ParticleSystem : Component {
     float EmitUntil => Math.Min(m_StoppedAt, m_Loop ? float.PositiveInfinity : m_EmitFrom + m_Duration);
 
     public bool isEmitting => m_Playing && Now < EmitUntil;
-    public bool isPlaying => isEmitting || (m_Playing && particleCount > 0);
-    public bool isStopped => !m_Playing && particleCount == 0;
-
-    public int particleCount {
-        get {
-            float now = Now;
-            double count = 0;
-            if (m_EmissionEnabled) {
-                float from = Math.Max(m_EmitFrom, Math.Max(now - m_StartLifetime, m_ClearedAt)), until = Math.Min(EmitUntil, now);
-                if (until > from) count += Math.Floor((until - from) * m_Rate);
-            }
-            for (int i = 0; i < m_BurstTimes.Length; i++) if (m_BurstTimes[i] > now - m_StartLifetime) count += m_BurstCounts[i];
-            return (int)Math.Min(count, m_MaxParticles);
-        }
-    }
 
     void Awake() { if (m_PlayOnAwake) PlaySelf(); }
 
@@ -107,7 +89,6 @@ public sealed class ParticleSystem : Component {
     public void Clear(bool withChildren) { foreach (ParticleSystem system in Targets(withChildren)) system.ClearSelf(); }
 
     void ClearSelf() {
-        m_ClearedAt = Now;
         m_BurstTimes = Array.Empty<float>();
         m_BurstCounts = Array.Empty<int>();
     }

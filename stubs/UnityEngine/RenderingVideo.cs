@@ -23,7 +23,6 @@ public sealed class VideoPlayer : Behaviour {
         _playing = source == VideoSource.Url ? !string.IsNullOrEmpty(url) : clip != null;
     }
 
-    public void Pause() => _playing = false;
     public void Stop() => _playing = false;
 
     void OnEnable() { if (playOnAwake) Play(); }
