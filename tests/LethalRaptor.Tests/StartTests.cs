@@ -8,7 +8,7 @@ using Xunit;
 
 namespace LethalRaptor.Tests;
 
-/// <summary>J1 start and registration, J2 config, J3 bestiary, J5 spawn and roam.</summary>
+/// <summary>J1 start and registration (with the rig body's material order), J2 config, J3 bestiary, J5 spawn and roam.</summary>
 public class StartTests : PluginTest
 {
     [Fact]
@@ -91,6 +91,24 @@ public class StartTests : PluginTest
         Assert.EndsWith("raptor_bestiary_turntable.m4v", terminal.videoPlayer.url);
         terminal.QuitTerminal();
         Assert.False(terminal.videoPlayer.isPlaying);
+    }
+
+    [Fact]
+    public void CheekIsolationRestoresTheAuthoredSubmeshOrderOrRefuses()
+    {
+        ExampleHost.LoadPlugin();
+        var mesh = new UnityEngine.Mesh { vertices = new UnityEngine.Vector3[52755], subMeshCount = 5 };
+        string[] exported = { "Raptor_Cheeks", "Raptor_Skin", "Raptor_Sapsucker_Belly", "Mouth_Interior", "Raptor_MainEyes" };
+        for (int i = 0; i < 5; i++) mesh.SetTriangles(new[] { i, i, i }, i);
+        var body = new RaptorModelData.Skin { Mesh = mesh, Materials = exported };
+        Assert.True(RaptorCheekIsolation.TryInstall(body));
+        Assert.Equal(new[] { "Raptor_Skin", "Mouth_Interior", "Raptor_MainEyes", "Raptor_Cheeks", "Raptor_Sapsucker_Belly" }, body.Materials);
+        Assert.Equal(new[] { 1, 1, 1 }, mesh.GetTriangles(0));
+        Assert.Equal(new[] { 0, 0, 0 }, mesh.GetTriangles(3));
+        Assert.Equal(new[] { 2, 2, 2 }, mesh.GetTriangles(4));
+
+        var other = new RaptorModelData.Skin { Mesh = mesh, Materials = new[] { "Raptor_Skin", "Mouth_Interior", "Raptor_MainEyes", "Raptor_Skin", "Raptor_Sapsucker_Belly" } };
+        Assert.False(RaptorCheekIsolation.TryInstall(other));
     }
 
     static Terminal NewTerminal()
