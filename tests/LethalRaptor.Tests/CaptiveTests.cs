@@ -12,30 +12,25 @@ public class CaptiveTests : PluginTest
     public void RegistryFollowsEveryRaptorsRoster()
     {
         var first = StartRound();
-        var second = ExampleHost.AddPlayer(1, new Vector3(5f, 0f, 40f));
-        var a = ExampleHost.SpawnRaptor(new Vector3(-30f, 0f, -30f));
-        var b = ExampleHost.SpawnRaptor(new Vector3(30f, 0f, -30f));
+        var second = ExampleHost.AddPlayer(1, new Vector3(60f, 0f, 40f));
+        var a = ExampleHost.SpawnRaptor(new Vector3(0f, 0f, 30f));
+        var b = ExampleHost.SpawnRaptor(new Vector3(60f, 0f, 30f));
         EngineLoop.Frame();
         Assert.False(RaptorCaptiveTargetRegistry.HasCaptives);
 
-        a.Stomach.Swallow(first);
-        b.Stomach.Swallow(second);
+        Assert.True(RunUntil(() => a.Stomach.IsSwallowed(first.playerClientId) && b.Stomach.IsSwallowed(second.playerClientId), 6f));
         Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(first));
         Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(second));
 
-        b.Stomach.CompleteTeleporterExtractionLocally(second.playerClientId);
-        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(second));
-        Assert.True(b.Stomach.IsSwallowed(second.playerClientId));
-
-        a.Stomach.ReleaseAll("test");
-        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(first));
-        Assert.False(RaptorCaptiveTargetRegistry.HasCaptives);
-
-        b.Stomach.ReleaseAll("test");
-        b.Stomach.Swallow(second);
-        Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(second));
         Object.Destroy(b.gameObject);
         EngineLoop.Frame();
+        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(second));
+        Assert.True(RaptorCaptiveTargetRegistry.IsSwallowed(first));
+
+        // What the teleporter bridge calls when this client's beam takes the captive out.
+        a.Stomach.CompleteTeleporterExtractionLocally(first.playerClientId);
+        Assert.True(a.Stomach.IsSwallowed(first.playerClientId));
+        Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(first));
         Assert.False(RaptorCaptiveTargetRegistry.HasCaptives);
         Assert.False(RaptorCaptiveTargetRegistry.IsSwallowed(null));
     }
@@ -51,9 +46,7 @@ public class CaptiveTests : PluginTest
         var visor = Part(player.transform, "ScavengerModel/LocalVisor").AddComponent<MeshRenderer>();
         var nameplate = Part(player.transform, "PlayerUsernameCanvas");
         var raptor = ExampleHost.SpawnRaptor(new Vector3(0f, 0f, 30f));
-        EngineLoop.Frame();
-
-        raptor.Stomach.Swallow(player);
+        Assert.True(RunUntil(() => raptor.Stomach.IsSwallowed(player.playerClientId), 6f));
         EngineLoop.Frame();
         Assert.False(hat.enabled);
         Assert.True(lamp.enabled && visor.enabled);
@@ -63,7 +56,8 @@ public class CaptiveTests : PluginTest
         EngineLoop.Frame();
         Assert.False(hat.enabled || nameplate.activeSelf);
 
-        raptor.Stomach.ReleaseAll("test");
+        raptor.HitEnemy(1, ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 27f)), true, 1);
+        Assert.True(RunUntil(() => !raptor.Stomach.IsSwallowed(player.playerClientId), 3f));
         EngineLoop.Frame();
         Assert.True(hat.enabled && nameplate.activeSelf);
     }
