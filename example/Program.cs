@@ -1,5 +1,5 @@
 // The host's part, since the game with BepInEx can't be had here: create the plug-in as the
-// chainloader does, start a host round with one local player on open floor and a few AI nodes,
+// chainloader does, start a host round with one local player on a floor with a few AI nodes,
 // spawn one raptor from the registered enemy type as the game spawns enemies, and step frames.
 using System;
 using System.Linq;
@@ -16,13 +16,14 @@ public static class ExampleHost
         Chainloader.LoadPlugin<LethalRaptor.RaptorPlugin>(dllPath ?? typeof(LethalRaptor.RaptorPlugin).Assembly.Location);
 
     /// <summary>
-    /// A host round: AI nodes, the round managers and one local player. The floor is the
-    /// navigation stand-in's open, walkable floor with no collider: the placeholder rig hangs
-    /// below the raptor's root (its visual is turned 180° about Z), so a floor collider would
-    /// stand between the mouth and every target.
+    /// A host round: a floor whose top is y = 0 on the level's layer, AI nodes, the round
+    /// managers and one local player.
     /// </summary>
     public static PlayerControllerB StartRound()
     {
+        var floor = new GameObject("Floor") { layer = LayerMask.NameToLayer("Room") };
+        floor.transform.position = new Vector3(0f, -0.5f, 0f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
         for (int i = 0; i < 6; i++)
         {
             var node = new GameObject("AINode" + i) { tag = "AINode" };

@@ -41,7 +41,7 @@ public sealed class RaptorPlugin : BaseUnityPlugin {
             // Hex digest without dashes and in lowercase, so an ordinal comparison with the
             // constant below is exact.
             string modelHash=BitConverter.ToString(hash.ComputeHash(stream)).Replace("-","").ToLowerInvariant();
-            const string expectedModelHash="f52b920cdbacfd102fd9c76c472f27affa769e04919c20f1c02f735cd05be7cf";
+            const string expectedModelHash="acc0bf296c24e03b554f1b4b476701e7def262cfadda74ede2f97e25d2393ed4";
             if (!string.Equals(modelHash,expectedModelHash,StringComparison.Ordinal))
                 throw new InvalidDataException("Embedded rig checksum mismatch; ensure the build uses its matching authored rig asset.");
             // Hashing read the stream to its end, so it is rewound before the model loader reads

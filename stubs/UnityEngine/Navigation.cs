@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI (navigation): the whole floor is walkable, so every path is a straight, complete line.
+// Stand-in for UnityEngine.AI (navigation): the whole floor (the plane y = 0) is walkable, so every path is a straight, complete line.
 namespace UnityEngine.AI {
 public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
 
@@ -31,9 +31,11 @@ public static class NavMesh {
     // The single area, "Walkable", is area 0.
     const int WalkableMask = 1;
 
+    // The walkable floor is the plane y = 0: a point within maxDistance of it is placed straight onto it.
     public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) {
-        bool ok = (areaMask & WalkableMask) != 0 && maxDistance >= 0f;
-        hit = ok ? new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = WalkableMask, hit = true }
+        float distance = Mathf.Abs(sourcePosition.y);
+        bool ok = (areaMask & WalkableMask) != 0 && distance <= maxDistance;
+        hit = ok ? new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), normal = Vector3.up, distance = distance, mask = WalkableMask, hit = true }
                  : new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
         return ok;
     }

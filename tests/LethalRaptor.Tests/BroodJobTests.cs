@@ -310,7 +310,7 @@ public class BroodJobTests : PluginTest
         var level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.OutsideEnemies.Add(new SpawnableEnemyWithRarity { enemyType = kind, rarity = 30 });
         RoundManager.Instance.currentLevel = level;
-        var eggPrefab = new GameObject("Egg");
+        var eggPrefab = new GameObject("Egg") { layer = 6 };
         eggPrefab.transform.SetParent(Prefabs(), false);
         eggPrefab.AddComponent<NetworkObject>();
         var egg = ScriptableObject.CreateInstance<Item>();

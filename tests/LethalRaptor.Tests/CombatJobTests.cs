@@ -28,7 +28,7 @@ public class CombatJobTests : PluginTest
         Assert.True(raptor.Stomach.IsSwallowed(0));
         StepFor(hitAt, 2.24f);
         Assert.False(raptor.Stomach.IsSwallowed(0));
-        Land(captive);
+        AssertOnFloorAhead(captive.transform.position, raptor, 1.15f);
 
         Assert.True(RunUntil(() => raptor.currentBehaviourStateIndex == Raging, 3f));
         Assert.Equal(8.05f, raptor.agent.speed, 3);
@@ -107,6 +107,11 @@ public class CombatJobTests : PluginTest
         Assert.True(Time.time - hitAt >= 38f);
         Assert.Equal(Hunting, raptor.currentBehaviourStateIndex);
         Assert.Same(feeder, raptor.targetPlayer);
+
+        // The bell fell to the floor where it came out, and a player can pick it up.
+        Assert.Equal(0f, bell.transform.position.y, 0.3f);
+        hitter.GrabObjectServerRpc(bell.NetworkObject);
+        Assert.Same(bell, hitter.currentlyHeldObjectServer);
     }
 
     [Fact]
@@ -191,7 +196,7 @@ public class CombatJobTests : PluginTest
         for (int i = 0; i < 4; i++) Blast(raptor);
         Assert.True(raptor.isEnemyDead);
         Assert.False(bloom.inSpecialAnimation);
-        Assert.True(Vector3.Distance(bloom.transform.position, raptor.FeedItemMouthPoint + raptor.transform.forward * 1.5f) < 0.01f);
+        AssertOnFloorAhead(bloom.transform.position, raptor, 1.5f);
     }
 
     [Fact]
@@ -252,15 +257,5 @@ public class CombatJobTests : PluginTest
     static void StepFor(float since, float seconds, float frame = 0.02f)
     {
         while (Time.time - since < seconds - 0.001f) EngineLoop.Frame(Mathf.Min(frame, seconds - (Time.time - since)));
-    }
-
-    /// <summary>
-    /// The stand-in player has no gravity: a player spat out at the placeholder rig's mouth, which
-    /// hangs below the floor, drops onto the floor where it came out.
-    /// </summary>
-    static void Land(PlayerControllerB player)
-    {
-        var p = player.transform.position;
-        player.transform.position = new Vector3(p.x, 0f, p.z);
     }
 }

@@ -44,7 +44,7 @@ public class CoreJobTests : PluginTest
     }
 
     [Fact]
-    public void TongueFliesThirtyMetresAndMissesAPlayerWhoStepsAside()
+    public void TongueMissesAPlayerWhoStepsAsideAndStopsAtTheFloor()
     {
         var player = StartRound();
         player.transform.position = new Vector3(0f, 0f, 10f);
@@ -52,11 +52,13 @@ public class CoreJobTests : PluginTest
 
         var flying = RunUntil(raptor, TonguePhase.Flying, 2f);
         player.transform.position = new Vector3(6f, 0f, 10f);
-        var retracting = RunUntil(raptor, TonguePhase.Retracting, 1f);
+        var contact = RunUntil(raptor, TonguePhase.Contact, 1f);
 
-        Assert.Equal(TongueContact.Miss, retracting.Contact);
-        Assert.Equal(30f, retracting.Distance, 3);
-        Assert.InRange(retracting.PhaseAt - flying.PhaseAt, 30f / 90f, 30f / 90f + Frame + 0.001f);
+        // Shot down from the mouth at the player's body, the tongue meets the floor behind them.
+        Assert.Equal(TongueContact.Cover, contact.Contact);
+        Assert.InRange(contact.Distance, 10f, 30f);
+        Assert.Equal(0f, (contact.Origin + contact.Direction * contact.Distance).y, 0.3f);
+        Assert.InRange(contact.PhaseAt - flying.PhaseAt, contact.Distance / 90f, contact.Distance / 90f + Frame + 0.001f);
         Assert.False(raptor.Stomach.IsSwallowed(0));
     }
 
@@ -109,8 +111,8 @@ public class CoreJobTests : PluginTest
         else
         {
             shutter = new GameObject("Shutter");
-            shutter.transform.position = new Vector3(0f, 0f, 9f);
-            shutter.AddComponent<BoxCollider>().size = new Vector3(6f, 12f, 0.2f);
+            shutter.transform.position = new Vector3(0f, 2f, 9f);
+            shutter.AddComponent<BoxCollider>().size = new Vector3(6f, 4f, 0.2f);
             shutter.SetActive(false);
         }
         var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
@@ -378,7 +380,7 @@ public class CoreJobTests : PluginTest
 
     static GrabbableObject FloorItem(Vector3 position)
     {
-        var body = new GameObject("Scrap");
+        var body = new GameObject("Scrap") { layer = 6 };
         body.transform.position = position;
         body.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         Visible(body);
@@ -391,8 +393,8 @@ public class CoreJobTests : PluginTest
     }
 
     /// <summary>
-    /// A closed, spawned facility door across the line z = <paramref name="z"/>, set in a wall on
-    /// either side. Its leaf reaches below the floor line, where the placeholder rig's mouth hangs.
+    /// A closed, spawned facility door across the line z = <paramref name="z"/>, standing on the
+    /// floor and set in a wall on either side.
     /// </summary>
     static DoorLock DoorInWall(float z)
     {
@@ -403,17 +405,17 @@ public class CoreJobTests : PluginTest
         var door = root.AddComponent<DoorLock>();
         var leaf = new GameObject("DoorMesh");
         leaf.transform.SetParent(root.transform, false);
-        leaf.AddComponent<MeshFilter>().sharedMesh = Box(new Vector3(-1f, -4f, -0.05f), new Vector3(1f, 3f, 0.05f));
+        leaf.AddComponent<MeshFilter>().sharedMesh = Box(new Vector3(-1f, 0f, -0.05f), new Vector3(1f, 3f, 0.05f));
         leaf.AddComponent<MeshRenderer>();
         var solid = leaf.AddComponent<BoxCollider>();
-        solid.center = new Vector3(0f, -0.5f, 0f);
-        solid.size = new Vector3(2f, 7f, 0.1f);
+        solid.center = new Vector3(0f, 1.5f, 0f);
+        solid.size = new Vector3(2f, 3f, 0.1f);
         network.Spawn();
         foreach (float side in new[] { -1f, 1f })
         {
             var wall = new GameObject("Wall");
-            wall.transform.position = new Vector3(side * 11f, 0f, z);
-            wall.AddComponent<BoxCollider>().size = new Vector3(20f, 12f, 0.3f);
+            wall.transform.position = new Vector3(side * 11f, 2f, z);
+            wall.AddComponent<BoxCollider>().size = new Vector3(20f, 4f, 0.3f);
         }
         return door;
     }

@@ -48,7 +48,7 @@ public class GearJobTests : PluginTest
         raptor.HitEnemy(1, hitter, true, 1);
         Assert.True(RunUntil(() => !bloom.inSpecialAnimation, 3f));
         Assert.True(bloom.hasBurst);
-        Assert.True(Vector3.Distance(bloom.transform.position, raptor.FeedItemMouthPoint) < 2f);
+        AssertOnFloorAhead(bloom.transform.position, raptor, 1.5f);
     }
 
     [Fact]
@@ -66,7 +66,7 @@ public class GearJobTests : PluginTest
         Assert.True(RunUntil(() => Object.FindObjectOfType<MaskedPlayerEnemy>() != null, 3f));
         var masked = Object.FindObjectOfType<MaskedPlayerEnemy>();
         Assert.Same(victim, masked.mimickingPlayer);
-        Assert.True(Vector3.Distance(masked.transform.position, raptor.FeedItemMouthPoint) < 2f);
+        AssertOnFloorAhead(masked.transform.position, raptor, 1.5f);
     }
 
     [Fact]

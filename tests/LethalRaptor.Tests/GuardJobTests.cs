@@ -52,8 +52,8 @@ public class GuardJobTests : PluginTest
         if (view == "behind a wall")
         {
             var wall = new GameObject("Wall");
-            wall.transform.position = new Vector3(0f, 0f, -12f);
-            wall.AddComponent<BoxCollider>().size = new Vector3(8f, 8f, 0.5f);
+            wall.transform.position = new Vector3(0f, 2f, -12f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(8f, 4f, 0.5f);
         }
         var victim = ExampleHost.AddPlayer(1, new Vector3(0f, 0f, 10f));
         var raptor = ExampleHost.SpawnRaptor(Vector3.zero);

@@ -59,7 +59,7 @@ public abstract class PluginTest : IDisposable
     /// </summary>
     protected static T Hold<T>(GameNetcodeStuff.PlayerControllerB player, string itemName) where T : GrabbableObject
     {
-        var body = new GameObject(itemName);
+        var body = new GameObject(itemName) { layer = 6 };
         body.transform.position = player.transform.position;
         body.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         var network = body.AddComponent<Unity.Netcode.NetworkObject>();
@@ -102,6 +102,17 @@ public abstract class PluginTest : IDisposable
         var component = body.AddComponent<T>();
         network.Spawn();
         return component;
+    }
+
+    /// <summary>
+    /// What left the mouth stands on the floor (y = 0 ± 0.3) below the point the given distance
+    /// ahead of the mouth.
+    /// </summary>
+    protected static void AssertOnFloorAhead(Vector3 position, RaptorAI raptor, float ahead)
+    {
+        Vector3 spot = raptor.FeedItemMouthPoint + raptor.transform.forward * ahead;
+        Assert.Equal(0f, position.y, 0.3f);
+        Assert.True(new Vector2(position.x - spot.x, position.z - spot.z).magnitude < 0.3f);
     }
 
     /// <summary>The player stands the given distance straight in front of the raptor.</summary>

@@ -80,7 +80,7 @@ public class WorldJobTests : PluginTest
     public void TheGamesEnemyDoorOpeningNearARagingRaptorBecomesTheSmash()
     {
         var player = StartRound();
-        var near = Door(new Vector3(0f, 0f, -2.8f), trigger: new Vector3(1f, 3f, 0.6f));
+        var near = Door(new Vector3(-1.5f, 0f, -2.5f), trigger: new Vector3(1f, 3f, 0.6f));
         var animated = Door(new Vector3(2f, 0f, -2f), trigger: new Vector3(1f, 3f, 0.6f));
         var far = Door(new Vector3(0f, 0f, -9f), trigger: new Vector3(1f, 3f, 0.6f));
         var touching = Door(new Vector3(-2f, 0f, -1f), locked: true);
@@ -112,7 +112,9 @@ public class WorldJobTests : PluginTest
     public void FlyingRaptorSmashesLockedDoorsOnItsWay()
     {
         var player = StartRound();
-        var doors = Enumerable.Range(0, 6).Select(i => Door(new Vector3(Mathf.Cos(i * 1.047f) * 12f, 0f, Mathf.Sin(i * 1.047f) * 12f), locked: true)).ToArray();
+        // A ring of locked doors, each facing the raptor in the middle.
+        var doors = Enumerable.Range(0, 6).Select(i => Door(new Vector3(Mathf.Cos(i * 1.047f) * 12f, 0f, Mathf.Sin(i * 1.047f) * 12f), locked: true, trigger: new Vector3(0.4f, 3f, 0.4f))).ToArray();
+        foreach (var ringDoor in doors) ringDoor.transform.rotation = Quaternion.LookRotation(-ringDoor.transform.position);
         var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
         player.transform.position = new Vector3(0f, 0f, 10f);
         var jetpack = Hold<JetpackItem>(player, "Jetpack");
@@ -254,8 +256,9 @@ public class WorldJobTests : PluginTest
         payload.Length == 22 && payload[0] == 2 && payload[1] == operation && BitConverter.ToUInt64(payload, 2) == door.NetworkObjectId;
 
     /// <summary>
-    /// A networked door: its lock, hinge animation, a solid panel, the trigger enemies touch and a
-    /// leaf mesh (a frame-only door when <paramref name="leaf"/> names a fitting).
+    /// A networked door standing on the floor: its lock, hinge animation, a solid panel, the
+    /// trigger enemies touch and a leaf mesh (a frame-only door when <paramref name="leaf"/> names
+    /// a fitting).
     /// </summary>
     static DoorLock Door(Vector3 at, bool locked = false, string leaf = "DoorLeaf", Vector3? trigger = null)
     {
@@ -264,14 +267,17 @@ public class WorldJobTests : PluginTest
         var network = body.AddComponent<NetworkObject>();
         body.AddComponent<AnimatedObjectTrigger>();
         var door = body.AddComponent<DoorLock>();
-        body.AddComponent<BoxCollider>().size = new Vector3(2f, 3f, 0.2f);
+        var solid = body.AddComponent<BoxCollider>();
+        solid.center = new Vector3(0f, 1.5f, 0f);
+        solid.size = new Vector3(2f, 3f, 0.2f);
         var touch = body.AddComponent<BoxCollider>();
         touch.isTrigger = true;
+        touch.center = solid.center;
         touch.size = trigger ?? new Vector3(2.5f, 3f, 2f);
         var panel = new GameObject(leaf);
         panel.transform.SetParent(body.transform, false);
         var mesh = new Mesh { name = leaf + "Mesh" };
-        mesh.vertices = new[] { new Vector3(-1f, -1.5f, 0f), new Vector3(1f, -1.5f, 0f), new Vector3(1f, 1.5f, 0f), new Vector3(-1f, 1.5f, 0f) };
+        mesh.vertices = new[] { new Vector3(-1f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 3f, 0f), new Vector3(-1f, 3f, 0f) };
         mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
         panel.AddComponent<MeshFilter>().sharedMesh = mesh;
         panel.AddComponent<MeshRenderer>();
@@ -358,6 +364,10 @@ public class WorldJobTests : PluginTest
         drop.center = new Vector3(0f, 1f, -1.5f);
         drop.size = new Vector3(2f, 1f, 2.2f);
         car.physicsRegion.itemDropCollider = drop;
+        // The bed's floor, which cargo lies on.
+        var floor = bed.AddComponent<BoxCollider>();
+        floor.center = new Vector3(0f, 0.25f, -1.5f);
+        floor.size = new Vector3(2f, 0.5f, 2.2f);
         network.Spawn();
         return car;
     }
@@ -370,7 +380,7 @@ public class WorldJobTests : PluginTest
 
     static GrabbableObject Loose(Vector3 at)
     {
-        var body = new GameObject("Crate");
+        var body = new GameObject("Crate") { layer = 6 };
         body.transform.position = at;
         body.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
         var network = body.AddComponent<NetworkObject>();
