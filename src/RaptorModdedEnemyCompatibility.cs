@@ -43,7 +43,6 @@ internal static class RaptorModdedEnemyCompatibility
         if (_initialized) return;
         _initialized = true;
         DiscoverLateLoadedMods(true);
-        if (EarEnabled && _earType == null) RaptorPlugin.Log.LogInfo("[CaptiveModCompat] The Ear is not loaded; its adapter waits for it to load later.");
     }
     internal static void DiscoverLateLoadedMods(bool force = false)
     {

@@ -34,10 +34,6 @@ public class BellyJobTests : PluginTest
         Assert.Equal(0, raptor.ItemEating.StoredCount);
         Assert.False(plush.ContainedInRaptor.Value);
         Assert.True(plush.grabbable && plush.mainObjectRenderer.enabled);
-
-        player.GrabObjectServerRpc(plush.NetworkObject);
-        plush.UseItemOnClient();
-        Assert.Same(RaptorPlugin.TongueWarning, Assert.Single(plush.GetComponent<AudioSource>().played).clip);
     }
 
     [Fact]
@@ -57,7 +53,7 @@ public class BellyJobTests : PluginTest
         Assert.Empty(eaten.GetComponent<AudioSource>().played);
         Assert.Empty(free.GetComponent<AudioSource>().played);
         free.UseItemOnClient();
-        Assert.Single(free.GetComponent<AudioSource>().played);
+        Assert.Same(RaptorPlugin.TongueWarning, Assert.Single(free.GetComponent<AudioSource>().played).clip);
     }
 
     [Fact]

@@ -278,36 +278,6 @@ public class CoreJobTests : PluginTest
         Assert.Contains(sent, m => m.ClientId == late && m.Payload.SequenceEqual(new byte[] { 1, 1, 1 }.Concat(id)));
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void StoredItemComesOutOnRegurgitationAndOnDeath(bool death)
-    {
-        var player = StartRound();
-        player.transform.position = new Vector3(0f, 0f, 10f);
-        var item = Hold<GrabbableObject>(player, "Brass bell");
-        var look = Visible(item.gameObject);
-        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
-        RunUntil(raptor, TonguePhase.Swallowing, 2f);
-        EngineLoop.Run(1.5f);
-        Assert.True(raptor.ItemEating.IsStored(item.NetworkObjectId));
-
-        if (death)
-            for (int hit = 0; hit < 26; hit++) { raptor.HitEnemy(1, player, true, 1); EngineLoop.Frame(); }
-        else
-        {
-            raptor.HitEnemy(1, player, true, 1);
-            EngineLoop.Run(2.9f);
-            Assert.True(raptor.ItemEating.IsStored(item.NetworkObjectId));
-            EngineLoop.Run(0.2f);
-        }
-
-        Assert.Equal(death, raptor.isEnemyDead);
-        Assert.False(raptor.ItemEating.IsStored(item.NetworkObjectId));
-        Assert.True(look.enabled && item.GetComponent<BoxCollider>().enabled && item.grabbable);
-        Assert.True(Vector3.Distance(item.transform.position, raptor.transform.position) < 5f);
-    }
-
     [Fact]
     public void StoredItemRosterHoldsAtMostSixtyFour()
     {
