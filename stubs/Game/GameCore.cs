@@ -36,9 +36,6 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     public GrabbableObject currentlyHeldObjectServer;
     public bool isHoldingObject;
     public bool isGrabbingObjectAnimation;
-    public bool twoHanded;
-    public Transform localItemHolder;
-    public Transform serverItemHolder;
     public bool isInsideFactory;
     public bool isInHangarShipRoom;
     public bool isInElevator;
@@ -54,46 +51,20 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     public EnemyAI enemyWaitingForBodyRagdoll;
     public EnemyAI redirectToEnemy;
     public List<GameObject> playerBloodPooledObjects = new List<GameObject>();
-    public bool teleportedLastFrame;
 
     // An unspawned player (a scene without networking) counts as the local one.
     private bool ActsLocally => IsOwner || !IsSpawned;
 
     private void Awake() {
-        FindController();
-    }
-
-    private void Start() {
-        FindController();
-    }
-
-    private void FindController() {
-        if (thisController == null) thisController = GetComponent<CharacterController>();
-        if (playerCollider == null) playerCollider = thisController;
-    }
-
-    private void Update() {
-        if (!ActsLocally || isPlayerDead) return;
-        if (health < 20) {
-            if (healthRegenerateTimer <= 0f) {
-                healthRegenerateTimer = 1f;
-                health++;
-                if (health >= 20) criticallyInjured = false;
-            } else {
-                healthRegenerateTimer -= Time.deltaTime;
-            }
-        }
+        thisController = GetComponent<CharacterController>();
+        playerCollider = thisController;
     }
 
     public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default) {
         if (!ActsLocally || isPlayerDead || !AllowPlayerDeath()) return;
         health = Mathf.Clamp(health - damageNumber, 0, 100);
-        if (health <= 0) {
-            KillPlayer(force, true, causeOfDeath, deathAnimation);
-            return;
-        }
-        if (health < 10) criticallyInjured = true;
-        if (damageNumber > 0 && !fallDamage) DropBlood(force == Vector3.zero ? Vector3.down : force.normalized);
+        if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+        else if (damageNumber > 0 && !fallDamage) DropBlood();
     }
 
     public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItem = false) {
@@ -104,59 +75,27 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
         this.causeOfDeath = causeOfDeath;
         inSpecialInteractAnimation = false;
         DropAllHeldItems();
-        if (spawnBody && !overrideDontSpawnBody) SpawnDeadBody(bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
-        StartOfRound round = StartOfRound.Instance;
-        if (round != null && round.allPlayerScripts != null) {
-            int living = 0, counted = 0;
-            foreach (PlayerControllerB player in round.allPlayerScripts) {
-                if (player == null || (!player.isPlayerControlled && !player.isPlayerDead)) continue;
-                counted++;
-                if (!player.isPlayerDead) living++;
-            }
-            round.allPlayersDead = counted > 0 && living == 0;
+        if (spawnBody && !overrideDontSpawnBody) {
+            deadBody = new GameObject("PlayerRagdoll").AddComponent<DeadBodyInfo>();
+            deadBody.transform.position = transform.position;
         }
+        StartOfRound round = StartOfRound.Instance;
+        if (round == null) return;
+        round.allPlayersDead = Array.TrueForAll(round.allPlayerScripts, player => !player.isPlayerControlled);
         // The local player's death is told to the infection at once, while the dying player is still where they died.
-        if (round != null && round.localPlayerController == this)
+        if (round.localPlayerController == this)
             foreach (CadaverGrowthAI growth in FindObjectsOfType<CadaverGrowthAI>()) growth.OnLocalPlayerDie(this, causeOfDeath);
     }
 
     private bool AllowPlayerDeath() => StartOfRound.Instance == null || !StartOfRound.Instance.inShipPhase;
 
-    private void SpawnDeadBody(Vector3 bodyVelocity, CauseOfDeath cause, int deathAnimation, Vector3 positionOffset) {
-        List<GameObject> ragdolls = StartOfRound.Instance != null ? StartOfRound.Instance.playerRagdolls : null;
-        GameObject template = ragdolls != null && ragdolls.Count > 0 ? ragdolls[Mathf.Clamp(deathAnimation, 0, ragdolls.Count - 1)] : null;
-        GameObject body;
-        if (template != null)
-            body = Instantiate(template, transform.position + positionOffset, transform.rotation);
-        else {
-            body = new GameObject("PlayerRagdoll");
-            body.transform.SetPositionAndRotation(transform.position + positionOffset, transform.rotation);
-        }
-        DeadBodyInfo info = body.GetComponent<DeadBodyInfo>();
-        if (info == null) info = body.AddComponent<DeadBodyInfo>();
-        info.playerScript = this;
-        info.playerObjectId = (int)playerClientId;
-        info.causeOfDeath = cause;
-        if (info.bodyParts != null)
-            foreach (Rigidbody part in info.bodyParts)
-                if (part != null) part.velocity = bodyVelocity;
-        deadBody = info;
-    }
-
     public void DropBlood(Vector3 direction = default, bool leaveBlood = true, bool leaveFootprint = false) {
-        if (!leaveBlood) return;
-        GameObject blood = new GameObject("PlayerBlood");
-        blood.transform.position = transform.position + direction * 0.1f;
-        playerBloodPooledObjects.Add(blood);
+        if (leaveBlood) playerBloodPooledObjects.Add(new GameObject("PlayerBlood"));
     }
 
     public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) {
-        if (!allowInteractTrigger) CancelSpecialTriggerAnimations();
-        if (thisController != null) thisController.enabled = false;
         transform.position = pos;
         if (withRotation) transform.rotation = Quaternion.Euler(0f, rot, 0f);
-        if (enableController && thisController != null) thisController.enabled = true;
-        teleportedLastFrame = true;
     }
 
     public void CancelSpecialTriggerAnimations() {
@@ -169,21 +108,13 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
         if (round == null || !ActsLocally) return;
         if (onlyGoUp && round.fearLevel > targetFearLevel) return;
         round.fearLevel = targetFearLevel;
-        round.fearLevelIncreasing = true;
     }
 
     public void GrabObjectServerRpc(NetworkObjectReference grabbedObject) {
         if (!grabbedObject.TryGet(out NetworkObject networkObject)) return;
         GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
         if (item == null || item.isHeld || item.isHeldByEnemy || !item.grabbable || isPlayerDead) return;
-        GrabObjectClientRpc(true, grabbedObject);
-    }
-
-    public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject) {
-        if (!grabValidated || !grabbedObject.TryGet(out NetworkObject networkObject)) return;
-        GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
-        if (item == null) return;
-        if (ItemSlots[currentItemSlot] != null && ItemSlots[currentItemSlot] != item) {
+        if (ItemSlots[currentItemSlot] != null) {
             int free = Array.IndexOf(ItemSlots, null);
             if (free < 0) return;
             currentItemSlot = free;
@@ -191,14 +122,12 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
         ItemSlots[currentItemSlot] = item;
         currentlyHeldObjectServer = item;
         isHoldingObject = true;
-        twoHanded = item.itemProperties != null && item.itemProperties.twoHanded;
-        item.parentObject = (IsOwner ? localItemHolder : serverItemHolder) ?? (localItemHolder ?? serverItemHolder) ?? transform;
+        item.parentObject = transform;
         item.playerHeldBy = this;
         item.isHeld = true;
         item.heldByPlayerOnServer = true;
         item.hasHitGround = false;
         item.EnablePhysics(false);
-        item.GrabItem();
     }
 
     public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true) {
@@ -243,11 +172,9 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
         item.heldByPlayerOnServer = false;
         item.playerHeldBy = null;
         item.EnablePhysics(true);
-        item.DiscardItem();
         if (currentlyHeldObjectServer == item) {
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
-            twoHanded = false;
         }
     }
 
@@ -266,16 +193,11 @@ public interface IVisibleThreat {
 }
 
 public class DeadBodyInfo : MonoBehaviour {
-    public PlayerControllerB playerScript;
-    public int playerObjectId;
-    public CauseOfDeath causeOfDeath;
     public Rigidbody[] bodyParts;
-    public bool deactivated;
 
     public void DeactivateBody(bool setActive) {
-        deactivated = !setActive;
         gameObject.SetActive(setActive);
     }
 }
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }
+public enum CauseOfDeath { Unknown, Blast, Suffocation, Mauling, Gunshots, Drowning }
