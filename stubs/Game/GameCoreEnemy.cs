@@ -29,37 +29,26 @@ public class EnemyAI : NetworkBehaviour {
     public float updatePositionThreshold = 1f;
     public float syncMovementSpeed = 0.22f;
     public float exitVentAnimationTime = 1f;
-    public float openDoorSpeedMultiplier = 1f;
     public Vector3 serverPosition;
-    public NavMeshPath path1;
     public EnemyBehaviourState[] enemyBehaviourStates;
     public EnemyBehaviourState currentBehaviourState;
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
     public AISearchRoutine currentSearch;
-    public Coroutine searchCoroutine;
     public float stunNormalizedTimer;
     public int stunnedIndefinitely;
-    public PlayerControllerB stunnedByPlayer;
-    public SkinnedMeshRenderer[] skinnedMeshRenderers;
-    public MeshRenderer[] meshRenderers;
     private float updateDestinationInterval;
     private Vector3 syncVelocity;
+    private Coroutine searchCoroutine;
 
     public virtual void Start() {
         if (agent == null) agent = GetComponentInChildren<NavMeshAgent>();
-        if (skinnedMeshRenderers == null) skinnedMeshRenderers = GetComponentsInChildren<SkinnedMeshRenderer>();
-        if (meshRenderers == null) meshRenderers = GetComponentsInChildren<MeshRenderer>();
-        path1 = new NavMeshPath();
         serverPosition = transform.position;
         RoundManager round = RoundManager.Instance;
         if (round != null) {
-            thisEnemyIndex = round.numberOfEnemiesInScene++;
-            if (!round.SpawnedEnemies.Contains(this)) round.SpawnedEnemies.Add(this);
+            thisEnemyIndex = round.SpawnedEnemies.Count;
+            round.SpawnedEnemies.Add(this);
         }
         GetAINodes();
-        if (enemyBehaviourStates != null && currentBehaviourStateIndex >= 0 && currentBehaviourStateIndex < enemyBehaviourStates.Length)
-            currentBehaviourState = enemyBehaviourStates[currentBehaviourStateIndex];
         updateDestinationInterval = AIIntervalTime;
     }
 
@@ -67,8 +56,6 @@ public class EnemyAI : NetworkBehaviour {
         if (stunNormalizedTimer >= 0f) {
             float multiplier = enemyType != null && enemyType.stunTimeMultiplier > 0f ? enemyType.stunTimeMultiplier : 1f;
             stunNormalizedTimer -= Time.deltaTime / multiplier;
-        } else {
-            stunnedByPlayer = null;
         }
         if (isEnemyDead) return;
         if (!IsOwner) {
@@ -96,8 +83,7 @@ public class EnemyAI : NetworkBehaviour {
 
     public void GetAINodes() {
         RoundManager round = RoundManager.Instance;
-        GameObject[] listed = round == null ? null : isOutside ? round.outsideAINodes : round.insideAINodes;
-        allAINodes = listed != null && listed.Length > 0 ? listed : GameObject.FindGameObjectsWithTag(isOutside ? "OutsideAINode" : "AINode");
+        if (round != null) allAINodes = isOutside ? round.outsideAINodes : round.insideAINodes;
     }
 
     public void SetEnemyOutside(bool outside = false) {
@@ -107,19 +93,9 @@ public class EnemyAI : NetworkBehaviour {
 
     public void SyncPositionToClients() {
         serverPosition = transform.position;
-        UpdateEnemyPositionClientRpc(serverPosition);
-    }
-
-    public void UpdateEnemyPositionClientRpc(Vector3 newPos) {
-        serverPosition = newPos;
     }
 
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false) {
-        if (checkForPath) {
-            if (path1 == null) path1 = new NavMeshPath();
-            if (agent == null || !agent.enabled || !agent.isOnNavMesh || !agent.CalculatePath(position, path1) || path1.status != NavMeshPathStatus.PathComplete)
-                return false;
-        }
         moveTowardsDestination = true;
         movingTowardsTargetPlayer = false;
         destination = position;
@@ -128,97 +104,43 @@ public class EnemyAI : NetworkBehaviour {
 
     public void SwitchToBehaviourState(int stateIndex) {
         SwitchToBehaviourStateOnLocalClient(stateIndex);
-        SwitchToBehaviourServerRpc(stateIndex);
-    }
-
-    public void SwitchToBehaviourServerRpc(int stateIndex) {
-        SwitchToBehaviourClientRpc(stateIndex);
     }
 
     public void SwitchToBehaviourClientRpc(int stateIndex) {
-        if (stateIndex != currentBehaviourStateIndex) SwitchToBehaviourStateOnLocalClient(stateIndex);
+        SwitchToBehaviourStateOnLocalClient(stateIndex);
     }
 
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex) {
-        if (currentBehaviourStateIndex == stateIndex && currentBehaviourState != null) return;
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
-        currentBehaviourState = enemyBehaviourStates != null && stateIndex >= 0 && stateIndex < enemyBehaviourStates.Length ? enemyBehaviourStates[stateIndex] : null;
-        if (currentBehaviourState == null) return;
-        if (currentBehaviourState.playOneShotVoice && creatureVoice != null && currentBehaviourState.VoiceClip != null)
-            creatureVoice.PlayOneShot(currentBehaviourState.VoiceClip);
-        if (currentBehaviourState.playOneShotSFX && creatureSFX != null && currentBehaviourState.SFXClip != null)
-            creatureSFX.PlayOneShot(currentBehaviourState.SFXClip);
+        currentBehaviourState = enemyBehaviourStates != null ? enemyBehaviourStates[stateIndex] : null;
     }
 
     public void StartSearch(Vector3 startOfSearch, AISearchRoutine newSearch = null) {
-        StopSearch(currentSearch, true);
+        StopSearch(currentSearch);
         currentSearch = newSearch ?? new AISearchRoutine();
-        currentSearch.currentSearchStartPosition = startOfSearch;
-        if (allAINodes == null || allAINodes.Length == 0) GetAINodes();
-        currentSearch.unsearchedNodes = NodesWithinSearchWidth(currentSearch);
-        currentSearch.inProgress = true;
-        searchCoroutine = StartCoroutine(CurrentSearchCoroutine(currentSearch));
+        searchCoroutine = StartCoroutine(Search());
     }
 
     public void StopSearch(AISearchRoutine search, bool clear = true) {
-        if (search == null) return;
-        search.inProgress = false;
-        if (search == currentSearch && searchCoroutine != null) {
-            StopCoroutine(searchCoroutine);
-            searchCoroutine = null;
-        }
-        if (clear) {
-            search.unsearchedNodes = new List<GameObject>();
-            search.currentTargetNode = null;
-            search.timesFinishingSearch = 0;
-        }
+        if (searchCoroutine != null) StopCoroutine(searchCoroutine);
+        searchCoroutine = null;
     }
 
-    private List<GameObject> NodesWithinSearchWidth(AISearchRoutine search) {
-        List<GameObject> nodes = new List<GameObject>();
-        if (allAINodes == null) return nodes;
-        foreach (GameObject node in allAINodes)
-            if (node != null && Vector3.Distance(node.transform.position, search.currentSearchStartPosition) <= search.searchWidth)
-                nodes.Add(node);
-        return nodes;
-    }
-
-    private IEnumerator CurrentSearchCoroutine(AISearchRoutine search) {
-        yield return null;
-        while (search.inProgress) {
-            if (search.unsearchedNodes.Count == 0) {
-                search.timesFinishingSearch++;
-                if (!search.loopSearch) {
-                    search.inProgress = false;
-                    searchCoroutine = null;
-                    yield break;
-                }
-                search.unsearchedNodes = NodesWithinSearchWidth(search);
-                if (search.unsearchedNodes.Count == 0) {
-                    yield return new WaitForSeconds(1f);
-                    continue;
-                }
-            }
+    // Walks to the AI nodes in turn, the nearest not yet visited first, and starts over once all are visited.
+    private IEnumerator Search() {
+        List<GameObject> unvisited = new List<GameObject>();
+        while (true) {
+            if (unvisited.Count == 0) unvisited.AddRange(allAINodes ?? new GameObject[0]);
             GameObject node = null;
-            float best = float.MaxValue;
-            foreach (GameObject candidate in search.unsearchedNodes) {
-                if (candidate == null) continue;
-                float distance = (candidate.transform.position - transform.position).sqrMagnitude;
-                if (distance < best) { best = distance; node = candidate; }
-            }
-            if (node == null) {
-                search.unsearchedNodes.Clear();
-                yield return null;
-                continue;
-            }
-            search.unsearchedNodes.Remove(node);
-            search.currentTargetNode = node;
-            SetDestinationToPosition(node.transform.position);
-            float startedAt = Time.time;
-            while (search.inProgress && node != null && Vector3.Distance(transform.position, node.transform.position) > search.searchPrecision && Time.time - startedAt < 20f)
-                yield return null;
+            foreach (GameObject candidate in unvisited)
+                if (node == null || Vector3.Distance(candidate.transform.position, transform.position) < Vector3.Distance(node.transform.position, transform.position))
+                    node = candidate;
             yield return null;
+            if (node == null) continue;
+            unvisited.Remove(node);
+            SetDestinationToPosition(node.transform.position);
+            agent.SetDestination(destination);
+            while (agent.remainingDistance > agent.stoppingDistance) yield return null;
         }
     }
 
@@ -280,35 +202,15 @@ public class EnemyAI : NetworkBehaviour {
     public virtual void OnCollideWithEnemy(Collider other, EnemyAI collidedEnemy = null) {
     }
 
-    public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) {
-        HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-    }
-
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) {
-        if (playHitSFX && enemyType != null && enemyType.hitBodySFX != null && creatureSFX != null && !isEnemyDead)
-            creatureSFX.PlayOneShot(enemyType.hitBodySFX);
     }
 
     public virtual void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null) {
-        if (isEnemyDead || enemyType == null || !enemyType.canBeStunned) return;
-        if (setToStunned) {
-            stunNormalizedTimer = setToStunTime;
-            stunnedByPlayer = setStunnedByPlayer;
-        } else {
-            stunNormalizedTimer = 0f;
-            stunnedByPlayer = null;
-        }
+        if (!isEnemyDead && enemyType != null && enemyType.canBeStunned) stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
     }
 
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false) {
-        if (!IsOwner) return;
-        bool destroy = overrideDestroy || (enemyType != null && enemyType.destroyOnDeath);
-        KillEnemy(destroy);
-        KillEnemyServerRpc(destroy);
-    }
-
-    public void KillEnemyServerRpc(bool destroy) {
-        KillEnemyClientRpc(destroy);
+        if (IsOwner) KillEnemy(overrideDestroy);
     }
 
     public void KillEnemyClientRpc(bool destroy) {
@@ -334,20 +236,7 @@ public class EnemyAI : NetworkBehaviour {
     }
 
     public void EnableEnemyMesh(bool enable, bool overrideDoNotSet = false, bool setCollidersToo = false) {
-        if (skinnedMeshRenderers != null)
-            foreach (SkinnedMeshRenderer renderer in skinnedMeshRenderers)
-                if (renderer != null) renderer.enabled = enable;
-        if (meshRenderers != null)
-            foreach (MeshRenderer renderer in meshRenderers)
-                if (renderer != null) renderer.enabled = enable;
-        if (setCollidersToo)
-            foreach (Collider collider in GetComponentsInChildren<Collider>(true))
-                collider.enabled = enable;
-    }
-
-    public override void OnDestroy() {
-        if (RoundManager.Instance != null) RoundManager.Instance.SpawnedEnemies.Remove(this);
-        base.OnDestroy();
+        foreach (Renderer renderer in GetComponentsInChildren<Renderer>()) renderer.enabled = enable;
     }
 }
 
@@ -380,7 +269,6 @@ public class EnemyType : ScriptableObject {
     public AnimationCurve numberSpawnedFalloff;
     public int spawnInGroupsOf = 1;
     public bool canDie = true;
-    public bool destroyOnDeath;
     public bool canBeStunned;
     public float stunTimeMultiplier = 1f;
     public bool disableAnimatorWhenFar;
@@ -389,12 +277,11 @@ public class EnemyType : ScriptableObject {
     public EnemyWaterType WaterType;
     public MiscAnimation[] miscAnimations;
     public AudioClip[] audioClips;
-    public AudioClip hitBodySFX;
 }
 
-public enum NavSizeLimit { NoLimit, MediumSpaces, SmallSpaces }
+public enum NavSizeLimit { MediumSpaces }
 
-public enum EnemySize { Tiny, Medium, Giant }
+public enum EnemySize { Giant }
 
 public enum EnemyWaterType { None }
 
@@ -403,21 +290,11 @@ public class EnemyBehaviourState {
     public string name;
     public string parameterString;
     public bool playOneShotVoice;
-    public AudioClip VoiceClip;
     public bool playOneShotSFX;
-    public AudioClip SFXClip;
 }
 
 [Serializable]
 public class AISearchRoutine {
-    public List<GameObject> unsearchedNodes = new List<GameObject>();
-    public GameObject currentTargetNode;
-    public Vector3 currentSearchStartPosition;
-    public bool loopSearch = true;
-    public int timesFinishingSearch;
-    public bool inProgress;
-    public float searchWidth = 200f;
-    public float searchPrecision = 5f;
 }
 
 [Serializable]

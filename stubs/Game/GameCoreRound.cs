@@ -20,7 +20,6 @@ public class StartOfRound : NetworkBehaviour {
     public AllItemsList allItemsList;
     public List<GameObject> playerRagdolls = new List<GameObject>();
     public float fearLevel;
-    public bool fearLevelIncreasing;
 
     private void Awake() {
         Instance = this;
@@ -31,26 +30,11 @@ public class StartOfRound : NetworkBehaviour {
         base.OnDestroy();
     }
 
+    // A player speaking into a walkie-talkie is heard over the radio, flat (2D), by a local player holding one.
     public void UpdatePlayerVoiceEffects() {
-        PlayerControllerB listener = GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController != null
-            ? GameNetworkManager.Instance.localPlayerController : localPlayerController;
-        if (listener == null || allPlayerScripts == null) return;
-        foreach (PlayerControllerB player in allPlayerScripts) {
-            if (player == null || player == listener || (!player.isPlayerControlled && !player.isPlayerDead)) continue;
-            AudioSource voice = player.currentVoiceChatAudioSource;
-            if (voice == null) continue;
-            bool throughRadio = listener.holdingWalkieTalkie && player.speakingToWalkieTalkie && !listener.isPlayerDead;
-            voice.spatialBlend = throughRadio ? 0f : 1f;
-            voice.panStereo = throughRadio ? 0.4f : 0f;
-            if (player.currentVoiceChatIngameSettings != null) player.currentVoiceChatIngameSettings.set2D = throughRadio;
-            AudioLowPassFilter lowPass = voice.GetComponent<AudioLowPassFilter>();
-            if (lowPass != null) lowPass.cutoffFrequency = throughRadio ? 4000f : player.voiceMuffledByEnemy ? 500f : 20000f;
-            OccludeAudio occlude = voice.GetComponent<OccludeAudio>();
-            if (occlude != null) {
-                occlude.overridingLowPass = throughRadio || player.voiceMuffledByEnemy;
-                occlude.lowPassOverride = throughRadio ? 4000f : 500f;
-            }
-        }
+        foreach (PlayerControllerB player in allPlayerScripts)
+            if (player != localPlayerController && player.currentVoiceChatIngameSettings != null)
+                player.currentVoiceChatIngameSettings.set2D = localPlayerController.holdingWalkieTalkie && player.speakingToWalkieTalkie;
     }
 }
 
@@ -58,7 +42,6 @@ public class RoundManager : NetworkBehaviour {
     public static RoundManager Instance { get; private set; }
     public SelectableLevel currentLevel;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
-    public int numberOfEnemiesInScene;
     public float currentEnemyPower;
     public GameObject[] insideAINodes;
     public GameObject[] outsideAINodes;
@@ -78,27 +61,12 @@ public class RoundManager : NetworkBehaviour {
         base.OnDestroy();
     }
 
-    // Navigation area masks: the size limit keeps larger enemies out of the narrower areas.
+    // The navigation stand-in has one area, open to enemies of every size.
     public int GetLayermaskForEnemySizeLimit(EnemyType enemyType, bool ignoreSizeLimit = false, int defaultMask = -1) {
-        if (ignoreSizeLimit || enemyType == null) return defaultMask;
-        switch (enemyType.SizeLimit) {
-            case NavSizeLimit.MediumSpaces: return defaultMask & ~(1 << 3);
-            case NavSizeLimit.SmallSpaces: return defaultMask & ~((1 << 3) | (1 << 4));
-            default: return defaultMask;
-        }
+        return defaultMask;
     }
 
     public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null) {
-        if (!IsServer) {
-            Debug.LogError("Game tried to spawn an enemy on a client.");
-            return default;
-        }
-        if (enemyType == null && currentLevel != null && enemyNumber >= 0 && enemyNumber < currentLevel.Enemies.Count)
-            enemyType = currentLevel.Enemies[enemyNumber].enemyType;
-        if (enemyType == null || enemyType.enemyPrefab == null) {
-            Debug.LogError("Enemy to spawn has no prefab.");
-            return default;
-        }
         GameObject spawned = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
         NetworkObject networkObject = spawned.GetComponentInChildren<NetworkObject>();
         networkObject.Spawn(true);
@@ -155,7 +123,6 @@ public class TimeOfDay : NetworkBehaviour {
 }
 
 public class SelectableLevel : ScriptableObject {
-    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
 }
@@ -228,7 +195,6 @@ public class GrabbableObject : NetworkBehaviour {
     public Vector3 targetFloorPosition;
     public float fallTime = 1f;
     public bool hasHitGround;
-    private float cooldownEndsAt;
 
     public virtual void Start() {
         if (propColliders == null || propColliders.Length == 0) propColliders = GetComponentsInChildren<Collider>();
@@ -288,16 +254,9 @@ public class GrabbableObject : NetworkBehaviour {
 
     public virtual void SetScrapValue(int setValueTo) {
         scrapValue = setValueTo;
-        ScanNodeProperties scanNode = GetComponentInChildren<ScanNodeProperties>();
-        if (scanNode != null) scanNode.subText = "Value: $" + setValueTo;
     }
 
     public void UseItemOnClient(bool buttonDown = true) {
-        if (itemUsedUp || (itemProperties != null && itemProperties.requiresBattery && (insertedBattery == null || insertedBattery.empty))) return;
-        if (buttonDown && useCooldown > 0f) {
-            if (Time.time < cooldownEndsAt) return;
-            cooldownEndsAt = Time.time + useCooldown;
-        }
         ItemActivate(true, buttonDown);
     }
 
@@ -306,12 +265,6 @@ public class GrabbableObject : NetworkBehaviour {
 
     public virtual void UseUpBatteries() {
         isBeingUsed = false;
-    }
-
-    public virtual void GrabItem() {
-    }
-
-    public virtual void DiscardItem() {
     }
 
     public virtual void OnHitGround() {
