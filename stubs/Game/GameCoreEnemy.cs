@@ -23,12 +23,12 @@ public class EnemyAI : NetworkBehaviour {
     public bool inSpecialAnimation;
     public PlayerControllerB targetPlayer;
     public bool movingTowardsTargetPlayer;
-    public bool moveTowardsDestination = true;
+    public bool moveTowardsDestination;
     public Vector3 destination;
     public float AIIntervalTime = 0.2f;
-    public float updatePositionThreshold = 1f;
-    public float syncMovementSpeed = 0.22f;
-    public float exitVentAnimationTime = 1f;
+    public float updatePositionThreshold;
+    public float syncMovementSpeed;
+    public float exitVentAnimationTime;
     public Vector3 serverPosition;
     public EnemyBehaviourState[] enemyBehaviourStates;
     public EnemyBehaviourState currentBehaviourState;
@@ -224,7 +224,7 @@ public class EnemyAI : NetworkBehaviour {
             else if (!IsSpawned) Destroy(gameObject);
             return;
         }
-        if (isEnemyDead || (enemyType != null && !enemyType.canDie)) return;
+        if (isEnemyDead) return;
         isEnemyDead = true;
         stunNormalizedTimer = 0f;
         targetPlayer = null;
@@ -262,15 +262,15 @@ public class EnemyAICollisionDetect : MonoBehaviour {
 public class EnemyType : ScriptableObject {
     public string enemyName;
     public GameObject enemyPrefab;
-    public float PowerLevel = 1f;
-    public int MaxCount = 1;
+    public float PowerLevel;
+    public int MaxCount;
     public int numberSpawned;
     public AnimationCurve probabilityCurve;
     public AnimationCurve numberSpawnedFalloff;
-    public int spawnInGroupsOf = 1;
-    public bool canDie = true;
+    public int spawnInGroupsOf;
+    public bool canDie;
     public bool canBeStunned;
-    public float stunTimeMultiplier = 1f;
+    public float stunTimeMultiplier;
     public bool disableAnimatorWhenFar;
     public NavSizeLimit SizeLimit;
     public EnemySize EnemySize;

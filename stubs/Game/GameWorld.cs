@@ -68,7 +68,7 @@ public class DoorLock : NetworkBehaviour {
 
     // An enemy touching a closed, unlocked door opens it after a second.
     private void OnTriggerStay(Collider other) {
-        if (!IsServer || isLocked || isDoorOpened || !other.CompareTag("Enemy")) return;
+        if (!IsServer || isLocked || isDoorOpened) return;
         EnemyAICollisionDetect detect = other.GetComponent<EnemyAICollisionDetect>();
         if (detect == null || detect.mainScript == null || detect.mainScript.isEnemyDead) return;
         enemyDoorMeter += Time.fixedDeltaTime;
@@ -126,7 +126,7 @@ public class ShipTeleporter : NetworkBehaviour {
         target.isInsideFactory = false;
         target.isInElevator = true;
         target.isInHangarShipRoom = true;
-        target.TeleportPlayer(teleporterPosition.position, true, 160f);
+        target.TeleportPlayer(teleporterPosition.position);
         beamUpPlayerCoroutine = null;
     }
 }
@@ -171,22 +171,21 @@ public class Turret : NetworkBehaviour {
     private bool wasTargetingPlayerLastFrame;
     private float lostLOSTimer;
     private RaycastHit hit;
-    private const int ScanMask = (1 << 0) | (1 << 3) | (1 << 8) | (1 << 11);
 
     public void Update() {
         switch (turretMode) {
             case TurretMode.Detection:
-                PlayerControllerB seen = IsServer ? CheckForPlayersInLineOfSight(1.35f, true) : null;
+                PlayerControllerB seen = IsServer ? CheckForPlayersInLineOfSight(1f, false) : null;
                 if (seen != null) SwitchTargetedPlayerClientRpc((int)seen.playerClientId, true);
                 break;
             case TurretMode.Charging:
                 turretMode = TurretMode.Firing;
                 break;
             case TurretMode.Firing:
-                if (CheckForPlayersInLineOfSight(3f, false) == GameNetworkManager.Instance.localPlayerController) Shoot();
+                if (CheckForPlayersInLineOfSight(1f, false) == GameNetworkManager.Instance.localPlayerController) Shoot();
                 break;
             case TurretMode.Berserk:
-                if (CheckForPlayersInLineOfSight(3f, false) == GameNetworkManager.Instance.localPlayerController) Shoot();
+                if (CheckForPlayersInLineOfSight(1f, false) == GameNetworkManager.Instance.localPlayerController) Shoot();
                 break;
         }
     }
@@ -201,7 +200,7 @@ public class Turret : NetworkBehaviour {
         Vector3 forward = transform.forward;
         float arc = 45f / radius;
         for (int i = 0; i <= 6; i++) {
-            PlayerControllerB player = Physics.Raycast(transform.position, Quaternion.Euler(0f, arc * (i - 3) / 3f, 0f) * forward, out hit, Mathf.Infinity, ScanMask, QueryTriggerInteraction.Ignore) ? hit.transform.GetComponent<PlayerControllerB>() : null;
+            PlayerControllerB player = Physics.Raycast(transform.position, Quaternion.Euler(0f, arc * (i - 3) / 3f, 0f) * forward, out hit, Mathf.Infinity, StartOfRound.Instance.collidersAndRoomMaskAndDefault | 1 << 3, QueryTriggerInteraction.Ignore) ? hit.transform.GetComponent<PlayerControllerB>() : null;
             if (player != null) return player;
         }
         return null;
@@ -267,10 +266,6 @@ public class OccludeAudio : MonoBehaviour {
 public class PlayerVoiceIngameSettings : MonoBehaviour {
     public AudioSource voiceAudio;
     public bool set2D;
-
-    private void LateUpdate() {
-        if (voiceAudio != null) voiceAudio.spatialBlend = set2D ? 0f : 1f;
-    }
 }
 
 public class ScanNodeProperties : MonoBehaviour {

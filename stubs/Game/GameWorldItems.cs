@@ -14,12 +14,11 @@ public class ShotgunItem : GrabbableObject {
     public AudioClip[] gunShootSFX;
     public ParticleSystem gunShootParticle;
     public EnemyAI heldByEnemy;
-    private const int ShotMask = (1 << 0) | (1 << 3) | (1 << 8) | (1 << 11);
 
     public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) {
         gunShootAudio.PlayOneShot(gunShootSFX[0]);
         gunShootParticle.Play();
-        if (Physics.Raycast(shotgunPosition, shotgunForward, out RaycastHit hit, Mathf.Infinity, ShotMask, QueryTriggerInteraction.Ignore)
+        if (Physics.Raycast(shotgunPosition, shotgunForward, out RaycastHit hit, Mathf.Infinity, StartOfRound.Instance.collidersAndRoomMaskAndDefault | 1 << 3, QueryTriggerInteraction.Ignore)
             && hit.transform.GetComponent<PlayerControllerB>() is PlayerControllerB player)
             player.DamagePlayer(10, true, true, CauseOfDeath.Gunshots);
     }
