@@ -9,7 +9,7 @@ namespace GameNetcodeStuff {
 public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     public ulong playerClientId;
     public ulong actualClientId;
-    public string playerUsername = "Player";
+    public string playerUsername;
     public bool isPlayerControlled;
     public bool isPlayerDead;
     public int health = 100;
@@ -31,8 +31,7 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     public SkinnedMeshRenderer thisPlayerModelArms;
     public ParticleSystem beamUpParticle;
     public int currentSuitID;
-    public GrabbableObject[] ItemSlots = new GrabbableObject[4];
-    public int currentItemSlot;
+    public GrabbableObject[] ItemSlots = new GrabbableObject[1];
     public GrabbableObject currentlyHeldObjectServer;
     public bool isHoldingObject;
     public bool isGrabbingObjectAnimation;
@@ -113,13 +112,8 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     public void GrabObjectServerRpc(NetworkObjectReference grabbedObject) {
         if (!grabbedObject.TryGet(out NetworkObject networkObject)) return;
         GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
-        if (item == null || item.isHeld || item.isHeldByEnemy || !item.grabbable || isPlayerDead) return;
-        if (ItemSlots[currentItemSlot] != null) {
-            int free = Array.IndexOf(ItemSlots, null);
-            if (free < 0) return;
-            currentItemSlot = free;
-        }
-        ItemSlots[currentItemSlot] = item;
+        if (item == null || item.isHeld || item.isHeldByEnemy || !item.grabbable || isPlayerDead || ItemSlots[0] != null) return;
+        ItemSlots[0] = item;
         currentlyHeldObjectServer = item;
         isHoldingObject = true;
         item.parentObject = transform;
@@ -165,17 +159,13 @@ public class PlayerControllerB : NetworkBehaviour, IVisibleThreat {
     }
 
     private void ReleaseHeldItem(GrabbableObject item) {
-        int slot = Array.IndexOf(ItemSlots, item);
-        if (slot >= 0) ItemSlots[slot] = null;
+        ItemSlots[0] = currentlyHeldObjectServer = null;
+        isHoldingObject = false;
         item.parentObject = null;
         item.isHeld = false;
         item.heldByPlayerOnServer = false;
         item.playerHeldBy = null;
         item.EnablePhysics(true);
-        if (currentlyHeldObjectServer == item) {
-            currentlyHeldObjectServer = null;
-            isHoldingObject = false;
-        }
     }
 
     public Transform GetThreatTransform() => transform;

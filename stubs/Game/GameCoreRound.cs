@@ -52,8 +52,8 @@ public class RoundManager : NetworkBehaviour {
     }
 
     private void Start() {
-        if (insideAINodes == null || insideAINodes.Length == 0) insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
-        if (outsideAINodes == null || outsideAINodes.Length == 0) outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
+        insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
+        outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
     }
 
     public override void OnDestroy() {
@@ -76,7 +76,7 @@ public class RoundManager : NetworkBehaviour {
     public void DespawnPropsAtEndOfRound(bool despawnAllItems = false) {
         if (!IsServer) return;
         foreach (GrabbableObject item in FindObjectsOfType<GrabbableObject>()) {
-            if (item == null || (!despawnAllItems && item.isInShipRoom && !item.deactivated)) continue;
+            if (!despawnAllItems && item.isInShipRoom && !item.deactivated) continue;
             if (item.isHeld && item.playerHeldBy != null) item.playerHeldBy.DropAllHeldItems();
             NetworkObject networkObject = item.NetworkObject;
             if (networkObject != null && networkObject.IsSpawned) networkObject.Despawn(true);
@@ -141,7 +141,7 @@ public class Item : ScriptableObject {
     public bool itemSpawnsOnGround = true;
     public bool canBeGrabbedBeforeGameStart;
     public bool twoHanded;
-    public float weight = 1f;
+    public float weight;
     public int minValue;
     public int maxValue;
     public bool syncUseFunction;
@@ -174,7 +174,7 @@ public class Battery {
 public class GrabbableObject : NetworkBehaviour {
     public Item itemProperties;
     public bool grabbable = true;
-    public bool grabbableToEnemies = true;
+    public bool grabbableToEnemies;
     public bool deactivated;
     public bool isHeld;
     public bool isHeldByEnemy;
@@ -247,9 +247,7 @@ public class GrabbableObject : NetworkBehaviour {
 
     public void EnablePhysics(bool enable) {
         if (propColliders == null) return;
-        foreach (Collider collider in propColliders)
-            if (collider != null && !collider.CompareTag("InteractTrigger") && !collider.CompareTag("DoNotSet"))
-                collider.enabled = enable;
+        foreach (Collider collider in propColliders) collider.enabled = enable;
     }
 
     public virtual void SetScrapValue(int setValueTo) {

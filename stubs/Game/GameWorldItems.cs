@@ -1,8 +1,6 @@
 // Stand-in for the game's particular items (shotgun, jetpack, flashlight, radios, props…): the game can't be had here.
-using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 
 // A shot hurts the first player along the aim; DamagePlayer acts on the local player only.
@@ -87,8 +85,8 @@ public class FlashlightItem : GrabbableObject {
     public Light flashlightBulbGlow;
 
     public override void ItemActivate(bool used, bool buttonDown = true) {
-        isBeingUsed = used;
-        flashlightBulb.enabled = used;
+        isBeingUsed = !isBeingUsed;
+        flashlightBulb.enabled = isBeingUsed;
     }
 }
 
