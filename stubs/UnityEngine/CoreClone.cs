@@ -124,7 +124,7 @@ internal static class Cloner {
 
     static bool IsSerializedField(FieldInfo f) {
         if (f.IsInitOnly || f.IsNotSerialized) return false;
-        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) return false;
+        if (!f.IsPublic) return false;
         return IsSerializableType(f.FieldType, true);
     }
 

@@ -9,15 +9,14 @@ public static class Time {
     internal static double s_Time, s_FixedTime, s_UnscaledTime, s_Realtime;
     internal static float s_DeltaTime;
     internal static bool s_InFixed;
-    static float s_TimeScale = 1f;
 
     public static float time => (float)(s_InFixed ? s_FixedTime : s_Time);
     public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
     public static float deltaTime => s_InFixed ? fixedDeltaTime : s_DeltaTime;
     public static float unscaledTime => (float)s_UnscaledTime;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float maximumDeltaTime { get; set; } = 1f / 3f;
-    public static float timeScale { get => s_TimeScale; set => s_TimeScale = Math.Max(0f, value); }
+    public static float fixedDeltaTime => 0.02f;
+    // The clock here always runs unscaled.
+    public static float timeScale => 1f;
     public static int frameCount { get; internal set; }
     public static float realtimeSinceStartup => (float)s_Realtime;
 
@@ -25,9 +24,6 @@ public static class Time {
         s_Time = s_FixedTime = s_UnscaledTime = s_Realtime = 0;
         s_DeltaTime = 0f;
         s_InFixed = false;
-        s_TimeScale = 1f;
-        fixedDeltaTime = 0.02f;
-        maximumDeltaTime = 1f / 3f;
         frameCount = 0;
     }
 }
@@ -53,7 +49,7 @@ public static class EngineLoop {
         Time.frameCount++;
         Time.s_UnscaledTime += deltaTime;
         Time.s_Realtime += deltaTime;
-        Time.s_DeltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
+        Time.s_DeltaTime = Math.Min(deltaTime, 1f / 3f);
         Time.s_Time += Time.s_DeltaTime;
 
         RunStarts();
@@ -94,7 +90,6 @@ public static class EngineLoop {
         s_PendingDestroy.Clear();
         s_TimedDestroy.Clear();
         Time.ResetAll();
-        SceneManagement.SceneManager.ResetAll();
         Application.ResetAll();
         try { ResetHook?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
     }
@@ -125,11 +120,7 @@ public static class EngineLoop {
     }
 
     internal static IEnumerable<Type> RequiredComponents(Type type) {
-        foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) {
-            if (r.m_Type0 != null) yield return r.m_Type0;
-            if (r.m_Type1 != null) yield return r.m_Type1;
-            if (r.m_Type2 != null) yield return r.m_Type2;
-        }
+        foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) yield return r.m_Type0;
     }
 
     internal static Component CreateComponent(Type type) => (Component)Activator.CreateInstance(type, true);

@@ -7,25 +7,13 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine {
 public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+public enum ForceMode { Force = 0, Impulse = 1 }
 
-public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+public enum RigidbodyInterpolation { None = 0 }
 
-[Flags]
-public enum RigidbodyConstraints {
-    None = 0,
-    FreezePositionX = 2,
-    FreezePositionY = 4,
-    FreezePositionZ = 8,
-    FreezeRotationX = 16,
-    FreezeRotationY = 32,
-    FreezeRotationZ = 64,
-    FreezePosition = 14,
-    FreezeRotation = 112,
-    FreezeAll = 126
-}
+public enum RigidbodyConstraints { None = 0 }
 
-public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+public enum CollisionDetectionMode { ContinuousDynamic = 2, ContinuousSpeculative = 3 }
 
 public struct RaycastHit {
     internal Collider m_Collider;
@@ -354,9 +342,6 @@ public class Rigidbody : Component {
 
     public Vector3 velocity { get; set; }
     public Vector3 angularVelocity { get; set; }
-    public float mass { get; set; } = 1f;
-    public float drag { get; set; }
-    public float angularDrag { get; set; } = 0.05f;
     public bool useGravity { get; set; } = true;
     public bool isKinematic { get; set; }
     public bool detectCollisions { get; set; } = true;
@@ -364,27 +349,18 @@ public class Rigidbody : Component {
     public RigidbodyInterpolation interpolation { get; set; }
     public CollisionDetectionMode collisionDetectionMode { get; set; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+    public Quaternion rotation { set => transform.rotation = value; }
 
+    // A unit-mass body.
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) {
         if (isKinematic) return;
-        switch (mode) {
-            case ForceMode.Force: m_Force += force / Mathf.Max(mass, 1e-6f); break;
-            case ForceMode.Acceleration: m_Force += force; break;
-            case ForceMode.Impulse: velocity += force / Mathf.Max(mass, 1e-6f); break;
-            default: velocity += force; break;
-        }
+        if (mode == ForceMode.Impulse) velocity += force; else m_Force += force;
     }
 
-    // Treats the body as a unit-inertia solid of its mass.
+    // Treats the body as a unit-inertia solid of unit mass.
     public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) {
         if (isKinematic) return;
-        switch (mode) {
-            case ForceMode.Force: m_Torque += torque / Mathf.Max(mass, 1e-6f); break;
-            case ForceMode.Acceleration: m_Torque += torque; break;
-            case ForceMode.Impulse: angularVelocity += torque / Mathf.Max(mass, 1e-6f); break;
-            default: angularVelocity += torque; break;
-        }
+        if (mode == ForceMode.Impulse) angularVelocity += torque; else m_Torque += torque;
     }
 
     // Applied at the next physics step, as in the engine.
@@ -406,16 +382,9 @@ public class Rigidbody : Component {
             m_Force = m_Torque = Vector3.zero;
             return;
         }
-        Vector3 v = velocity + m_Force * dt + (useGravity ? Physics.gravity * dt : Vector3.zero);
-        v *= Mathf.Clamp01(1f - drag * dt);
-        Vector3 w = (angularVelocity + m_Torque * dt) * Mathf.Clamp01(1f - angularDrag * dt);
+        Vector3 v = velocity + m_Force * dt + (useGravity ? new Vector3(0f, -9.81f * dt, 0f) : Vector3.zero);
+        Vector3 w = angularVelocity + m_Torque * dt;
         m_Force = m_Torque = Vector3.zero;
-        if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-        if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-        if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-        if ((constraints & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
-        if ((constraints & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
-        if ((constraints & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
         Vector3 move = v * dt;
         if (detectCollisions && move.sqrMagnitude > 0f) Collide(ref move, ref v);
         transform.position += move;
@@ -460,20 +429,11 @@ public static class Physics {
     public const int DefaultRaycastLayers = -5;
     public const int AllLayers = -1;
 
-    public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-    public static bool queriesHitTriggers { get; set; } = true;
-
-    static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>(new PairComparer());
     static readonly HashSet<(Collider, Collider)> s_Touching = new HashSet<(Collider, Collider)>(new PairComparer());
 
     static Physics() {
         EngineLoop.FixedStepHook += () => FixedStep(Time.fixedDeltaTime);
-        EngineLoop.ResetHook += () => {
-            s_Ignored.Clear();
-            s_Touching.Clear();
-            gravity = new Vector3(0f, -9.81f, 0f);
-            queriesHitTriggers = true;
-        };
+        EngineLoop.ResetHook += () => s_Touching.Clear();
     }
 
     // Touching this class registers the fixed-step and reset hooks once.
@@ -481,8 +441,6 @@ public static class Physics {
 
     // Transforms are read live, so there is nothing to push.
     public static void SyncTransforms() { }
-
-    public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_Ignored.Contains(Key(collider1, collider2));
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
@@ -531,7 +489,7 @@ public static class Physics {
     static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q) {
         if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
         if (!c.isTrigger) return true;
-        return q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+        return q != QueryTriggerInteraction.Ignore;
     }
 
     static List<Collider> Overlaps(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) {
@@ -669,7 +627,7 @@ public static class Physics {
         if ((ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions)) return false;
         if ((a is CharacterController ca && !ca.detectCollisions) || (b is CharacterController cb && !cb.detectCollisions)) return false;
         if (ra == null && rb == null && !(a is CharacterController) && !(b is CharacterController)) return false;
-        return !GetIgnoreCollision(a, b) && LayersContact(a, b);
+        return LayersContact(a, b);
     }
 
     static void Send((Collider, Collider) pair, string message) {
