@@ -3,8 +3,7 @@ using System;
 using System.Globalization;
 
 namespace UnityEngine {
-public struct Vector2 : IEquatable<Vector2> {
-    public const float kEpsilon = 1e-5f;
+public struct Vector2 {
     public float x;
     public float y;
 
@@ -16,18 +15,6 @@ public struct Vector2 : IEquatable<Vector2> {
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
 
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static bool operator ==(Vector2 lhs, Vector2 rhs) {
-        float dx = lhs.x - rhs.x, dy = lhs.y - rhs.y;
-        return dx * dx + dy * dy < kEpsilon * kEpsilon;
-    }
-    public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
-
-    public override bool Equals(object other) => other is Vector2 v && Equals(v);
-    public bool Equals(Vector2 other) => x == other.x && y == other.y;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) =>
-        string.Format(CultureInfo.InvariantCulture, "({0}, {1})", x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture));
 }
 
 public struct Vector3 : IEquatable<Vector3> {
@@ -132,35 +119,16 @@ public struct Vector3 : IEquatable<Vector3> {
         x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
 }
 
-public struct Vector4 : IEquatable<Vector4> {
+public struct Vector4 {
     public float x;
     public float y;
     public float z;
     public float w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-
-    public float sqrMagnitude => Dot(this, this);
-
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
-    public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-
-    public override bool Equals(object other) => other is Vector4 v && Equals(v);
-    public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})",
-        x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture),
-        z.ToString(format, CultureInfo.InvariantCulture), w.ToString(format, CultureInfo.InvariantCulture));
 }
 
-public struct Quaternion : IEquatable<Quaternion> {
+public struct Quaternion {
     public const float kEpsilon = 1e-6f;
     public float x;
     public float y;
@@ -171,10 +139,7 @@ public struct Quaternion : IEquatable<Quaternion> {
 
     public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-    public Vector3 eulerAngles {
-        get => ToEuler(this);
-        set => this = Euler(value);
-    }
+    public Vector3 eulerAngles => ToEuler(this);
 
     public static Quaternion Normalize(Quaternion q) {
         float m = (float)Math.Sqrt(Dot(q, q));
@@ -317,12 +282,6 @@ public struct Quaternion : IEquatable<Quaternion> {
             (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
-    public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
-    public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
     public override string ToString() => ToString("F5");
     public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})",
         x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture),

@@ -1,9 +1,8 @@
 // Stand-in for UnityEngine's Matrix4x4, Color, Color32, Bounds, Ray, BoneWeight and Random: the real engine can't be had here.
 using System;
-using System.Globalization;
 
 namespace UnityEngine {
-public struct Matrix4x4 : IEquatable<Matrix4x4> {
+public struct Matrix4x4 {
     public float m00, m10, m20, m30;
     public float m01, m11, m21, m31;
     public float m02, m12, m22, m32;
@@ -68,8 +67,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
     public static Matrix4x4 zero => default;
     public static Matrix4x4 identity => new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
 
-    public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-
     public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
         m00 * point.x + m01 * point.y + m02 * point.z + m03,
         m10 * point.x + m11 * point.y + m12 * point.z + m13,
@@ -86,10 +83,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
                 r[i, j] = lhs[i, 0] * rhs[0, j] + lhs[i, 1] * rhs[1, j] + lhs[i, 2] * rhs[2, j] + lhs[i, 3] * rhs[3, j];
         return r;
     }
-    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
-        lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
-        lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
 
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) {
         Matrix4x4 r = Rotate(q);
@@ -113,13 +106,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
     }
 
     public Matrix4x4 inverse => Inverse(this);
-    public Quaternion rotation {
-        get {
-            Vector3 f = GetColumn(2), u = GetColumn(1);
-            if (f.sqrMagnitude < 1e-20f || u.sqrMagnitude < 1e-20f) return Quaternion.identity;
-            return Quaternion.LookRotation(f, u);
-        }
-    }
 
     // A singular matrix inverts to the zero matrix, as in the engine.
     public static Matrix4x4 Inverse(Matrix4x4 m) {
@@ -154,20 +140,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
             a[r2, k] = t;
         }
     }
-
-    public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-    public bool Equals(Matrix4x4 other) {
-        for (int i = 0; i < 16; i++) if (!this[i].Equals(other[i])) return false;
-        return true;
-    }
-    public override int GetHashCode() =>
-        GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-    public override string ToString() {
-        var sb = new System.Text.StringBuilder();
-        for (int r = 0; r < 4; r++)
-            sb.AppendFormat(CultureInfo.InvariantCulture, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
-        return sb.ToString();
-    }
 }
 
 public struct Color : IEquatable<Color> {
@@ -187,17 +159,11 @@ public struct Color : IEquatable<Color> {
         new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
     public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
-    public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
-    public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
 
-    public override bool Equals(object other) => other is Color c && Equals(c);
     public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-    public override int GetHashCode() => ((Vector4)this).GetHashCode();
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
-public struct Color32 : IEquatable<Color32> {
+public struct Color32 {
     public byte r;
     public byte g;
     public byte b;
@@ -208,24 +174,19 @@ public struct Color32 : IEquatable<Color32> {
     public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-
-    public override bool Equals(object other) => other is Color32 c && Equals(c);
-    public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
-    public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
 }
 
-public struct Bounds : IEquatable<Bounds> {
+public struct Bounds {
     Vector3 m_Center;
     Vector3 m_Extents;
 
     public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-    public Vector3 center { get => m_Center; set => m_Center = value; }
-    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+    public Vector3 center => m_Center;
+    public Vector3 size => m_Extents * 2f;
+    public Vector3 extents => m_Extents;
+    public Vector3 min => m_Center - m_Extents;
+    public Vector3 max => m_Center + m_Extents;
 
     public void SetMinMax(Vector3 min, Vector3 max) {
         m_Extents = (max - min) * 0.5f;
@@ -240,13 +201,6 @@ public struct Bounds : IEquatable<Bounds> {
         Vector3 a0 = min, a1 = max;
         return point.x >= a0.x && point.x <= a1.x && point.y >= a0.y && point.y <= a1.y && point.z >= a0.z && point.z <= a1.z;
     }
-
-    public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
-    public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
-    public override bool Equals(object other) => other is Bounds b && Equals(b);
-    public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
-    public override int GetHashCode() => m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", m_Center, m_Extents);
 }
 
 public struct Ray {
@@ -255,12 +209,11 @@ public struct Ray {
 
     public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
 
-    public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-    public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Origin: {0}, Dir: {1}", m_Origin, m_Direction);
+    public Vector3 origin => m_Origin;
+    public Vector3 direction => m_Direction;
 }
 
-public struct BoneWeight : IEquatable<BoneWeight> {
+public struct BoneWeight {
     float m_Weight0, m_Weight1, m_Weight2, m_Weight3;
     int m_BoneIndex0, m_BoneIndex1, m_BoneIndex2, m_BoneIndex3;
 
@@ -272,43 +225,29 @@ public struct BoneWeight : IEquatable<BoneWeight> {
     public int boneIndex1 { get => m_BoneIndex1; set => m_BoneIndex1 = value; }
     public int boneIndex2 { get => m_BoneIndex2; set => m_BoneIndex2 = value; }
     public int boneIndex3 { get => m_BoneIndex3; set => m_BoneIndex3 = value; }
-
-    public static bool operator ==(BoneWeight lhs, BoneWeight rhs) => lhs.Equals(rhs);
-    public static bool operator !=(BoneWeight lhs, BoneWeight rhs) => !lhs.Equals(rhs);
-    public override bool Equals(object other) => other is BoneWeight w && Equals(w);
-    public bool Equals(BoneWeight other) =>
-        m_BoneIndex0 == other.m_BoneIndex0 && m_BoneIndex1 == other.m_BoneIndex1 && m_BoneIndex2 == other.m_BoneIndex2 && m_BoneIndex3 == other.m_BoneIndex3 &&
-        m_Weight0.Equals(other.m_Weight0) && m_Weight1.Equals(other.m_Weight1) && m_Weight2.Equals(other.m_Weight2) && m_Weight3.Equals(other.m_Weight3);
-    public override int GetHashCode() => m_BoneIndex0 ^ (m_BoneIndex1 << 8) ^ (m_BoneIndex2 << 16) ^ (m_BoneIndex3 << 24) ^ m_Weight0.GetHashCode();
 }
 
 // The engine's generator: xorshift128, seeded from the clock until InitState is called.
 public static class Random {
-    [Serializable]
-    public struct State {
-        internal uint s0, s1, s2, s3;
-    }
+    static uint s0, s1, s2, s3;
 
-    static State s_State = Seeded(Environment.TickCount);
+    static Random() => InitState(Environment.TickCount);
 
-    static State Seeded(int seed) {
-        State st;
-        st.s0 = (uint)seed;
-        st.s1 = st.s0 * 1812433253u + 1u;
-        st.s2 = st.s1 * 1812433253u + 1u;
-        st.s3 = st.s2 * 1812433253u + 1u;
-        return st;
-    }
     static uint Next() {
-        uint t = s_State.s0 ^ (s_State.s0 << 11);
-        s_State.s0 = s_State.s1;
-        s_State.s1 = s_State.s2;
-        s_State.s2 = s_State.s3;
-        s_State.s3 = s_State.s3 ^ (s_State.s3 >> 19) ^ t ^ (t >> 8);
-        return s_State.s3;
+        uint t = s0 ^ (s0 << 11);
+        s0 = s1;
+        s1 = s2;
+        s2 = s3;
+        s3 = s3 ^ (s3 >> 19) ^ t ^ (t >> 8);
+        return s3;
     }
 
-    public static void InitState(int seed) { s_State = Seeded(seed); }
+    public static void InitState(int seed) {
+        s0 = (uint)seed;
+        s1 = s0 * 1812433253u + 1u;
+        s2 = s1 * 1812433253u + 1u;
+        s3 = s2 * 1812433253u + 1u;
+    }
 
     public static float value => (Next() & 0x7FFFFFu) / 8388607f;
     public static float Range(float minInclusive, float maxInclusive) {
@@ -320,13 +259,5 @@ public static class Random {
         if (minInclusive > maxExclusive) return (int)(minInclusive - Next() % (uint)(minInclusive - maxExclusive));
         return minInclusive;
     }
-    public static Quaternion rotationUniform {
-        get {
-            float u1 = value, u2 = Range(0f, Mathf.PI * 2f), u3 = Range(0f, Mathf.PI * 2f);
-            float a = Mathf.Sqrt(1f - u1), b = Mathf.Sqrt(u1);
-            return new Quaternion(a * Mathf.Sin(u2), a * Mathf.Cos(u2), b * Mathf.Sin(u3), b * Mathf.Cos(u3));
-        }
-    }
-    public static Quaternion rotation => rotationUniform;
 }
 }

@@ -4,13 +4,13 @@ using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine {
-public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-public enum LineAlignment { View = 0, TransformZ = 1 }
-public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
-public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20 }
-public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+public enum SkinQuality { Bone4 = 4 }
+public enum LineAlignment { View = 0 }
+public enum LightType { Point = 2 }
+public enum LightShadows { None = 0 }
+public enum TextureFormat { RGBA32 = 4 }
+public enum TextureWrapMode { Repeat = 0 }
+public enum FilterMode { Trilinear = 2 }
 
 // Renderer state is replaced rather than written in place, so a shallow engine copy stays independent.
 public class Renderer : Component {
@@ -47,23 +47,6 @@ public class Renderer : Component {
     public Material[] sharedMaterials {
         get => (Material[])_materials.Clone();
         set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
-    }
-
-    // Like Unity, reading material(s) gives this renderer its own copies of the shared materials, once.
-    public Material material {
-        get => _materials.Length > 0 ? Instance(0) : null;
-        set => sharedMaterial = value;
-    }
-
-    Material Instance(int index) {
-        Material shared = _materials[index];
-        if (shared == null || ReferenceEquals(shared.instanceOwner, this)) return shared;
-        var copy = new Material(shared) { name = shared.name + " (Instance)" };
-        copy.instanceOwner = this;
-        var materials = (Material[])_materials.Clone();
-        materials[index] = copy;
-        _materials = materials;
-        return copy;
     }
 
     public void GetPropertyBlock(MaterialPropertyBlock properties) {
@@ -112,7 +95,7 @@ public class SkinnedMeshRenderer : Renderer {
     }
 
     public Transform rootBone { get; set; }
-    public SkinQuality quality { get; set; } = SkinQuality.Auto;
+    public SkinQuality quality { get; set; }
     public bool updateWhenOffscreen { get; set; }
     public Bounds localBounds { get; set; }
 
@@ -196,7 +179,6 @@ public sealed class LineRenderer : Renderer {
     public int numCapVertices { get; set; }
 
     public int positionCount {
-        get => _positions.Length;
         set {
             var positions = new Vector3[Math.Max(0, value)];
             Array.Copy(_positions, positions, Math.Min(positions.Length, _positions.Length));
@@ -248,19 +230,15 @@ public sealed class Shader : Object {
 // Property values are kept per id: floats as float, colors and vectors as Vector4, textures as Texture.
 internal static class ShaderValues {
     public static float Float(object value) => value is float f ? f : 0f;
-    public static Vector4 Vector(object value) => value is Vector4 v ? v : Vector4.zero;
-    public static Color Color(object value) { Vector4 v = Vector(value); return new Color(v.x, v.y, v.z, v.w); }
     public static Vector4 FromColor(Color c) => new Vector4(c.r, c.g, c.b, c.a);
     public static Texture Texture(object value) => value as Texture;
 }
 
-// Values and keywords are replaced, not written in place, so a shallow engine copy stays independent.
+// Values are replaced, not written in place, so a shallow engine copy stays independent. Keywords
+// only pick shader variants, and nothing is drawn here, so they are not kept.
 public class Material : Object {
     Dictionary<int, object> _values = new Dictionary<int, object>();
-    HashSet<string> _keywords = new HashSet<string>();
     Shader _shader;
-    int _renderQueue = -1;
-    internal Renderer instanceOwner;
 
     public Material(Shader shader) {
         if (shader == null) throw new ArgumentNullException(nameof(shader));
@@ -272,20 +250,13 @@ public class Material : Object {
         if (source == null) throw new ArgumentNullException(nameof(source));
         _shader = source._shader;
         _values = new Dictionary<int, object>(source._values);
-        _keywords = new HashSet<string>(source._keywords);
-        _renderQueue = source._renderQueue;
         name = source.name;
     }
 
-    public Shader shader { get => _shader; set { if (value != null) _shader = value; } }
+    public Shader shader => _shader;
 
-    public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords = new HashSet<string>(_keywords) { keyword }; }
-    public void DisableKeyword(string keyword) {
-        if (!_keywords.Contains(keyword)) return;
-        var keywords = new HashSet<string>(_keywords);
-        keywords.Remove(keyword);
-        _keywords = keywords;
-    }
+    public void EnableKeyword(string keyword) { }
+    public void DisableKeyword(string keyword) { }
 
     void Put(int id, object value) => _values = new Dictionary<int, object>(_values) { [id] = value };
     object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
@@ -300,8 +271,6 @@ public class Material : Object {
 
     public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
     public void SetColor(int nameID, Color value) => Put(nameID, ShaderValues.FromColor(value));
-    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-    public Color GetColor(int nameID) => ShaderValues.Color(Get(nameID));
 
     public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
     public void SetVector(int nameID, Vector4 value) => Put(nameID, value);
@@ -315,8 +284,6 @@ public class Material : Object {
     Vector4 ST(string name) => _values.TryGetValue(Shader.PropertyToID(name + "_ST"), out object v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
     public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
     public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
-
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 }
 
 public sealed class MaterialPropertyBlock {
@@ -341,28 +308,18 @@ public sealed class MaterialPropertyBlock {
 }
 
 public class Texture : Object {
-    internal int m_Width, m_Height;
     public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    public FilterMode filterMode { get; set; }
 }
 
-// Pixels are not decoded or kept; size, format and sampling settings are.
+// Pixels are not decoded or kept; the sampling settings are.
 public sealed class Texture2D : Texture {
     static Texture2D s_white;
 
-    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) {
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) {
         if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
-        m_Width = width;
-        m_Height = height;
-        format = textureFormat;
-        hasMipChain = mipChain;
         name = "";
     }
-
-    internal bool hasMipChain;
-    public TextureFormat format { get; internal set; }
-    public bool isReadable { get; internal set; } = true;
 
     public static Texture2D whiteTexture {
         get {
@@ -372,7 +329,7 @@ public sealed class Texture2D : Texture {
     }
 }
 
-// Only PNG is recognised: its size is read from the IHDR chunk; other data is refused.
+// Only PNG is recognised: the size in its IHDR chunk is checked; other data is refused.
 public static class ImageConversion {
     static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
@@ -385,12 +342,7 @@ public static class ImageConversion {
         for (int i = 0; i < PngSignature.Length; i++) if (data[i] != PngSignature[i]) return false;
         if (BigEndian(data, 8) != 13 || data[12] != 'I' || data[13] != 'H' || data[14] != 'D' || data[15] != 'R') return false;
         long width = BigEndian(data, 16), height = BigEndian(data, 20);
-        if (width <= 0 || height <= 0 || width > int.MaxValue || height > int.MaxValue) return false;
-        tex.m_Width = (int)width;
-        tex.m_Height = (int)height;
-        tex.format = TextureFormat.ARGB32;
-        tex.isReadable = !markNonReadable;
-        return true;
+        return width > 0 && height > 0 && width <= int.MaxValue && height <= int.MaxValue;
     }
 
     static long BigEndian(byte[] data, int at) => ((long)data[at] << 24) | ((long)data[at + 1] << 16) | ((long)data[at + 2] << 8) | data[at + 3];
@@ -399,13 +351,8 @@ public static class ImageConversion {
 public class RenderTexture : Texture {
     public RenderTexture(int width, int height, int depth) {
         if (width <= 0 || height <= 0) throw new ArgumentException("RenderTexture dimensions must be positive.");
-        m_Width = width;
-        m_Height = height;
-        this.depth = depth;
         name = "";
     }
-
-    public int depth { get; set; }
 }
 
 public sealed class Sprite : Object { }
@@ -422,15 +369,6 @@ public sealed class Camera : Behaviour {
     public float fieldOfView { get; set; } = 60f;
     public float aspect { get; set; } = 16f / 9f;
 
-    // The first enabled camera tagged MainCamera.
-    public static Camera main {
-        get {
-            foreach (Camera camera in FindObjectsOfType<Camera>())
-                if (camera.isActiveAndEnabled && camera.CompareTag("MainCamera")) return camera;
-            return null;
-        }
-    }
-
     // Perspective projection: x, y in 0..1 across the view, z the distance in front of the camera.
     public Vector3 WorldToViewportPoint(Vector3 position) {
         Transform t = transform;
@@ -443,7 +381,7 @@ public sealed class Camera : Behaviour {
     }
 }
 
-public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+public enum RenderMode { ScreenSpaceOverlay = 0 }
 
 // A UI canvas keeps its settings; nothing is drawn.
 public sealed class Canvas : Behaviour {

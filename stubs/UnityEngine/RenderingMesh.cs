@@ -20,7 +20,6 @@ public sealed class Mesh : Object {
     Matrix4x4[] _bindposes = Array.Empty<Matrix4x4>();
     int[][] _submeshes = { Array.Empty<int>() };
     BlendShape[] _shapes = Array.Empty<BlendShape>();
-    bool _dynamic;
 
     public Mesh() { name = ""; }
 
@@ -48,8 +47,7 @@ public sealed class Mesh : Object {
         }
     }
 
-    public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = Attribute(value, _normals, "normals"); }
-    public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = Attribute(value, _tangents, "tangents"); }
+    public Vector3[] normals { set => _normals = Attribute(value, _normals, "normals"); }
     public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = Attribute(value, _uv, "uv"); }
     public BoneWeight[] boneWeights { get => (BoneWeight[])_boneWeights.Clone(); set => _boneWeights = Attribute(value, _boneWeights, "boneWeights"); }
     public Matrix4x4[] bindposes {
@@ -84,14 +82,6 @@ public sealed class Mesh : Object {
     }
 
     public int[] triangles {
-        get {
-            int total = 0;
-            foreach (int[] sub in _submeshes) total += sub.Length;
-            var all = new int[total];
-            int at = 0;
-            foreach (int[] sub in _submeshes) { Array.Copy(sub, 0, all, at, sub.Length); at += sub.Length; }
-            return all;
-        }
         set {
             if (!ValidTriangles(value, 0)) return;
             _submeshes = new[] { (int[])value.Clone() };
@@ -133,7 +123,8 @@ public sealed class Mesh : Object {
 
     public int[] GetTriangles(int submesh) => ValidSubmesh(submesh) ? (int[])_submeshes[submesh].Clone() : Array.Empty<int>();
 
-    public void MarkDynamic() { _dynamic = true; }
+    // Nothing is uploaded, so there is no buffer to mark.
+    public void MarkDynamic() { }
 
     public void RecalculateBounds() {
         if (_vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
