@@ -5,31 +5,24 @@ using Unity.Collections;
 using UnityEngine;
 
 namespace Unity.Netcode {
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
 public class NotServerException : Exception {
-    public NotServerException() {}
     public NotServerException(string message) : base(message) {}
 }
 
 public class NotListeningException : Exception {
-    public NotListeningException() {}
     public NotListeningException(string message) : base(message) {}
 }
 
 public class SpawnStateException : Exception {
-    public SpawnStateException() {}
     public SpawnStateException(string message) : base(message) {}
 }
 
 public struct NetworkTime {
-    private readonly uint m_TickRate;
     private readonly double m_TimeSec;
 
-    public NetworkTime(uint tickRate) : this(tickRate, 0d) {}
-
-    public NetworkTime(uint tickRate, double timeSec) {
-        m_TickRate = tickRate;
+    internal NetworkTime(double timeSec) {
         m_TimeSec = timeSec;
     }
 
@@ -37,15 +30,12 @@ public struct NetworkTime {
 }
 
 public class NetworkClient {
-    public ulong ClientId;
 }
 
 public class NetworkManager : MonoBehaviour {
     public const ulong ServerClientId = 0;
-    private const uint TickRate = 30;
 
     private readonly List<ulong> m_ClientIds = new List<ulong>();
-    private readonly List<NetworkClient> m_ClientList = new List<NetworkClient>();
     private readonly Dictionary<ulong, NetworkClient> m_Clients = new Dictionary<ulong, NetworkClient>();
     private double m_StartedAt;
     private ulong m_NextClientId;
@@ -54,17 +44,13 @@ public class NetworkManager : MonoBehaviour {
 
     public ulong LocalClientId { get; internal set; }
     public bool IsServer { get; private set; }
-    public bool IsClient { get; private set; }
     public bool IsHost { get; private set; }
     public bool IsListening { get; private set; }
-    public bool ShutdownInProgress { get; private set; }
-    public NetworkClient LocalClient { get; private set; }
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public NetworkSpawnManager SpawnManager { get; private set; }
     public IReadOnlyList<ulong> ConnectedClientsIds => m_ClientIds;
     public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_Clients;
-    public NetworkTime LocalTime => IsListening ? new NetworkTime(TickRate, Time.timeAsDouble - m_StartedAt) : new NetworkTime(TickRate);
-    public NetworkTime ServerTime => LocalTime;
+    public NetworkTime ServerTime => new NetworkTime(IsListening ? Time.timeAsDouble - m_StartedAt : 0d);
 
     public event Action<ulong> OnClientConnectedCallback;
     public event Action<ulong> OnClientDisconnectCallback;
@@ -86,11 +72,11 @@ public class NetworkManager : MonoBehaviour {
         Singleton = this;
         SpawnManager = new NetworkSpawnManager(this);
         CustomMessagingManager = new CustomMessagingManager(this);
-        IsServer = IsClient = IsHost = IsListening = true;
+        IsServer = IsHost = IsListening = true;
         LocalClientId = ServerClientId;
         m_StartedAt = Time.timeAsDouble;
         m_NextClientId = ServerClientId + 1;
-        LocalClient = AddClient(ServerClientId);
+        AddClient(ServerClientId);
         OnClientConnectedCallback?.Invoke(ServerClientId);
         // Objects already in the scene are spawned as scene objects, as the host's start sweep does.
         foreach (var networkObject in FindObjectsOfType<NetworkObject>()) {
@@ -100,19 +86,15 @@ public class NetworkManager : MonoBehaviour {
     }
 
     public void Shutdown(bool discardMessageQueue = false) {
-        if (!IsListening || ShutdownInProgress) return;
-        ShutdownInProgress = true;
+        if (!IsListening) return;
         try {
             SpawnManager.DespawnAll();
         } finally {
-            IsServer = IsClient = IsHost = IsListening = false;
+            IsServer = IsHost = IsListening = false;
             m_ClientIds.Clear();
-            m_ClientList.Clear();
             m_Clients.Clear();
-            LocalClient = null;
             CustomMessagingManager = null;
             SpawnManager = null;
-            ShutdownInProgress = false;
         }
     }
 
@@ -126,12 +108,9 @@ public class NetworkManager : MonoBehaviour {
         return clientId;
     }
 
-    private NetworkClient AddClient(ulong clientId) {
-        var client = new NetworkClient { ClientId = clientId };
+    private void AddClient(ulong clientId) {
         m_ClientIds.Add(clientId);
-        m_ClientList.Add(client);
-        m_Clients[clientId] = client;
-        return client;
+        m_Clients[clientId] = new NetworkClient();
     }
 }
 
@@ -143,13 +122,11 @@ public class CustomMessagingManager {
         public readonly string Name;
         public readonly ulong ClientId;
         public readonly byte[] Payload;
-        public readonly NetworkDelivery Delivery;
 
-        public SentNamedMessage(string name, ulong clientId, byte[] payload, NetworkDelivery delivery) {
+        public SentNamedMessage(string name, ulong clientId, byte[] payload) {
             Name = name;
             ClientId = clientId;
             Payload = payload;
-            Delivery = delivery;
         }
     }
 
@@ -181,7 +158,7 @@ public class CustomMessagingManager {
         } else if (m_NetworkManager.ConnectedClients.ContainsKey(clientId)) {
             var payload = new byte[message.Length - sizeof(ulong)];
             Buffer.BlockCopy(message, sizeof(ulong), payload, 0, payload.Length);
-            SentToRemoteClients.Add(new SentNamedMessage(messageName, clientId, payload, networkDelivery));
+            SentToRemoteClients.Add(new SentNamedMessage(messageName, clientId, payload));
         }
     }
 
@@ -223,7 +200,6 @@ public class CustomMessagingManager {
 
 public class NetworkSpawnManager {
     public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
-    public readonly HashSet<NetworkObject> SpawnedObjectsList = new HashSet<NetworkObject>();
     private ulong m_NetworkObjectIdCounter;
 
     internal NetworkSpawnManager(NetworkManager networkManager) {
@@ -240,7 +216,6 @@ public class NetworkSpawnManager {
         networkObject.IsSceneObject = sceneObject;
         networkObject.IsSpawned = true;
         SpawnedObjects[networkObject.NetworkObjectId] = networkObject;
-        SpawnedObjectsList.Add(networkObject);
         networkObject.InvokeBehaviourNetworkSpawn();
     }
 
@@ -252,7 +227,6 @@ public class NetworkSpawnManager {
         networkObject.InvokeBehaviourNetworkDespawn();
         networkObject.IsSpawned = false;
         SpawnedObjects.Remove(networkObject.NetworkObjectId);
-        SpawnedObjectsList.Remove(networkObject);
         if (destroyGameObject && networkObject.gameObject != null) UnityEngine.Object.Destroy(networkObject.gameObject);
     }
 
@@ -260,12 +234,11 @@ public class NetworkSpawnManager {
         if (!NetworkManager.IsServer) throw new NotServerException("Only the server can change ownership");
         if (!networkObject.IsSpawned) throw new SpawnStateException("Object is not spawned");
         networkObject.OwnerClientId = clientId;
-        networkObject.InvokeBehaviourOnLostOwnership();
-        networkObject.InvokeBehaviourOnGainedOwnership();
+        networkObject.InvokeBehaviourOwnershipChanged();
     }
 
     internal void DespawnAll() {
-        foreach (var networkObject in new List<NetworkObject>(SpawnedObjectsList)) {
+        foreach (var networkObject in new List<NetworkObject>(SpawnedObjects.Values)) {
             if (networkObject != null && networkObject.IsSpawned) DespawnObject(networkObject, !networkObject.IsSceneObject);
         }
     }

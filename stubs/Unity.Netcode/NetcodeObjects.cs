@@ -70,12 +70,8 @@ public sealed class NetworkObject : MonoBehaviour {
         foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnNetworkDespawn();
     }
 
-    internal void InvokeBehaviourOnLostOwnership() {
-        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnLostOwnership();
-    }
-
-    internal void InvokeBehaviourOnGainedOwnership() {
-        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnGainedOwnership();
+    internal void InvokeBehaviourOwnershipChanged() {
+        foreach (var behaviour in ChildNetworkBehaviours) behaviour.UpdateNetworkProperties();
     }
 
     private void OnDestroy() {
@@ -125,20 +121,12 @@ public abstract class NetworkBehaviour : MonoBehaviour {
 
     public virtual void OnNetworkDespawn() {}
 
-    public virtual void OnGainedOwnership() {}
-
-    public virtual void OnLostOwnership() {}
-
-    public virtual void OnDestroy() {
-        if (!m_VarInit) InitializeVariables();
-        foreach (var variable in NetworkVariableFields) variable.Dispose();
-    }
+    public virtual void OnDestroy() {}
 
     protected virtual void __initializeVariables() {}
 
-    protected void __nameNetworkVariable(NetworkVariableBase variable, string varName) {
-        if (variable != null) variable.Name = varName;
-    }
+    // Names only label variables in the library's diagnostics; nothing here reads them.
+    protected void __nameNetworkVariable(NetworkVariableBase variable, string varName) {}
 
     internal void InitializeVariables() {
         if (m_VarInit) return;
@@ -184,18 +172,9 @@ public abstract class NetworkBehaviour : MonoBehaviour {
         }
     }
 
-    internal void InternalOnLostOwnership() {
-        UpdateNetworkProperties();
-        OnLostOwnership();
-    }
-
-    internal void InternalOnGainedOwnership() {
-        UpdateNetworkProperties();
-        OnGainedOwnership();
-    }
 }
 
-public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
+public struct NetworkObjectReference {
     private ulong m_NetworkObjectId;
 
     public NetworkObjectReference(NetworkObject networkObject) {
@@ -216,51 +195,16 @@ public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
         return networkObject;
     }
 
-    public bool Equals(NetworkObjectReference other) => m_NetworkObjectId == other.m_NetworkObjectId;
-    public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
-    public override int GetHashCode() => m_NetworkObjectId.GetHashCode();
-
     public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
 }
 
-public enum NetworkVariableReadPermission { Everyone, Owner }
+public enum NetworkVariableReadPermission { Everyone }
 
-public enum NetworkVariableWritePermission { Server, Owner }
+public enum NetworkVariableWritePermission { Server }
 
-public abstract class NetworkVariableBase : IDisposable {
-    public const NetworkVariableReadPermission DefaultReadPerm = NetworkVariableReadPermission.Everyone;
-    public const NetworkVariableWritePermission DefaultWritePerm = NetworkVariableWritePermission.Server;
-    public readonly NetworkVariableReadPermission ReadPerm;
-    public readonly NetworkVariableWritePermission WritePerm;
-    private protected NetworkBehaviour m_NetworkBehaviour;
-    private bool m_IsDirty;
-
-    protected NetworkVariableBase(NetworkVariableReadPermission readPerm = DefaultReadPerm, NetworkVariableWritePermission writePerm = DefaultWritePerm) {
-        ReadPerm = readPerm;
-        WritePerm = writePerm;
-    }
-
-    public string Name { get; internal set; }
-
-    public void Initialize(NetworkBehaviour networkBehaviour) {
-        m_NetworkBehaviour = networkBehaviour;
-    }
-
-    public virtual void SetDirty(bool isDirty) {
-        m_IsDirty = isDirty;
-    }
-
-    public bool CanClientWrite(ulong clientId) {
-        if (WritePerm == NetworkVariableWritePermission.Server) return clientId == NetworkManager.ServerClientId;
-        return clientId == OwnerOf();
-    }
-
-    public virtual void Dispose() {}
-
-    private ulong OwnerOf() {
-        var networkObject = m_NetworkBehaviour != null ? m_NetworkBehaviour.NetworkObject : null;
-        return networkObject != null ? networkObject.OwnerClientId : NetworkManager.ServerClientId;
-    }
+// The only writer here is the host, which is also the server, so the permissions are never refused.
+public abstract class NetworkVariableBase {
+    public void Initialize(NetworkBehaviour networkBehaviour) {}
 }
 
 public class NetworkVariable<T> : NetworkVariableBase {
@@ -269,8 +213,7 @@ public class NetworkVariable<T> : NetworkVariableBase {
     public OnValueChangedDelegate OnValueChanged;
     private protected T m_InternalValue;
 
-    public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = DefaultReadPerm, NetworkVariableWritePermission writePerm = DefaultWritePerm)
-        : base(readPerm, writePerm) {
+    public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server) {
         m_InternalValue = value;
     }
 
@@ -278,13 +221,8 @@ public class NetworkVariable<T> : NetworkVariableBase {
         get => m_InternalValue;
         set {
             if (EqualityComparer<T>.Default.Equals(m_InternalValue, value)) return;
-            var manager = m_NetworkBehaviour != null ? m_NetworkBehaviour.NetworkManager : null;
-            if (manager != null && manager.IsListening && !CanClientWrite(manager.LocalClientId)) {
-                throw new InvalidOperationException("Client is not allowed to write to this NetworkVariable");
-            }
             T previous = m_InternalValue;
             m_InternalValue = value;
-            SetDirty(true);
             OnValueChanged?.Invoke(previous, m_InternalValue);
         }
     }

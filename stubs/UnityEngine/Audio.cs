@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine.Audio;
 
 namespace UnityEngine {
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+public enum AudioRolloffMode { Logarithmic, Linear }
 
 public sealed class AudioClip : Object {
     float[] _data;
@@ -51,8 +51,6 @@ public sealed class AudioSource : Behaviour {
         public AudioSource source;
         public AudioClip clip;
         public float time;
-        public float volumeScale;
-        public bool oneShot;
         public bool loop;
     }
 
@@ -63,7 +61,7 @@ public sealed class AudioSource : Behaviour {
     sealed class Playback {
         public readonly List<PlayRecord> played = new List<PlayRecord>();
         public readonly List<float> oneShotEnds = new List<float>();
-        public bool playing, paused;
+        public bool playing;
         public float startedAt, offset;
     }
     static readonly ConditionalWeakTable<AudioSource, Playback> s_playback = new ConditionalWeakTable<AudioSource, Playback>();
@@ -84,7 +82,7 @@ public sealed class AudioSource : Behaviour {
         get => _pitch;
         set {
             Playback s = state;
-            if (s.playing && !s.paused && Now >= s.startedAt) { s.offset = Position(s); s.startedAt = Now; }
+            if (s.playing && Now >= s.startedAt) { s.offset = Position(s); s.startedAt = Now; }
             _pitch = Mathf.Clamp(value, -3f, 3f);
         }
     }
@@ -108,7 +106,7 @@ public sealed class AudioSource : Behaviour {
 
     bool ClipRunning(Playback s) {
         if (!s.playing || _clip == null) return false;
-        if (s.paused || loop || Now < s.startedAt) return true;
+        if (loop || Now < s.startedAt) return true;
         return Position(s) < _clip.length;
     }
 
@@ -116,7 +114,7 @@ public sealed class AudioSource : Behaviour {
         get {
             if (!isActiveAndEnabled) return false;
             Playback s = state;
-            if (ClipRunning(s) && !s.paused) return true;
+            if (ClipRunning(s)) return true;
             foreach (float end in s.oneShotEnds) if (end > Now) return true;
             return false;
         }
@@ -126,7 +124,7 @@ public sealed class AudioSource : Behaviour {
         get {
             Playback s = state;
             if (_clip == null) return 0f;
-            if (!s.playing || s.paused || Now < s.startedAt) return s.offset;
+            if (!s.playing || Now < s.startedAt) return s.offset;
             float position = Position(s);
             if (loop) return position % _clip.length;
             return position < _clip.length ? position : 0f;
@@ -135,7 +133,7 @@ public sealed class AudioSource : Behaviour {
             if (_clip == null) return;
             Playback s = state;
             if (s.playing && !ClipRunning(s)) s.playing = false;
-            if (s.playing && !s.paused && Now >= s.startedAt) s.startedAt = Now;
+            if (s.playing && Now >= s.startedAt) s.startedAt = Now;
             s.offset = Mathf.Clamp(value, 0f, _clip.length);
         }
     }
@@ -154,15 +152,14 @@ public sealed class AudioSource : Behaviour {
     void Begin(float at) {
         Playback s = state;
         if (_clip == null || !CanPlay()) return;
-        s.offset = s.playing || s.paused ? 0f : s.offset;
+        s.offset = s.playing ? 0f : s.offset;
         s.playing = true;
-        s.paused = false;
         s.startedAt = at;
-        Record(s, _clip, at, 1f, false);
+        Record(s, _clip, at, loop);
     }
 
-    void Record(Playback s, AudioClip played, float at, float volumeScale, bool oneShot) {
-        var record = new PlayRecord { source = this, clip = played, time = at, volumeScale = volumeScale, oneShot = oneShot, loop = !oneShot && loop };
+    void Record(Playback s, AudioClip played, float at, bool loops) {
+        var record = new PlayRecord { source = this, clip = played, time = at, loop = loops };
         s.played.Add(record);
         allPlayed.Add(record);
     }
@@ -177,12 +174,12 @@ public sealed class AudioSource : Behaviour {
         Playback s = state;
         s.oneShotEnds.RemoveAll(end => end <= Now);
         s.oneShotEnds.Add(Now + clip.length / Math.Max(Math.Abs(_pitch), 0.0001f));
-        Record(s, clip, Now, volumeScale, true);
+        Record(s, clip, Now, false);
     }
 
     public void Stop() {
         Playback s = state;
-        s.playing = s.paused = false;
+        s.playing = false;
         s.offset = 0f;
         s.oneShotEnds.Clear();
     }

@@ -6,10 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
 [Flags]
-public enum HideFlags {
-    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-    DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-}
+public enum HideFlags { None = 0, HideInHierarchy = 1, NotEditable = 8, DontSave = 52, HideAndDontSave = 61 }
 
 public class Object {
     static int s_NextId;
@@ -159,7 +156,6 @@ public class MonoBehaviour : Behaviour {
 }
 
 public class ScriptableObject : Object {
-    public ScriptableObject() { }
     public static ScriptableObject CreateInstance(Type type) {
         var so = (ScriptableObject)Activator.CreateInstance(type, true);
         EngineLoop.Send(so, "Awake");
@@ -177,7 +173,6 @@ public sealed class GameObject : Object {
     int m_Layer;
     string m_Tag = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) {
         this.name = name;
         m_Transform = (Transform)Activator.CreateInstance(typeof(Transform), true);
@@ -198,7 +193,6 @@ public sealed class GameObject : Object {
         }
     }
     public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
-    public bool isStatic { get; set; }
     public Scene scene => m_Scene;
     public bool activeSelf => m_ActiveSelf;
     public bool activeInHierarchy {
@@ -259,10 +253,6 @@ public sealed class GameObject : Object {
         foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) return t;
         return default;
     }
-    public Component GetComponent(string type) {
-        foreach (Component c in m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
-        return null;
-    }
     public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
     public void GetComponents<T>(List<T> results) {
         results.Clear();
@@ -311,19 +301,7 @@ public sealed class GameObject : Object {
     }
 
     public static GameObject Find(string name) {
-        foreach (Object o in LiveObjects()) {
-            if (!(o is GameObject go) || !go.activeInHierarchy) continue;
-            if (name.Contains("/")) {
-                string path = name.TrimStart('/');
-                int slash = path.IndexOf('/');
-                if (go.m_Transform.m_Parent == null && go.name == path.Substring(0, slash)) {
-                    Transform t = go.m_Transform.Find(path.Substring(slash + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-            } else if (go.name == name) {
-                return go;
-            }
-        }
+        foreach (Object o in LiveObjects()) if (o is GameObject go && go.activeInHierarchy && go.name == name) return go;
         return null;
     }
     public static GameObject[] FindGameObjectsWithTag(string tag) {
@@ -332,8 +310,6 @@ public sealed class GameObject : Object {
         return list.ToArray();
     }
 }
-
-public enum Space { World, Self }
 
 public class Transform : Component, IEnumerable {
     internal Transform m_Parent;
@@ -344,13 +320,11 @@ public class Transform : Component, IEnumerable {
 
     protected Transform() { }
 
-    public bool hasChanged { get; set; } = true;
     public Vector3 localPosition {
         get => m_LocalPosition;
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z)) { Debug.LogError("transform.localPosition assign attempt for '" + name + "' is not valid. Input localPosition is " + value + "."); return; }
             m_LocalPosition = value;
-            hasChanged = true;
         }
     }
     public Quaternion localRotation {
@@ -358,7 +332,6 @@ public class Transform : Component, IEnumerable {
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z) || !Valid(value.w)) { Debug.LogError("transform.localRotation assign attempt for '" + name + "' is not valid. Input rotation is " + value + "."); return; }
             m_LocalRotation = Normalize(value);
-            hasChanged = true;
         }
     }
     public Vector3 localScale {
@@ -366,7 +339,6 @@ public class Transform : Component, IEnumerable {
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z)) { Debug.LogError("transform.localScale assign attempt for '" + name + "' is not valid. Input localScale is " + value + "."); return; }
             m_LocalScale = value;
-            hasChanged = true;
         }
     }
     static bool Valid(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
@@ -379,12 +351,12 @@ public class Transform : Component, IEnumerable {
         get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
         set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
 
     public Matrix4x4 localToWorldMatrix {
         get {
@@ -394,7 +366,7 @@ public class Transform : Component, IEnumerable {
     }
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-    public Transform parent { get => m_Parent; set => SetParent(value, true); }
+    public Transform parent => m_Parent;
     public Transform root { get { Transform t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
     public int childCount => m_Children.Count;
 
@@ -421,7 +393,6 @@ public class Transform : Component, IEnumerable {
             localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             position = pos;
         }
-        hasChanged = true;
         bool nowActive = m_GameObject.activeInHierarchy;
         if (wasActive != nowActive) EngineLoop.HierarchyActiveChanged(m_GameObject, nowActive);
     }
@@ -444,15 +415,8 @@ public class Transform : Component, IEnumerable {
     }
 
     public Transform Find(string n) {
-        Transform current = this;
-        foreach (string part in n.Split('/')) {
-            if (part.Length == 0) continue;
-            Transform next = null;
-            foreach (Transform c in current.m_Children) if (!c.m_Destroyed && c.name == part) { next = c; break; }
-            if (next == null) return null;
-            current = next;
-        }
-        return current;
+        foreach (Transform c in m_Children) if (!c.m_Destroyed && c.name == n) return c;
+        return null;
     }
     public Transform GetChild(int index) {
         if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");

@@ -66,7 +66,6 @@ internal static class Cloner {
         clone.m_ActiveSelf = source.m_ActiveSelf;
         clone.layer = source.layer;
         clone.tag = source.tag;
-        clone.isStatic = source.isStatic;
         clone.hideFlags = source.hideFlags;
         Transform st = source.transform, ct = clone.transform;
         map[st] = ct;

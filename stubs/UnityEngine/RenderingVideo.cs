@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Video's player and clips and UnityEngine.UI's RawImage: they keep their settings and play state; nothing is decoded or shown.
 namespace UnityEngine.Video {
 public enum VideoSource { VideoClip = 0, Url = 1 }
-public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
+public enum VideoRenderMode { RenderTexture = 2 }
 
 public sealed class VideoClip : Object { }
 
@@ -9,7 +9,7 @@ public sealed class VideoPlayer : Behaviour {
     bool _playing;
 
     public VideoSource source { get; set; } = VideoSource.VideoClip;
-    public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
+    public VideoRenderMode renderMode { get; set; }
     public VideoClip clip { get; set; }
     public string url { get; set; } = "";
     public RenderTexture targetTexture { get; set; }
