@@ -59,8 +59,19 @@ public class NetworkManager : MonoBehaviour {
         if (Singleton == null) Singleton = this;
     }
 
+    // Destroying the manager shuts the host down: spawned objects are despawned first.
     private void OnDestroy() {
-        Shutdown();
+        if (IsListening) {
+            try {
+                SpawnManager.DespawnAll();
+            } finally {
+                IsServer = IsHost = IsListening = false;
+                m_ClientIds.Clear();
+                m_Clients.Clear();
+                CustomMessagingManager = null;
+                SpawnManager = null;
+            }
+        }
         if (Singleton == this) Singleton = null;
     }
 
@@ -83,19 +94,6 @@ public class NetworkManager : MonoBehaviour {
             if (!networkObject.IsSpawned) SpawnManager.SpawnObject(networkObject, ServerClientId, true);
         }
         return true;
-    }
-
-    public void Shutdown(bool discardMessageQueue = false) {
-        if (!IsListening) return;
-        try {
-            SpawnManager.DespawnAll();
-        } finally {
-            IsServer = IsHost = IsListening = false;
-            m_ClientIds.Clear();
-            m_Clients.Clear();
-            CustomMessagingManager = null;
-            SpawnManager = null;
-        }
     }
 
     // Stand-in only: a remote client joins the host (there is no transport here). What the host sends it is

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Unity.Collections;
 
 namespace Unity.Collections {
-public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4, AudioKernel = 5 }
+public enum Allocator { None = 1, Temp = 2 }
 }
 
 namespace Unity.Netcode {
@@ -20,7 +20,7 @@ internal static class UnmanagedSize<T> where T : unmanaged {
 public struct FastBufferWriter : IDisposable {
     private sealed class Store {
         public byte[] Data;
-        public int Position, Length, MaxCapacity, AllowedWriteMark;
+        public int Position, MaxCapacity;
     }
 
     private Store m;
@@ -30,10 +30,8 @@ public struct FastBufferWriter : IDisposable {
         m = new Store { Data = new byte[size], MaxCapacity = maxSize < size ? size : maxSize };
     }
 
-    public int Length => Math.Max(m.Length, m.Position);
-
     public byte[] ToArray() {
-        var result = new byte[Length];
+        var result = new byte[m.Position];
         Buffer.BlockCopy(m.Data, 0, result, 0, result.Length);
         return result;
     }
@@ -48,10 +46,10 @@ public struct FastBufferWriter : IDisposable {
         m.Data[m.Position++] = value;
     }
 
-    public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) {
-        if (size == -1) size = value.Length - offset;
-        Ensure(size);
-        Put(value, offset, size);
+    public void WriteBytesSafe(byte[] value) {
+        Ensure(value.Length);
+        Buffer.BlockCopy(value, 0, m.Data, m.Position, value.Length);
+        m.Position += value.Length;
     }
 
     public void WriteValueSafe<T>(in T value) where T : unmanaged {
@@ -73,12 +71,6 @@ public struct FastBufferWriter : IDisposable {
 
     private void Ensure(int bytes) {
         if (!Reserve(bytes)) throw new OverflowException("Writing past the end of the buffer");
-        if (m.AllowedWriteMark < m.Position + bytes) m.AllowedWriteMark = m.Position + bytes;
-    }
-
-    private void Put(byte[] value, int offset, int size) {
-        Buffer.BlockCopy(value, offset, m.Data, m.Position, size);
-        m.Position += size;
     }
 
     private void PutValue<T>(T value) where T : unmanaged {
@@ -90,15 +82,13 @@ public struct FastBufferWriter : IDisposable {
 public struct FastBufferReader : IDisposable {
     private sealed class Store {
         public byte[] Data;
-        public int Position, AllowedReadMark;
+        public int Position;
     }
 
     private Store m;
 
-    public FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0) {
-        if (length == -1) length = buffer.Length - offset;
-        m = new Store { Data = new byte[length] };
-        Buffer.BlockCopy(buffer, offset, m.Data, 0, length);
+    public FastBufferReader(byte[] buffer, Allocator copyAllocator) {
+        m = new Store { Data = (byte[])buffer.Clone() };
     }
 
     public int Position => m.Position;
@@ -120,7 +110,6 @@ public struct FastBufferReader : IDisposable {
 
     private void Ensure(int bytes) {
         if (m.Position + bytes > m.Data.Length) throw new OverflowException("Reading past the end of the buffer");
-        if (m.AllowedReadMark < m.Position + bytes) m.AllowedReadMark = m.Position + bytes;
     }
 
     private T TakeValue<T>() where T : unmanaged {

@@ -57,12 +57,9 @@ public class Object {
         foreach (Transform t in go.transform.root.GetComponentsInChildren<Transform>(true)) t.gameObject.m_Scene = Scene.DontDestroyOnLoadScene;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
+    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
+    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
 
     internal static void Forget(Object o) {
         if (++s_Dead > 256 && s_Dead > s_Live.Count / 4) {
@@ -80,28 +77,27 @@ public class Object {
         return list;
     }
 
-    internal static List<Object> FindAll(Type type, bool includeInactive, bool includeAssets) {
+    // Without assets: only objects in the scenes, on active game objects.
+    internal static List<Object> FindAll(Type type, bool includeAssets) {
         var result = new List<Object>();
         foreach (Object o in s_Live) {
             if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
             if (!includeAssets) {
                 if ((o.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
                 GameObject go = o as GameObject ?? (o as Component)?.m_GameObject;
-                if (go != null && !includeInactive && !go.activeInHierarchy) continue;
+                if (go != null && !go.activeInHierarchy) continue;
             }
             result.Add(o);
         }
         return result;
     }
 
-    public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-    public static Object FindObjectOfType(Type type, bool includeInactive) {
-        var all = FindAll(type, includeInactive, false);
-        return all.Count > 0 ? all[0] : null;
+    public static T FindObjectOfType<T>() where T : Object {
+        var all = FindAll(typeof(T), false);
+        return all.Count > 0 ? (T)all[0] : null;
     }
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object {
-        var all = FindAll(typeof(T), includeInactive, false);
+    public static T[] FindObjectsOfType<T>() where T : Object {
+        var all = FindAll(typeof(T), false);
         var result = new T[all.Count];
         for (int i = 0; i < result.Length; i++) result[i] = (T)all[i];
         return result;

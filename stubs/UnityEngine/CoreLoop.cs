@@ -90,7 +90,6 @@ public static class EngineLoop {
         s_PendingDestroy.Clear();
         s_TimedDestroy.Clear();
         Time.ResetAll();
-        Application.ResetAll();
         try { ResetHook?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
     }
 

@@ -23,15 +23,11 @@ public static class Application {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
     internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-    internal static void ResetAll() {
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
-    }
 }
 
 public static class Resources {
     public static T[] FindObjectsOfTypeAll<T>() where T : Object {
-        var all = Object.FindAll(typeof(T), true, true);
+        var all = Object.FindAll(typeof(T), true);
         var result = new T[all.Count];
         for (int i = 0; i < result.Length; i++) result[i] = (T)all[i];
         return result;
@@ -52,7 +48,8 @@ public struct LayerMask {
 public enum CursorLockMode { None, Locked }
 
 public static class Cursor {
-    public static CursorLockMode lockState { get; set; }
+    // Nothing here locks the cursor.
+    public static CursorLockMode lockState { get; }
     public static bool visible { get; set; } = true;
 }
 

@@ -37,15 +37,15 @@ public struct Vector3 : IEquatable<Vector3> {
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
-    public Vector3 normalized => Normalize(this);
-
-    public void Normalize() { this = Normalize(this); }
-
-    public static Vector3 Normalize(Vector3 value) {
-        float m = Magnitude(value);
-        return m > kEpsilon ? value / m : zero;
+    public Vector3 normalized {
+        get {
+            float m = magnitude;
+            return m > kEpsilon ? this / m : zero;
+        }
     }
-    public static float Magnitude(Vector3 vector) => (float)Math.Sqrt(vector.x * vector.x + vector.y * vector.y + vector.z * vector.z);
+
+    public void Normalize() { this = normalized; }
+
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
     public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
         new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
@@ -70,18 +70,17 @@ public struct Vector3 : IEquatable<Vector3> {
         if (den < kEpsilonNormalSqrt) return 0f;
         return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
-    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) =>
-        SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime) {
+    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) {
+        float deltaTime = Time.deltaTime;
         smoothTime = Math.Max(0.0001f, smoothTime);
         float omega = 2f / smoothTime;
         float k = omega * deltaTime;
         float e = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
-        Vector3 change = ClampMagnitude(current - target, maxSpeed * smoothTime);
+        Vector3 change = current - target;
         Vector3 originalTo = target;
         target = current - change;
-        Vector3 temp = (currentVelocity + omega * change) * deltaTime;
-        currentVelocity = (currentVelocity - omega * temp) * e;
+        Vector3 temp = (currentVelocity + change * omega) * deltaTime;
+        currentVelocity = (currentVelocity - temp * omega) * e;
         Vector3 output = target + (change + temp) * e;
         if (Dot(originalTo - current, output - originalTo) > 0f) {
             output = originalTo;
@@ -103,7 +102,6 @@ public struct Vector3 : IEquatable<Vector3> {
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 lhs, Vector3 rhs) {
         float dx = lhs.x - rhs.x, dy = lhs.y - rhs.y, dz = lhs.z - rhs.z;
@@ -114,9 +112,7 @@ public struct Vector3 : IEquatable<Vector3> {
     public override bool Equals(object other) => other is Vector3 v && Equals(v);
     public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})",
-        x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
 public struct Vector4 {
@@ -282,10 +278,7 @@ public struct Quaternion {
             (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
-    public override string ToString() => ToString("F5");
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})",
-        x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture),
-        z.ToString(format, CultureInfo.InvariantCulture), w.ToString(format, CultureInfo.InvariantCulture));
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 public static class Mathf {

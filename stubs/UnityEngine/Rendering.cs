@@ -112,11 +112,9 @@ public class SkinnedMeshRenderer : Renderer {
         _weights = weights;
     }
 
-    public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-
     // Blend shapes, then linear blend skinning with the bones' current poses; the result is in this
-    // renderer's local space (without scale unless useScale, as Unity's BakeMesh).
-    public void BakeMesh(Mesh mesh, bool useScale) {
+    // renderer's local space, as Unity's BakeMesh.
+    public void BakeMesh(Mesh mesh) {
         if (mesh == null) throw new ArgumentNullException(nameof(mesh));
         Mesh source = _mesh;
         if (source == null) { mesh.SetBaked(new Mesh(), Array.Empty<Vector3>(), Array.Empty<Vector3>()); return; }
@@ -124,9 +122,7 @@ public class SkinnedMeshRenderer : Renderer {
         var normals = (Vector3[])source.sharedNormals.Clone();
         source.ApplyBlendShapes(_weights, positions, normals.Length == positions.Length ? normals : new Vector3[positions.Length]);
         Transform self = transform;
-        Matrix4x4 toLocal = useScale
-            ? Matrix4x4.TRS(self.position, self.rotation, Vector3.one).inverse
-            : self.worldToLocalMatrix;
+        Matrix4x4 toLocal = self.worldToLocalMatrix;
         Quaternion toLocalRotation = Quaternion.Inverse(self.rotation);
         BoneWeight[] weights = source.sharedBoneWeights;
         Matrix4x4[] binds = source.sharedBindposes;
@@ -154,7 +150,7 @@ public class SkinnedMeshRenderer : Renderer {
                 normal = self.rotation * normal;
             }
             positions[v] = toLocal.MultiplyPoint3x4(world);
-            if (v < normals.Length) normals[v] = Vector3.Normalize(toLocalRotation * normal);
+            if (v < normals.Length) normals[v] = (toLocalRotation * normal).normalized;
         }
         mesh.SetBaked(source, positions, normals);
     }
@@ -207,7 +203,6 @@ public sealed class LineRenderer : Renderer {
 
 public sealed class Shader : Object {
     static readonly Dictionary<string, Shader> s_found = new Dictionary<string, Shader>();
-    static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
 
     Shader() { }
 
@@ -218,26 +213,14 @@ public sealed class Shader : Object {
         return shader;
     }
 
-    public static int PropertyToID(string name) {
-        if (name == null) throw new ArgumentNullException(nameof(name));
-        if (!s_ids.TryGetValue(name, out int id)) s_ids[name] = id = s_ids.Count + 1;
-        return id;
-    }
-
     public bool isSupported => true;
 }
 
-// Property values are kept per id: floats as float, colors and vectors as Vector4, textures as Texture.
-internal static class ShaderValues {
-    public static float Float(object value) => value is float f ? f : 0f;
-    public static Vector4 FromColor(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-    public static Texture Texture(object value) => value as Texture;
-}
-
+// Property values are kept by name: floats as float, colors and vectors as Vector4, textures as Texture.
 // Values are replaced, not written in place, so a shallow engine copy stays independent. Keywords
 // only pick shader variants, and nothing is drawn here, so they are not kept.
 public class Material : Object {
-    Dictionary<int, object> _values = new Dictionary<int, object>();
+    Dictionary<string, object> _values = new Dictionary<string, object>();
     Shader _shader;
 
     public Material(Shader shader) {
@@ -249,7 +232,7 @@ public class Material : Object {
     public Material(Material source) {
         if (source == null) throw new ArgumentNullException(nameof(source));
         _shader = source._shader;
-        _values = new Dictionary<int, object>(source._values);
+        _values = new Dictionary<string, object>(source._values);
         name = source.name;
     }
 
@@ -258,36 +241,29 @@ public class Material : Object {
     public void EnableKeyword(string keyword) { }
     public void DisableKeyword(string keyword) { }
 
-    void Put(int id, object value) => _values = new Dictionary<int, object>(_values) { [id] = value };
-    object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
+    void Put(string name, object value) => _values = new Dictionary<string, object>(_values) { [name] = value };
+    object Get(string name) => _values.TryGetValue(name, out object value) ? value : null;
 
-    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-    public bool HasProperty(int nameID) => _values.ContainsKey(nameID);
+    public bool HasProperty(string name) => _values.ContainsKey(name);
 
-    public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-    public void SetFloat(int nameID, float value) => Put(nameID, value);
-    public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-    public float GetFloat(int nameID) => ShaderValues.Float(Get(nameID));
+    public void SetFloat(string name, float value) => Put(name, value);
+    public float GetFloat(string name) => Get(name) is float f ? f : 0f;
 
-    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-    public void SetColor(int nameID, Color value) => Put(nameID, ShaderValues.FromColor(value));
+    public void SetColor(string name, Color value) => Put(name, new Vector4(value.r, value.g, value.b, value.a));
 
-    public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-    public void SetVector(int nameID, Vector4 value) => Put(nameID, value);
+    public void SetVector(string name, Vector4 value) => Put(name, value);
 
-    public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-    public void SetTexture(int nameID, Texture value) => Put(nameID, value);
-    public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-    public Texture GetTexture(int nameID) => ShaderValues.Texture(Get(nameID));
+    public void SetTexture(string name, Texture value) => Put(name, value);
+    public Texture GetTexture(string name) => Get(name) as Texture;
 
     // Scale and offset live in the "<name>_ST" vector (scale xy, offset zw), as in Unity.
-    Vector4 ST(string name) => _values.TryGetValue(Shader.PropertyToID(name + "_ST"), out object v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
+    Vector4 ST(string name) => _values.TryGetValue(name + "_ST", out object v) ? (Vector4)v : new Vector4(1f, 1f, 0f, 0f);
     public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
     public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
 }
 
 public sealed class MaterialPropertyBlock {
-    readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+    readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
     public MaterialPropertyBlock() { }
     internal MaterialPropertyBlock(MaterialPropertyBlock source) { CopyFrom(source); }
@@ -299,12 +275,9 @@ public sealed class MaterialPropertyBlock {
 
     public bool isEmpty => _values.Count == 0;
     public void Clear() => _values.Clear();
-    object Get(int id) => _values.TryGetValue(id, out object value) ? value : null;
 
-    public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-    public void SetTexture(int nameID, Texture value) => _values[nameID] = value;
-    public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-    public Texture GetTexture(int nameID) => ShaderValues.Texture(Get(nameID));
+    public void SetTexture(string name, Texture value) => _values[name] = value;
+    public Texture GetTexture(string name) => _values.TryGetValue(name, out object value) ? value as Texture : null;
 }
 
 public class Texture : Object {
@@ -366,14 +339,12 @@ public sealed class Light : Behaviour {
 }
 
 public sealed class Camera : Behaviour {
-    public float fieldOfView { get; set; } = 60f;
-    public float aspect { get; set; } = 16f / 9f;
-
-    // Perspective projection: x, y in 0..1 across the view, z the distance in front of the camera.
+    // Perspective projection with a 60° vertical view at 16:9: x, y in 0..1 across the view, z the
+    // distance in front of the camera.
     public Vector3 WorldToViewportPoint(Vector3 position) {
         Transform t = transform;
         Vector3 local = Quaternion.Inverse(t.rotation) * (position - t.position);
-        float halfHeight = (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
+        float halfHeight = (float)Math.Tan(60f * 0.5f * Math.PI / 180.0), aspect = 16f / 9f;
         if (local.z == 0f) return new Vector3(0.5f, 0.5f, 0f);
         float x = local.x / (local.z * halfHeight * aspect);
         float y = local.y / (local.z * halfHeight);

@@ -146,7 +146,7 @@ public sealed class Mesh : Object {
                 result[a] += face; result[b] += face; result[c] += face;
             }
         }
-        for (int i = 0; i < result.Length; i++) result[i] = Vector3.Normalize(result[i]);
+        for (int i = 0; i < result.Length; i++) result[i] = result[i].normalized;
         _normals = result;
     }
 
@@ -172,7 +172,7 @@ public sealed class Mesh : Object {
         var result = new Vector4[count];
         for (int i = 0; i < count; i++) {
             Vector3 n = _normals[i];
-            Vector3 tangent = Vector3.Normalize(sDir[i] - n * Vector3.Dot(n, sDir[i]));
+            Vector3 tangent = (sDir[i] - n * Vector3.Dot(n, sDir[i])).normalized;
             float w = Vector3.Dot(Vector3.Cross(n, sDir[i]), tDir[i]) < 0f ? -1f : 1f;
             result[i] = new Vector4(tangent.x, tangent.y, tangent.z, w);
         }
