@@ -249,10 +249,10 @@ public sealed class GameObject : Object {
         foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) return t;
         return default;
     }
-    public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
-    public void GetComponents<T>(List<T> results) {
-        results.Clear();
-        foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
+    public T[] GetComponents<T>() {
+        var list = new List<T>();
+        foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) list.Add(t);
+        return list.ToArray();
     }
 
     void Walk(bool includeInactive, Func<GameObject, bool> visit) {
@@ -279,12 +279,8 @@ public sealed class GameObject : Object {
     }
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
         var list = new List<T>();
-        GetComponentsInChildren(includeInactive, list);
+        Walk(includeInactive, go => { foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) list.Add(t); return true; });
         return list.ToArray();
-    }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) {
-        results.Clear();
-        Walk(includeInactive, go => { foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) results.Add(t); return true; });
     }
 
     public T GetComponentInParent<T>(bool includeInactive = false) {
@@ -327,7 +323,7 @@ public class Transform : Component, IEnumerable {
         get => m_LocalRotation;
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z) || !Valid(value.w)) { Debug.LogError("transform.localRotation assign attempt for '" + name + "' is not valid. Input rotation is " + value + "."); return; }
-            m_LocalRotation = Normalize(value);
+            m_LocalRotation = Quaternion.Normalize(value);
         }
     }
     public Vector3 localScale {
@@ -393,10 +389,6 @@ public class Transform : Component, IEnumerable {
         if (wasActive != nowActive) EngineLoop.HierarchyActiveChanged(m_GameObject, nowActive);
     }
     static float Div(float a, float b) => b == 0f ? 0f : a / b;
-    static Quaternion Normalize(Quaternion q) {
-        float m = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-        return m < 1e-6f ? Quaternion.identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
-    }
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
