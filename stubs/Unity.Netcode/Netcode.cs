@@ -20,13 +20,11 @@ public class SpawnStateException : Exception {
 }
 
 public struct NetworkTime {
-    private readonly double m_TimeSec;
-
     internal NetworkTime(double timeSec) {
-        m_TimeSec = timeSec;
+        Time = timeSec;
     }
 
-    public double Time => m_TimeSec;
+    public double Time { get; }
 }
 
 public class NetworkClient {
@@ -42,7 +40,8 @@ public class NetworkManager : MonoBehaviour {
 
     public static NetworkManager Singleton { get; private set; }
 
-    public ulong LocalClientId { get; internal set; }
+    // This process is the host, whose local client is the server's.
+    public ulong LocalClientId => ServerClientId;
     public bool IsServer { get; private set; }
     public bool IsHost { get; private set; }
     public bool IsListening { get; private set; }
@@ -84,7 +83,6 @@ public class NetworkManager : MonoBehaviour {
         SpawnManager = new NetworkSpawnManager(this);
         CustomMessagingManager = new CustomMessagingManager(this);
         IsServer = IsHost = IsListening = true;
-        LocalClientId = ServerClientId;
         m_StartedAt = Time.timeAsDouble;
         m_NextClientId = ServerClientId + 1;
         AddClient(ServerClientId);

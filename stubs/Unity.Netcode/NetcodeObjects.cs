@@ -5,18 +5,14 @@ using UnityEngine;
 
 namespace Unity.Netcode {
 public sealed class NetworkObject : MonoBehaviour {
-    [NonSerialized] internal NetworkManager NetworkManagerOwner;
-    [NonSerialized] private List<NetworkBehaviour> m_ChildNetworkBehaviours;
-    [NonSerialized] private ulong m_NetworkObjectId;
-    [NonSerialized] private ulong m_OwnerClientId;
-    [NonSerialized] private bool m_IsSpawned;
-    [NonSerialized] private bool m_IsSceneObject;
+    internal NetworkManager NetworkManagerOwner;
+    private List<NetworkBehaviour> m_ChildNetworkBehaviours;
 
     public NetworkManager NetworkManager => NetworkManagerOwner != null ? NetworkManagerOwner : NetworkManager.Singleton;
-    public ulong NetworkObjectId { get => m_NetworkObjectId; internal set => m_NetworkObjectId = value; }
-    public ulong OwnerClientId { get => m_OwnerClientId; internal set => m_OwnerClientId = value; }
-    public bool IsSpawned { get => m_IsSpawned; internal set => m_IsSpawned = value; }
-    public bool IsSceneObject { get => m_IsSceneObject; internal set => m_IsSceneObject = value; }
+    public ulong NetworkObjectId { get; internal set; }
+    public ulong OwnerClientId { get; internal set; }
+    public bool IsSpawned { get; internal set; }
+    public bool IsSceneObject { get; internal set; }
     public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
     internal List<NetworkBehaviour> ChildNetworkBehaviours {
@@ -30,7 +26,12 @@ public sealed class NetworkObject : MonoBehaviour {
         }
     }
 
-    public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId);
+    public void Spawn(bool destroyWithScene = false) {
+        var manager = NetworkManager;
+        if (manager == null || !manager.IsListening) throw new NotListeningException("NetworkManager is not listening, start a server or host before spawning objects");
+        if (!manager.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
+        manager.SpawnManager.SpawnObject(this, NetworkManager.ServerClientId, false);
+    }
 
     public void Despawn(bool destroy = true) {
         if (!IsSpawned) {
@@ -45,13 +46,6 @@ public sealed class NetworkObject : MonoBehaviour {
         var manager = NetworkManager;
         if (manager == null || manager.SpawnManager == null) throw new NotListeningException("NetworkManager is not listening.");
         manager.SpawnManager.ChangeOwnership(this, newOwnerClientId);
-    }
-
-    private void SpawnInternal(ulong ownerClientId) {
-        var manager = NetworkManager;
-        if (manager == null || !manager.IsListening) throw new NotListeningException("NetworkManager is not listening, start a server or host before spawning objects");
-        if (!manager.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
-        manager.SpawnManager.SpawnObject(this, ownerClientId, false);
     }
 
     internal void InvokeBehaviourNetworkSpawn() {
@@ -85,11 +79,9 @@ public sealed class NetworkObject : MonoBehaviour {
 }
 
 public abstract class NetworkBehaviour : MonoBehaviour {
-    [NonSerialized] private NetworkObject m_NetworkObject;
-    [NonSerialized] private bool m_VarInit;
-    [NonSerialized] private bool m_IsOwner, m_IsServer, m_IsSpawned;
-    [NonSerialized] private ulong m_NetworkObjectId, m_OwnerClientId;
-    [NonSerialized] private List<NetworkVariableBase> m_NetworkVariableFields;
+    private NetworkObject m_NetworkObject;
+    private bool m_VarInit;
+    private List<NetworkVariableBase> m_NetworkVariableFields;
 
     protected internal List<NetworkVariableBase> NetworkVariableFields => m_NetworkVariableFields ??= new List<NetworkVariableBase>();
 
@@ -111,11 +103,11 @@ public abstract class NetworkBehaviour : MonoBehaviour {
         }
     }
 
-    public bool IsOwner => m_IsOwner;
-    public bool IsServer => m_IsServer;
-    public bool IsSpawned => m_IsSpawned;
-    public ulong NetworkObjectId => m_NetworkObjectId;
-    public ulong OwnerClientId => m_OwnerClientId;
+    public bool IsOwner { get; private set; }
+    public bool IsServer { get; private set; }
+    public bool IsSpawned { get; private set; }
+    public ulong NetworkObjectId { get; private set; }
+    public ulong OwnerClientId { get; private set; }
 
     public virtual void OnNetworkSpawn() {}
 
@@ -137,19 +129,19 @@ public abstract class NetworkBehaviour : MonoBehaviour {
     internal void UpdateNetworkProperties() {
         var networkObject = NetworkObject;
         if (networkObject == null) {
-            m_NetworkObjectId = m_OwnerClientId = 0;
-            m_IsOwner = m_IsServer = false;
+            NetworkObjectId = OwnerClientId = 0;
+            IsOwner = IsServer = false;
             return;
         }
-        m_NetworkObjectId = networkObject.NetworkObjectId;
-        m_OwnerClientId = networkObject.OwnerClientId;
-        m_IsOwner = networkObject.IsOwner;
+        NetworkObjectId = networkObject.NetworkObjectId;
+        OwnerClientId = networkObject.OwnerClientId;
+        IsOwner = networkObject.IsOwner;
         var manager = NetworkManager;
-        m_IsServer = manager != null && manager.IsListening && manager.IsServer;
+        IsServer = manager != null && manager.IsListening && manager.IsServer;
     }
 
     internal void InternalOnNetworkSpawn() {
-        m_IsSpawned = true;
+        IsSpawned = true;
         InitializeVariables();
         UpdateNetworkProperties();
     }
@@ -163,7 +155,7 @@ public abstract class NetworkBehaviour : MonoBehaviour {
     }
 
     internal void InternalOnNetworkDespawn() {
-        m_IsSpawned = false;
+        IsSpawned = false;
         UpdateNetworkProperties();
         try {
             OnNetworkDespawn();

@@ -1,7 +1,6 @@
 // Stand-in for the engine's utility types (Debug, Application, Resources, LayerMask, Cursor, Input, attributes, AnimationCurve, events, scenes, Input System): the real engine can't be had here.
 using System;
 using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
 public enum LogType { Error, Warning, Log, Exception }
@@ -39,9 +38,8 @@ public struct LayerMask {
     static readonly Dictionary<string, int> s_Layers = new Dictionary<string, int> {
         ["Player"] = 3, ["Props"] = 6, ["Room"] = 8, ["MapRadar"] = 14, ["Enemies"] = 19, ["ScanNode"] = 22
     };
-    int m_Mask;
-    public int value => m_Mask;
-    public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+    public int value { get; private set; }
+    public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
     public static int NameToLayer(string layerName) => layerName != null && s_Layers.TryGetValue(layerName, out int layer) ? layer : -1;
 }
 

@@ -205,27 +205,21 @@ public struct Bounds {
 }
 
 public struct Ray {
-    Vector3 m_Origin;
-    Vector3 m_Direction;
+    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 
-    public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-
-    public Vector3 origin => m_Origin;
-    public Vector3 direction => m_Direction;
+    public Vector3 origin { get; }
+    public Vector3 direction { get; }
 }
 
 public struct BoneWeight {
-    float m_Weight0, m_Weight1, m_Weight2, m_Weight3;
-    int m_BoneIndex0, m_BoneIndex1, m_BoneIndex2, m_BoneIndex3;
-
-    public float weight0 { get => m_Weight0; set => m_Weight0 = value; }
-    public float weight1 { get => m_Weight1; set => m_Weight1 = value; }
-    public float weight2 { get => m_Weight2; set => m_Weight2 = value; }
-    public float weight3 { get => m_Weight3; set => m_Weight3 = value; }
-    public int boneIndex0 { get => m_BoneIndex0; set => m_BoneIndex0 = value; }
-    public int boneIndex1 { get => m_BoneIndex1; set => m_BoneIndex1 = value; }
-    public int boneIndex2 { get => m_BoneIndex2; set => m_BoneIndex2 = value; }
-    public int boneIndex3 { get => m_BoneIndex3; set => m_BoneIndex3 = value; }
+    public float weight0 { get; set; }
+    public float weight1 { get; set; }
+    public float weight2 { get; set; }
+    public float weight3 { get; set; }
+    public int boneIndex0 { get; set; }
+    public int boneIndex1 { get; set; }
+    public int boneIndex2 { get; set; }
+    public int boneIndex3 { get; set; }
 }
 
 // The engine's generator: xorshift128, seeded from the clock until InitState is called.

@@ -256,8 +256,7 @@ internal static class PhysicsGeometry {
 public class Collider : Component {
     static Collider() => Physics.EnsureHooked();
 
-    bool m_Enabled = true;
-    public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+    public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
     public LayerMask includeLayers { get; set; }
     public LayerMask excludeLayers { get; set; }
@@ -269,7 +268,7 @@ public class Collider : Component {
 
     public Vector3 ClosestPoint(Vector3 position) => TryGetShape(out PhysicsShape s) ? PhysicsGeometry.ClosestPoint(s, position) : position;
 
-    internal bool IsLive => this != null && m_Enabled && gameObject.activeInHierarchy;
+    internal bool IsLive => this != null && enabled && gameObject.activeInHierarchy;
 
     internal virtual bool TryGetShape(out PhysicsShape shape) {
         shape = default;
