@@ -5,66 +5,51 @@ using Unity.Collections;
 using UnityEngine;
 
 namespace Unity.Netcode {
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
 public class NotServerException : Exception {
-    public NotServerException() {}
     public NotServerException(string message) : base(message) {}
 }
 
 public class NotListeningException : Exception {
-    public NotListeningException() {}
     public NotListeningException(string message) : base(message) {}
 }
 
 public class SpawnStateException : Exception {
-    public SpawnStateException() {}
     public SpawnStateException(string message) : base(message) {}
 }
 
 public struct NetworkTime {
-    private readonly uint m_TickRate;
-    private readonly double m_TimeSec;
-
-    public NetworkTime(uint tickRate) : this(tickRate, 0d) {}
-
-    public NetworkTime(uint tickRate, double timeSec) {
-        m_TickRate = tickRate;
-        m_TimeSec = timeSec;
+    internal NetworkTime(double timeSec) {
+        Time = timeSec;
     }
 
-    public double Time => m_TimeSec;
+    public double Time { get; }
 }
 
 public class NetworkClient {
-    public ulong ClientId;
 }
 
 public class NetworkManager : MonoBehaviour {
     public const ulong ServerClientId = 0;
-    private const uint TickRate = 30;
 
     private readonly List<ulong> m_ClientIds = new List<ulong>();
-    private readonly List<NetworkClient> m_ClientList = new List<NetworkClient>();
     private readonly Dictionary<ulong, NetworkClient> m_Clients = new Dictionary<ulong, NetworkClient>();
     private double m_StartedAt;
     private ulong m_NextClientId;
 
     public static NetworkManager Singleton { get; private set; }
 
-    public ulong LocalClientId { get; internal set; }
+    // This process is the host, whose local client is the server's.
+    public ulong LocalClientId => ServerClientId;
     public bool IsServer { get; private set; }
-    public bool IsClient { get; private set; }
     public bool IsHost { get; private set; }
     public bool IsListening { get; private set; }
-    public bool ShutdownInProgress { get; private set; }
-    public NetworkClient LocalClient { get; private set; }
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public NetworkSpawnManager SpawnManager { get; private set; }
     public IReadOnlyList<ulong> ConnectedClientsIds => m_ClientIds;
     public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_Clients;
-    public NetworkTime LocalTime => IsListening ? new NetworkTime(TickRate, Time.timeAsDouble - m_StartedAt) : new NetworkTime(TickRate);
-    public NetworkTime ServerTime => LocalTime;
+    public NetworkTime ServerTime => new NetworkTime(IsListening ? Time.timeAsDouble - m_StartedAt : 0d);
 
     public event Action<ulong> OnClientConnectedCallback;
     public event Action<ulong> OnClientDisconnectCallback;
@@ -73,8 +58,19 @@ public class NetworkManager : MonoBehaviour {
         if (Singleton == null) Singleton = this;
     }
 
+    // Destroying the manager shuts the host down: spawned objects are despawned first.
     private void OnDestroy() {
-        Shutdown();
+        if (IsListening) {
+            try {
+                SpawnManager.DespawnAll();
+            } finally {
+                IsServer = IsHost = IsListening = false;
+                m_ClientIds.Clear();
+                m_Clients.Clear();
+                CustomMessagingManager = null;
+                SpawnManager = null;
+            }
+        }
         if (Singleton == this) Singleton = null;
     }
 
@@ -86,34 +82,16 @@ public class NetworkManager : MonoBehaviour {
         Singleton = this;
         SpawnManager = new NetworkSpawnManager(this);
         CustomMessagingManager = new CustomMessagingManager(this);
-        IsServer = IsClient = IsHost = IsListening = true;
-        LocalClientId = ServerClientId;
+        IsServer = IsHost = IsListening = true;
         m_StartedAt = Time.timeAsDouble;
         m_NextClientId = ServerClientId + 1;
-        LocalClient = AddClient(ServerClientId);
+        AddClient(ServerClientId);
         OnClientConnectedCallback?.Invoke(ServerClientId);
         // Objects already in the scene are spawned as scene objects, as the host's start sweep does.
         foreach (var networkObject in FindObjectsOfType<NetworkObject>()) {
             if (!networkObject.IsSpawned) SpawnManager.SpawnObject(networkObject, ServerClientId, true);
         }
         return true;
-    }
-
-    public void Shutdown(bool discardMessageQueue = false) {
-        if (!IsListening || ShutdownInProgress) return;
-        ShutdownInProgress = true;
-        try {
-            SpawnManager.DespawnAll();
-        } finally {
-            IsServer = IsClient = IsHost = IsListening = false;
-            m_ClientIds.Clear();
-            m_ClientList.Clear();
-            m_Clients.Clear();
-            LocalClient = null;
-            CustomMessagingManager = null;
-            SpawnManager = null;
-            ShutdownInProgress = false;
-        }
     }
 
     // Stand-in only: a remote client joins the host (there is no transport here). What the host sends it is
@@ -126,12 +104,9 @@ public class NetworkManager : MonoBehaviour {
         return clientId;
     }
 
-    private NetworkClient AddClient(ulong clientId) {
-        var client = new NetworkClient { ClientId = clientId };
+    private void AddClient(ulong clientId) {
         m_ClientIds.Add(clientId);
-        m_ClientList.Add(client);
-        m_Clients[clientId] = client;
-        return client;
+        m_Clients[clientId] = new NetworkClient();
     }
 }
 
@@ -143,13 +118,11 @@ public class CustomMessagingManager {
         public readonly string Name;
         public readonly ulong ClientId;
         public readonly byte[] Payload;
-        public readonly NetworkDelivery Delivery;
 
-        public SentNamedMessage(string name, ulong clientId, byte[] payload, NetworkDelivery delivery) {
+        public SentNamedMessage(string name, ulong clientId, byte[] payload) {
             Name = name;
             ClientId = clientId;
             Payload = payload;
-            Delivery = delivery;
         }
     }
 
@@ -181,7 +154,7 @@ public class CustomMessagingManager {
         } else if (m_NetworkManager.ConnectedClients.ContainsKey(clientId)) {
             var payload = new byte[message.Length - sizeof(ulong)];
             Buffer.BlockCopy(message, sizeof(ulong), payload, 0, payload.Length);
-            SentToRemoteClients.Add(new SentNamedMessage(messageName, clientId, payload, networkDelivery));
+            SentToRemoteClients.Add(new SentNamedMessage(messageName, clientId, payload));
         }
     }
 
@@ -223,7 +196,6 @@ public class CustomMessagingManager {
 
 public class NetworkSpawnManager {
     public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
-    public readonly HashSet<NetworkObject> SpawnedObjectsList = new HashSet<NetworkObject>();
     private ulong m_NetworkObjectIdCounter;
 
     internal NetworkSpawnManager(NetworkManager networkManager) {
@@ -240,7 +212,6 @@ public class NetworkSpawnManager {
         networkObject.IsSceneObject = sceneObject;
         networkObject.IsSpawned = true;
         SpawnedObjects[networkObject.NetworkObjectId] = networkObject;
-        SpawnedObjectsList.Add(networkObject);
         networkObject.InvokeBehaviourNetworkSpawn();
     }
 
@@ -252,7 +223,6 @@ public class NetworkSpawnManager {
         networkObject.InvokeBehaviourNetworkDespawn();
         networkObject.IsSpawned = false;
         SpawnedObjects.Remove(networkObject.NetworkObjectId);
-        SpawnedObjectsList.Remove(networkObject);
         if (destroyGameObject && networkObject.gameObject != null) UnityEngine.Object.Destroy(networkObject.gameObject);
     }
 
@@ -260,12 +230,11 @@ public class NetworkSpawnManager {
         if (!NetworkManager.IsServer) throw new NotServerException("Only the server can change ownership");
         if (!networkObject.IsSpawned) throw new SpawnStateException("Object is not spawned");
         networkObject.OwnerClientId = clientId;
-        networkObject.InvokeBehaviourOnLostOwnership();
-        networkObject.InvokeBehaviourOnGainedOwnership();
+        networkObject.InvokeBehaviourOwnershipChanged();
     }
 
     internal void DespawnAll() {
-        foreach (var networkObject in new List<NetworkObject>(SpawnedObjectsList)) {
+        foreach (var networkObject in new List<NetworkObject>(SpawnedObjects.Values)) {
             if (networkObject != null && networkObject.IsSpawned) DespawnObject(networkObject, !networkObject.IsSceneObject);
         }
     }

@@ -5,18 +5,14 @@ using UnityEngine;
 
 namespace Unity.Netcode {
 public sealed class NetworkObject : MonoBehaviour {
-    [NonSerialized] internal NetworkManager NetworkManagerOwner;
-    [NonSerialized] private List<NetworkBehaviour> m_ChildNetworkBehaviours;
-    [NonSerialized] private ulong m_NetworkObjectId;
-    [NonSerialized] private ulong m_OwnerClientId;
-    [NonSerialized] private bool m_IsSpawned;
-    [NonSerialized] private bool m_IsSceneObject;
+    internal NetworkManager NetworkManagerOwner;
+    private List<NetworkBehaviour> m_ChildNetworkBehaviours;
 
     public NetworkManager NetworkManager => NetworkManagerOwner != null ? NetworkManagerOwner : NetworkManager.Singleton;
-    public ulong NetworkObjectId { get => m_NetworkObjectId; internal set => m_NetworkObjectId = value; }
-    public ulong OwnerClientId { get => m_OwnerClientId; internal set => m_OwnerClientId = value; }
-    public bool IsSpawned { get => m_IsSpawned; internal set => m_IsSpawned = value; }
-    public bool IsSceneObject { get => m_IsSceneObject; internal set => m_IsSceneObject = value; }
+    public ulong NetworkObjectId { get; internal set; }
+    public ulong OwnerClientId { get; internal set; }
+    public bool IsSpawned { get; internal set; }
+    public bool IsSceneObject { get; internal set; }
     public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
     internal List<NetworkBehaviour> ChildNetworkBehaviours {
@@ -30,7 +26,12 @@ public sealed class NetworkObject : MonoBehaviour {
         }
     }
 
-    public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId);
+    public void Spawn(bool destroyWithScene = false) {
+        var manager = NetworkManager;
+        if (manager == null || !manager.IsListening) throw new NotListeningException("NetworkManager is not listening, start a server or host before spawning objects");
+        if (!manager.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
+        manager.SpawnManager.SpawnObject(this, NetworkManager.ServerClientId, false);
+    }
 
     public void Despawn(bool destroy = true) {
         if (!IsSpawned) {
@@ -45,13 +46,6 @@ public sealed class NetworkObject : MonoBehaviour {
         var manager = NetworkManager;
         if (manager == null || manager.SpawnManager == null) throw new NotListeningException("NetworkManager is not listening.");
         manager.SpawnManager.ChangeOwnership(this, newOwnerClientId);
-    }
-
-    private void SpawnInternal(ulong ownerClientId) {
-        var manager = NetworkManager;
-        if (manager == null || !manager.IsListening) throw new NotListeningException("NetworkManager is not listening, start a server or host before spawning objects");
-        if (!manager.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
-        manager.SpawnManager.SpawnObject(this, ownerClientId, false);
     }
 
     internal void InvokeBehaviourNetworkSpawn() {
@@ -70,12 +64,8 @@ public sealed class NetworkObject : MonoBehaviour {
         foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnNetworkDespawn();
     }
 
-    internal void InvokeBehaviourOnLostOwnership() {
-        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnLostOwnership();
-    }
-
-    internal void InvokeBehaviourOnGainedOwnership() {
-        foreach (var behaviour in ChildNetworkBehaviours) behaviour.InternalOnGainedOwnership();
+    internal void InvokeBehaviourOwnershipChanged() {
+        foreach (var behaviour in ChildNetworkBehaviours) behaviour.UpdateNetworkProperties();
     }
 
     private void OnDestroy() {
@@ -89,11 +79,9 @@ public sealed class NetworkObject : MonoBehaviour {
 }
 
 public abstract class NetworkBehaviour : MonoBehaviour {
-    [NonSerialized] private NetworkObject m_NetworkObject;
-    [NonSerialized] private bool m_VarInit;
-    [NonSerialized] private bool m_IsOwner, m_IsServer, m_IsSpawned;
-    [NonSerialized] private ulong m_NetworkObjectId, m_OwnerClientId;
-    [NonSerialized] private List<NetworkVariableBase> m_NetworkVariableFields;
+    private NetworkObject m_NetworkObject;
+    private bool m_VarInit;
+    private List<NetworkVariableBase> m_NetworkVariableFields;
 
     protected internal List<NetworkVariableBase> NetworkVariableFields => m_NetworkVariableFields ??= new List<NetworkVariableBase>();
 
@@ -115,30 +103,22 @@ public abstract class NetworkBehaviour : MonoBehaviour {
         }
     }
 
-    public bool IsOwner => m_IsOwner;
-    public bool IsServer => m_IsServer;
-    public bool IsSpawned => m_IsSpawned;
-    public ulong NetworkObjectId => m_NetworkObjectId;
-    public ulong OwnerClientId => m_OwnerClientId;
+    public bool IsOwner { get; private set; }
+    public bool IsServer { get; private set; }
+    public bool IsSpawned { get; private set; }
+    public ulong NetworkObjectId { get; private set; }
+    public ulong OwnerClientId { get; private set; }
 
     public virtual void OnNetworkSpawn() {}
 
     public virtual void OnNetworkDespawn() {}
 
-    public virtual void OnGainedOwnership() {}
-
-    public virtual void OnLostOwnership() {}
-
-    public virtual void OnDestroy() {
-        if (!m_VarInit) InitializeVariables();
-        foreach (var variable in NetworkVariableFields) variable.Dispose();
-    }
+    public virtual void OnDestroy() {}
 
     protected virtual void __initializeVariables() {}
 
-    protected void __nameNetworkVariable(NetworkVariableBase variable, string varName) {
-        if (variable != null) variable.Name = varName;
-    }
+    // Names only label variables in the library's diagnostics; nothing here reads them.
+    protected void __nameNetworkVariable(NetworkVariableBase variable, string varName) {}
 
     internal void InitializeVariables() {
         if (m_VarInit) return;
@@ -149,19 +129,19 @@ public abstract class NetworkBehaviour : MonoBehaviour {
     internal void UpdateNetworkProperties() {
         var networkObject = NetworkObject;
         if (networkObject == null) {
-            m_NetworkObjectId = m_OwnerClientId = 0;
-            m_IsOwner = m_IsServer = false;
+            NetworkObjectId = OwnerClientId = 0;
+            IsOwner = IsServer = false;
             return;
         }
-        m_NetworkObjectId = networkObject.NetworkObjectId;
-        m_OwnerClientId = networkObject.OwnerClientId;
-        m_IsOwner = networkObject.IsOwner;
+        NetworkObjectId = networkObject.NetworkObjectId;
+        OwnerClientId = networkObject.OwnerClientId;
+        IsOwner = networkObject.IsOwner;
         var manager = NetworkManager;
-        m_IsServer = manager != null && manager.IsListening && manager.IsServer;
+        IsServer = manager != null && manager.IsListening && manager.IsServer;
     }
 
     internal void InternalOnNetworkSpawn() {
-        m_IsSpawned = true;
+        IsSpawned = true;
         InitializeVariables();
         UpdateNetworkProperties();
     }
@@ -175,7 +155,7 @@ public abstract class NetworkBehaviour : MonoBehaviour {
     }
 
     internal void InternalOnNetworkDespawn() {
-        m_IsSpawned = false;
+        IsSpawned = false;
         UpdateNetworkProperties();
         try {
             OnNetworkDespawn();
@@ -184,18 +164,9 @@ public abstract class NetworkBehaviour : MonoBehaviour {
         }
     }
 
-    internal void InternalOnLostOwnership() {
-        UpdateNetworkProperties();
-        OnLostOwnership();
-    }
-
-    internal void InternalOnGainedOwnership() {
-        UpdateNetworkProperties();
-        OnGainedOwnership();
-    }
 }
 
-public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
+public struct NetworkObjectReference {
     private ulong m_NetworkObjectId;
 
     public NetworkObjectReference(NetworkObject networkObject) {
@@ -216,51 +187,16 @@ public struct NetworkObjectReference : IEquatable<NetworkObjectReference> {
         return networkObject;
     }
 
-    public bool Equals(NetworkObjectReference other) => m_NetworkObjectId == other.m_NetworkObjectId;
-    public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
-    public override int GetHashCode() => m_NetworkObjectId.GetHashCode();
-
     public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
 }
 
-public enum NetworkVariableReadPermission { Everyone, Owner }
+public enum NetworkVariableReadPermission { Everyone }
 
-public enum NetworkVariableWritePermission { Server, Owner }
+public enum NetworkVariableWritePermission { Server }
 
-public abstract class NetworkVariableBase : IDisposable {
-    public const NetworkVariableReadPermission DefaultReadPerm = NetworkVariableReadPermission.Everyone;
-    public const NetworkVariableWritePermission DefaultWritePerm = NetworkVariableWritePermission.Server;
-    public readonly NetworkVariableReadPermission ReadPerm;
-    public readonly NetworkVariableWritePermission WritePerm;
-    private protected NetworkBehaviour m_NetworkBehaviour;
-    private bool m_IsDirty;
-
-    protected NetworkVariableBase(NetworkVariableReadPermission readPerm = DefaultReadPerm, NetworkVariableWritePermission writePerm = DefaultWritePerm) {
-        ReadPerm = readPerm;
-        WritePerm = writePerm;
-    }
-
-    public string Name { get; internal set; }
-
-    public void Initialize(NetworkBehaviour networkBehaviour) {
-        m_NetworkBehaviour = networkBehaviour;
-    }
-
-    public virtual void SetDirty(bool isDirty) {
-        m_IsDirty = isDirty;
-    }
-
-    public bool CanClientWrite(ulong clientId) {
-        if (WritePerm == NetworkVariableWritePermission.Server) return clientId == NetworkManager.ServerClientId;
-        return clientId == OwnerOf();
-    }
-
-    public virtual void Dispose() {}
-
-    private ulong OwnerOf() {
-        var networkObject = m_NetworkBehaviour != null ? m_NetworkBehaviour.NetworkObject : null;
-        return networkObject != null ? networkObject.OwnerClientId : NetworkManager.ServerClientId;
-    }
+// The only writer here is the host, which is also the server, so the permissions are never refused.
+public abstract class NetworkVariableBase {
+    public void Initialize(NetworkBehaviour networkBehaviour) {}
 }
 
 public class NetworkVariable<T> : NetworkVariableBase {
@@ -269,8 +205,7 @@ public class NetworkVariable<T> : NetworkVariableBase {
     public OnValueChangedDelegate OnValueChanged;
     private protected T m_InternalValue;
 
-    public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = DefaultReadPerm, NetworkVariableWritePermission writePerm = DefaultWritePerm)
-        : base(readPerm, writePerm) {
+    public NetworkVariable(T value = default, NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server) {
         m_InternalValue = value;
     }
 
@@ -278,13 +213,8 @@ public class NetworkVariable<T> : NetworkVariableBase {
         get => m_InternalValue;
         set {
             if (EqualityComparer<T>.Default.Equals(m_InternalValue, value)) return;
-            var manager = m_NetworkBehaviour != null ? m_NetworkBehaviour.NetworkManager : null;
-            if (manager != null && manager.IsListening && !CanClientWrite(manager.LocalClientId)) {
-                throw new InvalidOperationException("Client is not allowed to write to this NetworkVariable");
-            }
             T previous = m_InternalValue;
             m_InternalValue = value;
-            SetDirty(true);
             OnValueChanged?.Invoke(previous, m_InternalValue);
         }
     }

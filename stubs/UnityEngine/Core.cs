@@ -6,10 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
 [Flags]
-public enum HideFlags {
-    None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-    DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-}
+public enum HideFlags { None = 0, HideInHierarchy = 1, NotEditable = 8, DontSave = 52, HideAndDontSave = 61 }
 
 public class Object {
     static int s_NextId;
@@ -60,12 +57,9 @@ public class Object {
         foreach (Transform t in go.transform.root.GetComponentsInChildren<Transform>(true)) t.gameObject.m_Scene = Scene.DontDestroyOnLoadScene;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-    public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
+    public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
+    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
 
     internal static void Forget(Object o) {
         if (++s_Dead > 256 && s_Dead > s_Live.Count / 4) {
@@ -83,28 +77,27 @@ public class Object {
         return list;
     }
 
-    internal static List<Object> FindAll(Type type, bool includeInactive, bool includeAssets) {
+    // Without assets: only objects in the scenes, on active game objects.
+    internal static List<Object> FindAll(Type type, bool includeAssets) {
         var result = new List<Object>();
         foreach (Object o in s_Live) {
             if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
             if (!includeAssets) {
                 if ((o.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
                 GameObject go = o as GameObject ?? (o as Component)?.m_GameObject;
-                if (go != null && !includeInactive && !go.activeInHierarchy) continue;
+                if (go != null && !go.activeInHierarchy) continue;
             }
             result.Add(o);
         }
         return result;
     }
 
-    public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-    public static Object FindObjectOfType(Type type, bool includeInactive) {
-        var all = FindAll(type, includeInactive, false);
-        return all.Count > 0 ? all[0] : null;
+    public static T FindObjectOfType<T>() where T : Object {
+        var all = FindAll(typeof(T), false);
+        return all.Count > 0 ? (T)all[0] : null;
     }
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object {
-        var all = FindAll(typeof(T), includeInactive, false);
+    public static T[] FindObjectsOfType<T>() where T : Object {
+        var all = FindAll(typeof(T), false);
         var result = new T[all.Count];
         for (int i = 0; i < result.Length; i++) result[i] = (T)all[i];
         return result;
@@ -159,7 +152,6 @@ public class MonoBehaviour : Behaviour {
 }
 
 public class ScriptableObject : Object {
-    public ScriptableObject() { }
     public static ScriptableObject CreateInstance(Type type) {
         var so = (ScriptableObject)Activator.CreateInstance(type, true);
         EngineLoop.Send(so, "Awake");
@@ -177,7 +169,6 @@ public sealed class GameObject : Object {
     int m_Layer;
     string m_Tag = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) {
         this.name = name;
         m_Transform = (Transform)Activator.CreateInstance(typeof(Transform), true);
@@ -198,7 +189,6 @@ public sealed class GameObject : Object {
         }
     }
     public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
-    public bool isStatic { get; set; }
     public Scene scene => m_Scene;
     public bool activeSelf => m_ActiveSelf;
     public bool activeInHierarchy {
@@ -259,14 +249,10 @@ public sealed class GameObject : Object {
         foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) return t;
         return default;
     }
-    public Component GetComponent(string type) {
-        foreach (Component c in m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
-        return null;
-    }
-    public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
-    public void GetComponents<T>(List<T> results) {
-        results.Clear();
-        foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
+    public T[] GetComponents<T>() {
+        var list = new List<T>();
+        foreach (Component c in m_Components) if (!c.m_Destroyed && c is T t) list.Add(t);
+        return list.ToArray();
     }
 
     void Walk(bool includeInactive, Func<GameObject, bool> visit) {
@@ -293,12 +279,8 @@ public sealed class GameObject : Object {
     }
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
         var list = new List<T>();
-        GetComponentsInChildren(includeInactive, list);
+        Walk(includeInactive, go => { foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) list.Add(t); return true; });
         return list.ToArray();
-    }
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) {
-        results.Clear();
-        Walk(includeInactive, go => { foreach (Component c in go.m_Components) if (!c.m_Destroyed && c is T t) results.Add(t); return true; });
     }
 
     public T GetComponentInParent<T>(bool includeInactive = false) {
@@ -311,19 +293,7 @@ public sealed class GameObject : Object {
     }
 
     public static GameObject Find(string name) {
-        foreach (Object o in LiveObjects()) {
-            if (!(o is GameObject go) || !go.activeInHierarchy) continue;
-            if (name.Contains("/")) {
-                string path = name.TrimStart('/');
-                int slash = path.IndexOf('/');
-                if (go.m_Transform.m_Parent == null && go.name == path.Substring(0, slash)) {
-                    Transform t = go.m_Transform.Find(path.Substring(slash + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-            } else if (go.name == name) {
-                return go;
-            }
-        }
+        foreach (Object o in LiveObjects()) if (o is GameObject go && go.activeInHierarchy && go.name == name) return go;
         return null;
     }
     public static GameObject[] FindGameObjectsWithTag(string tag) {
@@ -332,8 +302,6 @@ public sealed class GameObject : Object {
         return list.ToArray();
     }
 }
-
-public enum Space { World, Self }
 
 public class Transform : Component, IEnumerable {
     internal Transform m_Parent;
@@ -344,21 +312,18 @@ public class Transform : Component, IEnumerable {
 
     protected Transform() { }
 
-    public bool hasChanged { get; set; } = true;
     public Vector3 localPosition {
         get => m_LocalPosition;
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z)) { Debug.LogError("transform.localPosition assign attempt for '" + name + "' is not valid. Input localPosition is " + value + "."); return; }
             m_LocalPosition = value;
-            hasChanged = true;
         }
     }
     public Quaternion localRotation {
         get => m_LocalRotation;
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z) || !Valid(value.w)) { Debug.LogError("transform.localRotation assign attempt for '" + name + "' is not valid. Input rotation is " + value + "."); return; }
-            m_LocalRotation = Normalize(value);
-            hasChanged = true;
+            m_LocalRotation = Quaternion.Normalize(value);
         }
     }
     public Vector3 localScale {
@@ -366,7 +331,6 @@ public class Transform : Component, IEnumerable {
         set {
             if (!Valid(value.x) || !Valid(value.y) || !Valid(value.z)) { Debug.LogError("transform.localScale assign attempt for '" + name + "' is not valid. Input localScale is " + value + "."); return; }
             m_LocalScale = value;
-            hasChanged = true;
         }
     }
     static bool Valid(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
@@ -379,12 +343,12 @@ public class Transform : Component, IEnumerable {
         get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
         set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
     public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
 
     public Matrix4x4 localToWorldMatrix {
         get {
@@ -394,7 +358,7 @@ public class Transform : Component, IEnumerable {
     }
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-    public Transform parent { get => m_Parent; set => SetParent(value, true); }
+    public Transform parent => m_Parent;
     public Transform root { get { Transform t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
     public int childCount => m_Children.Count;
 
@@ -421,15 +385,10 @@ public class Transform : Component, IEnumerable {
             localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             position = pos;
         }
-        hasChanged = true;
         bool nowActive = m_GameObject.activeInHierarchy;
         if (wasActive != nowActive) EngineLoop.HierarchyActiveChanged(m_GameObject, nowActive);
     }
     static float Div(float a, float b) => b == 0f ? 0f : a / b;
-    static Quaternion Normalize(Quaternion q) {
-        float m = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-        return m < 1e-6f ? Quaternion.identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
-    }
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
@@ -444,15 +403,8 @@ public class Transform : Component, IEnumerable {
     }
 
     public Transform Find(string n) {
-        Transform current = this;
-        foreach (string part in n.Split('/')) {
-            if (part.Length == 0) continue;
-            Transform next = null;
-            foreach (Transform c in current.m_Children) if (!c.m_Destroyed && c.name == part) { next = c; break; }
-            if (next == null) return null;
-            current = next;
-        }
-        return current;
+        foreach (Transform c in m_Children) if (!c.m_Destroyed && c.name == n) return c;
+        return null;
     }
     public Transform GetChild(int index) {
         if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");

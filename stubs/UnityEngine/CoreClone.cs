@@ -66,7 +66,6 @@ internal static class Cloner {
         clone.m_ActiveSelf = source.m_ActiveSelf;
         clone.layer = source.layer;
         clone.tag = source.tag;
-        clone.isStatic = source.isStatic;
         clone.hideFlags = source.hideFlags;
         Transform st = source.transform, ct = clone.transform;
         map[st] = ct;
@@ -124,7 +123,7 @@ internal static class Cloner {
 
     static bool IsSerializedField(FieldInfo f) {
         if (f.IsInitOnly || f.IsNotSerialized) return false;
-        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true) && !f.IsDefined(typeof(SerializeReference), true)) return false;
+        if (!f.IsPublic) return false;
         return IsSerializableType(f.FieldType, true);
     }
 

@@ -3,8 +3,7 @@ using System;
 using System.Globalization;
 
 namespace UnityEngine {
-public struct Vector2 : IEquatable<Vector2> {
-    public const float kEpsilon = 1e-5f;
+public struct Vector2 {
     public float x;
     public float y;
 
@@ -16,18 +15,6 @@ public struct Vector2 : IEquatable<Vector2> {
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
 
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static bool operator ==(Vector2 lhs, Vector2 rhs) {
-        float dx = lhs.x - rhs.x, dy = lhs.y - rhs.y;
-        return dx * dx + dy * dy < kEpsilon * kEpsilon;
-    }
-    public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
-
-    public override bool Equals(object other) => other is Vector2 v && Equals(v);
-    public bool Equals(Vector2 other) => x == other.x && y == other.y;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) =>
-        string.Format(CultureInfo.InvariantCulture, "({0}, {1})", x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture));
 }
 
 public struct Vector3 : IEquatable<Vector3> {
@@ -50,15 +37,15 @@ public struct Vector3 : IEquatable<Vector3> {
 
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
-    public Vector3 normalized => Normalize(this);
-
-    public void Normalize() { this = Normalize(this); }
-
-    public static Vector3 Normalize(Vector3 value) {
-        float m = Magnitude(value);
-        return m > kEpsilon ? value / m : zero;
+    public Vector3 normalized {
+        get {
+            float m = magnitude;
+            return m > kEpsilon ? this / m : zero;
+        }
     }
-    public static float Magnitude(Vector3 vector) => (float)Math.Sqrt(vector.x * vector.x + vector.y * vector.y + vector.z * vector.z);
+
+    public void Normalize() { this = normalized; }
+
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
     public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
         new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
@@ -83,18 +70,17 @@ public struct Vector3 : IEquatable<Vector3> {
         if (den < kEpsilonNormalSqrt) return 0f;
         return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
-    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) =>
-        SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
-    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime) {
+    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) {
+        float deltaTime = Time.deltaTime;
         smoothTime = Math.Max(0.0001f, smoothTime);
         float omega = 2f / smoothTime;
         float k = omega * deltaTime;
         float e = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
-        Vector3 change = ClampMagnitude(current - target, maxSpeed * smoothTime);
+        Vector3 change = current - target;
         Vector3 originalTo = target;
         target = current - change;
-        Vector3 temp = (currentVelocity + omega * change) * deltaTime;
-        currentVelocity = (currentVelocity - omega * temp) * e;
+        Vector3 temp = (currentVelocity + change * omega) * deltaTime;
+        currentVelocity = (currentVelocity - temp * omega) * e;
         Vector3 output = target + (change + temp) * e;
         if (Dot(originalTo - current, output - originalTo) > 0f) {
             output = originalTo;
@@ -116,7 +102,6 @@ public struct Vector3 : IEquatable<Vector3> {
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 lhs, Vector3 rhs) {
         float dx = lhs.x - rhs.x, dy = lhs.y - rhs.y, dz = lhs.z - rhs.z;
@@ -127,40 +112,19 @@ public struct Vector3 : IEquatable<Vector3> {
     public override bool Equals(object other) => other is Vector3 v && Equals(v);
     public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})",
-        x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
-public struct Vector4 : IEquatable<Vector4> {
+public struct Vector4 {
     public float x;
     public float y;
     public float z;
     public float w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-
-    public float sqrMagnitude => Dot(this, this);
-
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
-    public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-
-    public override bool Equals(object other) => other is Vector4 v && Equals(v);
-    public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => ToString("F2");
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})",
-        x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture),
-        z.ToString(format, CultureInfo.InvariantCulture), w.ToString(format, CultureInfo.InvariantCulture));
 }
 
-public struct Quaternion : IEquatable<Quaternion> {
+public struct Quaternion {
     public const float kEpsilon = 1e-6f;
     public float x;
     public float y;
@@ -171,10 +135,7 @@ public struct Quaternion : IEquatable<Quaternion> {
 
     public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-    public Vector3 eulerAngles {
-        get => ToEuler(this);
-        set => this = Euler(value);
-    }
+    public Vector3 eulerAngles => ToEuler(this);
 
     public static Quaternion Normalize(Quaternion q) {
         float m = (float)Math.Sqrt(Dot(q, q));
@@ -317,16 +278,7 @@ public struct Quaternion : IEquatable<Quaternion> {
             (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
-    public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
-    public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => ToString("F5");
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})",
-        x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture),
-        z.ToString(format, CultureInfo.InvariantCulture), w.ToString(format, CultureInfo.InvariantCulture));
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 public static class Mathf {
