@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Matrix4x4, Color, Color32, Bounds, Ray, BoneWeight and Random: the real engine can't be had here.
+// Stand-in for UnityEngine's Matrix4x4, Color, Color32, Bounds, BoneWeight and Random: the real engine can't be had here.
 using System;
 
 namespace UnityEngine {
@@ -202,13 +202,6 @@ public struct Bounds {
         Vector3 a0 = min, a1 = max;
         return point.x >= a0.x && point.x <= a1.x && point.y >= a0.y && point.y <= a1.y && point.z >= a0.z && point.z <= a1.z;
     }
-}
-
-public struct Ray {
-    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-
-    public Vector3 origin { get; }
-    public Vector3 direction { get; }
 }
 
 public struct BoneWeight {
