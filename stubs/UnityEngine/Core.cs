@@ -216,8 +216,6 @@ public sealed class GameObject : Object {
         }
         if (componentType.IsInstanceOfType(m_Transform)) return m_Transform;
         if (typeof(Transform).IsAssignableFrom(componentType)) return ReplaceTransform(componentType);
-        foreach (var req in EngineLoop.RequiredComponents(componentType))
-            if (GetComponent(req) == null) AddComponent(req);
         var c = EngineLoop.CreateComponent(componentType);
         c.m_GameObject = this;
         m_Components.Add(c);

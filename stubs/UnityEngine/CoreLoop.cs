@@ -118,10 +118,6 @@ public static class EngineLoop {
         return m == null ? null : Call(target, m, null);
     }
 
-    internal static IEnumerable<Type> RequiredComponents(Type type) {
-        foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) yield return r.m_Type0;
-    }
-
     internal static Component CreateComponent(Type type) => (Component)Activator.CreateInstance(type, true);
 
     static int OrderOf(Type type) {

@@ -68,11 +68,6 @@ public sealed class DefaultExecutionOrder : Attribute {
     public DefaultExecutionOrder(int order) { this.order = order; }
     public int order { get; }
 }
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute {
-    internal readonly Type m_Type0;
-    public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-}
 
 // The stand-in plays no states, so the current state is always the empty one.
 public struct AnimatorStateInfo {

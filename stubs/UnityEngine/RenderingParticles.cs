@@ -3,10 +3,7 @@ namespace UnityEngine {
 public enum ParticleSystemSimulationSpace { World = 1 }
 public enum ParticleSystemShapeType { Sphere = 0 }
 
-public sealed class ParticleSystemRenderer : Renderer { }
-
-// Modules are structs that write through to their system, as in Unity; adding one adds its renderer.
-[RequireComponent(typeof(ParticleSystemRenderer))]
+// Modules are structs that write through to their system, as in Unity.
 public sealed class ParticleSystem : Component {
     public struct MainModule {
         readonly ParticleSystem m_ParticleSystem;
