@@ -43,12 +43,11 @@ public struct LayerMask {
     public static int NameToLayer(string layerName) => layerName != null && s_Layers.TryGetValue(layerName, out int layer) ? layer : -1;
 }
 
-public enum CursorLockMode { None, Locked }
+public enum CursorLockMode { Locked = 1 }
 
 public static class Cursor {
     // Nothing here locks the cursor.
     public static CursorLockMode lockState { get; }
-    public static bool visible { get; set; } = true;
 }
 
 public enum KeyCode { F8 }
@@ -74,12 +73,9 @@ public struct AnimatorStateInfo {
     public int shortNameHash { get; }
 }
 
-// Keeps its bool parameters; it animates nothing.
+// Nothing here sets a parameter, so every bool reads false; it animates nothing.
 public class Animator : Behaviour {
-    readonly Dictionary<string, bool> m_Bools = new Dictionary<string, bool>();
-
-    public void SetBool(string name, bool value) => m_Bools[name] = value;
-    public bool GetBool(string name) => m_Bools.TryGetValue(name, out bool v) && v;
+    public bool GetBool(string name) => false;
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
 }
 

@@ -362,6 +362,6 @@ public sealed class Canvas : Behaviour {
 }
 
 namespace UnityEngine.Rendering {
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { Off, On }
 public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
