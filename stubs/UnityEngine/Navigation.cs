@@ -4,10 +4,6 @@ public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid =
 
 public struct NavMeshHit {
     public Vector3 position { get; set; }
-    public Vector3 normal { get; set; }
-    public float distance { get; set; }
-    public int mask { get; set; }
-    public bool hit { get; set; }
 }
 
 public sealed class NavMeshPath {
@@ -35,8 +31,8 @@ public static class NavMesh {
     public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) {
         float distance = Mathf.Abs(sourcePosition.y);
         bool ok = (areaMask & WalkableMask) != 0 && distance <= maxDistance;
-        hit = ok ? new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), normal = Vector3.up, distance = distance, mask = WalkableMask, hit = true }
-                 : new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
+        hit = ok ? new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) }
+                 : new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity) };
         return ok;
     }
 
@@ -56,20 +52,17 @@ public sealed class NavMeshAgent : Behaviour {
     readonly NavMeshPath m_Path = new NavMeshPath();
     int m_Corner;
     bool m_HasPath;
-    Vector3 m_NextPosition;
-    bool m_Placed;
 
     public float speed { get; set; } = 3.5f;
     public float acceleration { get; set; } = 8f;
     public float angularSpeed { get; set; } = 120f;
     public float stoppingDistance { get; set; }
     public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2f;
+    public float height { set { } }
     public float baseOffset { get; set; }
     public int areaMask { get; set; } = NavMesh.AllAreas;
     public bool autoBraking { get; set; } = true;
-    public bool autoTraverseOffMeshLink { get; set; } = true;
-    public bool updatePosition { get; set; } = true;
+    public bool autoTraverseOffMeshLink { set { } }
     public bool updateRotation { get; set; } = true;
     public bool isStopped { get; set; }
     public Vector3 velocity { get; set; }
@@ -81,11 +74,7 @@ public sealed class NavMeshAgent : Behaviour {
 
     public Vector3 nextPosition {
         get => AgentPosition;
-        set {
-            m_NextPosition = value;
-            m_Placed = true;
-            if (updatePosition) transform.position = value + Vector3.up * baseOffset;
-        }
+        set => transform.position = value + Vector3.up * baseOffset;
     }
 
     public float remainingDistance => m_HasPath ? RemainingFrom(AgentPosition) : 0f;
@@ -98,8 +87,8 @@ public sealed class NavMeshAgent : Behaviour {
         }
     }
 
-    // Where the agent stands on the floor: its transform unless the transform is left unsynced.
-    Vector3 AgentPosition => updatePosition || !m_Placed ? transform.position - Vector3.up * baseOffset : m_NextPosition;
+    // Where the agent stands on the floor.
+    Vector3 AgentPosition => transform.position - Vector3.up * baseOffset;
 
     public bool SetDestination(Vector3 target) {
         if (!isOnNavMesh) return false;
@@ -128,8 +117,6 @@ public sealed class NavMeshAgent : Behaviour {
         if (this == null || !enabled || !gameObject.activeInHierarchy) return false;
         ResetPath();
         velocity = Vector3.zero;
-        m_NextPosition = newPosition;
-        m_Placed = true;
         transform.position = newPosition + Vector3.up * baseOffset;
         return true;
     }
