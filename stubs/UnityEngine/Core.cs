@@ -416,12 +416,12 @@ public class Transform : Component, IEnumerable {
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 }
 
-// A UI element's transform: the anchors and offsets are taken but not kept; no layout is computed.
+// A UI element's transform: the anchors and offsets are kept; no layout is computed.
 public sealed class RectTransform : Transform {
-    public Vector2 anchorMin { set { } }
-    public Vector2 anchorMax { set { } }
-    public Vector2 offsetMin { set { } }
-    public Vector2 offsetMax { set { } }
+    public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+    public Vector2 offsetMin { get; set; }
+    public Vector2 offsetMax { get; set; }
 }
 
 [Serializable]

@@ -356,8 +356,8 @@ public enum RenderMode { ScreenSpaceOverlay = 0 }
 
 // A UI canvas keeps its settings; nothing is drawn.
 public sealed class Canvas : Behaviour {
-    public RenderMode renderMode { set { } }
-    public int sortingOrder { set { } }
+    public RenderMode renderMode { get; set; }
+    public int sortingOrder { get; set; }
 }
 }
 

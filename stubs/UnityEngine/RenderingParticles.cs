@@ -1,34 +1,46 @@
-// Stand-in for UnityEngine.ParticleSystem: takes its module settings; nothing is simulated or drawn.
+// Stand-in for UnityEngine.ParticleSystem: keeps its module settings; nothing is simulated or drawn.
 namespace UnityEngine {
 public enum ParticleSystemSimulationSpace { World = 1 }
 public enum ParticleSystemShapeType { Sphere = 0 }
 
-// Modules are structs, as in Unity; nothing reads their settings back, so they keep none.
+// Modules are structs that write through to their system, as in Unity.
 public sealed class ParticleSystem : Component {
     public struct MainModule {
-        public bool loop { set { } }
-        public bool playOnAwake { set { } }
-        public float startDelayMultiplier { set { } }
-        public ParticleSystemSimulationSpace simulationSpace { set { } }
+        readonly ParticleSystem m_ParticleSystem;
+        internal MainModule(ParticleSystem particleSystem) { m_ParticleSystem = particleSystem; }
+        public bool loop { get => m_ParticleSystem.m_Loop; set => m_ParticleSystem.m_Loop = value; }
+        public bool playOnAwake { get => m_ParticleSystem.m_PlayOnAwake; set => m_ParticleSystem.m_PlayOnAwake = value; }
+        public float startDelayMultiplier { get => m_ParticleSystem.m_StartDelay; set => m_ParticleSystem.m_StartDelay = value; }
+        public ParticleSystemSimulationSpace simulationSpace { get => m_ParticleSystem.m_SimulationSpace; set => m_ParticleSystem.m_SimulationSpace = value; }
     }
 
     public struct ShapeModule {
-        public bool enabled { set { } }
-        public ParticleSystemShapeType shapeType { set { } }
-        public float radius { set { } }
-        public Vector3 position { set { } }
-        public Vector3 rotation { set { } }
-        public Vector3 scale { set { } }
+        readonly ParticleSystem m_ParticleSystem;
+        internal ShapeModule(ParticleSystem particleSystem) { m_ParticleSystem = particleSystem; }
+        public bool enabled { get => m_ParticleSystem.m_ShapeEnabled; set => m_ParticleSystem.m_ShapeEnabled = value; }
+        public ParticleSystemShapeType shapeType { get => m_ParticleSystem.m_ShapeType; set => m_ParticleSystem.m_ShapeType = value; }
+        public float radius { get => m_ParticleSystem.m_Radius; set => m_ParticleSystem.m_Radius = value; }
+        public Vector3 position { get => m_ParticleSystem.m_ShapePosition; set => m_ParticleSystem.m_ShapePosition = value; }
+        public Vector3 rotation { get => m_ParticleSystem.m_ShapeRotation; set => m_ParticleSystem.m_ShapeRotation = value; }
+        public Vector3 scale { get => m_ParticleSystem.m_ShapeScale; set => m_ParticleSystem.m_ShapeScale = value; }
     }
 
     public struct EmissionModule {
-        public bool enabled { set { } }
-        public float rateOverTimeMultiplier { set { } }
+        readonly ParticleSystem m_ParticleSystem;
+        internal EmissionModule(ParticleSystem particleSystem) { m_ParticleSystem = particleSystem; }
+        public bool enabled { get => m_ParticleSystem.m_EmissionEnabled; set => m_ParticleSystem.m_EmissionEnabled = value; }
+        public float rateOverTimeMultiplier { get => m_ParticleSystem.m_Rate; set => m_ParticleSystem.m_Rate = value; }
     }
 
-    public MainModule main => new MainModule();
-    public ShapeModule shape => new ShapeModule();
-    public EmissionModule emission => new EmissionModule();
+    float m_StartDelay, m_Radius, m_Rate;
+    bool m_Loop, m_PlayOnAwake, m_ShapeEnabled, m_EmissionEnabled;
+    ParticleSystemSimulationSpace m_SimulationSpace;
+    ParticleSystemShapeType m_ShapeType;
+    Vector3 m_ShapePosition, m_ShapeRotation, m_ShapeScale;
+
+    public MainModule main => new MainModule(this);
+    public ShapeModule shape => new ShapeModule(this);
+    public EmissionModule emission => new EmissionModule(this);
 
     public void Play() { }
     public void Play(bool withChildren) { }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Video's player and UnityEngine.UI's RawImage: they keep the settings read back and the play state; nothing is decoded or shown.
+// Stand-in for UnityEngine.Video's player and UnityEngine.UI's RawImage: they keep their settings and play state; nothing is decoded or shown.
 namespace UnityEngine.Video {
 public enum VideoSource { VideoClip = 0, Url = 1 }
 public enum VideoRenderMode { RenderTexture = 2 }
@@ -7,10 +7,10 @@ public sealed class VideoPlayer : Behaviour {
     bool _playing;
 
     public VideoSource source { get; set; } = VideoSource.VideoClip;
-    public VideoRenderMode renderMode { set { } }
+    public VideoRenderMode renderMode { get; set; }
     public string url { get; set; } = "";
-    public RenderTexture targetTexture { set { } }
-    public bool isLooping { set { } }
+    public RenderTexture targetTexture { get; set; }
+    public bool isLooping { get; set; }
     public bool playOnAwake { get; set; } = true;
     public bool isPlaying => _playing && isActiveAndEnabled;
 
@@ -29,8 +29,8 @@ public sealed class VideoPlayer : Behaviour {
 
 namespace UnityEngine.UI {
 public class RawImage : MonoBehaviour {
-    public Texture texture { set { } }
+    public Texture texture { get; set; }
     public Color color { get; set; } = Color.white;
-    public bool raycastTarget { set { } }
+    public bool raycastTarget { get; set; } = true;
 }
 }
