@@ -1,11 +1,11 @@
-// Stand-in for UnityEngine's audio types: clips keep their samples, sources keep the settings that are read back and record what they play; nothing is heard.
+// Stand-in for UnityEngine's audio types: clips keep their samples, sources keep their settings and record what they play; nothing is heard.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine.Audio;
 
 namespace UnityEngine {
-public enum AudioRolloffMode { Linear = 1 }
+public enum AudioRolloffMode { Logarithmic, Linear }
 
 public sealed class AudioClip : Object {
     float[] _data;
@@ -93,9 +93,9 @@ public sealed class AudioSource : Behaviour {
     public float panStereo { get => _panStereo; set => _panStereo = Mathf.Clamp(value, -1f, 1f); }
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
-    public AudioRolloffMode rolloffMode { get; set; }
-    public float dopplerLevel { set { } }
-    public int priority { set { } }
+    public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
+    public float dopplerLevel { get; set; } = 1f;
+    public int priority { get; set; } = 128;
     public bool bypassEffects { get; set; }
     public bool bypassListenerEffects { get; set; }
     public AudioMixerGroup outputAudioMixerGroup { get; set; }

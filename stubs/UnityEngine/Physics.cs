@@ -303,10 +303,11 @@ public class BoxCollider : Collider {
 }
 
 public class SphereCollider : Collider {
+    public Vector3 center { get; set; }
     public float radius { get; set; } = 0.5f;
     internal override bool TryGetShape(out PhysicsShape shape) {
         Vector3 s = transform.lossyScale;
-        Vector3 c = transform.position;
+        Vector3 c = transform.TransformPoint(center);
         shape = PhysicsShape.Capsule(c, c, radius * Mathf.Max(Mathf.Abs(s.x), MaxAbs(s.y, s.z)));
         return true;
     }
@@ -323,10 +324,11 @@ public class CapsuleCollider : Collider {
 // An upright capsule that doesn't turn with its transform.
 public class CharacterController : Collider {
     public Vector3 center { get; set; }
-    public float radius { get; } = 0.5f;
+    public float radius { get; set; } = 0.5f;
+    public float height { get; set; } = 2f;
     public bool detectCollisions { get; set; } = true;
 
-    internal override bool TryGetShape(out PhysicsShape shape) => CapsuleShape(transform, center, radius, 2f, 1, true, out shape);
+    internal override bool TryGetShape(out PhysicsShape shape) => CapsuleShape(transform, center, radius, height, 1, true, out shape);
 }
 
 public class Rigidbody : Component {
@@ -342,9 +344,9 @@ public class Rigidbody : Component {
     public bool useGravity { get; set; } = true;
     public bool isKinematic { get; set; }
     public bool detectCollisions { get; set; } = true;
-    public RigidbodyConstraints constraints { set { } }
-    public RigidbodyInterpolation interpolation { set { } }
-    public CollisionDetectionMode collisionDetectionMode { set { } }
+    public RigidbodyConstraints constraints { get; set; }
+    public RigidbodyInterpolation interpolation { get; set; }
+    public CollisionDetectionMode collisionDetectionMode { get; set; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { set => transform.rotation = value; }
 

@@ -21,7 +21,7 @@ public class Renderer : Component {
     public bool enabled { get; set; } = true;
     public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
     public bool receiveShadows { get; set; } = true;
-    public int rendererPriority { get; }
+    public int rendererPriority { get; set; }
     public Bounds bounds => ComputeBounds();
 
     internal virtual Bounds ComputeBounds() => new Bounds(transform.position, Vector3.zero);
@@ -95,8 +95,8 @@ public class SkinnedMeshRenderer : Renderer {
     }
 
     public Transform rootBone { get; set; }
-    public SkinQuality quality { set { } }
-    public bool updateWhenOffscreen { set { } }
+    public SkinQuality quality { get; set; }
+    public bool updateWhenOffscreen { get; set; }
     public Bounds localBounds { get; set; }
 
     internal override Bounds ComputeBounds() => ToWorld(localBounds, (rootBone != null ? rootBone : transform).localToWorldMatrix);
@@ -167,12 +167,12 @@ public sealed class LineRenderer : Renderer {
     Vector3[] _positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
 
     public bool useWorldSpace { get; set; } = true;
-    public LineAlignment alignment { set { } }
+    public LineAlignment alignment { get; set; } = LineAlignment.View;
     public float startWidth { get; set; } = 1f;
     public float endWidth { get; set; } = 1f;
-    public Color startColor { set { } }
-    public Color endColor { set { } }
-    public int numCapVertices { set { } }
+    public Color startColor { get; set; } = Color.white;
+    public Color endColor { get; set; } = Color.white;
+    public int numCapVertices { get; set; }
 
     public int positionCount {
         set {
@@ -281,11 +281,11 @@ public sealed class MaterialPropertyBlock {
 }
 
 public class Texture : Object {
-    public TextureWrapMode wrapMode { set { } }
-    public FilterMode filterMode { set { } }
+    public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+    public FilterMode filterMode { get; set; }
 }
 
-// Pixels are not decoded or kept.
+// Pixels are not decoded or kept; the sampling settings are.
 public sealed class Texture2D : Texture {
     static Texture2D s_white;
 
@@ -331,8 +331,8 @@ public class RenderTexture : Texture {
 public sealed class Sprite : Object { }
 
 public sealed class Light : Behaviour {
-    public LightType type { set { } }
-    public LightShadows shadows { set { } }
+    public LightType type { get; set; } = LightType.Point;
+    public LightShadows shadows { get; set; } = LightShadows.None;
     public Color color { get; set; } = Color.white;
     public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
