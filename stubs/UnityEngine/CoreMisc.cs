@@ -43,7 +43,7 @@ public struct LayerMask {
     public static int NameToLayer(string layerName) => layerName != null && s_Layers.TryGetValue(layerName, out int layer) ? layer : -1;
 }
 
-public enum CursorLockMode { Locked = 1 }
+public enum CursorLockMode { None, Locked }
 
 public static class Cursor {
     // Nothing here locks the cursor.

@@ -58,11 +58,11 @@ public sealed class NavMeshAgent : Behaviour {
     public float angularSpeed { get; set; } = 120f;
     public float stoppingDistance { get; set; }
     public float radius { get; set; } = 0.5f;
-    public float height { set { } }
+    public float height { get; set; }
     public float baseOffset { get; set; }
     public int areaMask { get; set; } = NavMesh.AllAreas;
     public bool autoBraking { get; set; } = true;
-    public bool autoTraverseOffMeshLink { set { } }
+    public bool autoTraverseOffMeshLink { get; set; }
     public bool updateRotation { get; set; } = true;
     public bool isStopped { get; set; }
     public Vector3 velocity { get; set; }

@@ -303,11 +303,10 @@ public class BoxCollider : Collider {
 }
 
 public class SphereCollider : Collider {
-    public Vector3 center { get; set; }
     public float radius { get; set; } = 0.5f;
     internal override bool TryGetShape(out PhysicsShape shape) {
         Vector3 s = transform.lossyScale;
-        Vector3 c = transform.TransformPoint(center);
+        Vector3 c = transform.position;
         shape = PhysicsShape.Capsule(c, c, radius * Mathf.Max(Mathf.Abs(s.x), MaxAbs(s.y, s.z)));
         return true;
     }
@@ -324,11 +323,10 @@ public class CapsuleCollider : Collider {
 // An upright capsule that doesn't turn with its transform.
 public class CharacterController : Collider {
     public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-    public float height { get; set; } = 2f;
+    public float radius { get; } = 0.5f;
     public bool detectCollisions { get; set; } = true;
 
-    internal override bool TryGetShape(out PhysicsShape shape) => CapsuleShape(transform, center, radius, height, 1, true, out shape);
+    internal override bool TryGetShape(out PhysicsShape shape) => CapsuleShape(transform, center, radius, 2f, 1, true, out shape);
 }
 
 public class Rigidbody : Component {

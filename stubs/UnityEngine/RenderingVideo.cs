@@ -1,26 +1,23 @@
-// Stand-in for UnityEngine.Video's player and clips and UnityEngine.UI's RawImage: they keep their settings and play state; nothing is decoded or shown.
+// Stand-in for UnityEngine.Video's player and UnityEngine.UI's RawImage: they keep their settings and play state; nothing is decoded or shown.
 namespace UnityEngine.Video {
 public enum VideoSource { VideoClip = 0, Url = 1 }
 public enum VideoRenderMode { RenderTexture = 2 }
-
-public sealed class VideoClip : Object { }
 
 public sealed class VideoPlayer : Behaviour {
     bool _playing;
 
     public VideoSource source { get; set; } = VideoSource.VideoClip;
     public VideoRenderMode renderMode { get; set; }
-    public VideoClip clip { get; set; }
     public string url { get; set; } = "";
     public RenderTexture targetTexture { get; set; }
     public bool isLooping { get; set; }
     public bool playOnAwake { get; set; } = true;
     public bool isPlaying => _playing && isActiveAndEnabled;
 
-    // Playing needs a clip or URL for the current source.
+    // Playing needs a URL; nothing here sets a clip.
     public void Play() {
         if (!isActiveAndEnabled) return;
-        _playing = source == VideoSource.Url ? !string.IsNullOrEmpty(url) : clip != null;
+        _playing = source == VideoSource.Url && !string.IsNullOrEmpty(url);
     }
 
     public void Stop() => _playing = false;
