@@ -48,7 +48,6 @@ public enum CursorLockMode { None, Locked }
 public static class Cursor {
     // Nothing here locks the cursor.
     public static CursorLockMode lockState { get; }
-    public static bool visible { get; set; } = true;
 }
 
 public enum KeyCode { F8 }
@@ -68,23 +67,15 @@ public sealed class DefaultExecutionOrder : Attribute {
     public DefaultExecutionOrder(int order) { this.order = order; }
     public int order { get; }
 }
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute {
-    internal readonly Type m_Type0;
-    public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-}
 
 // The stand-in plays no states, so the current state is always the empty one.
 public struct AnimatorStateInfo {
     public int shortNameHash { get; }
 }
 
-// Keeps its bool parameters; it animates nothing.
+// Nothing here sets a parameter, so every bool reads false; it animates nothing.
 public class Animator : Behaviour {
-    readonly Dictionary<string, bool> m_Bools = new Dictionary<string, bool>();
-
-    public void SetBool(string name, bool value) => m_Bools[name] = value;
-    public bool GetBool(string name) => m_Bools.TryGetValue(name, out bool v) && v;
+    public bool GetBool(string name) => false;
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
 }
 
