@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Unity.Collections;
 
 namespace Unity.Collections {
-public enum Allocator { None = 1, Temp = 2 }
+public enum Allocator { None, Temp }
 }
 
 namespace Unity.Netcode {

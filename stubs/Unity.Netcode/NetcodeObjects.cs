@@ -28,8 +28,8 @@ public sealed class NetworkObject : MonoBehaviour {
 
     public void Spawn(bool destroyWithScene = false) {
         var manager = NetworkManager;
-        if (manager == null || !manager.IsListening) throw new NotListeningException("NetworkManager is not listening, start a server or host before spawning objects");
-        if (!manager.IsServer) throw new NotServerException("Only server can spawn NetworkObjects");
+        if (manager == null || !manager.IsListening) throw new NotListeningException("Start the host before spawning.");
+        if (!manager.IsServer) throw new NotServerException("Only the server spawns.");
         manager.SpawnManager.SpawnObject(this, NetworkManager.ServerClientId, false);
     }
 
@@ -38,7 +38,7 @@ public sealed class NetworkObject : MonoBehaviour {
             Debug.LogError("Object is not spawned!");
             return;
         }
-        if (!NetworkManager.IsServer) throw new NotServerException("Only server can despawn objects");
+        if (!NetworkManager.IsServer) throw new NotServerException("Only the server despawns.");
         NetworkManager.SpawnManager.DespawnObject(this, destroy);
     }
 
@@ -171,7 +171,7 @@ public struct NetworkObjectReference {
 
     public NetworkObjectReference(NetworkObject networkObject) {
         if (networkObject == null) throw new ArgumentNullException(nameof(networkObject));
-        if (!networkObject.IsSpawned) throw new ArgumentException("NetworkObjectReference can only be created from spawned NetworkObjects.");
+        if (!networkObject.IsSpawned) throw new ArgumentException("Only a spawned object can be referenced.");
         m_NetworkObjectId = networkObject.NetworkObjectId;
     }
 

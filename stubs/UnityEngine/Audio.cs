@@ -15,9 +15,9 @@ public sealed class AudioClip : Object {
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) {
         if (name == null) throw new ArgumentNullException(nameof(name));
-        if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0.");
-        if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0.");
-        if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0.");
+        if (channels <= 0) throw new ArgumentException("A clip needs at least one channel.");
+        if (lengthSamples <= 0) throw new ArgumentException("A clip needs at least one sample.");
+        if (frequency <= 0) throw new ArgumentException("A clip needs a positive sample rate.");
         return new AudioClip {
             name = name, _samples = lengthSamples, _channels = channels, _frequency = frequency,
             _data = new float[(long)lengthSamples * channels]
@@ -94,8 +94,8 @@ public sealed class AudioSource : Behaviour {
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
     public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-    public float dopplerLevel { get; set; } = 1f;
-    public int priority { get; set; } = 128;
+    public float dopplerLevel { get; set; }
+    public int priority { get; set; }
     public bool bypassEffects { get; set; }
     public bool bypassListenerEffects { get; set; }
     public AudioMixerGroup outputAudioMixerGroup { get; set; }

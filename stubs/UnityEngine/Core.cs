@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, NotEditable = 8, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { None = 0, HideInHierarchy = 1, NotEditable = 2, DontSave = 4, HideAndDontSave = HideInHierarchy | NotEditable | DontSave }
 
 public class Object {
     static int s_NextId;
@@ -405,7 +405,7 @@ public class Transform : Component, IEnumerable {
         return null;
     }
     public Transform GetChild(int index) {
-        if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
+        if (index < 0 || index >= m_Children.Count) throw new UnityException("No child at index " + index);
         return m_Children[index];
     }
     public bool IsChildOf(Transform parent) {

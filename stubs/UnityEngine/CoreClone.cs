@@ -18,7 +18,7 @@ internal static class Cloner {
     static readonly Dictionary<Type, List<FieldInfo>> s_Fields = new Dictionary<Type, List<FieldInfo>>();
 
     internal static Object Clone(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation) {
-        if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
+        if (original == null) throw new ArgumentException("Nothing to clone.");
         var map = new Dictionary<object, object>(new RefComparer());
         if (original is GameObject || original is Component) {
             GameObject source = original as GameObject ?? ((Component)original).gameObject;

@@ -54,7 +54,7 @@ public enum KeyCode { F8 }
 
 // The legacy input manager is switched off, as when only the Input System package is active.
 public static class Input {
-    static InvalidOperationException Off() => new InvalidOperationException("You are trying to read Input using the UnityEngine.Input class, but you have switched active Input handling to Input System package in Player Settings.");
+    static InvalidOperationException Off() => new InvalidOperationException("The legacy input manager is off; only the Input System is active.");
     public static bool GetKeyDown(KeyCode key) => throw Off();
 }
 

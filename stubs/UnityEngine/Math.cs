@@ -18,8 +18,8 @@ public struct Vector2 {
 }
 
 public struct Vector3 : IEquatable<Vector3> {
-    public const float kEpsilon = 1e-5f;
-    public const float kEpsilonNormalSqrt = 1e-15f;
+    // Shorter vectors count as zero length.
+    const float Tiny = 1e-6f;
     public float x;
     public float y;
     public float z;
@@ -40,7 +40,7 @@ public struct Vector3 : IEquatable<Vector3> {
     public Vector3 normalized {
         get {
             float m = magnitude;
-            return m > kEpsilon ? this / m : zero;
+            return m > Tiny ? this / m : zero;
         }
     }
 
@@ -67,7 +67,7 @@ public struct Vector3 : IEquatable<Vector3> {
     }
     public static float Angle(Vector3 from, Vector3 to) {
         float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (den < kEpsilonNormalSqrt) return 0f;
+        if (den < Tiny * Tiny) return 0f;
         return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
     public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime) {
@@ -125,7 +125,6 @@ public struct Vector4 {
 }
 
 public struct Quaternion {
-    public const float kEpsilon = 1e-6f;
     public float x;
     public float y;
     public float z;
@@ -145,7 +144,7 @@ public struct Quaternion {
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static float Angle(Quaternion a, Quaternion b) {
         float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-        return dot > 1f - kEpsilon ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+        return (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
     }
     public static Quaternion Inverse(Quaternion rotation) {
         float n = Dot(rotation, rotation);

@@ -38,7 +38,7 @@ public struct Matrix4x4 {
                 case 13: return m13;
                 case 14: return m23;
                 case 15: return m33;
-                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                default: throw new IndexOutOfRangeException("A matrix index runs from 0 to 15.");
             }
         }
         set {
@@ -59,7 +59,7 @@ public struct Matrix4x4 {
                 case 13: m13 = value; break;
                 case 14: m23 = value; break;
                 case 15: m33 = value; break;
-                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                default: throw new IndexOutOfRangeException("A matrix index runs from 0 to 15.");
             }
         }
     }

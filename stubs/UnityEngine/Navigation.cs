@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.AI (navigation): the whole floor (the plane y = 0) is walkable, so every path is a straight, complete line.
 namespace UnityEngine.AI {
-public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
 
 public struct NavMeshHit {
     public Vector3 position { get; set; }

@@ -5,15 +5,15 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine {
-public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-public enum ForceMode { Force = 0, Impulse = 1 }
+public enum ForceMode { Force, Impulse }
 
-public enum RigidbodyInterpolation { None = 0 }
+public enum RigidbodyInterpolation { None }
 
-public enum RigidbodyConstraints { None = 0 }
+public enum RigidbodyConstraints { None }
 
-public enum CollisionDetectionMode { ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+public enum CollisionDetectionMode { ContinuousDynamic, ContinuousSpeculative }
 
 public struct RaycastHit {
     internal Collider m_Collider;

@@ -4,13 +4,13 @@ using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine {
-public enum SkinQuality { Bone4 = 4 }
-public enum LineAlignment { View = 0 }
-public enum LightType { Point = 2 }
-public enum LightShadows { None = 0 }
-public enum TextureFormat { RGBA32 = 4 }
-public enum TextureWrapMode { Repeat = 0 }
-public enum FilterMode { Trilinear = 2 }
+public enum SkinQuality { Bone4 }
+public enum LineAlignment { View }
+public enum LightType { Point }
+public enum LightShadows { None }
+public enum TextureFormat { RGBA32 }
+public enum TextureWrapMode { Repeat }
+public enum FilterMode { Trilinear }
 
 // Renderer state is replaced rather than written in place, so a shallow engine copy stays independent.
 public class Renderer : Component {
@@ -352,7 +352,7 @@ public sealed class Camera : Behaviour {
     }
 }
 
-public enum RenderMode { ScreenSpaceOverlay = 0 }
+public enum RenderMode { ScreenSpaceOverlay }
 
 // A UI canvas keeps its settings; nothing is drawn.
 public sealed class Canvas : Behaviour {
@@ -363,5 +363,5 @@ public sealed class Canvas : Behaviour {
 
 namespace UnityEngine.Rendering {
 public enum ShadowCastingMode { Off, On }
-public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+public enum IndexFormat { UInt16, UInt32 }
 }

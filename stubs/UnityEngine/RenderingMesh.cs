@@ -189,9 +189,9 @@ public sealed class Mesh : Object {
     public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) {
         if (shapeName == null) throw new ArgumentNullException(nameof(shapeName));
         int count = _vertices.Length;
-        if (deltaVertices == null || deltaVertices.Length != count) throw new ArgumentException("Bad length of deltaVertices array, it should be vertexCount", nameof(deltaVertices));
-        if (deltaNormals != null && deltaNormals.Length != count) throw new ArgumentException("Bad length of deltaNormals array, it should be vertexCount", nameof(deltaNormals));
-        if (deltaTangents != null && deltaTangents.Length != count) throw new ArgumentException("Bad length of deltaTangents array, it should be vertexCount", nameof(deltaTangents));
+        if (deltaVertices == null || deltaVertices.Length != count) throw new ArgumentException("One delta per vertex is needed", nameof(deltaVertices));
+        if (deltaNormals != null && deltaNormals.Length != count) throw new ArgumentException("One delta per vertex is needed", nameof(deltaNormals));
+        if (deltaTangents != null && deltaTangents.Length != count) throw new ArgumentException("One delta per vertex is needed", nameof(deltaTangents));
         int index = GetBlendShapeIndex(shapeName);
         BlendShape old = index >= 0 ? _shapes[index] : null;
         int frames = old == null ? 0 : old.weights.Length;

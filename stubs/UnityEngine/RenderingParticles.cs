@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.ParticleSystem: keeps its module settings; nothing is simulated or drawn.
 namespace UnityEngine {
-public enum ParticleSystemSimulationSpace { World = 1 }
-public enum ParticleSystemShapeType { Sphere = 0 }
+public enum ParticleSystemSimulationSpace { World }
+public enum ParticleSystemShapeType { Sphere }
 
 // Modules are structs that write through to their system, as in Unity.
 public sealed class ParticleSystem : Component {

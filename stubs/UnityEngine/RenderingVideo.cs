@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Video's player and UnityEngine.UI's RawImage: they keep their settings and play state; nothing is decoded or shown.
 namespace UnityEngine.Video {
-public enum VideoSource { VideoClip = 0, Url = 1 }
-public enum VideoRenderMode { RenderTexture = 2 }
+public enum VideoSource { VideoClip, Url }
+public enum VideoRenderMode { RenderTexture }
 
 public sealed class VideoPlayer : Behaviour {
     bool _playing;
