@@ -26,6 +26,7 @@ namespace LethalRaptor
         private float _nextSoundAt;
         private uint _sequence;
         private uint _lastReceivedSequence;
+        private ulong _lastSequenceOwner = ulong.MaxValue;
         private AudioSource _source;
         private Transform _bellyBone;
 
@@ -204,7 +205,13 @@ namespace LethalRaptor
                 for (int i = 0; i < bytes.Length; i++) reader.ReadByteSafe(out bytes[i]);
                 if (bytes[0] != WireVersion || bytes[1] != PlayOp || bytes[6] >= 3) return;
                 uint sequence = BitConverter.ToUInt32(bytes, 2);
-                // Sequences only move forward, so duplicates and stale messages are dropped.
+                // Each owner counts from its own start, so a new owner restarts the comparison.
+                if (AI.OwnerClientId != _lastSequenceOwner)
+                {
+                    _lastSequenceOwner = AI.OwnerClientId;
+                    _lastReceivedSequence = 0u;
+                }
+                // Per owner, sequences only move forward, so duplicates and stale messages are dropped.
                 if (sequence == 0u || sequence <= _lastReceivedSequence) return;
 
                 if (_network.IsServer)

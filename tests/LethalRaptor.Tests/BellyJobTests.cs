@@ -247,6 +247,23 @@ public class BellyJobTests : PluginTest
     }
 
     [Fact]
+    public void PeersHearANewOwnersFartsThoughItsCountStartsLower()
+    {
+        StartRound();
+        var network = NetworkManager.Singleton;
+        ulong first = network.ConnectRemoteClient(), second = network.ConnectRemoteClient();
+        var raptor = ExampleHost.SpawnRaptor(Vector3.zero);
+        EngineLoop.Frame();
+        string channel = "LethalRaptor.Whoopie.v1." + raptor.NetworkObjectId;
+
+        raptor.NetworkObject.ChangeOwnership(first);
+        network.CustomMessagingManager.DeliverFromClient(first, channel, new byte[] { 1, 1, 5, 0, 0, 0, 0 });
+        raptor.NetworkObject.ChangeOwnership(second);
+        network.CustomMessagingManager.DeliverFromClient(second, channel, new byte[] { 1, 1, 1, 0, 0, 0, 2 });
+        Assert.Equal(2, Farts());
+    }
+
+    [Fact]
     public void ReleasedWhoopieCushionStopsTheFarts()
     {
         var player = StartRound();

@@ -27,6 +27,8 @@ public abstract class PluginTest : IDisposable
         Enemies.spawnableEnemies.Clear();
         Items.plainItems.Clear();
         AudioSource.allPlayed.Clear();
+        // The fart clips are cached for the process, but the engine's reset destroyed them.
+        typeof(RaptorWhoopieAudio).GetField("_clips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
         Paths.SetExecutablePath(Path.Combine(Folder, "game.exe"));
     }
 
