@@ -2971,11 +2971,11 @@ namespace LethalRaptor
         {
             // The heading comes from the arrival velocity. If the body has nearly stopped, the
             // straight displacement over the leg is used instead, but only when it exceeds 1 m.
-            Vector3 traveled =
+            Vector3 arrivalVelocity =
                 agent != null ? Flatten(agent.velocity) : Vector3.zero;
 
-            if (traveled.sqrMagnitude > 0.04f)
-                _lastRoamDirection = traveled.normalized;
+            if (arrivalVelocity.sqrMagnitude > 0.04f)
+                _lastRoamDirection = arrivalVelocity.normalized;
             else
             {
                 Vector3 direct =

@@ -416,7 +416,7 @@ namespace LethalRaptor
                     item.playerHeldBy == null && !item.heldByPlayerOnServer;
                 // An item counts as well if a gathered rider holds it as their current item. This
                 // works only because riders are gathered before the item loop.
-                bool heldByUpstreamRaptorSearch = item.playerHeldBy != null &&
+                bool heldByGatheredRider = item.playerHeldBy != null &&
                     set.Contains(item.playerHeldBy.playerClientId) &&
                     item.playerHeldBy.currentlyHeldObjectServer == item;
                 // Released cargo counts if it is within the cargo region or parented under the
@@ -424,7 +424,7 @@ namespace LethalRaptor
                 bool truckOwned = Inside(cargoRegion, item.transform.position, 0.12f) ||
                     (rigidRegion != null && item.transform.IsChildOf(rigidRegion));
                 // Accept released cargo on the truck, or cargo held by a gathered passenger.
-                if ((released && truckOwned || heldByUpstreamRaptorSearch) &&
+                if ((released && truckOwned || heldByGatheredRider) &&
                     cargoSeen.Add(pair.Key)) _items.Add(pair.Key);
             }
             // Both lists are sorted, so every peer gets them in the same order.

@@ -178,9 +178,9 @@ public sealed class RaptorFlashStun : MonoBehaviour
             // receiver re-bases it on its own clock.
             writer.Write(Remaining);
         }
-        using var writer2 = new FastBufferWriter(10, Allocator.Temp, -1);
-        foreach (byte item in memory.ToArray()) writer2.WriteByteSafe(item);
-        _network.CustomMessagingManager.SendNamedMessage(_channel, to, writer2,
+        using var buffer = new FastBufferWriter(10, Allocator.Temp, -1);
+        foreach (byte item in memory.ToArray()) buffer.WriteByteSafe(item);
+        _network.CustomMessagingManager.SendNamedMessage(_channel, to, buffer,
             NetworkDelivery.Reliable);
     }
 

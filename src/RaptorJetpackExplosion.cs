@@ -45,12 +45,12 @@ internal static class RaptorJetpackExplosion
         try
         {
             Landmine[] mines = Resources.FindObjectsOfTypeAll<Landmine>();
-            float nearestPlayer = float.MaxValue;
+            float localPlayerDistance = float.MaxValue;
             PlayerControllerB? local = StartOfRound.Instance?.localPlayerController;
-            if (local != null) nearestPlayer = Vector3.Distance(local.transform.position, position);
+            if (local != null) localPlayerDistance = Vector3.Distance(local.transform.position, position);
             // Beyond 18 m, or with no local player (distance MaxValue), the far clip is tried
             // first.
-            string fieldName = nearestPlayer > 18f ? "mineDetonateFar" : "mineDetonate";
+            string fieldName = localPlayerDistance > 18f ? "mineDetonateFar" : "mineDetonate";
             AudioClip? clip = null;
 
             // Reads the clip by reflection from any loaded Landmine, including prefab assets

@@ -40,17 +40,17 @@ namespace LethalRaptor
         internal static float ForwardStep(float comboSeconds, float deltaSeconds, float usedDistance,
             float forwardDistance, float sidewaysDistance)
         {
-            const float DuckDecision = .72f, DuckDebounce = .03f, FadeIn = .07f, FadeOut = .15f;
+            const float AdvanceEnd = .72f, AdvanceStart = .03f, FadeIn = .07f, FadeOut = .15f;
             const float PeakPerSecond = 6.2f, MaxSideways = 1.6f, MinForward = 3.65f, BudgetMetres = 2.7f;
             if (float.IsNaN(comboSeconds) || float.IsNaN(deltaSeconds) || float.IsNaN(usedDistance) ||
                 float.IsNaN(forwardDistance) || float.IsNaN(sidewaysDistance) || float.IsInfinity(comboSeconds) ||
                 float.IsInfinity(deltaSeconds) || float.IsInfinity(usedDistance) ||
                 float.IsInfinity(forwardDistance) || float.IsInfinity(sidewaysDistance) ||
-                deltaSeconds <= 0f || deltaSeconds > .15f || comboSeconds < DuckDebounce ||
-                comboSeconds >= DuckDecision || Math.Abs(sidewaysDistance) > MaxSideways ||
+                deltaSeconds <= 0f || deltaSeconds > .15f || comboSeconds < AdvanceStart ||
+                comboSeconds >= AdvanceEnd || Math.Abs(sidewaysDistance) > MaxSideways ||
                 forwardDistance <= MinForward || usedDistance >= BudgetMetres) return 0f;
-            float rise = Math.Min(1f, (comboSeconds - DuckDebounce) / FadeIn);
-            float fall = Math.Min(1f, (DuckDecision - comboSeconds) / FadeOut);
+            float rise = Math.Min(1f, (comboSeconds - AdvanceStart) / FadeIn);
+            float fall = Math.Min(1f, (AdvanceEnd - comboSeconds) / FadeOut);
             float cappedSpeed = PeakPerSecond * Math.Min(rise, fall);
             // Limited by the 2.7 m budget and by stopping 3.65 m short. Example: 4.0 m forward
             // with 2.5 m used permits min(0.2, 0.35) = 0.2 m.

@@ -10,7 +10,7 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
     public RaptorAI? AI; string _channel=""; NetworkManager? _network; bool _ready; byte _stage; ulong _eggId=ulong.MaxValue; double _stageAt,_serverElapsedAtSync,_lastProgressSync,_nextLayRequest,_nextSpawnTry; bool _spawnedForCycle; RaptorSapsuckerBirthRecoveryRules.Outcome _cycleBirthOutcome=RaptorSapsuckerBirthRecoveryRules.Outcome.Unavailable; double _missingDependencySince=-1,_layDueSince=-1,_nextRecoveryWarning; readonly HashSet<ulong> _consumed=new(); readonly List<ulong> _bornIds=new(); readonly Dictionary<ulong,bool> _bornIndoors=new(); readonly HashSet<ulong> _observedBornIds=new(); int _lastPhase=-1;
     readonly Dictionary<ulong, double> _awaitingDrop=new();
     ulong _localRequestedEgg=ulong.MaxValue;
-    RaptorSapsuckerMorph.Binding? _morph; Mesh? _boundMesh; bool _renderActive,_pillRendered; double _lastAnchorTry;
+    RaptorSapsuckerMorph.Binding? _morph; Mesh? _boundMesh; bool _renderActive,_pillRendered; double _nextAnchorTry;
     /// <summary>
     /// IsLaying covers only the first 3 s of stage 2, though the stage lasts until LayFinished.
     /// </summary>
@@ -125,9 +125,9 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         if(_stage==1&&AI.IsOwner&&Elapsed>=184.0&&now>=_nextLayRequest&&!AI.IsRaging&&!AI.IsJetpackFlying&&!AI.IsFlashStunned&&AI.stunNormalizedTimer<=0&&AI.stunnedIndefinitely==0&&(AI.TongueAttack==null||!AI.TongueAttack.Busy))
         {_nextLayRequest=now+0.85;if(_network.IsServer)TryBeginLay();else Send(0,3,_eggId);}
         // Every 0.4 s, dead adults are dropped and live ones are marked again.
-        if(_bornIds.Count!=0&&now>=_lastAnchorTry)
+        if(_bornIds.Count!=0&&now>=_nextAnchorTry)
         {
-            _lastAnchorTry=now+0.4;RetireDeadBornAdults();foreach(var adult in _bornIds)TryBindAdult(adult);
+            _nextAnchorTry=now+0.4;RetireDeadBornAdults();foreach(var adult in _bornIds)TryBindAdult(adult);
         }
         var phase=_stage==0?RaptorSapsuckerRules.Phase.None:RaptorSapsuckerRules.At(Elapsed);
         if(_lastPhase!=(byte)phase){_lastPhase=(byte)phase;if(_stage!=0)RaptorPlugin.Log.LogInfo($"[Sapsucker] raptor={AI.NetworkObjectId} phase={phase} elapsed={Elapsed:0.0}s, stage={_stage}");}

@@ -105,8 +105,8 @@ internal static class RaptorSapsuckerMorph
         {
             throw new InvalidDataException("Sapsucker body skin missing.");
         }
-        const string mpmeshResource = "LethalRaptor.SapsuckerMorphs.data";
-        using var stream = typeof(RaptorSapsuckerMorph).Assembly.GetManifestResourceStream(mpmeshResource)
+        const string morphResource = "LethalRaptor.SapsuckerMorphs.data";
+        using var stream = typeof(RaptorSapsuckerMorph).Assembly.GetManifestResourceStream(morphResource)
             ?? throw new InvalidDataException("Sapsucker morph sidecar missing.");
         using var reader = new BinaryReader(stream);
         if (Encoding.ASCII.GetString(reader.ReadBytes(8)) != "LRSAPSK1")

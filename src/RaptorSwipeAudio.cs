@@ -19,12 +19,12 @@ public sealed class RaptorSwipeAudio : MonoBehaviour
 
     internal void Tick()
     {
-        bool bInAiDuty = AI != null && !AI.isEnemyDead
+        bool clawComboActive = AI != null && !AI.isEnemyDead
             && !AI.IsTruckResting && !AI.IsJetpackFlying
             && AI.currentBehaviourStateIndex == 4;
         // Any interruption (death, truck rest, jetpack flight, leaving state 4 or a missing
         // Source) clears the combo, so the next entry restarts the roar and the timing.
-        if (!bInAiDuty || Source == null)
+        if (!clawComboActive || Source == null)
         {
             _inCombo = false;
             _leftPlayed = false;

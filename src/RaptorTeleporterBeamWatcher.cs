@@ -38,7 +38,7 @@ internal sealed class RaptorTeleporterBeamWatcher
             && cooldownSeconds >= 1f
             && cooldownSeconds > _previousCooldown + 0.75f;
 
-        bool interactableOn = _previousInteractable == true && buttonInteractable == false;
+        bool interactableOff = _previousInteractable == true && buttonInteractable == false;
         // Previous values update before the time gate, so a suppressed change is never reported
         // later.
         _previousBeam = beam;
@@ -48,7 +48,7 @@ internal sealed class RaptorTeleporterBeamWatcher
         RaptorTeleporterBeamSignals signals = RaptorTeleporterBeamSignals.None;
         if (newBeamCoroutine) signals |= RaptorTeleporterBeamSignals.Coroutine;
         if (cooldownAnchored) signals |= RaptorTeleporterBeamSignals.Cooldown;
-        if (interactableOn) signals |= RaptorTeleporterBeamSignals.Button;
+        if (interactableOff) signals |= RaptorTeleporterBeamSignals.Button;
         // Signals within 4 s of the last reported one are dropped without moving the window:
         // reported at 10, then 13.9 is dropped and 14 goes through.
         if (signals == RaptorTeleporterBeamSignals.None

@@ -36,7 +36,7 @@ namespace LethalRaptor
         private float _currentRecoveryCooldown = 1f;
         private bool _ready;
         private bool _movementPaused;
-        private bool _oldRotation;
+        private bool _oldUpdateRotation;
         private bool _oldStopped;
         private bool _oldMoving;
         private bool _oldDestination;
@@ -45,7 +45,7 @@ namespace LethalRaptor
         private ulong _pendingItemId = ulong.MaxValue;
         private ulong _pendingFeederId = ulong.MaxValue;
         private Vector3 _visualTip;
-        private bool _gulpped;
+        private bool _gulped;
         private double _pendingItemGulpAt;
         private bool _pendingItemGulpReached;
         private float _nextDoorBlockLog;
@@ -225,15 +225,15 @@ namespace LethalRaptor
                     // The tongue holds at the contact point for 0.1 s before retracting.
                     case TonguePhase.Contact: if (now - _state.PhaseAt >= 0.10f) Transition(TonguePhase.Retracting); break;
                     // The reel lasts 0.22 s, the same span Present uses to pull the tip back.
-                    // _gulpped is reset here so each swallow gulps once.
-                    case TonguePhase.Reeling: if (now - _state.PhaseAt >= 0.22f) { Transition(TonguePhase.Swallowing); _gulpped = false; } break;
+                    // _gulped is reset here so each swallow gulps once.
+                    case TonguePhase.Reeling: if (now - _state.PhaseAt >= 0.22f) { Transition(TonguePhase.Swallowing); _gulped = false; } break;
                     case TonguePhase.Swallowing:
                         // The gulp happens once, 1.1 s into Swallowing. For a held item it only
                         // marks the gulp as reached, and storing is retried from Tick for up to 4
                         // s.
-                        if (!_gulpped && now - _state.PhaseAt >= 1.1f)
+                        if (!_gulped && now - _state.PhaseAt >= 1.1f)
                         {
-                            _gulpped = true;
+                            _gulped = true;
                             if (_state.Contact == TongueContact.HeldItem)
                             {
                                 _pendingItemGulpAt = now;
@@ -597,7 +597,7 @@ namespace LethalRaptor
                     if (_state.Contact == TongueContact.SnareFlea ||
                         _state.Contact == TongueContact.TulipSnake ||
                         _state.Contact == TongueContact.EmptyHand ||
-                        (_state.Contact == TongueContact.HeldItem && _gulpped))
+                        (_state.Contact == TongueContact.HeldItem && _gulped))
                     { AI.PosePlayer.Play("Idle_Loop", true, .12f); break; }
                     // Misses, cover, interrupts and held items not yet gulped play a 0.35 s
                     // pull-back pose instead of going straight to idle.
@@ -640,8 +640,8 @@ namespace LethalRaptor
             if (pause && !AI.IsOwner || AI.agent == null || !AI.agent.enabled || !AI.agent.isOnNavMesh) return;
             // Agent settings are saved only on the first pause, so a repeated pause does not
             // overwrite them with paused values. Speed is handed back through ResumeAfterTongue.
-            if (pause && !_movementPaused) { _oldRotation = AI.agent.updateRotation; _oldStopped = AI.agent.isStopped; _oldMoving = AI.movingTowardsTargetPlayer; _oldDestination = AI.moveTowardsDestination; _movementPaused = true; AI.agent.isStopped = true; AI.agent.updateRotation = false; AI.movingTowardsTargetPlayer = false; AI.moveTowardsDestination = false; AI.agent.speed = 0f; }
-            else if (!pause && _movementPaused) { _movementPaused = false; AI.agent.isStopped = _oldStopped; AI.agent.updateRotation = _oldRotation; AI.movingTowardsTargetPlayer = _oldMoving; AI.moveTowardsDestination = _oldDestination; AI.ResumeAfterTongue(); }
+            if (pause && !_movementPaused) { _oldUpdateRotation = AI.agent.updateRotation; _oldStopped = AI.agent.isStopped; _oldMoving = AI.movingTowardsTargetPlayer; _oldDestination = AI.moveTowardsDestination; _movementPaused = true; AI.agent.isStopped = true; AI.agent.updateRotation = false; AI.movingTowardsTargetPlayer = false; AI.moveTowardsDestination = false; AI.agent.speed = 0f; }
+            else if (!pause && _movementPaused) { _movementPaused = false; AI.agent.isStopped = _oldStopped; AI.agent.updateRotation = _oldUpdateRotation; AI.movingTowardsTargetPlayer = _oldMoving; AI.moveTowardsDestination = _oldDestination; AI.ResumeAfterTongue(); }
         }
 
         private void PlayTongueAttackIfNeeded(double now)
@@ -809,7 +809,7 @@ namespace LethalRaptor
                 EndFleaVisual(); EndSnakeVisual();
                 _state.Phase = TonguePhase.Idle;
                 if (AI != null && AI.PosePlayer != null) AI.PosePlayer.ReleaseTongue(); if (Visual != null) Visual.Restore();
-                if (_movementPaused && AI != null && AI.agent != null && AI.agent.enabled && AI.agent.isOnNavMesh) { AI.agent.isStopped = _oldStopped; AI.agent.updateRotation = _oldRotation; AI.movingTowardsTargetPlayer = _oldMoving; AI.moveTowardsDestination = _oldDestination; }
+                if (_movementPaused && AI != null && AI.agent != null && AI.agent.enabled && AI.agent.isOnNavMesh) { AI.agent.isStopped = _oldStopped; AI.agent.updateRotation = _oldUpdateRotation; AI.movingTowardsTargetPlayer = _oldMoving; AI.moveTowardsDestination = _oldDestination; }
                 _movementPaused = false;
             }
             EndFleaVisual();

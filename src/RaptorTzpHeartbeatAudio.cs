@@ -16,10 +16,10 @@ public sealed class RaptorTzpHeartbeatAudio : MonoBehaviour
     {
         if (Source == null) return;
 
-        var turret = AI?.CandyRush;
+        var candyRush = AI?.CandyRush;
         bool shouldPlay = AI != null && !AI.isEnemyDead &&
             !AI.IsTruckResting && !AI.IsJetpackFlying &&
-            turret != null && turret.TzpAudioActive &&
+            candyRush != null && candyRush.TzpAudioActive &&
             RaptorPlugin.TzpHeartbeat != null;
         if (!shouldPlay)
         {

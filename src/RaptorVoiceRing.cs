@@ -138,7 +138,7 @@ internal sealed class RaptorVoiceRing
             _primed = true;
             double energy = 0;
             float blockPeak = 0f;
-            int synthesized = 0;
+            int samplesRead = 0;
             for (int frame = 0; frame < frames; frame++)
             {
                 float value = 0f;
@@ -149,7 +149,7 @@ internal sealed class RaptorVoiceRing
                     blockPeak = Math.Max(blockPeak, Math.Abs(value));
                     _read = (_read + 1) % _samples.Length;
                     _count--;
-                    synthesized++;
+                    samplesRead++;
                 }
 
                 int offset = frame * channels;
@@ -161,11 +161,11 @@ internal sealed class RaptorVoiceRing
             // Once drained, playback must prime again before it resumes.
             if (_count == 0) _primed = false;
             // With no real samples the output stays zero and the gain is unchanged.
-            if (synthesized == 0) return;
+            if (samplesRead == 0) return;
 
             // Make-up gain toward the target RMS, capped so the block peak
             // stays under the limiter.
-            float rms = (float)Math.Sqrt(energy / synthesized);
+            float rms = (float)Math.Sqrt(energy / samplesRead);
             // Below this RMS the gain is left alone, so near-silence is never boosted. Example:
             // rms 0.02 gives 0.16 / 0.02 = 8, but peak 0.2 caps it at 0.85 / 0.2 = 4.25.
             if (rms > 0.0009f)
