@@ -36,7 +36,7 @@ namespace LethalRaptor
         /// This is also the server's grace window, in seconds, for a Zed Dog source to finish its
         /// native drop before conversion.
         /// </summary>
-        const float PickleDropGraceSeconds = 10f;
+        const float NativeDropGraceSeconds = 10f;
         readonly HashSet<ulong> _stored = new HashSet<ulong>();
         readonly HashSet<ulong> _consumedPickles = new HashSet<ulong>();
         readonly HashSet<ulong> _consumedJetpacks = new HashSet<ulong>();
@@ -1264,7 +1264,7 @@ namespace LethalRaptor
                 // allowRetry false, so the deadline is never pushed forward, and rejection comes
                 // only once it has passed.
                 if (allowRetry && !_pendingServerZed.ContainsKey(sourceId))
-                    _pendingServerZed[sourceId] = Time.time + PickleDropGraceSeconds;
+                    _pendingServerZed[sourceId] = Time.time + NativeDropGraceSeconds;
                 // Retain the request until its deadline; the original is still untouched.
                 else if (_pendingServerZed.ContainsKey(sourceId) &&
                          Time.time >= _pendingServerZed[sourceId])
@@ -1287,7 +1287,7 @@ namespace LethalRaptor
                 // Native drop may not have completed yet. The client keeps the
                 // original until the server confirms.
                 if (allowRetry && !_pendingServerZed.ContainsKey(sourceId))
-                    _pendingServerZed[sourceId] = Time.time + PickleDropGraceSeconds;
+                    _pendingServerZed[sourceId] = Time.time + NativeDropGraceSeconds;
                 return;
             }
             // Require recent tongue contact with this same item.
@@ -1295,7 +1295,7 @@ namespace LethalRaptor
                 Time.time > lastContact)
             {
                 if (allowRetry && !_pendingServerZed.ContainsKey(sourceId))
-                    _pendingServerZed[sourceId] = Time.time + PickleDropGraceSeconds;
+                    _pendingServerZed[sourceId] = Time.time + NativeDropGraceSeconds;
                 return;
             }
 
@@ -1395,7 +1395,7 @@ namespace LethalRaptor
             // A held bottle gets a 10 s window, and Tick retries until the item is free or the
             // window ends.
             if (item.isHeld || item.isHeldByEnemy || item.heldByPlayerOnServer || item.playerHeldBy != null)
-            { if (allowRetry) _pendingPillDespawn[id] = Time.time + 10f; return; }
+            { if (allowRetry) _pendingPillDespawn[id] = Time.time + NativeDropGraceSeconds; return; }
             _pendingPillDespawn.Remove(id); obj.Despawn(true);
             RaptorPlugin.Log.LogInfo("[PillTail] server consumed original Pill bottle id=" + id);
         }
@@ -1423,7 +1423,7 @@ namespace LethalRaptor
             {
                 // The native drop may still be in progress; retry until the
                 // exact item is free.
-                if (allowRetry) { _pendingPickleDespawn[id] = Time.time + 10f;
+                if (allowRetry) { _pendingPickleDespawn[id] = Time.time + NativeDropGraceSeconds;
                     RaptorPlugin.Log.LogInfo("[Pickles] server waiting for native drop of jar " + id + " before despawn."); }
                 return;
             }
@@ -1441,7 +1441,7 @@ namespace LethalRaptor
             var item = obj.GetComponent<JetpackItem>() ?? obj.GetComponentInChildren<JetpackItem>();
             if (item == null) { _pendingJetpackDespawn.Remove(id); return; }
             if (item.isHeld || item.playerHeldBy != null || item.isHeldByEnemy || item.heldByPlayerOnServer)
-            { if (allowRetry) { _pendingJetpackDespawn[id] = Time.time + 10f; RaptorPlugin.Log.LogInfo("[JetpackFlight] server waiting for native drop of consumed jetpack " + id + "."); } return; }
+            { if (allowRetry) { _pendingJetpackDespawn[id] = Time.time + NativeDropGraceSeconds; RaptorPlugin.Log.LogInfo("[JetpackFlight] server waiting for native drop of consumed jetpack " + id + "."); } return; }
             _pendingJetpackDespawn.Remove(id);
             obj.Despawn(true);
             RaptorPlugin.Log.LogInfo("[JetpackFlight] original jetpack " + id + " permanently despawned on server.");
@@ -1473,7 +1473,7 @@ namespace LethalRaptor
             {
                 if (allowRetry)
                 {
-                    _pendingCandyDespawn[id] = Time.time + 10f;
+                    _pendingCandyDespawn[id] = Time.time + NativeDropGraceSeconds;
                     RaptorPlugin.Log.LogInfo("[CandyRush] waiting for native drop of " + id +
                         " before permanent despawn.");
                 }
@@ -1523,7 +1523,7 @@ namespace LethalRaptor
             if (spray.isHeld || spray.playerHeldBy != null || spray.isHeldByEnemy ||
                 spray.heldByPlayerOnServer)
             {
-                if (allowRetry) _pendingWeedKillerDespawn[id] = Time.time + 10f;
+                if (allowRetry) _pendingWeedKillerDespawn[id] = Time.time + NativeDropGraceSeconds;
                 return;
             }
             _pendingWeedKillerDespawn.Remove(id);
@@ -1542,7 +1542,7 @@ namespace LethalRaptor
             if (item == null || !RaptorContainedItemRules.IsChemicalJug(item.itemProperties?.itemName))
             { _pendingChemicalDespawn.Remove(id); return; }
             if (item.isHeld || item.playerHeldBy != null || item.isHeldByEnemy || item.heldByPlayerOnServer)
-            { if (allowRetry) { _pendingChemicalDespawn[id] = Time.time + 10f; RaptorPlugin.Log.LogInfo("[ChemicalJug] awaiting native drop of jug " + id + " before despawn."); } return; }
+            { if (allowRetry) { _pendingChemicalDespawn[id] = Time.time + NativeDropGraceSeconds; RaptorPlugin.Log.LogInfo("[ChemicalJug] awaiting native drop of jug " + id + " before despawn."); } return; }
             _pendingChemicalDespawn.Remove(id); obj.Despawn(true);
             RaptorPlugin.Log.LogInfo("[ChemicalJug] server permanently despawned original jug id=" + id + ".");
         }
@@ -1555,7 +1555,7 @@ namespace LethalRaptor
             if (item == null || !RaptorContainedItemRules.IsHumanTasteConsumable(item.itemProperties?.itemName))
             { _pendingHumanPartDespawn.Remove(id); return; }
             if (item.isHeld || item.isHeldByEnemy || item.heldByPlayerOnServer || item.playerHeldBy != null)
-            { if (allowRetry) _pendingHumanPartDespawn[id] = Time.time + 10f; return; }
+            { if (allowRetry) _pendingHumanPartDespawn[id] = Time.time + NativeDropGraceSeconds; return; }
             _pendingHumanPartDespawn.Remove(id);
             item.NetworkObject?.Despawn(true);
             RaptorPlugin.Log.LogInfo("[HumanTaste] server permanently despawned original part id=" + id + ".");
@@ -1580,7 +1580,7 @@ namespace LethalRaptor
             {
                 // The native drop may still be completing; retry briefly, then
                 // permanently despawn only this original item.
-                if (allowRetry) _pendingTzpDespawn[id] = Time.time + 10f;
+                if (allowRetry) _pendingTzpDespawn[id] = Time.time + NativeDropGraceSeconds;
                 return;
             }
             _pendingTzpDespawn.Remove(id);
@@ -1603,7 +1603,7 @@ namespace LethalRaptor
                 mask.mimicEnemy == null)
             { _pendingMaskDespawn.Remove(id); return; }
             if (mask.isHeld || mask.playerHeldBy != null || mask.isHeldByEnemy || mask.heldByPlayerOnServer)
-            { if (allowRetry) _pendingMaskDespawn[id] = Time.time + 10f; return; }
+            { if (allowRetry) _pendingMaskDespawn[id] = Time.time + NativeDropGraceSeconds; return; }
             // Corruption registration happens before the despawn, while the mask object still
             // exists.
             AI.MaskCorruption?.RegisterServerConsumedMask(id, mask);
