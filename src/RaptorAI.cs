@@ -66,7 +66,7 @@ namespace LethalRaptor
         /// Filters per-frame travel into a moving or idle gait. It is recreated whenever motion
         /// history must be discarded.
         /// </summary>
-        private RaptorMotionGate _rageMotionGate = new RaptorMotionGate();
+        private RaptorMotionGate _motionGate = new RaptorMotionGate();
         private Vector3 _previousWorldPosition;
         private float _previousWorldSampleTime;
         private bool _hasWorldSample;
@@ -224,7 +224,7 @@ namespace LethalRaptor
                 BeginRoamingExploration(false);
             }
             // A fresh gate and world sample, so no motion history from before Start carries over.
-            _rageMotionGate = new RaptorMotionGate();
+            _motionGate = new RaptorMotionGate();
             _previousWorldPosition = transform.position;
             _previousWorldSampleTime = Time.time;
             _hasWorldSample = true;
@@ -383,19 +383,19 @@ namespace LethalRaptor
             {
                 // While PauseDelta reports a pause, both deadlines move forward by the same amount
                 // each frame, so the remaining Rage time stays fixed.
-                float resumeTzp =
+                float pausedSeconds =
                     RaptorTzpRules.PauseDelta(
                         Time.deltaTime,
                         _tzpRageActive,
                         IsFlashStunned);
-                if (resumeTzp > 0f)
+                if (pausedSeconds > 0f)
                 {
-                    _rageEndsAt += resumeTzp;
+                    _rageEndsAt += pausedSeconds;
                     if (currentBehaviourStateIndex == (int)State.RageStart)
                     {
-                        _rageStartEndsAt += resumeTzp;
+                        _rageStartEndsAt += pausedSeconds;
                     }
-                    CandyRush?.HoldTzpForFlash(resumeTzp);
+                    CandyRush?.HoldTzpForFlash(pausedSeconds);
                 }
             }
 
@@ -2634,12 +2634,12 @@ namespace LethalRaptor
                 bool reachedDestination =
                     Vector3.Distance(transform.position, _roamDestination) <= 2f;
 
-                bool noFreshPath =
+                bool nearPathEnd =
                     !agent.pathPending &&
                     agent.hasPath &&
                     agent.remainingDistance <= 2f;
 
-                if (reachedDestination || noFreshPath)
+                if (reachedDestination || nearPathEnd)
                     return;
             }
 
@@ -3202,11 +3202,11 @@ namespace LethalRaptor
                 escape.Sort(
                     (a, b) =>
                     {
-                        int distance =
+                        int byDistance =
                             b.PathDistance.CompareTo(a.PathDistance);
 
-                        if (distance != 0)
-                            return distance;
+                        if (byDistance != 0)
+                            return byDistance;
 
                         return b.Score.CompareTo(a.Score);
                     });
@@ -4116,8 +4116,8 @@ namespace LethalRaptor
 
         private void SampleActualMovement()
         {
-            if (_rageMotionGate == null)
-                _rageMotionGate = new RaptorMotionGate();
+            if (_motionGate == null)
+                _motionGate = new RaptorMotionGate();
 
             Vector3 currentPosition = transform.position;
             float now = Time.time;
@@ -4139,7 +4139,7 @@ namespace LethalRaptor
 
             float travelled = FlatDistance(_previousWorldPosition, currentPosition);
 
-            _rageMotionGate.Sample(travelled, seconds);
+            _motionGate.Sample(travelled, seconds);
 
             _previousWorldPosition = currentPosition;
             _previousWorldSampleTime = now;
@@ -4150,7 +4150,7 @@ namespace LethalRaptor
             if (IsOwner)
                 return;
 
-            _rageMotionGate = new RaptorMotionGate();
+            _motionGate = new RaptorMotionGate();
             _remoteMotionHoldUntil = 0f;
             _previousRemoteGait = -1;
         }
@@ -4160,21 +4160,21 @@ namespace LethalRaptor
             if (IsOwner || isEnemyDead)
                 return;
 
-            if (_rageMotionGate == null)
-                _rageMotionGate = new RaptorMotionGate();
+            if (_motionGate == null)
+                _motionGate = new RaptorMotionGate();
 
             bool previousGait =
                 Time.time < _remoteMotionHoldUntil ||
-                _rageMotionGate.IsMoving;
+                _motionGate.IsMoving;
 
             // A moving sample holds the walking gait for 0.55 s, bridging gaps between remote
             // position updates.
-            if (_rageMotionGate.Sample(travelled, seconds))
+            if (_motionGate.Sample(travelled, seconds))
                 _remoteMotionHoldUntil = Time.time + 0.55f;
 
             bool currentGait =
                 Time.time < _remoteMotionHoldUntil ||
-                _rageMotionGate.IsMoving;
+                _motionGate.IsMoving;
 
             // Logs only on gait changes, plus once after each reset.
             if (currentGait != previousGait || _previousRemoteGait < 0)
@@ -4183,7 +4183,7 @@ namespace LethalRaptor
                 RaptorPlugin.Log.LogInfo(
                     $"[RemoteMotion] Raptor={NetworkObjectId} gait=" +
                     $"{(currentGait ? "moving" : "idle")}, smoothedSpeed=" +
-                    $"{_rageMotionGate.FilteredSpeed:0.00}m/s, behaviour=" +
+                    $"{_motionGate.FilteredSpeed:0.00}m/s, behaviour=" +
                     $"{currentBehaviourStateIndex}");
             }
 
@@ -4240,8 +4240,8 @@ namespace LethalRaptor
             // Non-owners also count as moving during the hold window set by
             // PresentRemoteVisualMotion.
             bool moving =
-                _rageMotionGate != null &&
-                (_rageMotionGate.IsMoving ||
+                _motionGate != null &&
+                (_motionGate.IsMoving ||
                  (!IsOwner && Time.time < _remoteMotionHoldUntil));
 
             switch ((State)currentBehaviourStateIndex)
@@ -4257,13 +4257,13 @@ namespace LethalRaptor
                 case State.Hunting:
                     // _huntHoldingWithinReach is computed only on the owner, so other clients rely
                     // on measured motion alone.
-                    bool hunting =
+                    bool walking =
                         (IsOwner ? !_huntHoldingWithinReach : true) && moving;
                     PosePlayer.Play(
-                        hunting ? "Walk_Creepy" : "Idle_Loop",
+                        walking ? "Walk_Creepy" : "Idle_Loop",
                         loop: true,
                         blendSeconds: 0.12f,
-                        speed: hunting ? MovementAnimationMultiplier : 1f);
+                        speed: walking ? MovementAnimationMultiplier : 1f);
                     break;
 
                 case State.Regurgitating:

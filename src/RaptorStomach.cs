@@ -310,8 +310,8 @@ public sealed class RaptorStomach : MonoBehaviour
             // sets together to keep that true. Example: 3 captives with 1 in the tail and 2
             // retained digested stages gives 3 - 1 + 2 = 4, which is also the cap, so a fifth
             // occupant no longer raises the stage.
-            int incomplete = _captives.Count - _tailCaptives.Count + _digestedStages;
-            return Math.Min(4, incomplete);
+            int filledStages = _captives.Count - _tailCaptives.Count + _digestedStages;
+            return Math.Min(4, filledStages);
         }
     }
 
@@ -351,16 +351,16 @@ public sealed class RaptorStomach : MonoBehaviour
         {
             bool storedAxle = AI != null && !AI.isEnemyDead && AI.ItemEating != null &&
                 AI.ItemEating.HasStoredAxleItem;
-            var torque = RaptorAxleRules.Weight(storedAxle, occupancy);
+            var axleWeight = RaptorAxleRules.Weight(storedAxle, occupancy);
             // Writes only on change. BindLiveBellyShapes resets _lastAxleApplied to -1, which
             // forces a write after a rebind.
-            if (_lastAxleApplied != torque || _lastAxleItemPresent != storedAxle)
+            if (_lastAxleApplied != axleWeight || _lastAxleItemPresent != storedAxle)
             {
-                BellyRenderer.SetBlendShapeWeight(_axleShapeIndex, torque);
-                _lastAxleApplied = torque;
+                BellyRenderer.SetBlendShapeWeight(_axleShapeIndex, axleWeight);
+                _lastAxleApplied = axleWeight;
                 _lastAxleItemPresent = storedAxle;
                 RaptorPlugin.Log.LogInfo($"[BellyAxle] Raptor={AI?.NetworkObjectId}, " +
-                    $"storedEligible={storedAxle}, fullness={occupancy + 1}/5, weight={torque:0}%");
+                    $"storedEligible={storedAxle}, fullness={occupancy + 1}/5, weight={axleWeight:0}%");
             }
         }
         if (_lastBellyStage != occupancy || _lastLivingOccupants != livingOccupants)
@@ -675,13 +675,13 @@ public sealed class RaptorStomach : MonoBehaviour
         // Deferred particle restores run 0.85 s after the unhide that scheduled them.
         if (_beamRestorePending.Count > 0)
         {
-            foreach (ulong mapId in new List<ulong>(_beamRestorePending.Keys))
+            foreach (ulong playerId in new List<ulong>(_beamRestorePending.Keys))
             {
-                var pending = _beamRestorePending[mapId];
+                var pending = _beamRestorePending[playerId];
                 if (Time.time < pending.RestoreAt) continue;
                 pending.Mask.Restore();
-                _beamRestorePending.Remove(mapId);
-                RaptorPlugin.Log.LogInfo($"[TeleporterVFX] Native beam particles restored after player {mapId} extraction.");
+                _beamRestorePending.Remove(playerId);
+                RaptorPlugin.Log.LogInfo($"[TeleporterVFX] Native beam particles restored after player {playerId} extraction.");
             }
         }
         if (AI.IsOwner)
@@ -1104,7 +1104,7 @@ public sealed class RaptorStomach : MonoBehaviour
                     // under the same no-body flag.
                     if (RaptorDigestionRules.NeedsFatalCompletion(before, 5, local.isPlayerDead))
                     {
-                        bool wasAsleep = local.overrideDontSpawnBody;
+                        bool originalDontSpawnBody = local.overrideDontSpawnBody;
                         local.overrideDontSpawnBody = true;
                         try
                         {
@@ -1112,7 +1112,7 @@ public sealed class RaptorStomach : MonoBehaviour
                         }
                         finally
                         {
-                            local.overrideDontSpawnBody = wasAsleep;
+                            local.overrideDontSpawnBody = originalDontSpawnBody;
                         }
                         RaptorPlugin.Log.LogInfo($"[Digestion] lethal tick player={local.playerClientId} " +
                             $"before={before} after={local.health} dead={local.isPlayerDead}; " +

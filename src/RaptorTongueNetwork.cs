@@ -480,8 +480,8 @@ namespace LethalRaptor
             {
                 return;
             }
-            reader.ReadByteSafe(out byte owner);
-            if (owner != 210)
+            reader.ReadByteSafe(out byte messageKind);
+            if (messageKind != 210)
             {
                 return;
             }
