@@ -161,11 +161,11 @@ internal static class RaptorCaptiveTargetingProtection
             RaptorPlugin.Log.LogError("[CaptiveTargeting] V81 EnemyAI targetability/contact signatures unavailable.");
             return;
         }
-        var falseTargetability = typeof(RaptorCaptiveTargetingProtection).GetMethod(nameof(AllowTargetability), BindingFlags.NonPublic | BindingFlags.Static)!;
-        var falseCollision = typeof(RaptorCaptiveTargetingProtection).GetMethod(nameof(AllowPlayerCollision), BindingFlags.NonPublic | BindingFlags.Static)!;
+        var targetabilityPrefix = typeof(RaptorCaptiveTargetingProtection).GetMethod(nameof(AllowTargetability), BindingFlags.NonPublic | BindingFlags.Static)!;
+        var collisionPrefix = typeof(RaptorCaptiveTargetingProtection).GetMethod(nameof(AllowPlayerCollision), BindingFlags.NonPublic | BindingFlags.Static)!;
         // The EnemyAI base methods themselves get the same prefixes.
-        PatchOne(targetableSignature, falseTargetability);
-        PatchOne(collisionSignature, falseCollision);
+        PatchOne(targetableSignature, targetabilityPrefix);
+        PatchOne(collisionSignature, collisionPrefix);
         foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             Type[] types;
@@ -181,10 +181,10 @@ internal static class RaptorCaptiveTargetingProtection
                         null, new[] { typeof(PlayerControllerB), typeof(bool), typeof(bool), typeof(bool) }, null);
                     // Only true overrides are patched. A method hiding the base with "new" has a
                     // different base definition and is skipped.
-                    if (target != null && target.GetBaseDefinition() == targetableSignature.GetBaseDefinition()) PatchOne(target, falseTargetability);
+                    if (target != null && target.GetBaseDefinition() == targetableSignature.GetBaseDefinition()) PatchOne(target, targetabilityPrefix);
                     var collision = type.GetMethod(nameof(EnemyAI.OnCollideWithPlayer), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
                         null, new[] { typeof(Collider) }, null);
-                    if (collision != null && collision.GetBaseDefinition() == collisionSignature.GetBaseDefinition()) PatchOne(collision, falseCollision);
+                    if (collision != null && collision.GetBaseDefinition() == collisionSignature.GetBaseDefinition()) PatchOne(collision, collisionPrefix);
                 }
                 catch (Exception error) { RaptorPlugin.Log.LogWarning("[CaptiveTargeting] checking override " + type.Name + ": " + RaptorPrivacy.Error(error)); }
             }

@@ -105,19 +105,19 @@ namespace LethalRaptor
                 var harmonyMethod = Activator.CreateInstance(methodType, nativeOpenPrefix);
                 // This takes the first public Patch overload whose first parameter is the target
                 // MethodBase.
-                MethodInfo genericPatch = harmonyType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                MethodInfo patchMethod = harmonyType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .First(method => method.Name == "Patch" && method.GetParameters().Length >= 2 &&
                         method.GetParameters()[0].ParameterType == typeof(MethodBase));
                 // Parameters not filled below stay null, so the optional postfix, transpiler and
                 // finalizer slots are left empty.
-                var args = new object[genericPatch.GetParameters().Length];
+                var args = new object[patchMethod.GetParameters().Length];
                 args[0] = nativeOpenMethod;
-                int prefixIndex = Array.FindIndex(genericPatch.GetParameters(),
+                int prefixIndex = Array.FindIndex(patchMethod.GetParameters(),
                     p => p.Name == "prefix");
                 // Index 0 holds the target method, so a valid prefix slot must come after it.
                 if (prefixIndex <= 0) throw new MissingMethodException("Harmony.Patch(prefix)");
                 args[prefixIndex] = harmonyMethod;
-                genericPatch.Invoke(harmony, args);
+                patchMethod.Invoke(harmony, args);
 
                 var nativeAnimation = typeof(AnimatedObjectTrigger).GetMethod(
                     "TriggerAnimationNonPlayer",
@@ -130,7 +130,7 @@ namespace LethalRaptor
                 // change.
                 args[0] = nativeAnimation;
                 args[prefixIndex] = Activator.CreateInstance(methodType, nativeAnimationPrefix);
-                genericPatch.Invoke(harmony, args);
+                patchMethod.Invoke(harmony, args);
 
                 var nativeContact = typeof(DoorLock).GetMethod(
                     "OnTriggerStay",
@@ -142,7 +142,7 @@ namespace LethalRaptor
                     BindingFlags.Static | BindingFlags.NonPublic);
                 args[0] = nativeContact;
                 args[prefixIndex] = Activator.CreateInstance(methodType, nativeContactPrefix);
-                genericPatch.Invoke(harmony, args);
+                patchMethod.Invoke(harmony, args);
                 // This is set only after all three patches succeed. If a later patch fails, the
                 // ones already applied stay in place.
                 _installed = true;

@@ -75,7 +75,7 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
     {
         if(!_ready||_network==null||!_network.IsListening)return;double now=Time.timeAsDouble;
         // Reconciliation is retried every tick, but a failure is logged at most once per 15 s.
-        if(_network.IsServer&&RaptorSapsuckerBirth.HasUnconfirmedBirth(AI!)){try{RaptorSapsuckerBirth.ReconcilePending(AI!);}catch(Exception first){if(now>=_nextRecoveryWarning){_nextRecoveryWarning=now+15.0;RaptorPlugin.Log.LogWarning($"[SapsuckerBirth] recovery inspection deferred; duplicate-spawn guard retained: {RaptorPrivacy.Error(first)}");}}}
+        if(_network.IsServer&&RaptorSapsuckerBirth.HasUnconfirmedBirth(AI!)){try{RaptorSapsuckerBirth.ReconcilePending(AI!);}catch(Exception ex){if(now>=_nextRecoveryWarning){_nextRecoveryWarning=now+15.0;RaptorPlugin.Log.LogWarning($"[SapsuckerBirth] recovery inspection deferred; duplicate-spawn guard retained: {RaptorPrivacy.Error(ex)}");}}}
         if(AI!.isEnemyDead)
         {
             // The server ends the cycle and broadcasts stage 0. Clients only clear their local

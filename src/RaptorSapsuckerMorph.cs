@@ -195,9 +195,9 @@ internal static class RaptorSapsuckerMorph
         }
         foreach (var name in new[] { "Belly", "Slow", "Frantic" })
         {
-            var order = loopReader.ReadInt32();
-            if (order is < 3 or > 16 ||
-                Encoding.ASCII.GetString(loopReader.ReadBytes(order)) != name)
+            var nameLength = loopReader.ReadInt32();
+            if (nameLength is < 3 or > 16 ||
+                Encoding.ASCII.GetString(loopReader.ReadBytes(nameLength)) != name)
             {
                 throw new InvalidDataException("Sapsucker animation order mismatch.");
             }

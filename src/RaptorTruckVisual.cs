@@ -256,11 +256,11 @@ public sealed class RaptorTruckVisual : MonoBehaviour
         _boundary=boundaryObject.AddComponent<SphereCollider>();_boundary.isTrigger=false;
         _boundary.radius=.15f;
         // Layer 3 is used when no layer is named Player.
-        int player=LayerMask.NameToLayer("Player");if(player<0)player=3;
+        int playerLayer=LayerMask.NameToLayer("Player");if(playerLayer<0)playerLayer=3;
         // Include and exclude masks plus the high override priority make the sphere collide only
         // with the Player layer.
-        _boundary.includeLayers=1<<player;
-        _boundary.excludeLayers=~(1<<player);
+        _boundary.includeLayers=1<<playerLayer;
+        _boundary.excludeLayers=~(1<<playerLayer);
         _boundary.layerOverridePriority=100;_boundary.enabled=false;
         // Kinematic, so the sphere follows the enemy's transform and physics never pushes it.
         _boundaryBody=boundaryObject.AddComponent<Rigidbody>();
