@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.AI;
 
 namespace LethalRaptor
-{// SECTION 1 — CLASS DECLARATION + FIELDS
+{// CLASS DECLARATION + FIELDS
 
     public sealed class RaptorAI : EnemyAI
     {
@@ -272,7 +272,7 @@ namespace LethalRaptor
             DebugLog($"Spawned. HP={enemyHP}; state={State.Roaming}.");
         }
 
-        // SECTION 4 — UPDATE + SERVER INTERVAL
+        // UPDATE + SERVER INTERVAL
 
         public override void Update()
         {
@@ -589,7 +589,7 @@ namespace LethalRaptor
             }
         }
 
-        // SECTION 5 — HEARTBEAT STATE MACHINE
+        // HEARTBEAT STATE MACHINE
 
         internal void MarkOutdoorAfterShipTeleport()
         {
@@ -3969,7 +3969,7 @@ namespace LethalRaptor
             return Flatten(a - b).magnitude;
         }
 
-        // SECTION 7 — TARGETING
+        // TARGETING
 
         private PlayerControllerB FindClosestVisiblePlayerInArea(float maxRange)
         {
