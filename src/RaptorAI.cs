@@ -205,7 +205,7 @@ namespace LethalRaptor
             }
             base.Start();
             // Set after base.Start so this value replaces any HP the base assigned.
-            enemyHP = 26;
+            enemyHP = RaptorTuning.MaxHealth;
             // 7919 separates the seeds of enemies on one map. Map seed 1000 with enemy index 2
             // gives 16838. Overflow wraps in unchecked int arithmetic and still yields a usable
             // seed.
@@ -574,17 +574,17 @@ namespace LethalRaptor
                 if (IsValidTargetInCurrentArea(focusedTarget))
                     FaceTargetSmoothly(
                         focusedTarget.transform.position,
-                        9f
+                        RaptorTuning.ClawAlignmentTurnSpeed
                     );
                 else if (currentBehaviourStateIndex == (int)State.Raging &&
                          targetPlayer != null &&
                          FlatDistance(
                              transform.position,
                              targetPlayer.transform.position
-                         ) <= 5f)
+                         ) <= RaptorTuning.ClawAlignmentAssistRange)
                     FaceTargetSmoothly(
                         targetPlayer.transform.position,
-                        9f
+                        RaptorTuning.ClawAlignmentTurnSpeed
                     );
             }
         }
@@ -1195,7 +1195,7 @@ namespace LethalRaptor
             if (!_regurgitationPlayerReleased &&
                 RaptorRegurgitationPlan.AtCue(
                     Time.time, _regurgitationStartedAt,
-                    2.2f))
+                    RaptorRegurgitationPlan.PlayerReleaseSeconds))
             {
                 _regurgitationPlayerReleased = true;
                 // A chemical purge releases every masked, contained and living occupant at once.
@@ -1215,7 +1215,7 @@ namespace LethalRaptor
             if (!_regurgitationItemsReleased &&
                 RaptorRegurgitationPlan.AtCue(
                     Time.time, _regurgitationStartedAt,
-                    2.96f))
+                    RaptorRegurgitationPlan.ItemReleaseSeconds))
             {
                 _regurgitationItemsReleased = true;
                 // A chemical purge releases every stored item; otherwise the planned count.
@@ -1235,7 +1235,7 @@ namespace LethalRaptor
             // At 3 s the animation is over and the next state is chosen.
             if (RaptorRegurgitationPlan.AtCue(
                 Time.time, _regurgitationStartedAt,
-                3f))
+                RaptorRegurgitationPlan.CompleteSeconds))
             {
                 if (_chemicalRegurgitation)
                 {
@@ -1265,7 +1265,7 @@ namespace LethalRaptor
                     // when the hit arrived.
                     if (ragePending)
                     {
-                        _rageStartEndsAt = Time.time + 2f;
+                        _rageStartEndsAt = Time.time + RaptorTuning.RageStartSeconds;
                         SwitchState(State.RageStart);
                         return;
                     }
@@ -1290,7 +1290,7 @@ namespace LethalRaptor
                     return;
                 }
                 // Default: a Rage regurgitation continues into the 2 s RageStart.
-                _rageStartEndsAt = Time.time + 2f;
+                _rageStartEndsAt = Time.time + RaptorTuning.RageStartSeconds;
                 SwitchState(State.RageStart);
             }
         }
@@ -1329,7 +1329,7 @@ namespace LethalRaptor
             _satisfiedUntil = 0f;
             // Roaming after this Rage starts with a fresh heading.
             _resetHeadingWhenRoamingResumes = true;
-            _rageStartEndsAt = Time.time + 2f;
+            _rageStartEndsAt = Time.time + RaptorTuning.RageStartSeconds;
             // RaptorTzpRules.RageEnd sets the whole deadline. Hits cannot extend it, because
             // StartOrRefreshRage returns while this Rage is active.
             _rageEndsAt = RaptorTzpRules.RageEnd(Time.time);
@@ -1346,7 +1346,7 @@ namespace LethalRaptor
             SwitchState(State.RageStart);
             RaptorPlugin.Log.LogInfo(
                 $"[TZP] RAGE START Raptor={NetworkObjectId}; " +
-                $"Rage_Start={2f:0.0}s, then {60f:0}s of " +
+                $"Rage_Start={RaptorTuning.RageStartSeconds:0.0}s, then {RaptorTzpRules.CombatSeconds:0}s of " +
                 $"nearest-player claw combat, 1.40x speed; " +
                 $"storedItems={ItemEating?.StoredCount ?? 0}, " +
                 $"livingCaptives={Stomach?.LivingOccupants ?? 0}, " +
@@ -1465,7 +1465,7 @@ namespace LethalRaptor
             if (_regurgitationResumeHunt)
             {
                 // Example: a Hunt due to end in 10 s now ends in 13 s, matching the 3 s animation.
-                _huntEndsAt += 3f;
+                _huntEndsAt += RaptorRegurgitationPlan.CompleteSeconds;
             }
 
             _regurgitationStartedAt = Time.time;
@@ -1517,7 +1517,7 @@ namespace LethalRaptor
                         _serverRandom.Next(1, 4));
                 // Rage begins immediately after this animation. Extend that
                 // combat deadline so the ejection does not consume Rage time.
-                _rageEndsAt += 3f;
+                _rageEndsAt += RaptorRegurgitationPlan.CompleteSeconds;
                 // StartOrRefreshRage set _rageEndsAt to now + 35 just before this call, so with
                 // the 3 s added above a regurgitating Rage ends at now + 38.
                 movingTowardsTargetPlayer = false;
@@ -1527,14 +1527,14 @@ namespace LethalRaptor
                 RaptorPlugin.Log.LogInfo(
                     $"[Regurgitate] STARTED Raptor={NetworkObjectId}, living={occupants}, " +
                     $"stored={storedItems}, plannedItems={_regurgitationItemCount}; " +
-                    $"playerCue={2.2f}s, " +
-                    $"itemCue={2.96f}s, " +
-                    $"duration={3f}s");
+                    $"playerCue={RaptorRegurgitationPlan.PlayerReleaseSeconds}s, " +
+                    $"itemCue={RaptorRegurgitationPlan.ItemReleaseSeconds}s, " +
+                    $"duration={RaptorRegurgitationPlan.CompleteSeconds}s");
                 SwitchState(State.Regurgitating);
             }
             else
             {
-                _rageStartEndsAt = Time.time + 2f;
+                _rageStartEndsAt = Time.time + RaptorTuning.RageStartSeconds;
                 SwitchState(State.RageStart);
             }
         }
@@ -1669,7 +1669,7 @@ namespace LethalRaptor
             // Only forward progress counts, and the total caps at 2.7 m per combo. For example,
             // 2.5 m plus a 0.4 m step records 2.7 m.
             _comboAdvanceTravelled = Mathf.Min(
-                2.7f,
+                RaptorTuning.ClawAdvanceMaxDistance,
                 _comboAdvanceTravelled + Mathf.Max(
                     0f, Vector3.Dot(moved, forward)));
         }
@@ -1915,7 +1915,7 @@ namespace LethalRaptor
         {
             if (!IsOwner) return;
             // 20 to 40 s, drawn from the seeded server generator.
-            SetSatisfied(RandomRange(20f, 40f));
+            SetSatisfied(RandomRange(RaptorTuning.SatisfactionMinSeconds, RaptorTuning.SatisfactionMaxSeconds));
         }
 
         // Routes a flashbang to RaptorFlashStun.NativeFlashbang() with the
@@ -1936,7 +1936,7 @@ namespace LethalRaptor
                 base.SetEnemyStunned(
                     true,
                     RaptorFlashStunRules.NormalizedSeconds(
-                        10f,
+                        RaptorFlashStunRules.DurationSeconds,
                         enemyType.stunTimeMultiplier
                     ),
                     playerWhoStunned
@@ -2172,8 +2172,8 @@ namespace LethalRaptor
                 // the 3 s regurgitation this gives now + 35 + 1.8 s, leaving the full 35 s once
                 // the animation ends.
                 _rageEndsAt =
-                    Time.time + 35f +
-                    Mathf.Max(0f, 3f - (Time.time - _regurgitationStartedAt));
+                    Time.time + RaptorTuning.RageSeconds +
+                    Mathf.Max(0f, RaptorRegurgitationPlan.CompleteSeconds - (Time.time - _regurgitationStartedAt));
                 // The Hunt deadline would keep running through the animation and Rage, so its
                 // remaining time is frozen here for EndRage to restore.
                 if (_regurgitationResumeHunt)
@@ -2195,7 +2195,7 @@ namespace LethalRaptor
 
             // Each hit resets the deadline to 35 s from now rather than adding 35 s to what
             // remains.
-            _rageEndsAt = Time.time + 35f;
+            _rageEndsAt = Time.time + RaptorTuning.RageSeconds;
 
             if (!IsRaging)
             {
@@ -2213,11 +2213,11 @@ namespace LethalRaptor
                     $"{attacker.playerClientId}; lockedTarget={_rageTriggerPlayerId}; " +
                     $"initialState={(State)currentBehaviourStateIndex}");
 
-                DebugLog($"Entering Rage for {35f:0}s; attacker={attacker.playerClientId}.");
+                DebugLog($"Entering Rage for {RaptorTuning.RageSeconds:0}s; attacker={attacker.playerClientId}.");
                 // Shotgun pellets skip regurgitation and leave the stomach as it is.
                 if (shotgunImpact)
                 {
-                    _rageStartEndsAt = Time.time + 2f;
+                    _rageStartEndsAt = Time.time + RaptorTuning.RageStartSeconds;
                     SwitchState(State.RageStart);
                     RaptorPlugin.Log.LogInfo(
                         $"[RageTarget] shotgun impact Raptor={NetworkObjectId}: " +
@@ -2242,7 +2242,7 @@ namespace LethalRaptor
                 CandyRush?.EndTzpBoost();
                 RaptorPlugin.Log.LogInfo(
                     $"[TZP] RAGE COMPLETE Raptor={NetworkObjectId}; " +
-                    $"full {60f:0}s combat finished; stomach preserved.");
+                    $"full {RaptorTzpRules.CombatSeconds:0}s combat finished; stomach preserved.");
             }
             DebugLog("Rage expired.");
             _rageAggressors.Clear();
@@ -2490,25 +2490,25 @@ namespace LethalRaptor
                 case State.JetpackFlight:
                     agent.speed =
                         RaptorStoredUtilityRules.GoldSpeed(
-                            18f,
+                            RaptorJetpackRules.FlightSpeed,
                             ItemEating != null &&
                             ItemEating.HasStoredGoldBar);
-                    agent.acceleration = 32f;
-                    agent.angularSpeed = 520f;
+                    agent.acceleration = RaptorJetpackRules.FlightAcceleration;
+                    agent.angularSpeed = RaptorJetpackRules.FlightAngularSpeed;
                     agent.stoppingDistance = 0.15f;
                     agent.autoBraking = false;
                     break;
                 case State.Roaming:
                     agent.autoBraking = true;
-                    agent.speed = RushSpeed(0.612f);
-                    agent.acceleration = 10f;
-                    agent.angularSpeed = 180f;
-                    agent.stoppingDistance = 0.35f;
+                    agent.speed = RushSpeed(RaptorTuning.RoamSpeed);
+                    agent.acceleration = RaptorTuning.RoamAcceleration;
+                    agent.angularSpeed = RaptorTuning.RoamAngularSpeed;
+                    agent.stoppingDistance = RaptorTuning.DefaultStoppingDistance;
                     break;
                 case State.Hunting:
                     agent.speed = HuntMovementSpeed;
-                    agent.acceleration = 12f;
-                    agent.angularSpeed = 220f;
+                    agent.acceleration = RaptorTuning.HuntAcceleration;
+                    agent.angularSpeed = RaptorTuning.HuntAngularSpeed;
                     agent.stoppingDistance = GetRageAttackStoppingDistance();
                     agent.autoBraking = true;
                     break;
@@ -2523,21 +2523,21 @@ namespace LethalRaptor
                 case State.RageStart:
                 case State.ClawCombo:
                     agent.speed = 0f;
-                    agent.acceleration = 32f;
-                    agent.angularSpeed = 520f;
-                    agent.stoppingDistance = 0.35f;
+                    agent.acceleration = RaptorTuning.RageAcceleration;
+                    agent.angularSpeed = RaptorTuning.RageAngularSpeed;
+                    agent.stoppingDistance = RaptorTuning.DefaultStoppingDistance;
                     break;
                 case State.Regurgitating:
                     agent.speed = 0f;
-                    agent.acceleration = 32f;
-                    agent.angularSpeed = 520f;
-                    agent.stoppingDistance = 0.35f; break;
+                    agent.acceleration = RaptorTuning.RageAcceleration;
+                    agent.angularSpeed = RaptorTuning.RageAngularSpeed;
+                    agent.stoppingDistance = RaptorTuning.DefaultStoppingDistance; break;
                 // Raging uses a base speed of 8.05, against 1.2 in Hunt and 0.612 in Roaming,
                 // before candy and gold.
                 case State.Raging:
-                    agent.speed = RushSpeed(8.05f);
-                    agent.acceleration = 32f;   // hard jump to Rage velocity
-                    agent.angularSpeed = 520f;
+                    agent.speed = RushSpeed(RaptorTuning.RageSpeed);
+                    agent.acceleration = RaptorTuning.RageAcceleration;   // hard jump to Rage velocity
+                    agent.angularSpeed = RaptorTuning.RageAngularSpeed;
                     agent.stoppingDistance = GetRageAttackStoppingDistance();
                     agent.autoBraking = true;
                     break;
@@ -2549,7 +2549,7 @@ namespace LethalRaptor
         /// </summary>
         private float HuntMovementSpeed =>
             RaptorHumanTasteRules.Speed(
-                RushSpeed(1.2f),IsHumanTasteActive);
+                RushSpeed(RaptorTuning.HuntSpeed),IsHumanTasteActive);
 
         /// <summary>
         /// Candy is applied first and gold second.
@@ -2567,7 +2567,7 @@ namespace LethalRaptor
             RaptorHumanTasteRules.Speed(
                 RaptorStoredUtilityRules.GoldSpeed(
                     CandyRush != null && CandyRush.Active
-                        ? 1.4f : 1f,
+                        ? RaptorCandyRushRules.SpeedMultiplier : 1f,
                     ItemEating != null && ItemEating.HasStoredGoldBar),
                 IsHumanTasteActive &&
                 currentBehaviourStateIndex ==
@@ -2586,17 +2586,17 @@ namespace LethalRaptor
             switch ((State)currentBehaviourStateIndex)
             {
                 case State.Roaming:
-                    agent.speed = RushSpeed(0.612f);
+                    agent.speed = RushSpeed(RaptorTuning.RoamSpeed);
                     break;
                 case State.Hunting:
                     agent.speed = HuntMovementSpeed;
                     break;
                 case State.Raging:
-                    agent.speed = RushSpeed(8.05f);
+                    agent.speed = RushSpeed(RaptorTuning.RageSpeed);
                     break;
                 case State.JetpackFlight:
                     agent.speed = RaptorStoredUtilityRules.GoldSpeed(
-                        18f,
+                        RaptorJetpackRules.FlightSpeed,
                         ItemEating != null && ItemEating.HasStoredGoldBar);
                     break;
             }
@@ -2632,12 +2632,12 @@ namespace LethalRaptor
                 // Near the end of a roam leg the side push is skipped, so it cannot keep nudging
                 // the body off its endpoint and stall leg completion.
                 bool reachedDestination =
-                    Vector3.Distance(transform.position, _roamDestination) <= 2f;
+                    Vector3.Distance(transform.position, _roamDestination) <= RaptorTuning.WallClearanceArrivalReleaseDistance;
 
                 bool nearPathEnd =
                     !agent.pathPending &&
                     agent.hasPath &&
-                    agent.remainingDistance <= 2f;
+                    agent.remainingDistance <= RaptorTuning.WallClearanceArrivalReleaseDistance;
 
                 if (reachedDestination || nearPathEnd)
                     return;
@@ -2671,16 +2671,16 @@ namespace LethalRaptor
 
             // Waist and upper height, front and rear.
             Vector3 lowerFront =
-                center + Vector3.up * 0.85f + forward * 0.45f;
+                center + Vector3.up * RaptorTuning.WallClearanceLowerHeight + forward * RaptorTuning.WallClearanceForwardProbeOffset;
 
             Vector3 lowerRear =
-                center + Vector3.up * 0.85f - forward * 0.6f;
+                center + Vector3.up * RaptorTuning.WallClearanceLowerHeight - forward * RaptorTuning.WallClearanceRearProbeOffset;
 
             Vector3 upperFront =
-                center + Vector3.up * 1.85f + forward * 0.45f;
+                center + Vector3.up * RaptorTuning.WallClearanceUpperHeight + forward * RaptorTuning.WallClearanceForwardProbeOffset;
 
             Vector3 upperRear =
-                center + Vector3.up * 1.85f - forward * 0.6f;
+                center + Vector3.up * RaptorTuning.WallClearanceUpperHeight - forward * RaptorTuning.WallClearanceRearProbeOffset;
 
             AccumulateWallPressures(
                 lowerFront,
@@ -2724,15 +2724,15 @@ namespace LethalRaptor
 
             if (state == State.Hunting)
             {
-                lateralSpeed = 0.45f;
+                lateralSpeed = RaptorTuning.WallClearanceHuntNudgeSpeed;
             }
             else if (state == State.Raging)
             {
-                lateralSpeed = 0.7f;
+                lateralSpeed = RaptorTuning.WallClearanceRageNudgeSpeed;
             }
             else
             {
-                lateralSpeed = 0.28f;
+                lateralSpeed = RaptorTuning.WallClearanceRoamNudgeSpeed;
             }
 
             // The push is a direct agent.Move scaled by state and RushSpeed. It runs on top of the
@@ -2801,9 +2801,9 @@ namespace LethalRaptor
             _forceEscapeNextDestination = forceInitialEscape;
             _roamProgressPosition = transform.position;
             // Progress is checked after 8 s, and net progress after 45 s.
-            _roamProgressCheckAt = Time.time + 8f;
+            _roamProgressCheckAt = Time.time + RaptorTuning.RoamStuckCheckSeconds;
             _roamWatchdogPosition = transform.position;
-            _roamWatchdogAt = Time.time + 45f;
+            _roamWatchdogAt = Time.time + RaptorTuning.RoamLoopWatchdogSeconds;
             _nextOutdoorRoamRetryAt = 0f;
 
             // The first destination is chosen immediately rather than on the next interval.
@@ -2855,11 +2855,11 @@ namespace LethalRaptor
                 float netProgress =
                     Vector3.Distance(transform.position, _roamWatchdogPosition);
 
-                if (netProgress < 7f)
+                if (netProgress < RaptorTuning.RoamLoopMinimumDisplacement)
                 {
                     DebugLog(
                         $"Roam watchdog: only {netProgress:0.0}m net progress in " +
-                        $"{45f:0}s; forcing a long exploratory leg.");
+                        $"{RaptorTuning.RoamLoopWatchdogSeconds:0}s; forcing a long exploratory leg.");
 
                     _forceEscapeNextDestination = true;
                     ClearRoamDestination(resetPath: true);
@@ -2867,7 +2867,7 @@ namespace LethalRaptor
 
                 // The watchdog window restarts whether or not it fired.
                 _roamWatchdogPosition = transform.position;
-                _roamWatchdogAt = Time.time + 45f;
+                _roamWatchdogAt = Time.time + RaptorTuning.RoamLoopWatchdogSeconds;
             }
 
             if (!_hasRoamDestination)
@@ -2885,13 +2885,13 @@ namespace LethalRaptor
                 !agent.pathPending &&
                 agent.hasPath &&
                 agent.pathStatus == NavMeshPathStatus.PathComplete &&
-                agent.remainingDistance <= 1.25f;
+                agent.remainingDistance <= RaptorTuning.RoamArrivalDistance;
 
 
             bool noPathButAlreadyNearby =
                 !agent.pathPending &&
                 !agent.hasPath &&
-                distanceToDestination <= 1.25f;
+                distanceToDestination <= RaptorTuning.RoamArrivalDistance;
 
             if (finalEndpointPathComplete || noPathButAlreadyNearby)
             {
@@ -2920,7 +2920,7 @@ namespace LethalRaptor
 
                 // Less than 0.6 m in 8 s counts as stuck. The first time, the same leg is
                 // requested again; the second time, it is blacklisted and abandoned.
-                if (checkpointProgress < 0.6f)
+                if (checkpointProgress < RaptorTuning.RoamStuckMinimumMovement)
                 {
                     if (_roamRepathAttempts == 0)
                     {
@@ -2963,7 +2963,7 @@ namespace LethalRaptor
                 }
 
                 _roamProgressPosition = transform.position;
-                _roamProgressCheckAt = Time.time + 8f;
+                _roamProgressCheckAt = Time.time + RaptorTuning.RoamStuckCheckSeconds;
             }
         }
 
@@ -3009,10 +3009,10 @@ namespace LethalRaptor
 
             // Small pause only after a completed leg; never while traveling.
             if (!IsJetpackFlying &&
-                _serverRandom.NextDouble() < 0.15f)
+                _serverRandom.NextDouble() < RaptorTuning.RoamPauseChance)
             {
                 // 15% of completed legs pause for 1 to 3 s; jetpack flight never pauses.
-                float pause = RandomRange(1f, 3f);
+                float pause = RandomRange(RaptorTuning.RoamPauseMinSeconds, RaptorTuning.RoamPauseMaxSeconds);
                 _roamPauseUntil = Time.time + pause;
                 agent.speed = 0f;
 
@@ -3082,7 +3082,7 @@ namespace LethalRaptor
                 if (!NavMesh.SamplePosition(
                         node.transform.position,
                         out NavMeshHit navHit,
-                        3f,
+                        RaptorTuning.RoamNodeSampleRadius,
                         agent.areaMask))
                 {
                     continue;
@@ -3091,7 +3091,7 @@ namespace LethalRaptor
                 // A snapped point more than 1.5 m above or below its node lies on another level
                 // and is rejected.
                 if (Mathf.Abs(navHit.position.y - node.transform.position.y) >
-                    1.5f)
+                    RaptorTuning.RoamNodeSampleMaxVerticalOffset)
                 {
                     verticalRejects++;
                     continue;
@@ -3131,7 +3131,7 @@ namespace LethalRaptor
 
                 // Any reachable node 20 m or more away lets a hard escape restrict itself to long
                 // routes.
-                if (pathDistance >= 20f)
+                if (pathDistance >= RaptorTuning.RoamEscapeMinimumPathDistance)
                     availableLongRoute = true;
 
                 candidates.Add(new RoamCandidate
@@ -3180,7 +3180,7 @@ namespace LethalRaptor
                 {
                     List<RoamCandidate> longRoute =
                         escape.FindAll(candidate =>
-                            candidate.PathDistance >= 20f);
+                            candidate.PathDistance >= RaptorTuning.RoamEscapeMinimumPathDistance);
 
                     if (longRoute.Count > 0)
                         escape = longRoute;
@@ -3214,7 +3214,7 @@ namespace LethalRaptor
                 // A random pick among the top three, or fewer if fewer exist, keeps repeated
                 // escapes from always taking the same route.
                 pool =
-                    Mathf.Min(3, escape.Count);
+                    Mathf.Min(RaptorTuning.RoamEscapeTopCandidateCount, escape.Count);
 
                 chosen =
                     escape[_serverRandom.Next(pool)];
@@ -3226,7 +3226,7 @@ namespace LethalRaptor
                     (a, b) => b.Score.CompareTo(a.Score));
 
                 pool =
-                    Mathf.Min(3, candidates.Count);
+                    Mathf.Min(RaptorTuning.RoamTopCandidateCount, candidates.Count);
 
                 chosen =
                     candidates[_serverRandom.Next(pool)];
@@ -3258,7 +3258,7 @@ namespace LethalRaptor
             // The leg's start is kept for the displacement fallback in CompleteRoamLeg.
             _roamLegStartPosition = transform.position;
             _roamProgressPosition = transform.position;
-            _roamProgressCheckAt = Time.time + 8f;
+            _roamProgressCheckAt = Time.time + RaptorTuning.RoamStuckCheckSeconds;
             _roamRepathAttempts = 0;
             _forceEscapeNextDestination = false;
 
@@ -3429,7 +3429,7 @@ namespace LethalRaptor
             candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
             RoamCandidate chosen =
                 candidates[_serverRandom.Next(
-                    Mathf.Min(3, candidates.Count))];
+                    Mathf.Min(RaptorTuning.RoamTopCandidateCount, candidates.Count))];
 
             if (!SetDestinationToPosition(chosen.Position, false))
             {
@@ -3442,7 +3442,7 @@ namespace LethalRaptor
             _roamDestinationNodeId = chosen.NodeId;
             _roamLegStartPosition = origin;
             _roamProgressPosition = origin;
-            _roamProgressCheckAt = Time.time + 8f;
+            _roamProgressCheckAt = Time.time + RaptorTuning.RoamStuckCheckSeconds;
             _roamRepathAttempts = 0;
             _forceEscapeNextDestination = false;
 
@@ -3462,21 +3462,21 @@ namespace LethalRaptor
             // The random term of 0 to 4 only separates similar candidates; the distance bands and
             // penalties below dominate.
             float score =
-                (float)_serverRandom.NextDouble() * 4f;
+                (float)_serverRandom.NextDouble() * RaptorTuning.RoamRandomScoreJitter;
 
             // A nearby local position does not count as exploration.
-            if (pathDistance < 7f)
+            if (pathDistance < RaptorTuning.RoamHardShortPathDistance)
             {
                 // Legs shorter than 7 m do not count as exploring and take a flat -45.
-                score -= 45f;
+                score -= RaptorTuning.RoamShortPathPenalty;
             }
-            else if (pathDistance < 12f)
+            else if (pathDistance < RaptorTuning.RoamPreferredMinPathDistance)
             {
                 // Between 7 and 12 m the bonus rises linearly from 0 to 14; 9.5 m gives 7.
-                float t = Mathf.InverseLerp(7f, 12f, pathDistance);
+                float t = Mathf.InverseLerp(RaptorTuning.RoamHardShortPathDistance, RaptorTuning.RoamPreferredMinPathDistance, pathDistance);
                 score += Mathf.Lerp(0f, 14f, t);
             }
-            else if (pathDistance <= 30f)
+            else if (pathDistance <= RaptorTuning.RoamPreferredMaxPathDistance)
             {
                 // From 12 to 30 m the bonus peaks at 25 for 21 m and loses 5 per 9 m away from
                 // that, so 12 m and 30 m both give 20.
@@ -3491,7 +3491,7 @@ namespace LethalRaptor
             {
                 // Beyond 30 m the bonus continues from 20, falls 0.25 per metre and stops at 6. 50
                 // m gives 15; 86 m or more gives 6.
-                score += Mathf.Max(6f, 20f - (pathDistance - 30f) * 0.25f);
+                score += Mathf.Max(6f, 20f - (pathDistance - RaptorTuning.RoamPreferredMaxPathDistance) * 0.25f);
             }
 
             score += RecentVisitPenalty(nodeId, position);
@@ -3508,14 +3508,14 @@ namespace LethalRaptor
 
                 // Turning back costs far more than carrying on earns. A dot of -1 costs 60, while
                 // a dot of 1 adds only 14.
-                if (directionAgreement < -0.25f)
+                if (directionAgreement < RaptorTuning.RoamReverseDotThreshold)
                 {
-                    score -= 60f *
+                    score -= RaptorTuning.RoamReversePenalty *
                              Mathf.Abs(directionAgreement);
                 }
                 else if (directionAgreement > 0.2f)
                 {
-                    score += 14f * directionAgreement;
+                    score += RaptorTuning.RoamForwardBonus * directionAgreement;
                 }
             }
 
@@ -3525,7 +3525,7 @@ namespace LethalRaptor
                 CountFreshNearbyNodes(position, allNodes);
 
             // Up to six unvisited nodes within 10 m count, at 2.5 each, so this bonus caps at 15.
-            score += Mathf.Min(15f, freshNearbyNodes * 2.5f);
+            score += Mathf.Min(RaptorTuning.RoamFrontierBonusCap, freshNearbyNodes * RaptorTuning.RoamFrontierBonusPerNode);
 
             return score;
         }
@@ -3543,7 +3543,7 @@ namespace LethalRaptor
 
                 // Recency falls linearly from 1 to 0 over 75 s, so a visit 30 s ago weighs 0.6.
                 float recency =
-                    1f - Mathf.Clamp01(age / 75f);
+                    1f - Mathf.Clamp01(age / RaptorTuning.RoamRecentAreaCooldownSeconds);
 
                 int fromNewest =
                     _recentRoamVisits.Count - 1 - i;
@@ -3575,7 +3575,7 @@ namespace LethalRaptor
                 if (IsSameRoamArea(
                         position,
                         visit.Position,
-                        6f))
+                        RaptorTuning.RoamRecentAreaRadius))
                 {
                     penalty -=
                         100f * recency;
@@ -3605,11 +3605,11 @@ namespace LethalRaptor
                     Mathf.Max(0f, Time.time - failure.Time);
 
                 // Failures older than 90 s are ignored here, matching the pruning window.
-                if (age > 90f)
+                if (age > RaptorTuning.RoamFailedDestinationCooldownSeconds)
                     continue;
 
                 float recency =
-                    1f - Mathf.Clamp01(age / 90f);
+                    1f - Mathf.Clamp01(age / RaptorTuning.RoamFailedDestinationCooldownSeconds);
 
                 // Failure penalties keep at least a quarter of their weight until the 90 s
                 // cut-off. The same node costs 500 down to 125; the same area (below) costs 325
@@ -3617,14 +3617,14 @@ namespace LethalRaptor
                 if (failure.NodeId == nodeId)
                 {
                     penalty -=
-                        500f *
+                        RaptorTuning.RoamFailedDestinationPenalty *
                         Mathf.Max(0.25f, recency);
                 }
 
                 if (IsSameRoamArea(
                         position,
                         failure.Position,
-                        7f))
+                        RaptorTuning.RoamFailedDestinationRadius))
                 {
                     penalty -=
                         325f *
@@ -3644,14 +3644,14 @@ namespace LethalRaptor
                 RoamFailure failure =
                     _recentRoamFailures[i];
 
-                if (Time.time - failure.Time > 90f)
+                if (Time.time - failure.Time > RaptorTuning.RoamFailedDestinationCooldownSeconds)
                     continue;
 
                 if (failure.NodeId == nodeId ||
                     IsSameRoamArea(
                         position,
                         failure.Position,
-                        7f))
+                        RaptorTuning.RoamFailedDestinationRadius))
                 {
                     return true;
                 }
@@ -3676,7 +3676,7 @@ namespace LethalRaptor
                 if (!IsSameRoamArea(
                         node.transform.position,
                         position,
-                        10f))
+                        RaptorTuning.RoamFrontierRadius))
                 {
                     continue;
                 }
@@ -3686,7 +3686,7 @@ namespace LethalRaptor
                 {
                     count++;
 
-                    if (count >= 6)
+                    if (count >= RaptorTuning.RoamFrontierNodeCountCap)
                         break;
                 }
             }
@@ -3700,13 +3700,13 @@ namespace LethalRaptor
             {
                 RoamVisit visit = _recentRoamVisits[i];
 
-                if (Time.time - visit.Time > 75f)
+                if (Time.time - visit.Time > RaptorTuning.RoamRecentAreaCooldownSeconds)
                     continue;
 
                 if (IsSameRoamArea(
                         position,
                         visit.Position,
-                        6f))
+                        RaptorTuning.RoamRecentAreaRadius))
                 {
                     return true;
                 }
@@ -3725,7 +3725,7 @@ namespace LethalRaptor
 
             // Only the six latest visits are kept. Age is handled by the recency weights and the
             // 75 s checks.
-            while (_recentRoamVisits.Count > 6)
+            while (_recentRoamVisits.Count > RaptorTuning.RoamRememberedDestinationCount)
                 _recentRoamVisits.RemoveAt(0);
         }
         private void RecordRoamFailure(int nodeId, Vector3 position)
@@ -3739,7 +3739,7 @@ namespace LethalRaptor
                     Time.time));
 
             // Same six-entry cap; PruneRoamFailures also drops entries older than 90 s.
-            while (_recentRoamFailures.Count > 6)
+            while (_recentRoamFailures.Count > RaptorTuning.RoamRememberedFailureCount)
                 _recentRoamFailures.RemoveAt(0);
         }
 
@@ -3771,19 +3771,19 @@ namespace LethalRaptor
                 IsSameRoamArea(
                     a.Position,
                     c.Position,
-                    3.5f);
+                    RaptorTuning.RoamOscillationMatchRadius);
 
             bool bd =
                 b.NodeId == d.NodeId ||
                 IsSameRoamArea(
                     b.Position,
                     d.Position,
-                    3.5f);
+                    RaptorTuning.RoamOscillationMatchRadius);
 
             // A and B must be at least 4 m apart, so wandering between two close points does not
             // read as back-and-forth travel.
             bool abAreDifferent =
-                Vector3.Distance(a.Position, b.Position) >= 4f;
+                Vector3.Distance(a.Position, b.Position) >= RaptorTuning.RoamOscillationMinimumSpan;
 
             if (ac && bd && abAreDifferent)
                 return true;
@@ -3810,15 +3810,15 @@ namespace LethalRaptor
                 {
                     bool eh =
                         e.NodeId == h.NodeId ||
-                        IsSameRoamArea(e.Position, h.Position, 3.5f);
+                        IsSameRoamArea(e.Position, h.Position, RaptorTuning.RoamOscillationMatchRadius);
 
                     bool fi =
                         f.NodeId == i.NodeId ||
-                        IsSameRoamArea(f.Position, i.Position, 3.5f);
+                        IsSameRoamArea(f.Position, i.Position, RaptorTuning.RoamOscillationMatchRadius);
 
                     bool gj =
                         g.NodeId == j.NodeId ||
-                        IsSameRoamArea(g.Position, j.Position, 3.5f);
+                        IsSameRoamArea(g.Position, j.Position, RaptorTuning.RoamOscillationMatchRadius);
 
                     if (eh && fi && gj)
                         return true;
@@ -3830,16 +3830,16 @@ namespace LethalRaptor
 
         private void PruneRoamVisits()
         {
-            while (_recentRoamVisits.Count > 6)
+            while (_recentRoamVisits.Count > RaptorTuning.RoamRememberedDestinationCount)
                 _recentRoamVisits.RemoveAt(0);
         }
 
         private void PruneRoamFailures()
         {
             _recentRoamFailures.RemoveAll(failure =>
-                Time.time - failure.Time > 90f);
+                Time.time - failure.Time > RaptorTuning.RoamFailedDestinationCooldownSeconds);
 
-            while (_recentRoamFailures.Count > 6)
+            while (_recentRoamFailures.Count > RaptorTuning.RoamRememberedFailureCount)
                 _recentRoamFailures.RemoveAt(0);
         }
 
@@ -3915,7 +3915,7 @@ namespace LethalRaptor
         {
             // Same area means within 1.5 m vertically and the given radius horizontally, so nodes
             // on stacked floors stay distinct.
-            return Mathf.Abs(a.y - b.y) <= 1.5f &&
+            return Mathf.Abs(a.y - b.y) <= RaptorTuning.RoamSameLevelVerticalTolerance &&
                    FlatDistance(a, b) <= horizontalRadius;
         }
 
@@ -4293,7 +4293,7 @@ namespace LethalRaptor
                             "Run_Creepy",
                             loop: true,
                             blendSeconds: 0.08f,
-                            speed: 3.98f * MovementAnimationMultiplier);
+                            speed: RaptorTuning.RageAnimationPlaybackRate * MovementAnimationMultiplier);
                     }
                     else
                     {
@@ -4514,14 +4514,14 @@ namespace LethalRaptor
                 return p;
             }
 
-            return transform.position + transform.forward * 3.2f;
+            return transform.position + transform.forward * RaptorTuning.ClawFallbackBeakForwardOffset;
         }
 
         private Vector3 GetClawAttackGroundPoint()
         {
             // Mouth_Socket is head-centered, not a separate claw bone, so the
             // claw origin sits slightly in front of it.
-            return GetBeakGroundPoint() + transform.forward * 0.9f;
+            return GetBeakGroundPoint() + transform.forward * RaptorTuning.ClawAttackForwardLead;
         }
 
         private float GetRageAttackStoppingDistance()
@@ -4539,7 +4539,7 @@ namespace LethalRaptor
                 reach = fallbackReach;
             // Example: a claw origin 4.0 m ahead gives 3.92 m and 5.0 m clamps to 4.45 m. An
             // implausible reach uses the 4.1 m fallback and gives 4.02 m.
-            return Mathf.Clamp(reach - 0.08f, 3.45f, 4.45f);
+            return Mathf.Clamp(reach - RaptorTuning.ClawStopDistanceInset, RaptorTuning.ClawMinimumStoppingDistance, RaptorTuning.ClawMaximumStoppingDistance);
         }
 
         private bool HasClawLineOfSight(PlayerControllerB player)
@@ -4565,7 +4565,7 @@ namespace LethalRaptor
 
             // Players more than 2.6 m above or below are out of reach, whatever the horizontal
             // distance.
-            if (Mathf.Abs(playerPosition.y - transform.position.y) > 2.6f)
+            if (Mathf.Abs(playerPosition.y - transform.position.y) > RaptorTuning.ClawVerticalTolerance)
                 return false;
 
             Vector3 forward = Flatten(transform.forward);
@@ -4683,7 +4683,7 @@ namespace LethalRaptor
                 _leftHit = true;
 
                 local.DamagePlayer(
-                    50,
+                    RaptorTuning.ClawDamage,
                     hasDamageSFX: true,
                     callRPC: true,
                     causeOfDeath: CauseOfDeath.Mauling,
@@ -4699,7 +4699,7 @@ namespace LethalRaptor
                 _rightHit = true;
 
                 local.DamagePlayer(
-                    50,
+                    RaptorTuning.ClawDamage,
                     hasDamageSFX: true,
                     callRPC: true,
                     causeOfDeath: CauseOfDeath.Mauling,
