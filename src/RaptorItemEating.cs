@@ -19,8 +19,7 @@ namespace LethalRaptor
     {
         public RaptorAI AI;
         /// <summary>
-        /// These byte values are the wire format. Several Consume methods send the literal numbers
-        /// (6, 7, 9, 10, 12) instead of the constants, so a value cannot be renumbered here alone.
+        /// These byte values are the wire format.
         /// </summary>
         const byte WireVersion = 1, SyncOp = 1, StoreOp = 2, ReleaseOp = 3,
             ConsumePicklesOp = 4, ConsumeJetpackOp = 5, ConsumeCandyOp = 6,
@@ -1329,7 +1328,7 @@ namespace LethalRaptor
                 if (!replacementNetwork.IsSpawned) throw new InvalidOperationException("NGO rejected spawned Black Plush");
                 // Random.Range with int arguments excludes the upper bound, so the value is 150 to
                 // 300 inclusive.
-                int value = UnityEngine.Random.Range(150, 301);
+                int value = UnityEngine.Random.Range(RaptorBlackPlushFactory.MinScrapValue, RaptorBlackPlushFactory.MaxScrapValue + 1);
                 item.AuthoredScrapValue.Value = value; item.SetScrapValue(value);
                 replacementId = replacementNetwork.NetworkObjectId;
                 // The replacement joins the roster and is concealed before the source is
@@ -1381,9 +1380,8 @@ namespace LethalRaptor
         void ConsumePill(ulong id, bool allowRetry = true)
         {
             if (_network == null || !_network.IsListening) return;
-            // 12 equals ConsumePillOp. A client only forwards the request, and the server performs
-            // the despawn.
-            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, 12, id, Vector3.zero); return; }
+            // A client only forwards the request, and the server performs the despawn.
+            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, ConsumePillOp, id, Vector3.zero); return; }
             if (_network.SpawnManager == null || !_network.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) || obj == null || !obj.IsSpawned)
             { _pendingPillDespawn.Remove(id); return; }
             var item = obj.GetComponent<GrabbableObject>() ?? obj.GetComponentInChildren<GrabbableObject>();
@@ -1451,7 +1449,7 @@ namespace LethalRaptor
             if (_network == null || !_network.IsListening) return;
             if (!_network.IsServer)
             {
-                Send(NetworkManager.ServerClientId, 6, id, Vector3.zero);
+                Send(NetworkManager.ServerClientId, ConsumeCandyOp, id, Vector3.zero);
                 return;
             }
             if (_network.SpawnManager == null ||
@@ -1535,7 +1533,7 @@ namespace LethalRaptor
         void ConsumeChemicalJug(ulong id, bool allowRetry = true)
         {
             if (_network == null || !_network.IsListening) return;
-            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, 7, id, Vector3.zero); return; }
+            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, ConsumeChemicalJugOp, id, Vector3.zero); return; }
             if (_network.SpawnManager == null || !_network.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) || obj == null)
             { _pendingChemicalDespawn.Remove(id); return; }
             var item = obj.GetComponent<GrabbableObject>() ?? obj.GetComponentInChildren<GrabbableObject>();
@@ -1550,7 +1548,7 @@ namespace LethalRaptor
         void ConsumeHumanPart(ulong id, bool allowRetry = true)
         {
             if (_network == null || !_network.IsListening) return;
-            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, 9, id, Vector3.zero); return; }
+            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, ConsumeHumanPartOp, id, Vector3.zero); return; }
             var item = Resolve(id);
             if (item == null || !RaptorContainedItemRules.IsHumanTasteConsumable(item.itemProperties?.itemName))
             { _pendingHumanPartDespawn.Remove(id); return; }
@@ -1564,7 +1562,7 @@ namespace LethalRaptor
         void ConsumeTzp(ulong id, bool allowRetry = true)
         {
             if (_network == null || !_network.IsListening) return;
-            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, 10, id, Vector3.zero); return; }
+            if (!_network.IsServer) { Send(NetworkManager.ServerClientId, ConsumeTzpOp, id, Vector3.zero); return; }
             if (_network.SpawnManager == null ||
                 !_network.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) || obj == null)
             { _pendingTzpDespawn.Remove(id); return; }

@@ -59,11 +59,11 @@ public sealed class RaptorPlayerReelRagdoll : MonoBehaviour
     internal static bool ShouldDisplay(TongueSnapshot shot, double now, bool targetAlive,
         bool raptorDead, bool alreadySwallowed) =>
         RaptorRagdollTiming.Visible(shot.Phase, shot.Contact, shot.PlayerId, now, shot.PhaseAt,
-            1.1f, targetAlive, raptorDead, alreadySwallowed);
+            RaptorTuning.TongueGulpAtSeconds, targetAlive, raptorDead, alreadySwallowed);
     internal static bool ShouldTrack(TongueSnapshot shot, double now, bool targetAlive,
         bool raptorDead, bool alreadySwallowed) =>
         RaptorRagdollTiming.TrackCapture(shot.Phase, shot.Contact, shot.PlayerId, now, shot.PhaseAt,
-            1.1f, targetAlive, raptorDead, alreadySwallowed);
+            RaptorTuning.TongueGulpAtSeconds, targetAlive, raptorDead, alreadySwallowed);
 
     void LateUpdate()
     {
@@ -107,7 +107,7 @@ public sealed class RaptorPlayerReelRagdoll : MonoBehaviour
         // Progress is 0..1 while reeling and 1 otherwise. The anchor slides from where it spawned
         // to the mouth.
         float progress = shot.Phase == TonguePhase.Reeling
-            ? RaptorRagdollTiming.ReelProgress(now, shot.PhaseAt, 0.22f)
+            ? RaptorRagdollTiming.ReelProgress(now, shot.PhaseAt, RaptorTuning.TonguePlayerReelSeconds)
             : 1f;
         Vector3 anchor = Vector3.Lerp(_initialAnchor, mouthPosition, progress);
         _anchorBody.position = anchor;

@@ -112,7 +112,7 @@ internal sealed class RaptorSnareFleaConsumption
         float hitError = Mathf.Abs(axial - shot.Distance);
         bool blocked = HasSolidCover(origin, flea.transform.position, flea, victim);
         if (!RaptorSnareFleaRules.Plausible(Vector3.Distance(origin, _ai.transform.position), axial,
-            lateral, hitError, 30f, blocked))
+            lateral, hitError, RaptorTuning.TongueMaxTravel, blocked))
         { Reject(shot, $"rejected geometry origin={Vector3.Distance(origin, _ai.transform.position):F2} " +
             $"axial={axial:F2} lateral={lateral:F2} error={hitError:F2} blocked={blocked}"); return; }
 

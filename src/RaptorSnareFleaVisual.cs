@@ -148,7 +148,7 @@ internal sealed class RaptorSnareFleaVisual : System.IDisposable
         Vector3 position;
         if (shot.Phase == TonguePhase.Reeling)
         {
-            float k = Mathf.Clamp01(t / 0.22f);
+            float k = Mathf.Clamp01(t / RaptorTuning.TonguePlayerReelSeconds);
             // The flea is pulled from the hit point to the origin over 0.22 s. With Distance 10 at
             // t = 0.11, it sits 5 from the origin.
             position = shot.Origin + shot.Direction * (shot.Distance * (1f - k));
@@ -158,7 +158,7 @@ internal sealed class RaptorSnareFleaVisual : System.IDisposable
         {
             // Swallowing moves the flea from muzzle to mouth over 1.8 s while it shrinks to 0.04
             // scale.
-            float k = Mathf.Clamp01(t / 1.8f);
+            float k = Mathf.Clamp01(t / RaptorTuning.TongueSnareFleaSwallowSeconds);
             position = Vector3.Lerp(muzzle, mouth, Mathf.SmoothStep(0f, 1f, k));
             visual = Mathf.Lerp(1f, 0.04f, k);
         }

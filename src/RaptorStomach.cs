@@ -518,7 +518,7 @@ public sealed class RaptorStomach : MonoBehaviour
         {
             ulong id = pending.Key;
             // A request is dropped after 3 s, or when the player left the belly or the roster.
-            if (!HasDigestingVictim(id) || Now - pending.Value.ObservedAt > 3) { _pendingDigestionDeaths.Remove(id); continue; }
+            if (!HasDigestingVictim(id) || Now - pending.Value.ObservedAt > DigestionDeathGraceSeconds) { _pendingDigestionDeaths.Remove(id); continue; }
             var player = FindPlayer(id);
             if (player == null || !ReferenceEquals(player, pending.Value.Player) ||
                 player.actualClientId != pending.Value.TransportId) { _pendingDigestionDeaths.Remove(id); continue; }
@@ -567,7 +567,7 @@ public sealed class RaptorStomach : MonoBehaviour
     internal void ExpectTeleporterExtraction(ulong victimId)
     {
         _teleporterExtractedId = victimId;
-        _teleporterExtractedUntil = Time.time + 6f;
+        _teleporterExtractedUntil = Time.time + RaptorTeleporterRules.LocalExtractionGraceSeconds;
     }
 
     internal void CompleteTeleporterExtractionLocally(ulong victimId)
@@ -700,7 +700,7 @@ public sealed class RaptorStomach : MonoBehaviour
                     // still count it. Eviction here never raises _digestedStages; only
                     // RecordDigestionDeath does.
                     if (!_observedDeadAt.TryGetValue(id, out double at)) _observedDeadAt[id] = Now;
-                    else if (Now - at >= 3) dead.Add(id);
+                    else if (Now - at >= DigestionDeathGraceSeconds) dead.Add(id);
                 }
                 else if (!player.isPlayerControlled)
                 {
@@ -710,7 +710,7 @@ public sealed class RaptorStomach : MonoBehaviour
                     // disconnect still releases.
                     if (!_pendingDigestionDeaths.TryGetValue(id, out var pending) ||
                         !ReferenceEquals(player, pending.Player) ||
-                        player.actualClientId != pending.TransportId || Now - pending.ObservedAt > 3)
+                        player.actualClientId != pending.TransportId || Now - pending.ObservedAt > DigestionDeathGraceSeconds)
                         dead.Add(id);
                 }
                 else _observedDeadAt.Remove(id);
@@ -841,7 +841,7 @@ public sealed class RaptorStomach : MonoBehaviour
             if (RaptorTeleporterVisualRules.DeferParticleRestore(
                 IsTeleportExtractionProtected(id)))
             {
-                _beamRestorePending[id] = (hidden.BeamMask, Time.time + 0.85f);
+                _beamRestorePending[id] = (hidden.BeamMask, Time.time + RaptorTeleporterVisualRules.ParticleRestoreGraceSeconds);
                 RaptorPlugin.Log.LogInfo($"[TeleporterVFX] Deferring player {id} native particle restoration until beam ends.");
             }
             else hidden.BeamMask.Restore();
@@ -909,7 +909,7 @@ public sealed class RaptorStomach : MonoBehaviour
         if (h.VoiceOcclusion != null)
         {
             h.VoiceOcclusion.overridingLowPass = true;
-            h.VoiceOcclusion.lowPassOverride = 500f;
+            h.VoiceOcclusion.lowPassOverride = RaptorSwallowedVoice.MuffleCutoffHz;
         }
         if (h.VoiceDsp != null)
         {
@@ -942,7 +942,7 @@ public sealed class RaptorStomach : MonoBehaviour
         if (h.Filter != null)
         {
             h.Filter.enabled = true;
-            h.Filter.cutoffFrequency = 500f;
+            h.Filter.cutoffFrequency = RaptorSwallowedVoice.MuffleCutoffHz;
             // Leave resonance finite; a stomach voice should feel damped, not ringing.
             h.Filter.lowpassResonanceQ = 1f;
         }
@@ -1078,23 +1078,23 @@ public sealed class RaptorStomach : MonoBehaviour
                 // The first belly damage lands 15 s after the later of now and the swallow time.
                 // Example: swallowed at server time 100, captured at 101, first tick at 116.
                 if (!tailOccupant && _nextDigestAt == 0)
-                    _nextDigestAt = Math.Max(Now, observedAt) + 15;
+                    _nextDigestAt = Math.Max(Now, observedAt) + RaptorTuning.DigestionTickSeconds;
                 if (!tailOccupant && Now >= _nextDigestAt)
                 {
                     // 5 damage every 15 s of server time.
-                    _nextDigestAt = Now + 15;
+                    _nextDigestAt = Now + RaptorTuning.DigestionTickSeconds;
                     _lastLocalDigestDamageAt = Now;
                     int before = local.health;
                     // The no-body flag is set before damage when this tick is expected to kill.
                     // The finally block restores it even if DamagePlayer throws.
                     bool needsFinalKill = RaptorDigestionRules.NeedsFatalCompletion(before,
-                        5, false);
+                        RaptorTuning.DigestionDamagePerTick, false);
                     // A tick that is expected to be fatal must not spawn a corpse.
                     bool originalDontSpawn = local.overrideDontSpawnBody;
                     if (needsFinalKill) local.overrideDontSpawnBody = true;
                     try
                     {
-                        local.DamagePlayer(5);
+                        local.DamagePlayer(RaptorTuning.DigestionDamagePerTick);
                     }
                     finally
                     {
@@ -1102,7 +1102,7 @@ public sealed class RaptorStomach : MonoBehaviour
                     }
                     // Checked again with the real death state; a fatal completion runs KillPlayer
                     // under the same no-body flag.
-                    if (RaptorDigestionRules.NeedsFatalCompletion(before, 5, local.isPlayerDead))
+                    if (RaptorDigestionRules.NeedsFatalCompletion(before, RaptorTuning.DigestionDamagePerTick, local.isPlayerDead))
                     {
                         bool originalDontSpawnBody = local.overrideDontSpawnBody;
                         local.overrideDontSpawnBody = true;
@@ -1134,7 +1134,7 @@ public sealed class RaptorStomach : MonoBehaviour
                 {
                     // The reel lasts 0.22 s. Example: 0.11 s after the phase starts, the player is
                     // halfway to the mouth.
-                    float progress = Mathf.Clamp01((float)((Now - snapshot.PhaseAt) / 0.22f));
+                    float progress = Mathf.Clamp01((float)((Now - snapshot.PhaseAt) / RaptorTuning.TonguePlayerReelSeconds));
                     local.transform.position = Vector3.Lerp(_reelFrom, mouth, progress);
                 }
                 else local.transform.position = mouth;
@@ -1281,7 +1281,7 @@ public sealed class RaptorStomach : MonoBehaviour
         // 0, -1) gives yaw 0, and back is (0, 0, -1).
         _orbitYaw = Mathf.Atan2(-offset.x, -offset.z) * Mathf.Rad2Deg;
         // Fixed starting pitch of 14°.
-        _orbitPitch = 14f;
+        _orbitPitch = RaptorTuning.StomachOrbitStartingPitch;
         _nextDigestAt = 0;
         _lastLocalDigestDamageAt = double.NegativeInfinity;
         _digestionDeathReportedLocally = false;
@@ -1337,7 +1337,7 @@ public sealed class RaptorStomach : MonoBehaviour
             if (_controlled != null && IsInTail(_controlled.playerClientId)) return TailWorldPosition;
             return AI.IsTruckResting
                 ? AI.transform.TransformPoint(new Vector3(0, 1.75f, 0.42f))
-                : AI.transform.position + Vector3.up * 1.85f;
+                : AI.transform.position + Vector3.up * RaptorTuning.StomachOrbitFocusHeight;
         }
     }
 
@@ -1349,12 +1349,12 @@ public sealed class RaptorStomach : MonoBehaviour
         if (Cursor.lockState == CursorLockMode.Locked && Mouse.current != null)
         {
             Vector2 delta = Mouse.current.delta.ReadValue();
-            _orbitYaw += delta.x * 0.18f;
-            _orbitPitch = Mathf.Clamp(_orbitPitch - delta.y * 0.18f, -30f, 70f);
+            _orbitYaw += delta.x * RaptorTuning.StomachOrbitMouseSensitivity;
+            _orbitPitch = Mathf.Clamp(_orbitPitch - delta.y * RaptorTuning.StomachOrbitMouseSensitivity, RaptorTuning.StomachOrbitMinPitch, RaptorTuning.StomachOrbitMaxPitch);
         }
         Vector3 target = CameraFocus;
         Vector3 direction = Quaternion.Euler(_orbitPitch, _orbitYaw, 0) * Vector3.back;
-        float distance = AI.IsTruckResting ? 5.7f : 4.5f;
+        float distance = AI.IsTruckResting ? 5.7f : RaptorTuning.StomachCameraDistance;
         if (StartOfRound.Instance != null)
         {
             // Sphere of radius 0.18 against level geometry, ignoring triggers. At most 32 hits are

@@ -109,7 +109,7 @@ namespace LethalRaptor
             if (!_ready || !AI.IsOwner || Busy || PendingItemFeeding || AI.IsRaging || AI.IsJetpackFlying || (AI.IsSatisfied && !AI.IsHumanTasteActive && !AI.IsWeddingFollowing) || AI.isEnemyDead || AI.stunNormalizedTimer > 0f || AI.stunnedIndefinitely > 0 || !ValidPlayer(player)) return;
             if (_state.Phase == TonguePhase.Cooldown && Now - _state.PhaseAt < _currentRecoveryCooldown) return;
             // The acquisition range of 20 m is shorter than the 30 m flight cap.
-            if (Vector3.Distance(AI.transform.position, player.transform.position) > 20f) return;
+            if (Vector3.Distance(AI.transform.position, player.transform.position) > RaptorTuning.TongueRange) return;
             Vector3 from = AI.eye.position; Bounds b = player.playerCollider.bounds;
             if (IsShotBlockedByDoor(from, b.center, "acquisition")) return;
             _warningTarget = player;
@@ -214,7 +214,7 @@ namespace LethalRaptor
                             }
                             // The warning lasts 0.5 s, which matches the pose ramp in Present and
                             // the chirp window.
-                            if (now - _state.PhaseAt >= 0.5)
+                            if (now - _state.PhaseAt >= RaptorTuning.TongueWarningSeconds)
                             {
                                 if (_state.Contact == TongueContact.Shotgun) FireStoredShotgun();
                                 else Launch();
@@ -223,15 +223,15 @@ namespace LethalRaptor
                         break;
                     case TonguePhase.Flying: AdvanceFlight(now); break;
                     // The tongue holds at the contact point for 0.1 s before retracting.
-                    case TonguePhase.Contact: if (now - _state.PhaseAt >= 0.10f) Transition(TonguePhase.Retracting); break;
+                    case TonguePhase.Contact: if (now - _state.PhaseAt >= RaptorTuning.TongueContactDisplaySeconds) Transition(TonguePhase.Retracting); break;
                     // The reel lasts 0.22 s, the same span Present uses to pull the tip back.
                     // _gulped is reset here so each swallow gulps once.
-                    case TonguePhase.Reeling: if (now - _state.PhaseAt >= 0.22f) { Transition(TonguePhase.Swallowing); _gulped = false; } break;
+                    case TonguePhase.Reeling: if (now - _state.PhaseAt >= RaptorTuning.TonguePlayerReelSeconds) { Transition(TonguePhase.Swallowing); _gulped = false; } break;
                     case TonguePhase.Swallowing:
                         // The gulp happens once, 1.1 s into Swallowing. For a held item it only
                         // marks the gulp as reached, and storing is retried from Tick for up to 4
                         // s.
-                        if (!_gulped && now - _state.PhaseAt >= 1.1f)
+                        if (!_gulped && now - _state.PhaseAt >= RaptorTuning.TongueGulpAtSeconds)
                         {
                             _gulped = true;
                             if (_state.Contact == TongueContact.HeldItem)
@@ -265,11 +265,11 @@ namespace LethalRaptor
                                     "no player/item capture or Hunt");
                             }
                         }
-                        if (now - _state.PhaseAt >= (_state.Contact == TongueContact.SnareFlea ? 1.8f : _state.Contact == TongueContact.TulipSnake ? 1.8f : 1.8f)) Transition(TonguePhase.Recovering);
+                        if (now - _state.PhaseAt >= (_state.Contact == TongueContact.SnareFlea ? RaptorTuning.TongueSnareFleaSwallowSeconds : _state.Contact == TongueContact.TulipSnake ? RaptorTuning.TongueTulipSnakeSwallowSeconds : RaptorTuning.TongueSwallowSeconds)) Transition(TonguePhase.Recovering);
                         break;
                     // Retraction runs at 60 m/s, so a 12 m tongue takes 0.2 s to come back.
-                    case TonguePhase.Retracting: if ((now - _state.PhaseAt) * 60d >= _state.Distance) Transition(TonguePhase.Recovering); break;
-                    case TonguePhase.Recovering: if (now - _state.PhaseAt >= 0.35f) Transition(TonguePhase.Cooldown); break;
+                    case TonguePhase.Retracting: if ((now - _state.PhaseAt) * RaptorTuning.TongueRetractVelocity >= _state.Distance) Transition(TonguePhase.Recovering); break;
+                    case TonguePhase.Recovering: if (now - _state.PhaseAt >= RaptorTuning.TongueRecoveryAnimationSeconds) Transition(TonguePhase.Cooldown); break;
                     case TonguePhase.Cooldown: if (now - _state.PhaseAt >= _currentRecoveryCooldown) Transition(TonguePhase.Idle); break;
                 }
                 if (Busy || AI.Stomach.HasCaptives) if (now >= _nextHeartbeat) Publish();
@@ -344,7 +344,7 @@ namespace LethalRaptor
         {
             // The tongue flies at 90 m/s and is capped at 30 m. After 0.2 s the target is 18 m,
             // and the cap is reached after about 0.33 s.
-            float target = Mathf.Min(30f, (float)(now - _state.PhaseAt) * 90f);
+            float target = Mathf.Min(RaptorTuning.TongueMaxTravel, (float)(now - _state.PhaseAt) * RaptorTuning.TongueVelocity);
             // This pushes moved transforms into physics before the sweeps, so the queries see
             // where players and enemies are this frame.
             Physics.SyncTransforms();
@@ -461,16 +461,16 @@ namespace LethalRaptor
                 _state.Distance += step;
             }
             // Reaching 30 m without a hit ends the shot as a miss.
-            if (_state.Distance >= 30f) { _state.Contact = TongueContact.Miss; Log("miss at maximum travel"); Transition(TonguePhase.Retracting); }
+            if (_state.Distance >= RaptorTuning.TongueMaxTravel) { _state.Contact = TongueContact.Miss; Log("miss at maximum travel"); Transition(TonguePhase.Retracting); }
         }
         private bool Sweep(Vector3 from, float distance, out float stop, out PlayerControllerB player, out CentipedeAI flea, out FlowerSnakeEnemy snake)
         {
             stop = Mathf.Infinity; player = null; flea = null; snake = null;
-            int startCount = Physics.OverlapSphereNonAlloc(from, 0.25f, _overlaps, ~0, QueryTriggerInteraction.Collide);
+            int startCount = Physics.OverlapSphereNonAlloc(from, RaptorTuning.TongueCollisionRadius, _overlaps, ~0, QueryTriggerInteraction.Collide);
             // When the 64-slot buffer comes back full, some colliders may have been dropped, so
             // the query is repeated with the allocating overload to see all of them.
             Collider[] overlaps = startCount == _overlaps.Length
-                ? Physics.OverlapSphere(from, 0.25f, ~0, QueryTriggerInteraction.Collide) : _overlaps;
+                ? Physics.OverlapSphere(from, RaptorTuning.TongueCollisionRadius, ~0, QueryTriggerInteraction.Collide) : _overlaps;
             if (!ReferenceEquals(overlaps, _overlaps)) startCount = overlaps.Length;
             for (int i = 0; i < startCount; i++)
             {
@@ -490,12 +490,12 @@ namespace LethalRaptor
                 // catch is cleared but true is still returned, so the caller records Cover at zero
                 // added distance.
                 if (_doorCover.Blocks(from, from + _state.Direction * distance,
-                    0.25f, out float doorStop) && doorStop <= 0.0001f)
+                    RaptorTuning.TongueCollisionRadius, out float doorStop) && doorStop <= 0.0001f)
                 { player = null; flea = null; snake = null; }
                 return true;
             }
-            int count = Physics.SphereCastNonAlloc(from, 0.25f, _state.Direction, _hits, distance, ~0, QueryTriggerInteraction.Collide);
-            RaycastHit[] hits = count == _hits.Length ? Physics.SphereCastAll(from, 0.25f, _state.Direction, distance, ~0, QueryTriggerInteraction.Collide) : _hits;
+            int count = Physics.SphereCastNonAlloc(from, RaptorTuning.TongueCollisionRadius, _state.Direction, _hits, distance, ~0, QueryTriggerInteraction.Collide);
+            RaycastHit[] hits = count == _hits.Length ? Physics.SphereCastAll(from, RaptorTuning.TongueCollisionRadius, _state.Direction, distance, ~0, QueryTriggerInteraction.Collide) : _hits;
             if (!ReferenceEquals(hits, _hits)) count = hits.Length;
             for (int i = 0; i < count; i++)
             {
@@ -515,7 +515,7 @@ namespace LethalRaptor
             // A closed door at or before the nearest hit ends the sweep there as plain cover, so
             // nothing behind the door can be grabbed.
             if (_doorCover.Blocks(from, from + _state.Direction * distance,
-                0.25f, out float beamStop) && beamStop <= stop + .0001f)
+                RaptorTuning.TongueCollisionRadius, out float beamStop) && beamStop <= stop + .0001f)
             { stop = beamStop; player = null; flea = null; snake = null; }
             // stop stays Infinity only when nothing classified was overlapped or hit, and only
             // then does the sweep report no contact.
@@ -568,7 +568,7 @@ namespace LethalRaptor
                 case TonguePhase.Warning:
                     {
                         // The warning pose ramps to 0.4 over 0.5 s. At 0.25 s, t is 0.2.
-                        float t = .4f * Mathf.Clamp01(age / .5f);
+                        float t = .4f * Mathf.Clamp01(age / RaptorTuning.TongueWarningSeconds);
                         AI.PosePlayer.SampleTongue(t, Mathf.Min(t, .8f / 3f));
                         break;
                     }
@@ -579,9 +579,9 @@ namespace LethalRaptor
                     AI.PosePlayer.SampleTongue(.4f, .4f);
                     // Flying mirrors the formula in AdvanceFlight. Reeling shrinks the tongue
                     // linearly over 0.22 s, so a 10 m reel at 0.11 s shows 5 m.
-                    float extended = _state.Phase == TonguePhase.Flying ? Mathf.Min(30f, age * 90f) :
-                        _state.Phase == TonguePhase.Retracting ? Mathf.Max(0f, _state.Distance - age * 60f) :
-                        _state.Phase == TonguePhase.Reeling ? _state.Distance * (1f - Mathf.Clamp01(age / .22f)) :
+                    float extended = _state.Phase == TonguePhase.Flying ? Mathf.Min(RaptorTuning.TongueMaxTravel, age * RaptorTuning.TongueVelocity) :
+                        _state.Phase == TonguePhase.Retracting ? Mathf.Max(0f, _state.Distance - age * RaptorTuning.TongueRetractVelocity) :
+                        _state.Phase == TonguePhase.Reeling ? _state.Distance * (1f - Mathf.Clamp01(age / RaptorTuning.TonguePlayerReelSeconds)) :
                         _state.Distance;
                     _visualTip = _state.Origin + _state.Direction * extended;
                     break;
@@ -601,7 +601,7 @@ namespace LethalRaptor
                     { AI.PosePlayer.Play("Idle_Loop", true, .12f); break; }
                     // Misses, cover, interrupts and held items not yet gulped play a 0.35 s
                     // pull-back pose instead of going straight to idle.
-                    float t2 = Mathf.Clamp01(age / .35f);
+                    float t2 = Mathf.Clamp01(age / RaptorTuning.TongueRecoveryAnimationSeconds);
                     AI.PosePlayer.SampleTongue(Mathf.Lerp(.4f, 1.4f, t2), Mathf.Lerp(1.0666667f, 1.4f, t2)); break;
                 default: AI.PosePlayer.ReleaseTongue(); break;
             }
@@ -655,7 +655,7 @@ namespace LethalRaptor
                 _state.Phase != TonguePhase.Swallowing) return;
             // The sound plays only between 0.35 s and 1.4 s after StartedAt, measured around the
             // launch at 0.5 s, so a late snapshot does not play it stale.
-            double age = now - (_state.StartedAt + .5d);
+            double age = now - (_state.StartedAt + RaptorTuning.TongueWarningSeconds);
             if (age < -.15d || age > .9d) return;
             _lastTongueAttackSound = _state.Sequence;
             AttackSource.PlayOneShot(RaptorPlugin.TongueAttackSound);
@@ -706,7 +706,7 @@ namespace LethalRaptor
             // 0.5 s never chirps.
             if (_state.Phase != TonguePhase.Warning || _lastChirp == _state.Sequence) return;
             _lastChirp = _state.Sequence;
-            if (Now - _state.PhaseAt < .5d)
+            if (Now - _state.PhaseAt < RaptorTuning.TongueWarningSeconds)
             {
                 AudioClip shotgunCommand = AI.ItemEating?.FindStoredAirHornWarning();
                 AudioClip warning = shotgunCommand != null ? shotgunCommand : RaptorPlugin.TongueWarning;

@@ -154,7 +154,7 @@ namespace LethalRaptor
             // The first argument is how far the reported origin lies from the Raptor. 30 is the
             // range passed on to the shared plausibility rules.
             if (!RaptorTulipSnakeRules.Plausible(Vector3.Distance(origin, _ai.transform.position),
-                    axial, lateral, hitError, 30f, cover))
+                    axial, lateral, hitError, RaptorTuning.TongueMaxTravel, cover))
             {
                 Reject(shot, string.Format("invalid geometry axial={0:F2}, lateral={1:F2}, ", axial, lateral) +
                     string.Format("error={0:F2}, blocked={1}", hitError, cover)); return;

@@ -125,12 +125,12 @@ namespace LethalRaptor
             float scale; Vector3 position;
             if (shot.Phase == TonguePhase.Reeling)
             {
-                float t = Mathf.Clamp01(age / 0.22f);
+                float t = Mathf.Clamp01(age / RaptorTuning.TonguePlayerReelSeconds);
                 position = shot.Origin + shot.Direction * (shot.Distance * (1f - t)); scale = 1f;
             }
             else if (shot.Phase == TonguePhase.Swallowing)
             {
-                float t = Mathf.Clamp01(age / 1.8f);
+                float t = Mathf.Clamp01(age / RaptorTuning.TongueTulipSnakeSwallowSeconds);
                 position = Vector3.Lerp(muzzle, mouth, Mathf.SmoothStep(0f, 1f, t));
                 scale = Mathf.Lerp(1f, 0.04f, t);
             }
