@@ -89,13 +89,13 @@ public sealed class RaptorPlugin : BaseUnityPlugin {
             keyword.name="RaptorTK"; keyword.word="vulture";
             // Rarity per level type: 4 for the All entry and 6, 8 or 12 for the listed moons.
             Enemies.RegisterEnemy(RaptorEnemyType, new Dictionary<LethalLib.Modules.Levels.LevelTypes,int>{
-                [LethalLib.Modules.Levels.LevelTypes.All]=4,
-                [LethalLib.Modules.Levels.LevelTypes.VowLevel]=6,
-                [LethalLib.Modules.Levels.LevelTypes.MarchLevel]=6,
-                [LethalLib.Modules.Levels.LevelTypes.AdamanceLevel]=6,
-                [LethalLib.Modules.Levels.LevelTypes.AssuranceLevel]=6,
-                [LethalLib.Modules.Levels.LevelTypes.RendLevel]=8,
-                [LethalLib.Modules.Levels.LevelTypes.TitanLevel]=12
+                [LethalLib.Modules.Levels.LevelTypes.All]=RaptorTuning.SpawnWeight,
+                [LethalLib.Modules.Levels.LevelTypes.VowLevel]=RaptorTuning.IncreasedMoonSpawnWeight,
+                [LethalLib.Modules.Levels.LevelTypes.MarchLevel]=RaptorTuning.IncreasedMoonSpawnWeight,
+                [LethalLib.Modules.Levels.LevelTypes.AdamanceLevel]=RaptorTuning.IncreasedMoonSpawnWeight,
+                [LethalLib.Modules.Levels.LevelTypes.AssuranceLevel]=RaptorTuning.IncreasedMoonSpawnWeight,
+                [LethalLib.Modules.Levels.LevelTypes.RendLevel]=RaptorTuning.RendSpawnWeight,
+                [LethalLib.Modules.Levels.LevelTypes.TitanLevel]=RaptorTuning.TitanSpawnWeight
             }, null, terminal, keyword);
             RaptorBestiary.Install(terminal, AssetDirectory);
             // Set only after the enemy and bestiary are registered; any exception before this

@@ -29,7 +29,7 @@ public sealed class RaptorPillTailTransfer : MonoBehaviour
     /// </summary>
     internal float LayElapsedSeconds => _stage != (byte)RaptorPillTailRules.Stage.Laying
         ? 0
-        : (float)Math.Clamp(Elapsed, 0, 3d);
+        : (float)Math.Clamp(Elapsed, 0, RaptorPillTailRules.LaySeconds);
     /// <summary>
     /// Uses server time, so the owner's and clients' elapsed values come from one clock.
     /// </summary>
@@ -85,7 +85,7 @@ public sealed class RaptorPillTailTransfer : MonoBehaviour
         // The phase is used only for logging, and only changes are logged. For example, elapsed 10
         // gives phase 1 and elapsed 40 gives phase 2.
         int phase = _stage == (byte)RaptorPillTailRules.Stage.Laying ? 3
-            : elapsed < 4d ? 0
+            : elapsed < RaptorPillTailRules.TransferSeconds ? 0
             : elapsed < 34d ? 1 : 2;
         if (phase != _lastPhase)
         {
@@ -161,7 +161,7 @@ public sealed class RaptorPillTailTransfer : MonoBehaviour
             // The hump shrinks as the jet grows. For example, tail 1, transfer 0.5 and entry 1
             // give hump 50 and jet 65.
             hump = 100f * tail * (1 - transfer) * entry;
-            jet = 130f * tail * transfer;
+            jet = RaptorSapsuckerMorph.FullPelvisWeight * tail * transfer;
             // Belly weight is BellyStage × 25, so stage 2 gives 50, blended in from the ordinary
             // weight by entry.
             float returned = (AI.Stomach?.BellyStage ?? 0) * 25f;
@@ -171,7 +171,7 @@ public sealed class RaptorPillTailTransfer : MonoBehaviour
         }
         else if (_stage == (byte)RaptorPillTailRules.Stage.Laying)
         {
-            jet = 130f * tail * (1 - RaptorPillTailRules.LayProgress(Elapsed));
+            jet = RaptorSapsuckerMorph.FullPelvisWeight * tail * (1 - RaptorPillTailRules.LayProgress(Elapsed));
         }
         RaptorSapsuckerMorph.Apply(body, binding, hump, jet, loop, loopSeconds, tail);
         return returnedOrdinary;

@@ -33,8 +33,8 @@ internal static class RaptorPrefabFactory
         type.name = "RaptorEnemy";
         type.enemyName = "Black Vulture";
         type.enemyPrefab = prefab;
-        type.PowerLevel = 3;
-        type.MaxCount = 1;
+        type.PowerLevel = RaptorTuning.PowerLevel;
+        type.MaxCount = RaptorTuning.MaxCount;
         // Flat at 1 over the whole 0 to 1 range.
         type.probabilityCurve = AnimationCurve.Linear(0f, 1f, 1f, 1f);
         type.numberSpawnedFalloff = AnimationCurve.Linear(0f, 1f, 1f, 1f);
@@ -50,13 +50,13 @@ internal static class RaptorPrefabFactory
         type.audioClips = Array.Empty<AudioClip>();
 
         var agent = prefab.AddComponent<NavMeshAgent>();
-        agent.radius = 0.55f;
-        agent.height = 2.15f;
+        agent.radius = RaptorTuning.AgentRadius;
+        agent.height = RaptorTuning.AgentHeight;
         agent.baseOffset = 0f;
-        agent.speed = 0.612f;
-        agent.acceleration = 10f;
-        agent.angularSpeed = 180f;
-        agent.stoppingDistance = 0.35f;
+        agent.speed = RaptorTuning.RoamSpeed;
+        agent.acceleration = RaptorTuning.RoamAcceleration;
+        agent.angularSpeed = RaptorTuning.RoamAngularSpeed;
+        agent.stoppingDistance = RaptorTuning.DefaultStoppingDistance;
         // ~0 sets every bit, which allows all NavMesh areas.
         agent.areaMask = ~0;
         agent.autoTraverseOffMeshLink = true;
@@ -66,7 +66,7 @@ internal static class RaptorPrefabFactory
         // transform, so its 180° Z turn and 1.7 scale apply to all of them. The Eye, scan node and
         // root-level emitters are not affected.
         visual.localRotation = Quaternion.Euler(0f, 0f, 180f);
-        visual.localScale = Vector3.one * 1.7f;
+        visual.localScale = Vector3.one * RaptorTuning.CreatureVisualScale;
 
         Transform[] nodes = new Transform[data.Nodes.Length];
         for (int i = 0; i < nodes.Length; i++)
@@ -220,7 +220,7 @@ internal static class RaptorPrefabFactory
         // on the next line. Reordering changes which index means which state.
         ai.enemyBehaviourStates = new[] { "Roaming", "Hunting", "RageStart", "Raging", "ClawCombo", "Regurgitating", "JetpackFlight", "TruckRest" }.Select(n => new EnemyBehaviourState { name = n, parameterString = "", playOneShotVoice = false, playOneShotSFX = false }).ToArray();
         ai.currentBehaviourState = ai.enemyBehaviourStates[0];
-        ai.enemyHP = 26;
+        ai.enemyHP = RaptorTuning.MaxHealth;
         ai.AIIntervalTime = 0.15f;
         ai.exitVentAnimationTime = 0.5f;
         ai.updatePositionThreshold = 0.025f;
@@ -630,9 +630,9 @@ internal static class RaptorPrefabFactory
         blockerRoot.gameObject.layer = root.gameObject.layer;
         blockerRoot.gameObject.tag = "Enemy";
         var torso = blockerRoot.gameObject.AddComponent<CapsuleCollider>();
-        ConfigurePlayerOnlyBodyCapsule(torso, 0.68f, 2.45f, 1.28f, 0.12f);
+        ConfigurePlayerOnlyBodyCapsule(torso, RaptorTuning.PlayerBlockerRadius, RaptorTuning.PlayerBlockerHeight, RaptorTuning.PlayerBlockerCenterY, RaptorTuning.PlayerBlockerCenterZ);
         var chest = blockerRoot.gameObject.AddComponent<CapsuleCollider>();
-        ConfigurePlayerOnlyBodyCapsule(chest, 0.68f, 2.30f, 1.34f, 0.98f);
+        ConfigurePlayerOnlyBodyCapsule(chest, RaptorTuning.PlayerFrontBlockerRadius, RaptorTuning.PlayerFrontBlockerHeight, RaptorTuning.PlayerFrontBlockerCenterY, RaptorTuning.PlayerFrontBlockerCenterZ);
 
         var body = blockerRoot.gameObject.AddComponent<Rigidbody>();
         // Kinematic, so the blocker follows the transform and is never pushed by the players it

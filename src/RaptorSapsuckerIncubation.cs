@@ -14,14 +14,14 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
     /// <summary>
     /// IsLaying covers only the first 3 s of stage 2, though the stage lasts until LayFinished.
     /// </summary>
-    internal bool HasIncubationOrPending=>_stage!=0||_localRequestedEgg!=ulong.MaxValue; internal bool IsIncubating=>_stage==1; internal bool IsLaying=>_stage==2&&LaySeconds<3.0;
-    internal float LayElapsedSeconds=>_stage==2?(float)Math.Clamp(LaySeconds,0.0,3.0):0f;
+    internal bool HasIncubationOrPending=>_stage!=0||_localRequestedEgg!=ulong.MaxValue; internal bool IsIncubating=>_stage==1; internal bool IsLaying=>_stage==2&&LaySeconds<RaptorSapsuckerRules.LaySeconds;
+    internal float LayElapsedSeconds=>_stage==2?(float)Math.Clamp(LaySeconds,0.0,RaptorSapsuckerRules.LaySeconds):0f;
     double LaySeconds=>Math.Max(0.0,Time.timeAsDouble-_stageAt);
     /// <summary>
     /// Stage 1 is capped at 184 s (120 belly + 4 transfer + 30 slow + 30 frantic). Stage 2 reports
     /// 184 plus lay time. On a client, a snapshot of 100 s read 10 s ago gives 110.
     /// </summary>
-    internal double Elapsed=>_stage==1?Math.Min(184.0,Math.Max(0.0,_serverElapsedAtSync+Time.timeAsDouble-_stageAt)):_stage==2?184.0+LaySeconds:0.0;
+    internal double Elapsed=>_stage==1?Math.Min(RaptorSapsuckerRules.LayAt,Math.Max(0.0,_serverElapsedAtSync+Time.timeAsDouble-_stageAt)):_stage==2?RaptorSapsuckerRules.LayAt+LaySeconds:0.0;
     internal void Initialize()
     {
         _network=AI!.NetworkManager; if(_network==null)return; _channel="LethalRaptor.Sapsucker.v2."+AI.NetworkObjectId.ToString(); _network.CustomMessagingManager.RegisterNamedMessageHandler(_channel,Receive); _network.OnClientConnectedCallback+=Joined; _ready=true;
@@ -39,7 +39,7 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         }
         // A remote owner reports success at once. The server later sends a snapshot that clears
         // the request, or a reject that restores the egg.
-        Send(0,1,eggId); RaptorPlugin.Log.LogInfo($"[Sapsucker] owner requested original KiwiBabyItem egg={eggId}, raptor={AI.NetworkObjectId}");return true;
+        Send(0,RequestEgg,eggId); RaptorPlugin.Log.LogInfo($"[Sapsucker] owner requested original KiwiBabyItem egg={eggId}, raptor={AI.NetworkObjectId}");return true;
     }
     static bool IsUnheld(GrabbableObject item) => !item.isHeld&&item.playerHeldBy==null&&!item.heldByPlayerOnServer&&!item.isHeldByEnemy;
     KiwiBabyItem? ResolveEgg(ulong id)=>_network?.SpawnManager!=null&&_network.SpawnManager.SpawnedObjects.TryGetValue(id,out var o)&&o!=null&&o.IsSpawned?o.GetComponent<KiwiBabyItem>()??o.GetComponentInChildren<KiwiBabyItem>():null;
@@ -50,7 +50,7 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         var distance=Vector3.Distance(egg.transform.position,AI.transform.position);if(distance>35f||float.IsNaN(distance))return false;
         // An egg still in hand is parked for up to 12 s. Returning true keeps the request pending
         // while Tick retries.
-        if(!IsUnheld(egg)){ if(allowDropWait)_awaitingDrop[id]=Time.timeAsDouble+12.0; return allowDropWait;}
+        if(!IsUnheld(egg)){ if(allowDropWait)_awaitingDrop[id]=Time.timeAsDouble+DropGrace; return allowDropWait;}
         _awaitingDrop.Clear();
         // Every per-cycle field is reset here, so nothing carries over from a previous egg.
         _consumed.Add(id);_eggId=id;_stage=1;_serverElapsedAtSync=0;_stageAt=Time.timeAsDouble;_spawnedForCycle=false;_cycleBirthOutcome=RaptorSapsuckerBirthRecoveryRules.Outcome.Unavailable;_missingDependencySince=-1.0;_layDueSince=-1.0;_localRequestedEgg=ulong.MaxValue;
@@ -63,7 +63,7 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         if(_network==null||!_network.IsServer)return;RaptorPlugin.Log.LogWarning($"[Sapsucker] rejected egg={id} Raptor={AI!.NetworkObjectId}: {reason}");
         // A host-owned raptor has no remote owner to message, so it restores the egg directly.
         if(_network.IsServer&&AI.IsOwner) LocalReject(id);
-        else Send(AI.OwnerClientId,4,id);
+        else Send(AI.OwnerClientId,Rejected,id);
     }
     void LocalReject(ulong id)
     {
@@ -92,8 +92,8 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
                 if(_stage==0&&ResolveEgg(id) is { } egg&&IsUnheld(egg)){TryStartOnServer(id,allowDropWait:false);continue;}
                 if(_stage!=0){_awaitingDrop.Remove(id);Reject(id,"already incubating");}
             }
-            if(_stage!=0&&now-_lastProgressSync>=4.0)BroadcastSnapshot();
-            if(_stage==1&&Elapsed>=184.0)
+            if(_stage!=0&&now-_lastProgressSync>=SyncEvery)BroadcastSnapshot();
+            if(_stage==1&&Elapsed>=RaptorSapsuckerRules.LayAt)
             {
                 // Laying is due at 184 s. The server waits 12 s for the owner's request and then
                 // starts laying itself.
@@ -122,8 +122,8 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         }
         // The owner repeats its lay request every 0.85 s while free to act. The server checks
         // every condition again.
-        if(_stage==1&&AI.IsOwner&&Elapsed>=184.0&&now>=_nextLayRequest&&!AI.IsRaging&&!AI.IsJetpackFlying&&!AI.IsFlashStunned&&AI.stunNormalizedTimer<=0&&AI.stunnedIndefinitely==0&&(AI.TongueAttack==null||!AI.TongueAttack.Busy))
-        {_nextLayRequest=now+0.85;if(_network.IsServer)TryBeginLay();else Send(0,3,_eggId);}
+        if(_stage==1&&AI.IsOwner&&Elapsed>=RaptorSapsuckerRules.LayAt&&now>=_nextLayRequest&&!AI.IsRaging&&!AI.IsJetpackFlying&&!AI.IsFlashStunned&&AI.stunNormalizedTimer<=0&&AI.stunnedIndefinitely==0&&(AI.TongueAttack==null||!AI.TongueAttack.Busy))
+        {_nextLayRequest=now+0.85;if(_network.IsServer)TryBeginLay();else Send(0,RequestLay,_eggId);}
         // Every 0.4 s, dead adults are dropped and live ones are marked again.
         if(_bornIds.Count!=0&&now>=_nextAnchorTry)
         {
@@ -134,8 +134,8 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
     }
     void TryBeginLay()
     {
-        if(_network==null||!_network.IsServer||AI!.isEnemyDead||_stage!=1||Elapsed<184.0||!RaptorSapsuckerBirth.CanSpawnAdult()||AI.IsRaging||AI.IsJetpackFlying||AI.IsFlashStunned||AI.stunNormalizedTimer>0||AI.stunnedIndefinitely>0||(AI.TongueAttack!=null&&AI.TongueAttack.Busy))return;
-        _stage=2;_stageAt=Time.timeAsDouble;_serverElapsedAtSync=184.0;_nextSpawnTry=_stageAt+25.0/30.0;_cycleBirthOutcome=RaptorSapsuckerBirthRecoveryRules.Outcome.Unavailable;_missingDependencySince=-1.0;_layDueSince=-1.0;BroadcastSnapshot();
+        if(_network==null||!_network.IsServer||AI!.isEnemyDead||_stage!=1||Elapsed<RaptorSapsuckerRules.LayAt||!RaptorSapsuckerBirth.CanSpawnAdult()||AI.IsRaging||AI.IsJetpackFlying||AI.IsFlashStunned||AI.stunNormalizedTimer>0||AI.stunnedIndefinitely>0||(AI.TongueAttack!=null&&AI.TongueAttack.Busy))return;
+        _stage=2;_stageAt=Time.timeAsDouble;_serverElapsedAtSync=RaptorSapsuckerRules.LayAt;_nextSpawnTry=_stageAt+25.0/30.0;_cycleBirthOutcome=RaptorSapsuckerBirthRecoveryRules.Outcome.Unavailable;_missingDependencySince=-1.0;_layDueSince=-1.0;BroadcastSnapshot();
         RaptorPlugin.Log.LogInfo($"[Sapsucker] LAY START raptor={AI.NetworkObjectId} egg={_eggId}, adult due at authored frame 25.");
     }
     void FinishIncubation(string reason,bool abnormal)
@@ -152,8 +152,8 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         if(_morph==null||_boundMesh!=body.sharedMesh){_morph=RaptorSapsuckerMorph.Bind(body);_boundMesh=body.sharedMesh;RaptorPlugin.Log.LogInfo($"[Sapsucker] live 26-shape renderer binding successful, raptor={AI!.NetworkObjectId}");}
         // Belly covers 0–120 s, Slow 124–154 s and Frantic 154–184 s. The 120–124 s transfer and
         // all of stage 2 map to "". At 130 s this gives Slow with phaseElapsed 6.
-        var elapsed=Elapsed;var phase=elapsed<120?"Belly":elapsed>=154&&elapsed<184?"Frantic":elapsed>=124&&elapsed<154?"Slow":"";
-        var phaseElapsed=phase=="Belly"?elapsed:phase=="Slow"?elapsed-124.0:elapsed-154.0;
+        var elapsed=Elapsed;var phase=elapsed<RaptorSapsuckerRules.GrowthSeconds?"Belly":elapsed>=RaptorSapsuckerRules.FranticAt&&elapsed<RaptorSapsuckerRules.LayAt?"Frantic":elapsed>=RaptorSapsuckerRules.PelvisAt&&elapsed<RaptorSapsuckerRules.FranticAt?"Slow":"";
+        var phaseElapsed=phase=="Belly"?elapsed:phase=="Slow"?elapsed-RaptorSapsuckerRules.PelvisAt:elapsed-RaptorSapsuckerRules.FranticAt;
         var belly=RaptorSapsuckerRules.Belly(occupantWeight,elapsed);
         var pelvis=RaptorSapsuckerRules.Pelvis((float)elapsed);
         // During Belly the pelvis weight follows belly/100. For example, a belly of 40 gives 0.4.
@@ -185,27 +185,27 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
     {
         if(_network==null||!_network.IsServer||client==NetworkManager.ServerClientId)return;
         // A late joiner gets the current snapshot and every tracked adult.
-        Send(client,2,_eggId);foreach(var adult in _bornIds)Send(client,5,adult);
+        Send(client,Snapshot,_eggId);foreach(var adult in _bornIds)Send(client,Born,adult);
     }
     void BroadcastSnapshot()
     {
         if(_network==null||!_network.IsServer)return;_lastProgressSync=Time.timeAsDouble;
         foreach(var client in _network.ConnectedClientsIds)
         {
-            if(client!=NetworkManager.ServerClientId)Send(client,2,_eggId);
+            if(client!=NetworkManager.ServerClientId)Send(client,Snapshot,_eggId);
         }
     }
     void BroadcastBorn(ulong adult)
     {
         if(_network==null||!_network.IsServer)return;
-        foreach(var client in _network.ConnectedClientsIds) if(client!=NetworkManager.ServerClientId)Send(client,5,adult);
+        foreach(var client in _network.ConnectedClientsIds) if(client!=NetworkManager.ServerClientId)Send(client,Born,adult);
     }
     void Send(ulong target,byte op,ulong id)
     {
         if(_network==null||!_network.IsListening)return;
         // The layout is version 2, op and an 8-byte id (10 bytes). A born message adds an indoor
         // byte (11 bytes). A snapshot adds the stage and float progress (15 bytes).
-        using var ms=new MemoryStream();using(var w=new BinaryWriter(ms,Encoding.UTF8,true)){w.Write((byte)2);w.Write(op);w.Write(id);if(op==5)w.Write((byte)(_bornIndoors.TryGetValue(id,out var inside)&&inside?1:0));if(op==2){w.Write(_stage);w.Write((float)(_stage==1?Math.Max(0.0,Time.timeAsDouble-_stageAt):_stage==2?LaySeconds:0.0));}}
+        using var ms=new MemoryStream();using(var w=new BinaryWriter(ms,Encoding.UTF8,true)){w.Write(Wire);w.Write(op);w.Write(id);if(op==Born)w.Write((byte)(_bornIndoors.TryGetValue(id,out var inside)&&inside?1:0));if(op==Snapshot){w.Write(_stage);w.Write((float)(_stage==1?Math.Max(0.0,Time.timeAsDouble-_stageAt):_stage==2?LaySeconds:0.0));}}
         // The Temp buffer is disposed by using after the send.
         var payload=ms.ToArray();using var writer=new FastBufferWriter(payload.Length,Unity.Collections.Allocator.Temp);foreach(var value in payload)writer.WriteByteSafe(value);_network.CustomMessagingManager.SendNamedMessage(_channel,target,writer);
     }
@@ -214,7 +214,7 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
         if(!_ready||_network==null||!_network.IsListening)return;
         var length=buffer.Length-buffer.Position;
         // Only the three known body sizes are accepted.
-        if(length!=10&&length!=11&&length!=15||length>36)return;
+        if(length!=10&&length!=11&&length!=15||length>PacketMax)return;
         // The server listens only to the owner, and a client listens only to the server.
         bool fromOwner=_network.IsServer&&sender==AI!.OwnerClientId,fromServer=!_network.IsServer&&sender==NetworkManager.ServerClientId;
         if(!fromOwner&&!fromServer)return;
@@ -223,30 +223,30 @@ public sealed class RaptorSapsuckerIncubation : MonoBehaviour
             var payload=new byte[length];
             for(int i=0;i<length;i++)buffer.ReadByteSafe(out payload[i]);
             using var reader=new BinaryReader(new MemoryStream(payload,false));
-            if(reader.ReadByte()!=2)return;var op=reader.ReadByte();var id=reader.ReadUInt64();
+            if(reader.ReadByte()!=Wire)return;var op=reader.ReadByte();var id=reader.ReadUInt64();
             if(fromOwner)
             {
                 if(length!=10||!AI!.NetworkObject.IsSpawned)return;
                 // A request parked for a hand-drop is not rejected yet.
-                if(op==1){if(!TryStartOnServer(id,true)&&!_awaitingDrop.ContainsKey(id))Reject(id,"invalid egg, range or incubation state");}
-                else if(op==3&&_eggId==id)TryBeginLay();
+                if(op==RequestEgg){if(!TryStartOnServer(id,true)&&!_awaitingDrop.ContainsKey(id))Reject(id,"invalid egg, range or incubation state");}
+                else if(op==RequestLay&&_eggId==id)TryBeginLay();
                 return;
             }
-            if(op==4&&length==10)LocalReject(id);
-            else if(op==5&&length==11)
+            if(op==Rejected&&length==10)LocalReject(id);
+            else if(op==Born&&length==11)
             {
                 var inside=reader.ReadByte();
                 if(id==ulong.MaxValue||!RaptorSapsuckerIndoorRules.IsValidBirthAreaByte(inside))return;
                 _bornIndoors[id]=inside==1;if(!_bornIds.Contains(id))_bornIds.Add(id);TryBindAdult(id);
             }
-            else if(op==2&&length==15)
+            else if(op==Snapshot&&length==15)
             {
                 // Out-of-range stage or progress drops the whole snapshot.
                 var stage=reader.ReadByte();var progress=reader.ReadSingle();if(stage>2||float.IsNaN(progress)||float.IsInfinity(progress)||progress<0||progress>320)return;
                 // The client clock is rebased on receipt. Laying is backdated by at most 3 s, so
                 // progress 1.2 gives LaySeconds 1.2 straight away. A snapshot for the requested
                 // egg clears the pending request.
-                _stage=stage;_eggId=stage==0?ulong.MaxValue:id;_stageAt=Time.timeAsDouble;_serverElapsedAtSync=stage==1?progress:184.0;if(stage==2)_stageAt-=Math.Min(3.0,progress);if(_localRequestedEgg==id)_localRequestedEgg=ulong.MaxValue;
+                _stage=stage;_eggId=stage==0?ulong.MaxValue:id;_stageAt=Time.timeAsDouble;_serverElapsedAtSync=stage==1?progress:RaptorSapsuckerRules.LayAt;if(stage==2)_stageAt-=Math.Min(RaptorSapsuckerRules.LaySeconds,progress);if(_localRequestedEgg==id)_localRequestedEgg=ulong.MaxValue;
             }
         }
         catch(Exception ex)when(ex is EndOfStreamException or OverflowException){RaptorPlugin.Log.LogWarning("[Sapsucker] rejected truncated named message.");}

@@ -123,15 +123,15 @@ internal static class RaptorSapsuckerRules
         }
         if (elapsed < PelvisAt)
         {
-            return Transfer(elapsed) * 130f;
+            return Transfer(elapsed) * RaptorSapsuckerMorph.FullPelvisWeight;
         }
         if (elapsed < LayAt)
         {
-            return 130f;
+            return RaptorSapsuckerMorph.FullPelvisWeight;
         }
         if (elapsed < EndAt)
         {
-            return (1f - LayProgress(elapsed)) * 130f;
+            return (1f - LayProgress(elapsed)) * RaptorSapsuckerMorph.FullPelvisWeight;
         }
         return 0f;
     }

@@ -213,7 +213,7 @@ namespace LethalRaptor
                     // For a Raptor outcome, the vanilla coroutine is cancelled again on every tick
                     // for the first 3 seconds. A peer's own beam coroutine may start after the
                     // decision arrived, so a single cancel could miss it.
-                    if (now - d.BeamStartedAt < 3f)
+                    if (now - d.BeamStartedAt < RaptorTeleporterRules.BeamDelaySeconds)
                     {
                         CancelVanillaBeam(teleporter, d);
                     }
@@ -239,8 +239,8 @@ namespace LethalRaptor
             // Decisions are pruned 7 seconds after their beam start, resolved or not. An
             // unresolved decision keeps retrying CompleteDecision each frame until then, for
             // example while its Raptor is not found.
-            _decisions.RemoveAll(d => now - d.BeamStartedAt > 7f);
-            foreach (ulong stale in _beamStarts.Where(p => now - p.Value > 7f)
+            _decisions.RemoveAll(d => now - d.BeamStartedAt > RaptorTeleporterRules.DecisionLifetimeSeconds);
+            foreach (ulong stale in _beamStarts.Where(p => now - p.Value > RaptorTeleporterRules.DecisionLifetimeSeconds)
                 .Select(p => p.Key).ToArray())
             {
                 _beamStarts.Remove(stale);
@@ -511,7 +511,7 @@ namespace LethalRaptor
                 Victim = target.playerClientId,
                 Raptor = captor.NetworkObjectId,
                 WarpRaptor = RaptorTeleporterRules.TeleportRaptor(
-                    UnityEngine.Random.Range(0, 4), captor.IsTruckResting),
+                    UnityEngine.Random.Range(0, RaptorTeleporterRules.RandomOutcomes), captor.IsTruckResting),
                 BeamStartedAt = now
             };
             _decisions.Add(decision);
@@ -540,7 +540,7 @@ namespace LethalRaptor
             }
             // The belly beam shows until 3 seconds after beam start. Pump retries arming each
             // frame until it succeeds or that moment passes.
-            float revealUntil = decision.BeamStartedAt + 3f;
+            float revealUntil = decision.BeamStartedAt + RaptorTeleporterRules.BeamDelaySeconds;
             if (Time.time >= revealUntil)
             {
                 return;
