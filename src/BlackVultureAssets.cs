@@ -148,8 +148,8 @@ internal static class RaptorBlackPlushFactory
         definition.restingRotation = Vector3.zero;
         // The base model and collider share one center. Sit them exactly on
         // the footprint's ground plane, with vanilla Zed Dog's yaw offset.
-        definition.verticalOffset = 0.0f;
-        definition.floorYOffset = 180;
+        definition.verticalOffset = RaptorBlackPlushPresentationRules.GroundVerticalOffset;
+        definition.floorYOffset = RaptorBlackPlushPresentationRules.DroppedYawFlipDegrees;
         definition.allowDroppingAheadOfPlayer = true;
         if (vanilla == null)
         {

@@ -515,12 +515,12 @@ public sealed class RaptorRadioChunkOutput : MonoBehaviour
             // Full volume within 1.4 m, linear rolloff to 16 m.
             source.spatialBlend = 1f;
             source.rolloffMode = AudioRolloffMode.Linear;
-            source.minDistance = 1.4f; source.maxDistance = 16f;
+            source.minDistance = 1.4f; source.maxDistance = RaptorSwallowedRadio.VoiceRangeMeters;
             source.volume = 1f; source.priority = 32; source.panStereo = 0f;
             source.loop = false; source.bypassEffects = false; source.bypassListenerEffects = false;
             var tone = source.gameObject.AddComponent<AudioLowPassFilter>();
             // A 500 Hz low-pass filter gives the muffled radio tone.
-            tone.enabled = true; tone.cutoffFrequency = 500f;
+            tone.enabled = true; tone.cutoffFrequency = RaptorSwallowedRadio.VoiceLowPassHz;
             tone.lowpassResonanceQ = 1f;
             _players[i] = source;
         }

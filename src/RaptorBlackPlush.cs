@@ -68,7 +68,7 @@ public sealed class RaptorBlackPlushItem : PhysicsProp
         if (!buttonDown || itemUsedUp || ContainedInRaptor.Value) return;
         var source = GetComponent<AudioSource>(); var clip = RaptorPlugin.TongueWarning;
         if (source == null || clip == null) return;
-        source.pitch = 1.38f; source.PlayOneShot(clip);
+        source.pitch = RaptorBlackPlushFactory.ChirpPitch; source.PlayOneShot(clip);
     }
 
     protected override void __initializeVariables()

@@ -281,7 +281,7 @@ public sealed class RaptorBornSapsuckerMarker : MonoBehaviour
                         kiwi.NetworkObject.IsSpawned;
         bool stunned = kiwi.stunNormalizedTimer > 0f;
         bool inNativeAttackState = kiwi.currentBehaviourStateIndex == 2;
-        bool birthGraceOver = Time.time >= _bornAt + 2f;
+        bool birthGraceOver = Time.time >= _bornAt + RaptorSapsuckerThreatRules.BirthGraceSeconds;
         if (!RaptorSapsuckerThreatRules.CanPrompt(
                 owner, netReady, kiwi.isEnemyDead, stunned,
                 inNativeAttackState, birthGraceOver)) return;

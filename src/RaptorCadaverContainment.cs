@@ -509,8 +509,7 @@ namespace LethalRaptor
                 FastBufferWriter writer = new FastBufferWriter(PacketSize, Allocator.Temp);
                 using (writer)
                 {
-                    byte[] payload = ms.ToArray();
-                    foreach (byte value in payload) writer.WriteByteSafe(value);
+                    foreach (byte value in ms.ToArray()) writer.WriteByteSafe(value);
                     _network.CustomMessagingManager.SendNamedMessage(_channel, client, writer,
                         NetworkDelivery.Reliable);
                 }

@@ -33,13 +33,13 @@ public sealed class RaptorCandyRush : MonoBehaviour
     /// The 300 s cap matches the wire limit. Active stays false until Initialize has registered the
     /// channel.
     /// </summary>
-    internal bool Active => _ready && RaptorCandyRushRules.Remaining(Time.time, _expiresAt, 300f) > 0f;
-    internal float Remaining => RaptorCandyRushRules.Remaining(Time.time, _expiresAt, 300f);
+    internal bool Active => _ready && RaptorCandyRushRules.Remaining(Time.time, _expiresAt, RaptorCandyRushRules.MaxWireDurationSeconds) > 0f;
+    internal float Remaining => RaptorCandyRushRules.Remaining(Time.time, _expiresAt, RaptorCandyRushRules.MaxWireDurationSeconds);
     /// <summary>
     /// Sugar time is bounded by the total boost, by 30 s, and by its own expiry. For example, 12 s
     /// of boost left with sugar expiring in 20 s gives 12.
     /// </summary>
-    internal float SugarRemaining => Active ? Mathf.Max(0f, Mathf.Min(Remaining, 30f, _sugarExpiresAt - Time.time)) : 0f;
+    internal float SugarRemaining => Active ? Mathf.Max(0f, Mathf.Min(Remaining, RaptorCandyRushRules.DurationSeconds, _sugarExpiresAt - Time.time)) : 0f;
     internal bool SugarAudioActive => Active && SugarRemaining > 0f;
     internal bool TzpAudioActive => Active && _tzpSource;
     internal float Adjust(float baseSpeed) => RaptorCandyRushRules.Speed(baseSpeed, Active);
@@ -209,8 +209,8 @@ public sealed class RaptorCandyRush : MonoBehaviour
             if (tzp > 1 || (tzp == 1 && remaining <= 0f)) return;
             // These reject non-finite values and values outside the wire ranges. Sugar may exceed
             // the total by at most 0.1 s, and revision 0 is refused.
-            if (float.IsNaN(remaining) || float.IsInfinity(remaining) || remaining < 0f || remaining > 300f ||
-                float.IsNaN(sugarRemaining) || float.IsInfinity(sugarRemaining) || sugarRemaining < 0f || sugarRemaining > 30f ||
+            if (float.IsNaN(remaining) || float.IsInfinity(remaining) || remaining < 0f || remaining > RaptorCandyRushRules.MaxWireDurationSeconds ||
+                float.IsNaN(sugarRemaining) || float.IsInfinity(sugarRemaining) || sugarRemaining < 0f || sugarRemaining > RaptorCandyRushRules.DurationSeconds ||
                 sugarRemaining > remaining + 0.1f || revision == 0U) return;
             if (_network.IsServer)
             {

@@ -261,7 +261,7 @@ namespace LethalRaptor
                     if (_phase == 3 && now >= _rollbackDeadline && !AI.IsOwner)
                     {
                         if (AI.NetworkObject != null && AI.NetworkObject.IsSpawned) { try { AI.NetworkObject.ChangeOwnership(NetworkManager.ServerClientId); } catch (Exception e) { RaptorPlugin.Log.LogWarning("[Cruiser] owner recovery: " + RaptorPrivacy.Error(e)); } }
-                        _rollbackDeadline = now + 6d;
+                        _rollbackDeadline = now + RollbackTimeout;
                     }
                 }
                 return;

@@ -46,14 +46,14 @@ namespace LethalRaptor
             // BepInEx's AcceptableValueRange keeps this entry within 3 to 30 metres. The 8 m
             // migration below also rewrites an 8 m value that a user set on purpose.
             SwallowedVoiceHearingDistance = config.Bind("Stomach Audio",
-                "SwallowedVoiceHearingDistance", 16f,
+                "SwallowedVoiceHearingDistance", RaptorSwallowedVoice.DefaultHearingDistance,
                 new ConfigDescription("Maximum hearing distance in metres for a swallowed player's muffled voice (and the development dummy echo while swallowed). Default 16m; normal voices are unchanged. Lower values make the belly quieter from farther away; no effect on network voice routing.",
                     new AcceptableValueRange<float>(3f, 30f)));
             // Earlier development builds used 8m. If the untouched old registry
             // value is detected, migrate the default/live entry to the new default
             // instead of forcing a developer/player to guess a hidden config name.
             if (Mathf.Approximately(SwallowedVoiceHearingDistance.Value, 8f))
-                SwallowedVoiceHearingDistance.Value = 16f;
+                SwallowedVoiceHearingDistance.Value = RaptorSwallowedVoice.DefaultHearingDistance;
             EnableTestHotkeys = config.Bind("Development",
                 "EnableTestHotkeys", false,
                 "Development builds: host-only F8/Shift+F8 test spawn. In production these keys are disabled regardless of an existing saved config value.");

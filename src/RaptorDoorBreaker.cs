@@ -60,16 +60,16 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
 
     internal void Initialize()
     {
-        _network = ((NetworkBehaviour)AI).NetworkManager;
+        _network = AI.NetworkManager;
         if (_network == null) return;
         // The channel name includes this raptor's NetworkObjectId, so several raptors never share
         // a handler.
-        _channel = "LethalRaptor.Doors.v2." + ((NetworkBehaviour)AI).NetworkObjectId;
+        _channel = "LethalRaptor.Doors.v2." + AI.NetworkObjectId;
         _network.CustomMessagingManager.RegisterNamedMessageHandler(_channel, Receive);
         // A client asks the server to replay doors that were broken before this raptor's handler
         // existed here.
         if (!_network.IsServer) Send(0, Sync, 0, Vector3.zero);
-        RaptorPlugin.Log.LogInfo($"[DoorBreak] Raptor={((NetworkBehaviour)AI).NetworkObjectId} contact-based debris + guaranteed door clearance; owner={((NetworkBehaviour)AI).IsOwner}");
+        RaptorPlugin.Log.LogInfo($"[DoorBreak] Raptor={AI.NetworkObjectId} contact-based debris + guaranteed door clearance; owner={AI.IsOwner}");
     }
 
     private void OnDestroy()
@@ -81,7 +81,7 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
 
     private void Update()
     {
-        if (_network == null || !_network.IsListening || !((Behaviour)AI).isActiveAndEnabled) return;
+        if (_network == null || !_network.IsListening || !AI.isActiveAndEnabled) return;
         if (_unapplied.Count > 0)
             foreach (var pair in new List<KeyValuePair<ulong, DeferredBreak>>(_unapplied))
             {
@@ -91,7 +91,7 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
                 else if (Time.time > pair.Value.Expires) _unapplied.Remove(pair.Key);
             }
         // Only the owner scans for doors, at most once per SearchInterval (0.06 s).
-        if (!((NetworkBehaviour)AI).IsOwner || Time.time < _nextSearch) return;
+        if (!AI.IsOwner || Time.time < _nextSearch) return;
         _nextSearch = Time.time + SearchInterval;
         if (!CanBreakNow()) return;
         // The door list is rebuilt at most every 0.45 s, so doors that spawn later are picked up.
@@ -100,9 +100,9 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
         {
             // A door with an unexpired pending request is skipped until the server answers or the
             // entry times out.
-            if (door == null || !((NetworkBehaviour)door).IsSpawned || IsOpen(door) ||
-                _broken.ContainsKey(((NetworkBehaviour)door).NetworkObjectId) ||
-                _pending.TryGetValue(((NetworkBehaviour)door).NetworkObjectId, out float expires) && expires > Time.time)
+            if (door == null || !door.IsSpawned || IsOpen(door) ||
+                _broken.ContainsKey(door.NetworkObjectId) ||
+                _pending.TryGetValue(door.NetworkObjectId, out float expires) && expires > Time.time)
                 continue;
             // At most one door is proposed per scan.
             if (AtContact(door, TouchRadius)) { Propose(door, false); return; }
@@ -117,13 +117,13 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
     internal bool TryBreakOnNativeEnemyTrigger(DoorLock door)
     {
         if (door == null || _network == null) return false;
-        ulong id = ((NetworkBehaviour)door).NetworkObjectId;
+        ulong id = door.NetworkObjectId;
         if (!RaptorDoorBreakRules.CanBreakNativeCollider(_network.IsServer, _network.IsListening,
-            ((Behaviour)AI).isActiveAndEnabled, ((NetworkBehaviour)door).IsSpawned, IsOpen(door),
+            AI.isActiveAndEnabled, door.IsSpawned, IsOpen(door),
             _broken.ContainsKey(id), AI.IsDoorBreakingRage, AI.IsJetpackFlying, AI.IsTruckResting,
             AI.isEnemyDead))
             return false;
-        TryAuthorize(id, ((NetworkBehaviour)AI).OwnerClientId, nativeOpen: true, colliderProven: true);
+        TryAuthorize(id, AI.OwnerClientId, nativeOpen: true, colliderProven: true);
         // TryAuthorize can reject silently, so success is read back from _broken.
         return _broken.ContainsKey(id);
     }
@@ -139,9 +139,9 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
 
     internal bool TryBreakInsteadOfOpening(DoorLock door)
     {
-        if (_network == null || !_network.IsListening || !((NetworkBehaviour)AI).IsOwner ||
-            door == null || !((NetworkBehaviour)door).IsSpawned ||
-            _broken.ContainsKey(((NetworkBehaviour)door).NetworkObjectId) || !CanBreakNow() ||
+        if (_network == null || !_network.IsListening || !AI.IsOwner ||
+            door == null || !door.IsSpawned ||
+            _broken.ContainsKey(door.NetworkObjectId) || !CanBreakNow() ||
             !AtNativeContact(door, TouchRadius))
             return false;
         Propose(door, nativeOpen: true);
@@ -150,15 +150,15 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
 
     private void Propose(DoorLock door, bool nativeOpen)
     {
-        ulong id = ((NetworkBehaviour)door).NetworkObjectId;
+        ulong id = door.NetworkObjectId;
         // The 0.75 s window lets a lost or rejected request be retried.
         _pending[id] = Time.time + 0.75f;
-        if (_network!.IsServer) TryAuthorize(id, ((NetworkBehaviour)AI).OwnerClientId, nativeOpen);
+        if (_network!.IsServer) TryAuthorize(id, AI.OwnerClientId, nativeOpen);
         else Send(0, nativeOpen ? RequestNativeOpen : Request, id, Vector3.zero);
     }
 
     private static Transform? GetDoorRoot(DoorLock door)
-        => ((NetworkBehaviour)door).NetworkObject != null ? ((Component)((NetworkBehaviour)door).NetworkObject).transform : null;
+        => door.NetworkObject != null ? door.NetworkObject.transform : null;
     /// <summary>Native and already-broken predicates. A local/client mirror may
     /// still have isDoorOpened=false while the authoritative leaf is gone.</summary>
     internal static bool IsOpen(DoorLock door)
@@ -166,53 +166,53 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
         // The marker is checked first. A client mirror can still report isDoorOpened false after
         // the leaf is gone.
         Transform? root = GetDoorRoot(door);
-        if (root != null && ((Component)root).GetComponent<RaptorBrokenDoorMarker>() != null)
+        if (root != null && root.GetComponent<RaptorBrokenDoorMarker>() != null)
             return true;
         // If reflection found no such field, the check falls through to the trigger state.
         if (NativeDoorOpenedField != null && NativeDoorOpenedField.GetValue(door) is bool raw && raw)
             return true;
-        var trigger = ((Component)door).GetComponent<AnimatedObjectTrigger>();
+        var trigger = door.GetComponent<AnimatedObjectTrigger>();
         return trigger != null && trigger.boolValue;
     }
     private bool AtContact(DoorLock door, float radius)
     {
         Transform? root = GetDoorRoot(door);
         if (root == null) return false;
-        Vector3 delta = root.position - ((Component)AI).transform.position;
+        Vector3 delta = root.position - AI.transform.position;
         // delta is not normalized, so the -0.25 limit scales with distance. At 3 m it allows a
         // door up to about 95° off the raptor's forward.
         return RaptorDoorBreakRules.AtContact(true, delta.magnitude,
-            Vector3.Dot(((Component)AI).transform.forward, delta), radius);
+            Vector3.Dot(AI.transform.forward, delta), radius);
     }
     private bool AtNativeContact(DoorLock door, float radius)
     {
         Transform? root = GetDoorRoot(door);
         return root != null && RaptorDoorBreakRules.AtNativeContact(
-            Vector3.Distance(root.position, ((Component)AI).transform.position), radius);
+            Vector3.Distance(root.position, AI.transform.position), radius);
     }
     private DoorLock? ResolveDoor(ulong id)
     {
         if (_network?.SpawnManager?.SpawnedObjects is not { } spawned ||
             !spawned.TryGetValue(id, out NetworkObject obj) || obj == null) return null;
-        return ((Component)obj).GetComponent<DoorLock>() ?? ((Component)obj).GetComponentInChildren<DoorLock>(true);
+        return obj.GetComponent<DoorLock>() ?? obj.GetComponentInChildren<DoorLock>(true);
     }
 
     private void TryAuthorize(ulong id, ulong sender, bool nativeOpen, bool colliderProven = false)
     {
         // The server rechecks every rule itself and accepts only the AI's owner as sender. A door
         // already in _broken is never authorized twice.
-        if (_network == null || !_network.IsServer || sender != ((NetworkBehaviour)AI).OwnerClientId ||
+        if (_network == null || !_network.IsServer || sender != AI.OwnerClientId ||
             AI.isEnemyDead || AI.IsTruckResting || (!AI.IsDoorBreakingRage && !AI.IsJetpackFlying) ||
             _broken.ContainsKey(id)) return;
         DoorLock? door = ResolveDoor(id);
-        if (door == null || !((NetworkBehaviour)door).IsSpawned ||
+        if (door == null || !door.IsSpawned ||
             (!nativeOpen && IsOpen(door)) ||
-            (!colliderProven && !(nativeOpen ? AtNativeContact(door, TouchRadius + 1.25f) : AtContact(door, TouchRadius + 1.25f)))) return;
+            (!colliderProven && !(nativeOpen ? AtNativeContact(door, TouchRadius + ServerDistanceTolerance) : AtContact(door, TouchRadius + ServerDistanceTolerance)))) return;
         Transform? root = GetDoorRoot(door);
         if (root == null) return;
-        Vector3 outward = root.position - ((Component)AI).transform.position;
+        Vector3 outward = root.position - AI.transform.position;
         // Guards against normalizing a near-zero vector when the raptor stands on the door root.
-        if (outward.sqrMagnitude < 0.001f) outward = ((Component)AI).transform.forward;
+        if (outward.sqrMagnitude < 0.001f) outward = AI.transform.forward;
         // Tilts the push upward before renormalizing. For example, (1, 0, 0) becomes (1, 0.12, 0)
         // / 1.0072 ≈ (0.993, 0.119, 0).
         outward = (outward.normalized + Vector3.up * 0.12f).normalized;
@@ -222,7 +222,7 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
         ApplyBreak(door, outward, true);
         // The host skips itself because ApplyBreak already ran locally.
         foreach (ulong client in _network.ConnectedClientsIds) if (client != NetworkManager.ServerClientId) Send(client, Break, id, outward);
-        RaptorPlugin.Log.LogInfo($"[DoorBreak] Raptor={((NetworkBehaviour)AI).NetworkObjectId} broke door={id}, "
+        RaptorPlugin.Log.LogInfo($"[DoorBreak] Raptor={AI.NetworkObjectId} broke door={id}, "
             + "source=" + (colliderProven ? "native-collider" : nativeOpen ? "native-contact" : "proximity-contact") + ", "
             + $"mode={(AI.IsJetpackFlying ? "flight" : "rage")}, impulse={KnockbackImpulse}; cleared native obstruction");
     }
@@ -232,20 +232,20 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
         Transform? root = GetDoorRoot(door);
         // The marker makes ApplyBreak idempotent. A Break and a Replay for the same root clear it
         // only once.
-        if (root == null || ((Component)root).GetComponent<RaptorBrokenDoorMarker>() != null) return;
+        if (root == null || root.GetComponent<RaptorBrokenDoorMarker>() != null) return;
         // Debris must be built before the marker disables the door. ShouldUseDoorMesh accepts only
         // enabled, active renderers, so after the marker runs no mesh would qualify.
         GameObject? debris = createDebris ? CreateFlyingDebris(root, direction) : null;
-        var marker = ((Component)root).gameObject.AddComponent<RaptorBrokenDoorMarker>();
+        var marker = root.gameObject.AddComponent<RaptorBrokenDoorMarker>();
         marker.DisableOriginalDoor(root);
         if (_network != null && _network.IsServer)
-            RaptorPlugin.Log.LogInfo($"[DoorBreak] cleared scene root='{((Object)root).name}', "
+            RaptorPlugin.Log.LogInfo($"[DoorBreak] cleared scene root='{root.name}', "
                 + $"renderers={marker.RendererCount}, colliders={marker.ColliderCount}, "
                 + $"obstacles={marker.ObstacleCount}, visualDebris={debris != null}");
         // The native open runs even when no debris was made, so the doorway is always freed.
         door.OpenDoorAsEnemy(true);
         if (debris == null && createDebris)
-            RaptorPlugin.Log.LogWarning($"[DoorBreak] no renderable debris for door {((NetworkBehaviour)door).NetworkObjectId}; "
+            RaptorPlugin.Log.LogWarning($"[DoorBreak] no renderable debris for door {door.NetworkObjectId}; "
                 + "the original was still cleared so the doorway cannot remain blocked.");
     }
 
@@ -314,7 +314,7 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
         StartCoroutine(EnableDebrisCollision(bounds));
         // Debris lives for 2.75 s whether or not it has landed.
         Object.Destroy(group, 2.75f);
-        var source = ((Component)nativeRoot).GetComponent<AudioSource>();
+        var source = nativeRoot.GetComponent<AudioSource>();
         if (source != null && source.clip != null) source.Play();
         return group;
     }
@@ -338,7 +338,7 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
     {
         Vector3 size = renderer.bounds.size;
         if (!RaptorDoorBreakRules.IsDoorLeafCandidate(renderer.name, meshName,
-            ((Component)renderer).gameObject.activeInHierarchy, renderer.enabled, size.y,
+            renderer.gameObject.activeInHierarchy, renderer.enabled, size.y,
             Mathf.Max(size.x, size.z))) return false;
         foreach (Material material in renderer.sharedMaterials)
             if (material != null && material.shader != null && material.shader.name.IndexOf(
@@ -384,7 +384,7 @@ public sealed class RaptorDoorBreaker : MonoBehaviour
     {
         // Any packet that does not leave exactly PacketLength bytes is dropped before anything is
         // read.
-        if (_network == null || !((Behaviour)AI).isActiveAndEnabled || reader.Length - reader.Position != PacketLength) return;
+        if (_network == null || !AI.isActiveAndEnabled || reader.Length - reader.Position != PacketLength) return;
         reader.ReadByteSafe(out byte version); reader.ReadByteSafe(out byte operation);
         if (version != Protocol) return;
         ulong id = 0; for (int index = 0; index < 8; index++) { reader.ReadByteSafe(out byte raw); id |= (ulong)raw << (8 * index); }

@@ -215,7 +215,7 @@ public sealed class RaptorFear : MonoBehaviour
         if (AI.IsOwner && (desiredTarget != _lastSentTarget || Time.time >= _nextHeartbeat && desiredTarget != ulong.MaxValue))
         {
             _lastSentTarget = desiredTarget;
-            _nextHeartbeat = Time.time + 0.3f;
+            _nextHeartbeat = Time.time + RaptorFearRules.TargetHeartbeatSeconds;
             // A host owner relays directly; a client owner must go through the server, which then
             // relays.
             if (_manager.IsServer) Relay(desiredTarget); else Send(NetworkManager.ServerClientId, desiredTarget);
@@ -225,7 +225,7 @@ public sealed class RaptorFear : MonoBehaviour
         ulong authoritativeTarget = AI.IsOwner ? desiredTarget : _remoteTargetId;
         // A remote target stays valid for 1.2 s, which is four missed 0.3 s heartbeats, before
         // fear stops.
-        bool fresh = AI.IsOwner || Time.time - _lastRemoteUpdateAt <= 1.2f;
+        bool fresh = AI.IsOwner || Time.time - _lastRemoteUpdateAt <= RaptorFearRules.TargetExpirySeconds;
         if (RaptorFearRules.OwnTarget(player.playerClientId, authoritativeTarget, rageActive, fresh))
             player.JumpToFearLevel(RaptorFearRules.MaximumFear);
     }

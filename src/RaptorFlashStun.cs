@@ -52,14 +52,14 @@ public sealed class RaptorFlashStun : MonoBehaviour
         }
         // Every copy applies the stun locally. Only the owner advances the revision and broadcasts
         // it.
-        SetRemaining(10f);
+        SetRemaining(RaptorFlashStunRules.DurationSeconds);
         if (AI.IsOwner && _ready)
         {
             // Receivers drop any revision at or below their own, so each new start or clear must
             // increment this.
             _revision++;
             // A resend every 3 s refreshes the remaining time on every copy while the stun lasts.
-            _nextResendAt = Time.time + 3f;
+            _nextResendAt = Time.time + RaptorFlashStunRules.StateResendSeconds;
             Broadcast();
             RaptorPlugin.Log.LogInfo($"[FlashStun] HOST/OWNER START Raptor={AI.NetworkObjectId}; " +
                 $"10.0s, revision={_revision}; " +
@@ -73,7 +73,7 @@ public sealed class RaptorFlashStun : MonoBehaviour
         if (!_ready || AI == null || !AI.IsOwner || AI.isEnemyDead) return;
         SetRemaining(10f);
         _revision++;
-        _nextResendAt = Time.time + 3f;
+        _nextResendAt = Time.time + RaptorFlashStunRules.StateResendSeconds;
         Broadcast();
         RaptorPlugin.Log.LogInfo($"[ChemicalJug] ten-second daze START Raptor={AI.NetworkObjectId}; " +
             $"revision={_revision}, owner={AI.IsOwner}.");
@@ -122,7 +122,7 @@ public sealed class RaptorFlashStun : MonoBehaviour
                 AI.FreezeForFlashStun();
                 if (_network != null && _network.IsListening && Time.time >= _nextResendAt)
                 {
-                    _nextResendAt = Time.time + 3f;
+                    _nextResendAt = Time.time + RaptorFlashStunRules.StateResendSeconds;
                     Broadcast();
                 }
             }

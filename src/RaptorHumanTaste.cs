@@ -120,8 +120,8 @@ public sealed class RaptorHumanTaste : MonoBehaviour
         using var ms = new MemoryStream(10);
         using (var bw = new BinaryWriter(ms, System.Text.Encoding.UTF8, true))
         {
-            bw.Write((byte)WireVersion);
-            bw.Write((byte)StateOp);
+            bw.Write(WireVersion);
+            bw.Write(StateOp);
             bw.Write(_revision);
             // Time remaining is sent instead of a deadline because Time.time differs on each peer.
             bw.Write(Remaining);

@@ -482,7 +482,7 @@ namespace LethalRaptor
             Color beamColor = teleporterGlow ? (Color)TeleporterBeamColor :
                               jetpackGlow ? (Color)JetpackGlowColor : (Color)color;
             float intensity = RaptorTeleporterVisualRules.SelectedIntensity(
-                jetpackGlow ? 8f : 160f * brightest, teleporterGlow);
+                jetpackGlow ? RaptorJetpackRules.OrangeIntensity : 160f * brightest, teleporterGlow);
             if (_bellySkin is null) _bellySkin = RaptorBellyLightSkin.TryCreate(AI);
             _bellySkin?.SetLight(beamColor, intensity);
             if (sources != _lastLightSources

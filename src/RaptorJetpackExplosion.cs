@@ -13,7 +13,7 @@ internal static class RaptorJetpackExplosion
         // additionally killed directly when inside the jetpack blast radius.
         try
         {
-            Landmine.SpawnExplosion(position, true, 10f, 10f, 0, 0f, null, true);
+            Landmine.SpawnExplosion(position, true, RaptorJetpackRules.BlastKillRadius, 10f, 0, 0f, null, true);
         }
         catch (Exception e)
         {

@@ -101,7 +101,7 @@ namespace LethalRaptor
             ulong victim = captives[UnityEngine.Random.Range(0, captives.Count)];
             _reservedVictims.Add(victim);
             _candidates[maskId] = new Candidate { MaskId = maskId, VictimId = victim, DeathAt = Time.time + RaptorMaskRules.CorruptionDelaySeconds };
-            RaptorPlugin.Log.LogInfo($"[MaskCorruption] {((GrabbableObject)mask).itemProperties?.itemName} mask={maskId} swallowed; " +
+            RaptorPlugin.Log.LogInfo($"[MaskCorruption] {mask.itemProperties?.itemName} mask={maskId} swallowed; " +
                 $"selected random captive={victim}; native death scheduled after {RaptorMaskRules.CorruptionDelaySeconds:0}s, type={mask.maskTypeId}.");
             return true;
         }

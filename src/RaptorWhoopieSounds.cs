@@ -87,7 +87,7 @@ namespace LethalRaptor
                 // sequence 1, because receivers reject 0.
                 if (_cushionIds.Count > 0 && _nextSoundAt > 0f && Time.time >= _nextSoundAt)
                 {
-                    int soundIndex = _random.Next(3);
+                    int soundIndex = _random.Next(RaptorWhoopieRules.Sounds);
                     PlayLocal(soundIndex);
                     Broadcast((byte)soundIndex, ++_sequence);
                     ScheduleNext();
@@ -141,8 +141,8 @@ namespace LethalRaptor
 
         private void PlayLocal(int index)
         {
-            // The range 0..2 must match _random.Next(3) and the receiver's bytes[6] >= 3 check.
-            if (index < 0 || index >= 3 || AI == null || AI.isEnemyDead) return;
+            // Valid indexes run from 0 to RaptorWhoopieRules.Sounds - 1.
+            if (index < 0 || index >= RaptorWhoopieRules.Sounds || AI == null || AI.isEnemyDead) return;
             try
             {
                 EnsureEmitter();
@@ -203,7 +203,7 @@ namespace LethalRaptor
             {
                 byte[] bytes = new byte[remaining];
                 for (int i = 0; i < bytes.Length; i++) reader.ReadByteSafe(out bytes[i]);
-                if (bytes[0] != WireVersion || bytes[1] != PlayOp || bytes[6] >= 3) return;
+                if (bytes[0] != WireVersion || bytes[1] != PlayOp || bytes[6] >= RaptorWhoopieRules.Sounds) return;
                 uint sequence = BitConverter.ToUInt32(bytes, 2);
                 // Each owner counts from its own start, so a new owner restarts the comparison.
                 if (AI.OwnerClientId != _lastSequenceOwner)

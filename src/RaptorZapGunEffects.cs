@@ -21,8 +21,7 @@ namespace LethalRaptor
         {
             // Looked up by name through reflection, so a missing or non-public field yields null
             // instead of an error.
-            FieldInfo field = typeof(StormyWeather).GetField("staticElectricityParticle", PublicInstance);
-            return field?.GetValue(storm) as Component;
+            return typeof(StormyWeather).GetField("staticElectricityParticle", PublicInstance)?.GetValue(storm) as Component;
         }
 
         /// <summary>
@@ -79,8 +78,7 @@ namespace LethalRaptor
                 {
                     PatcherTool patcher = ai.ItemEating.Resolve(id) as PatcherTool;
                     if (patcher == null) continue;
-                    FieldInfo field = typeof(PatcherTool).GetField("overheatParticle", PublicInstance);
-                    source = field?.GetValue(patcher) as Component;
+                    source = typeof(PatcherTool).GetField("overheatParticle", PublicInstance)?.GetValue(patcher) as Component;
                     if (source != null) { sourceName = "PatcherTool.overheatParticle FALLBACK"; break; }
                 }
 
@@ -115,8 +113,7 @@ namespace LethalRaptor
                     else
                     {
                         // Cloned audio is silenced because PlayAudio makes the impact sound.
-                        AudioSource[] emitters = clone.GetComponentsInChildren<AudioSource>(true);
-                        foreach (AudioSource emitter in emitters)
+                        foreach (AudioSource emitter in clone.GetComponentsInChildren<AudioSource>(true))
                         {
                             emitter.Stop();
                             emitter.playOnAwake = false;
@@ -165,9 +162,7 @@ namespace LethalRaptor
                                 emitted++;
                             }
                         }
-                        // Equals RaptorZapGunRules.SparkLifetimeSeconds but is a separate literal;
-                        // change both together.
-                        UnityEngine.Object.Destroy(clone, 1.65f);
+                        UnityEngine.Object.Destroy(clone, RaptorZapGunRules.SparkLifetimeSeconds);
                     }
                 }
                 catch (Exception exception)

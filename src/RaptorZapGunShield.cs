@@ -63,8 +63,7 @@ namespace LethalRaptor
 
         private bool HasStoredNativeZapGun()
         {
-            var ids = AI.ItemEating.StoredItemIds;
-            foreach (var id in ids)
+            foreach (var id in AI.ItemEating.StoredItemIds)
             {
                 var item = AI.ItemEating.Resolve(id);
                 // Any holder, player or enemy, disqualifies the tool.
@@ -188,7 +187,7 @@ namespace LethalRaptor
             if (id == ulong.MaxValue) return;
             _pendingWeapon = id;
             // The drop stays armed for 1.5 s and never runs in the frame it was queued.
-            _dropExpiresAt = Time.time + 1.5f;
+            _dropExpiresAt = Time.time + RaptorZapGunRules.WeaponDropGraceSeconds;
             _dropQueuedAtFrame = Time.frameCount;
         }
 
