@@ -49,7 +49,7 @@ public sealed class RaptorBornSapsuckerMarker : MonoBehaviour
         _bornAt = Time.time;
         // The first threat scan waits for the same 2 s birth grace that melee recovery and
         // prompting use.
-        _nextThreatScan = _bornAt + 2f;
+        _nextThreatScan = _bornAt + RaptorSapsuckerThreatRules.BirthGraceSeconds;
         _bornIndoors = bornIndoors;
         _nextAreaCheck = _bornAt;
     }
@@ -124,7 +124,7 @@ public sealed class RaptorBornSapsuckerMarker : MonoBehaviour
             RaptorSapsuckerBirth.NativeAttackingThreat == null) return;
         if (kiwi.currentBehaviourStateIndex != 2 || kiwi.isOutside ||
             kiwi.isEnemyDead || kiwi.stunNormalizedTimer > 0f) return;
-        if (Time.time < _bornAt + 2f) return;
+        if (Time.time < _bornAt + RaptorSapsuckerThreatRules.BirthGraceSeconds) return;
         // Only the owner needs a usable agent. Non-owners may still restore the watched threat.
         if (kiwi.IsOwner &&
             (kiwi.agent == null || !kiwi.agent.enabled || !kiwi.agent.isOnNavMesh)) return;
