@@ -170,7 +170,7 @@ internal static class RaptorBestiary
             object player = typeof(Terminal).GetField("videoPlayer", InstanceFields)?.GetValue(__instance);
             object image = typeof(Terminal).GetField("terminalImage", InstanceFields)?.GetValue(__instance);
             object texture = typeof(Terminal).GetField("videoTexture", InstanceFields)?.GetValue(__instance);
-            if (player is not UnityEngine.Behaviour player_behaviour || image is not UnityEngine.Behaviour image_behaviour || texture == null)
+            if (player is not UnityEngine.Behaviour playerBehaviour || image is not UnityEngine.Behaviour imageBehaviour || texture == null)
                 throw new InvalidOperationException("Terminal native video UI is unavailable");
             Type playerType = player.GetType();
             // Source, render mode and target texture are set before the URL, and Play comes last.
@@ -181,8 +181,8 @@ internal static class RaptorBestiary
             SetProperty(player, "isLooping", true);
             SetProperty(player, "playOnAwake", false);
             SetProperty(image, "texture", texture);
-            image_behaviour.enabled = true;
-            player_behaviour.enabled = true;
+            imageBehaviour.enabled = true;
+            playerBehaviour.enabled = true;
             playerType.GetMethod("Play", BindingFlags.Public | BindingFlags.Instance,
                 null, Type.EmptyTypes, null)?.Invoke(player, null);
             RaptorPlugin.Log.LogInfo("[Bestiary] Black Vulture turntable playback requested in native Terminal");

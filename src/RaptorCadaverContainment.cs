@@ -492,20 +492,20 @@ namespace LethalRaptor
         {
             if (_network == null || !_network.IsListening) return;
             using (MemoryStream ms = new MemoryStream(PacketSize))
-            using (BinaryWriter bytes = new BinaryWriter(ms, Encoding.UTF8, true))
+            using (BinaryWriter binary = new BinaryWriter(ms, Encoding.UTF8, true))
             {
                 // Deliberately no diagnostic/stage/reason strings; only protocol constants and handles.
-                bytes.Write(Version);
-                bytes.Write(op);
-                bytes.Write(victim);
-                bytes.Write(bloom);
-                bytes.Write(position.x);
-                bytes.Write(position.y);
-                bytes.Write(position.z);
-                bytes.Write(rotation.x);
-                bytes.Write(rotation.y);
-                bytes.Write(rotation.z);
-                bytes.Write(outside);
+                binary.Write(Version);
+                binary.Write(op);
+                binary.Write(victim);
+                binary.Write(bloom);
+                binary.Write(position.x);
+                binary.Write(position.y);
+                binary.Write(position.z);
+                binary.Write(rotation.x);
+                binary.Write(rotation.y);
+                binary.Write(rotation.z);
+                binary.Write(outside);
                 FastBufferWriter writer = new FastBufferWriter(PacketSize, Allocator.Temp);
                 using (writer)
                 {

@@ -409,17 +409,17 @@ internal sealed class RaptorSwallowedRadio : IDisposable
         float outputPeak = route.PCM?.PeakOutput ?? 0f;
         float gain = route.PCM?.LastOutputGain ?? 1f;
         float listenerDistance = 0f;
-        PlayerControllerB localRestore = StartOfRound.Instance?.localPlayerController;
-        if (localRestore != null && route.Raptor != null)
-            listenerDistance = Mathf.Sqrt(((localRestore.gameplayCamera != null
-                    ? localRestore.gameplayCamera.transform.position
-                    : localRestore.transform.position) -
+        PlayerControllerB localPlayer = StartOfRound.Instance?.localPlayerController;
+        if (localPlayer != null && route.Raptor != null)
+            listenerDistance = Mathf.Sqrt(((localPlayer.gameplayCamera != null
+                    ? localPlayer.gameplayCamera.transform.position
+                    : localPlayer.transform.position) -
                                           route.Raptor.transform.TransformPoint(BellyLocal)).sqrMagnitude);
         // Detach the ring first, so the audio thread stops writing into it before the output shuts
         // down and the ring is cleared.
         if (route.Dsp != null) route.Dsp.RelayRing = null;
-        int staticClips = route.ChunkOutput?.QueuedClips ?? 0;
-        float staticPeak = route.ChunkOutput?.PeakSubmitted ?? 0f;
+        int queuedClips = route.ChunkOutput?.QueuedClips ?? 0;
+        float submittedPeak = route.ChunkOutput?.PeakSubmitted ?? 0f;
         if (route.ChunkOutput != null) route.ChunkOutput.Shutdown();
         if (route.PCM != null) route.PCM.Clear();
         // It exists only while this normal native source is being swallowed.
@@ -474,8 +474,8 @@ internal sealed class RaptorSwallowedRadio : IDisposable
                                  $"gapFrames={route.PttGapFrames}; " +
                                  $"inputPCMBlocks={inputBlocks}; outputPCMBlocks={outputBlocks}; " +
                                  $"inputPeak={inputPeak:F3}; outputPeak={outputPeak:F3}; gain={gain:F1}x; " +
-                                 $"listenerDistance={listenerDistance:F1}m; staticClipsQueued={staticClips}; " +
-                                 $"staticPeak={staticPeak:F3}");
+                                 $"listenerDistance={listenerDistance:F1}m; staticClipsQueued={queuedClips}; " +
+                                 $"staticPeak={submittedPeak:F3}");
     }
 
     private static void RestoreAll()
