@@ -34,9 +34,9 @@ public static class ExampleHost
         var round = new GameObject("StartOfRound");
         round.AddComponent<NetworkObject>();
         round.AddComponent<StartOfRound>();
-        var managers = new GameObject("RoundManager");
-        managers.AddComponent<NetworkObject>();
-        managers.AddComponent<RoundManager>();
+        var roundManager = new GameObject("RoundManager");
+        roundManager.AddComponent<NetworkObject>();
+        roundManager.AddComponent<RoundManager>();
 
         var player = AddPlayer(0, new Vector3(0f, 0f, 40f));
         network.StartHost();
@@ -49,7 +49,7 @@ public static class ExampleHost
         var body = new GameObject("Player" + id) { tag = "Player", layer = 3 };
         body.transform.position = position;
         body.AddComponent<CharacterController>().center = new Vector3(0f, 1f, 0f);
-        var network = body.AddComponent<NetworkObject>();
+        var networkObject = body.AddComponent<NetworkObject>();
         var player = body.AddComponent<PlayerControllerB>();
         var eyes = new GameObject("PlayerEye");
         eyes.transform.SetParent(body.transform, false);
@@ -66,7 +66,7 @@ public static class ExampleHost
             round.localPlayerController = player;
             GameNetworkManager.Instance.localPlayerController = player;
         }
-        if (NetworkManager.Singleton.IsListening) network.Spawn();
+        if (NetworkManager.Singleton.IsListening) networkObject.Spawn();
         return player;
     }
 
