@@ -141,11 +141,11 @@ namespace LethalRaptor
                 infection.infected = false;
                 try
                 {
-                    FieldInfo count = typeof(CadaverGrowthAI)
+                    FieldInfo infectedCountField = typeof(CadaverGrowthAI)
                         .GetField("numberOfInfected", BindingFlags.Instance | BindingFlags.NonPublic);
-                    object value = count?.GetValue(growth);
+                    object value = infectedCountField?.GetValue(growth);
                     // The native count is clamped so it never goes below zero.
-                    if (value is int n) count.SetValue(growth, Math.Max(0, n - 1));
+                    if (value is int n) infectedCountField.SetValue(growth, Math.Max(0, n - 1));
                 }
                 catch (Exception e) { RaptorPlugin.Log.LogWarning("[Cadaver] infection-count cleanup: " + RaptorPrivacy.Error(e)); }
             }

@@ -805,8 +805,8 @@ namespace LethalRaptor
                     }
             }
             // Hide any stored item that was still held when it was stored.
-            foreach (ulong scheduled in _stored)
-                if (!_hidden.ContainsKey(scheduled)) HideIfReady(scheduled);
+            foreach (ulong storedId in _stored)
+                if (!_hidden.ContainsKey(storedId)) HideIfReady(storedId);
             // Each pending despawn is retried every tick without extending its deadline. After the
             // deadline the item is only logged and left in the world.
             if (_network != null && _network.IsServer && _pendingPillDespawn.Count > 0)

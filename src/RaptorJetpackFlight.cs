@@ -22,7 +22,7 @@ public sealed class RaptorJetpackFlight : MonoBehaviour{
  /// them apart by length.
  /// </summary>
  const byte Version=1,StateOp=1,KillRequestOp=2,KillVictimOp=3,BlastRequestOp=4,BlastBroadcastOp=5;const float PendingMaxSeconds=9f;
- NetworkManager _network;bool _ready;RaptorJetpackPhase _phase;uint _revision;float _fuelRemaining,_lastFuelTick,_pendingAt,_takeoffEnds,_killRequestedAt;int _lastAnimationWarning;string _channel="";
+ NetworkManager _network;bool _ready;RaptorJetpackPhase _phase;uint _revision;float _fuelRemaining,_lastFuelTick,_pendingAt,_takeoffEnds,_killRequestedAt;int _warnedClipBits;string _channel="";
  /// <summary>
  /// ulong.MaxValue means no jetpack and no pending kill.
  /// </summary>
@@ -164,7 +164,7 @@ public sealed class RaptorJetpackFlight : MonoBehaviour{
  /// One bit per clip, so each missing clip warns only once. Takeoff plays once and the fly clip
  /// loops.
  /// </summary>
- internal bool PlayAuthored(RaptorPosePlayer player,bool takeoff){string clip=takeoff?"Jetpack_Takeoff":"Jetpack_Fly_Loop";if(RaptorPlugin.Model?.Clips.ContainsKey(clip)==true){player.Play(clip,!takeoff,.07f,1);return true;}int bit=takeoff?1:2;if((_lastAnimationWarning&bit)==0){_lastAnimationWarning|=bit;RaptorPlugin.Log.LogWarning($"[JetpackFlight] authored animation '{clip}' not embedded in current model; placeholder locomotion used. Jetpack model/rig export must be supplied.");}player.Play(takeoff?"Idle_Loop":"Run_Creepy",true,.08f,1);return false;}
+ internal bool PlayAuthored(RaptorPosePlayer player,bool takeoff){string clip=takeoff?"Jetpack_Takeoff":"Jetpack_Fly_Loop";if(RaptorPlugin.Model?.Clips.ContainsKey(clip)==true){player.Play(clip,!takeoff,.07f,1);return true;}int bit=takeoff?1:2;if((_warnedClipBits&bit)==0){_warnedClipBits|=bit;RaptorPlugin.Log.LogWarning($"[JetpackFlight] authored animation '{clip}' not embedded in current model; placeholder locomotion used. Jetpack model/rig export must be supplied.");}player.Play(takeoff?"Idle_Loop":"Run_Creepy",true,.08f,1);return false;}
  /// <summary>
  /// Only the owner ends a flight. ExitJetpackFlight runs only if the raptor actually took off,
  /// because Pending never entered flight.

@@ -12,14 +12,14 @@ internal static class RaptorSnareFleaVisualRules
         if (string.IsNullOrEmpty(hierarchyPath)) return false;
         // A match in any path segment, case-insensitive, excludes the renderer, including its
         // ancestors' names.
-        foreach (var component in hierarchyPath.Split('/'))
+        foreach (var segment in hierarchyPath.Split('/'))
         {
-            if (component.IndexOf("MapDot", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                component.IndexOf("ScanNode", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                component.IndexOf("RadarMarker", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                component.IndexOf("RadarIcon", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                component.IndexOf("MapRadar", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                component.IndexOf("MapIcon", System.StringComparison.OrdinalIgnoreCase) >= 0) return false;
+            if (segment.IndexOf("MapDot", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                segment.IndexOf("ScanNode", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                segment.IndexOf("RadarMarker", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                segment.IndexOf("RadarIcon", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                segment.IndexOf("MapRadar", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                segment.IndexOf("MapIcon", System.StringComparison.OrdinalIgnoreCase) >= 0) return false;
         }
         return true;
     }
