@@ -38,13 +38,13 @@ public sealed class RaptorTongueVisual:MonoBehaviour
 		RaptorModelData.Clip clip=model.Clips["Tongue_Fire"];
 		// Frame nearest 0.4 s into Tongue_Fire is the fully extended pose that all calibration is
 		// taken from. For example, a 0.8 s clip with 41 frames gives 0.4/0.8*40 = frame 20.
-		int pair=Mathf.RoundToInt(.4f/clip.Duration*(clip.Frames-1));
+		int extendedFrame=Mathf.RoundToInt(.4f/clip.Duration*(clip.Frames-1));
 		// Model-space matrices are built by chaining parents, which needs every parent to come
 		// before its child in Nodes.
 		Matrix4x4[] node=new Matrix4x4[model.Nodes.Length];
 		for(int i=0;i<node.Length;i++)
 		{
-			RaptorModelData.Pose p=clip.Poses[pair*node.Length+i];
+			RaptorModelData.Pose p=clip.Poses[extendedFrame*node.Length+i];
 			Matrix4x4 m=Matrix4x4.TRS(p.Position,p.Rotation,p.Scale);
 			int parent=model.Nodes[i].Parent;node[i]=parent<0?m:node[parent]*m;
 		}
@@ -109,9 +109,9 @@ public sealed class RaptorTongueVisual:MonoBehaviour
 		_deformed=Instantiate(_original);_deformed.name="Raptor_Tongue_RuntimeShaft";_deformed.MarkDynamic();
 		// One bone with an identity bindpose, so the head-space vertices written each frame render
 		// attached to _head.
-		BoneWeight[] one=new BoneWeight[vertices.Length];
-		for(int i=0;i<one.Length;i++)one[i]=new BoneWeight{boneIndex0=0,weight0=1};
-		_deformed.boneWeights=one;
+		BoneWeight[] singleBoneWeights=new BoneWeight[vertices.Length];
+		for(int i=0;i<singleBoneWeights.Length;i++)singleBoneWeights[i]=new BoneWeight{boneIndex0=0,weight0=1};
+		_deformed.boneWeights=singleBoneWeights;
 		_deformed.bindposes=new[]{Matrix4x4.identity};
 		_ready=true;
 	}
