@@ -132,7 +132,7 @@ public sealed class RaptorJetpackFlight : MonoBehaviour{
  /// </summary>
  internal void Tick(){if(!_ready||AI==null)return;Audio?.Tick(_phase);if(_blastApplied){if(AI.IsOwner&&!_blastFinished&&Time.time-_blastAt>=BlastCleanupDelay){_blastFinished=true;RaptorPlugin.Log.LogInfo($"[JetpackBlast] removing Raptor {AI.NetworkObjectId} without a corpse.");AI.KillEnemyOnOwnerClient(true);}return;}
   // A request that has not been applied lapses after one frame, so a refused blast can be requested again.
-  if(_blastRequested)_blastRequested=false;
+  _blastRequested=false;
   if(AI.isEnemyDead){if(AI.IsOwner&&Active)EndFlight("raptor died");return;}
   // A kill ordered by the server is retried every tick for up to 4 seconds.
   if(_pendingLocalKill!=ulong.MaxValue){if(Time.time-_killRequestedAt>4)_pendingLocalKill=ulong.MaxValue;else TryKillLocal(_pendingLocalKill);}
